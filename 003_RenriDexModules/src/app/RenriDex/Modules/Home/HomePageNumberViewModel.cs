@@ -1,0 +1,5 @@
+namespace RenriDex.Modules.Home;
+
+public sealed record HomePageNumberViewModel(
+    int Number,
+    bool IsCurrent);

@@ -1,0 +1,3 @@
+namespace RenriDex.Core.Models;
+
+public sealed record LauncherDevice(string Id, string Name, DateTimeOffset? LastSeenAt);

@@ -1,0 +1,15 @@
+using RenriDex.Core.Models;
+
+namespace RenriDex.Core.Contracts;
+
+public interface ILauncherCommerceService
+{
+    /// <summary>Получает бесплатный товар и возвращает его идентификатор.</summary>
+    Task<long> ClaimFreeProductAsync(long saleItemId, CancellationToken cancellationToken = default);
+
+    Task<LauncherCheckout> BeginCheckoutAsync(long saleItemId, CancellationToken cancellationToken = default);
+
+    Task<LauncherCheckoutResult> ConsumeCheckoutAsync(string state, CancellationToken cancellationToken = default);
+
+    Task<LauncherCheckout> BeginModCheckoutAsync(long modId, CancellationToken cancellationToken = default);
+}

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Globalization;
 
 namespace RenriDex.Modules.Home;
+using ProductDetails = RenriDex.Core.Models.ProductDetails;
 
 public sealed class HomeViewModel : ObservableObject, IDisposable
 {

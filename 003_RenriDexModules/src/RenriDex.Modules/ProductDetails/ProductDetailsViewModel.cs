@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading.Tasks;
 
 namespace RenriDex.Modules.ProductDetails;
+using ProductDetails = RenriDex.Core.Models.ProductDetails;
 
 public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
 {

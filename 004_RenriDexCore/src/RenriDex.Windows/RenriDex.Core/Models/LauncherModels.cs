@@ -4,6 +4,7 @@ public enum ProductAccessKind
 {
     Paid,
     Free,
+    ProductCredit = Free,
 }
 
 public enum ProductLocalState
@@ -16,6 +17,10 @@ public enum ProductLocalState
     Installing,
     Installed,
     UpdateAvailable,
+    RightExpired,
+    NotInstalled = NotOwned,
+    Available = ReadyToDownload,
+    Downloaded = ReadyToInstall,
 }
 
 public enum ProductOperationStage
@@ -29,6 +34,10 @@ public enum ProductOperationStage
     InstallCompleted,
     BackingUp,
     RollingBack,
+    Completed,
+    ConfirmingWithServer,
+    RepairingInstall,
+    WritingInstallReceipt,
 }
 
 public enum ModOperationLocalState
@@ -40,6 +49,11 @@ public enum ModOperationLocalState
     Installing,
     Completed,
     Failed,
+    Queued,
+    Downloaded,
+    NotInstalled = Available,
+    Installed = Completed,
+    Patching = Installing,
 }
 
 public enum ProductLaunchStatus
@@ -51,6 +65,7 @@ public enum ProductLaunchStatus
     CpuFixFailed,
     ContentKeyUnavailable,
     ContentKeyHandshakeFailed,
+    NeedsSider = CpuFixFailed,
 }
 
 public enum ProductUpdateLocalState
@@ -62,4 +77,6 @@ public enum ProductUpdateLocalState
     Installing = 4,
     Installed = 5,
     Failed = 6,
+    Idle = Available,
+    Downloaded = ReadyToInstall,
 }

@@ -114,7 +114,7 @@ public static class ProductSpaceCalculator
         var safety = installedConfigured
             ? 0L
             : Math.Max(2L * OneGib, DivideRoundUp(installedAndTemporary, 20));
-        var peak = SaturatingAdd(installedAndTemporary, configuredTemporary, safety);
+        var peak = SaturatingAdd(installedAndTemporary, temporary, safety);
         var additional = SaturatingAdd(remaining, installed, temporary, safety);
         return new ProductSpaceRequirement(
             download,

@@ -103,8 +103,6 @@ internal static class Program
             TryDeleteDirectory(staging);
             TryDeleteFile(package);
             Log(debugLog, XLf.t(KFM.idF) + targetVersion + XLf.t(TWg.JUM));
-            StartLauncherWithRetry(install, executable, debugLog);
-            return 0;
         }
         catch (Exception exception)
         {
@@ -116,6 +114,9 @@ internal static class Program
             catch { }
             return 1;
         }
+        // The new files are in place: a failed start must not roll them back.
+        StartLauncherWithRetry(install, executable, debugLog);
+        return 0;
     }
 
     private static void ReplaceFileRobustly(string source, string destination, string logPath)
@@ -334,6 +335,10 @@ internal static class Program
             }
             if (writtenForEntry != entry.Length)
                 throw new InvalidDataException(XLf.t("GK") + entry.FullName + XLf.t("tek"));
+            // Outside Windows keep the entry's Unix mode, so the launcher stays executable.
+            var unixMode = (UnixFileMode)((entry.ExternalAttributes >> 16) & 0x1FF);
+            if (!OperatingSystem.IsWindows() && unixMode != UnixFileMode.None)
+                File.SetUnixFileMode(target, unixMode);
         }
     }
 

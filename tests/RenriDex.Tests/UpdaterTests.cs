@@ -1,0 +1,117 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Reflection;
+using System.Security.Cryptography;
+
+namespace RenriDex.Tests;
+
+// Runs the updater as the launcher starts it, on packages of the stand-in launcher signed with the test's own key.
+public sealed class UpdaterTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("renridex-updater-").FullName;
+    private readonly RSA _key = RSA.Create(2048);
+
+    private string Install => Path.Combine(_root, "install");
+    private string UpdateRoot => Path.Combine(_root, "data", "RenriDex", "Updates");
+
+    public void Dispose()
+    {
+        _key.Dispose();
+        Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public void AppliesASignedUpdateAndRelaunchesTheNewLauncher()
+    {
+        InstallLauncher("1.0.0");
+        var arguments = Arguments(Package("1.1.0"), "1.1.0");
+
+        Assert.Equal(0, RunUpdater(arguments));
+
+        Assert.Equal(new Version(1, 1, 0, 0), InstalledVersion());
+        Assert.Contains("1.1.0.0 --updated", File.ReadAllText(Path.Combine(Install, "launched.txt")));
+        Assert.True(DateTimeOffset.TryParse(File.ReadAllText(arguments["status"]), out _));
+        Assert.False(File.Exists(arguments["package"]));
+    }
+
+    [Theory]
+    [InlineData("sha256", "Update package SHA-256 mismatch.")]
+    [InlineData("signature", "Update package signature is invalid.")]
+    [InlineData("downgrade", "Refusing to install 1.0.0 over installed 1.1.0.0. Downgrades are not allowed.")]
+    [InlineData("escape", "Update package contains an unsafe path.")]
+    [InlineData("missing", "Missing argument --sha256.")]
+    public void RefusesABadUpdateAndKeepsTheInstalledLauncher(string fault, string reason)
+    {
+        var (installed, incoming) = fault == "downgrade" ? ("1.1.0", "1.0.0") : ("1.0.0", "1.1.0");
+        InstallLauncher(installed);
+        var arguments = Arguments(Package(incoming, escape: fault == "escape"), incoming);
+        if (fault == "sha256") arguments["sha256"] = new string('0', 64);
+        if (fault == "signature") arguments["signature"] = Convert.ToBase64String(_key.SignData([1], HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
+        if (fault == "missing") arguments.Remove("sha256");
+
+        Assert.Equal(fault == "missing" ? 2 : 1, RunUpdater(arguments));
+
+        Assert.Contains(reason, File.ReadAllText(Path.Combine(UpdateRoot, "updater.log")));
+        Assert.Equal(Version.Parse(installed + ".0"), InstalledVersion());
+        Assert.False(File.Exists(Path.Combine(UpdateRoot, "escaped.txt")));
+        if (fault != "missing")
+            Assert.Contains($"{installed}.0 --updated", File.ReadAllText(Path.Combine(Install, "launched.txt")));
+    }
+
+    private static string StandIn(string version) => Path.Combine(AppContext.BaseDirectory, "launcher", version);
+
+    private void InstallLauncher(string version)
+    {
+        Directory.CreateDirectory(Install);
+        foreach (var file in Directory.GetFiles(StandIn(version)))
+            File.Copy(file, Path.Combine(Install, Path.GetFileName(file)));
+    }
+
+    private Version? InstalledVersion() => AssemblyName.GetAssemblyName(Path.Combine(Install, "RenriDex.dll")).Version;
+
+    private string Package(string version, bool escape = false)
+    {
+        var package = Path.Combine(_root, $"RenriDex-{version}.zip");
+        ZipFile.CreateFromDirectory(StandIn(version), package);
+        if (escape)
+        {
+            using var archive = ZipFile.Open(package, ZipArchiveMode.Update);
+            archive.CreateEntry("../escaped.txt");
+        }
+        return package;
+    }
+
+    private Dictionary<string, string> Arguments(string package, string version)
+    {
+        var bytes = File.ReadAllBytes(package);
+        var publicKey = Path.Combine(_root, "launcher_public_key.pem");
+        File.WriteAllText(publicKey, _key.ExportSubjectPublicKeyInfoPem());
+        using var exited = Process.Start("dotnet", "--version");
+        exited.WaitForExit();
+        return new()
+        {
+            ["package"] = package, ["install"] = Install, ["executable"] = OperatingSystem.IsWindows() ? "RenriDex.exe" : "RenriDex",
+            ["version"] = version, ["sha256"] = Convert.ToHexString(SHA256.HashData(bytes)), ["pid"] = exited.Id.ToString(),
+            ["status"] = Path.Combine(_root, "updater.status"),
+            ["signature"] = Convert.ToBase64String(_key.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)),
+            ["signature-key-id"] = Convert.ToHexStringLower(SHA256.HashData(_key.ExportSubjectPublicKeyInfo())),
+            ["public-key"] = publicKey,
+        };
+    }
+
+    private int RunUpdater(Dictionary<string, string> arguments)
+    {
+        // The updater works under LocalApplicationData, which XDG_DATA_HOME moves into the test's folder.
+        Directory.CreateDirectory(Path.Combine(_root, "data"));
+        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "RenriDex.Updater.dll") } };
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(_root, "data");
+        foreach (var (name, value) in arguments)
+        {
+            start.ArgumentList.Add("--" + name);
+            start.ArgumentList.Add(value);
+        }
+        using var updater = Process.Start(start)!;
+        Assert.True(updater.WaitForExit(60_000));
+        return updater.ExitCode;
+    }
+}

@@ -14,6 +14,8 @@ public sealed class DeviceIdentityService
     private readonly string _keyStoragePath;
     private readonly string _appVersion;
 
+    public static string FingerprintVersion => PrivateCryptoStrings.DeviceFingerprintVersion;
+
     public DeviceIdentityService(string appVersion)
     {
         _appVersion = appVersion;

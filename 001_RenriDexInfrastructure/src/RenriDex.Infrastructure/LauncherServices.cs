@@ -1,0 +1,31 @@
+using RenriDex.Infrastructure.Api;
+using RenriDex.Infrastructure.Auth;
+
+namespace RenriDex.Infrastructure;
+
+/// <summary>Creates the launcher's real services from the API options, in one place for the app and the tests.</summary>
+public sealed class LauncherServices : IDisposable
+{
+    public LauncherServices(LauncherApiOptions options)
+    {
+        Options = options;
+        Authentication = new LaravelAuthenticationService(
+            options,
+            new DeviceIdentityService(options.AppVersion),
+            new SecureTokenStore(),
+            new OfflineLicenseStore());
+    }
+
+    public LauncherApiOptions Options { get; }
+
+    public LaravelAuthenticationService Authentication { get; }
+
+    public AvatarPreferenceStore AvatarPreferences { get; } = new();
+
+    public GuideSeenStore GuideSeen { get; } = new();
+
+    public void Dispose()
+    {
+        Authentication.Dispose();
+    }
+}

@@ -380,7 +380,9 @@ public sealed class LaravelAuthenticationService : IAuthenticationService, IDisp
         catch (Exception error) when (error is HttpRequestException                                       // server down / unreachable
                                     or LauncherApiException                                               // server refused
                                     or System.Security.Cryptography.CryptographicException                // offline keys unavailable / invalid
-                                    or System.Text.Json.JsonException)                                    // malformed envelope
+                                    or System.Text.Json.JsonException                                     // malformed envelope
+                                    or PlatformNotSupportedException                                      // no DPAPI on this system
+                                    || error is OperationCanceledException && !cancellationToken.IsCancellationRequested) // licence call timed out
         {
             // Remember why it failed so the settings page can show it.
             LastOfflineLicenseError = error is LauncherApiException api && !string.IsNullOrWhiteSpace(api.Code)
@@ -508,7 +510,7 @@ public sealed class LaravelAuthenticationService : IAuthenticationService, IDisp
         await _tokenStore.SaveAsync(session, cancellationToken);
         _serverUnavailable = false;
 
-        return AuthenticationResult.Success(session, refreshed is not null
+        return AuthenticationResult.Success(session, refreshed is null
             ? envelope.Message
             : "ورود و مجوز آفلاین با موفقیت فعال شدند.");
     }

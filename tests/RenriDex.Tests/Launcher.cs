@@ -1,0 +1,115 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using RenriDex.ApiStandIn;
+using RenriDex.Core.Contracts;
+using RenriDex.Infrastructure;
+using RenriDex.Infrastructure.Api;
+using RenriDex.Modules.Shell;
+
+// The services share the user's data folder and static state, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenriDex.Tests;
+
+/// <summary>
+/// One test's world: the stand-in server on a free loopback port, the launcher's services pointed at it as
+/// the program creates them, and an empty user-data folder.
+/// </summary>
+public sealed class Launcher : IAsyncDisposable
+{
+    private static readonly string UserDataRoot = Path.Combine(Path.GetTempPath(), "renridex-tests-" + Environment.ProcessId);
+    private readonly List<LauncherServices> _started = [];
+
+    private Launcher(StandInServer server) => Server = server;
+
+    public StandInServer Server { get; }
+
+    // The tests never touch the real user's profile: user data and the DPAPI stand-in's key go to a temp folder.
+    [ModuleInitializer]
+    internal static void RedirectUserData()
+    {
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(UserDataRoot, "home"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(UserDataRoot, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(UserDataRoot, "config"));
+        Directory.CreateDirectory(Path.Combine(UserDataRoot, "home"));
+    }
+
+    public static async Task<Launcher> StartAsync(bool keepUserData = false)
+    {
+        if (!keepUserData && Directory.Exists(Path.Combine(UserDataRoot, "data")))
+        {
+            Directory.Delete(Path.Combine(UserDataRoot, "data"), recursive: true);
+        }
+
+        return new Launcher(await StandInServer.StartAsync());
+    }
+
+    /// <summary>A start of the program: its services, for a launcher of the given version.</summary>
+    public LauncherServices Start(string appVersion = "1.1.0")
+    {
+        var services = new LauncherServices(new LauncherApiOptions(Server.BaseAddress, appVersion));
+        _started.Add(services);
+        return services;
+    }
+
+    /// <summary>The shell on the real sign-in services; the services later issues supply answer empty.</summary>
+    public static MainWindowViewModel Shell(LauncherServices services) => new(
+        Stub.Of<ICatalogService>(),
+        Stub.Of<ILauncherCommerceService>(),
+        Stub.Of<ILibraryService>(),
+        Stub.Of<IDownloadService>(),
+        services.Authentication,
+        Stub.Of<IProductOperationService>(),
+        Stub.Of<IProductUpdateService>(),
+        Stub.Of<IProductDialogService>(),
+        Stub.Of<ILauncherUpdateService>(),
+        services.AvatarPreferences,
+        services.GuideSeen);
+
+    /// <summary>Runs an (async void) command and waits until the view model says it is done.</summary>
+    public static async Task RunAsync(System.Windows.Input.ICommand command, Func<bool> done)
+    {
+        Assert.True(command.CanExecute(null));
+        command.Execute(null);
+        for (var waited = 0; !done() && waited < 15_000; waited += 20)
+        {
+            await Task.Delay(20);
+        }
+
+        Assert.True(done(), "the command did not finish in time");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _started.ForEach(services => services.Dispose());
+        await Server.DisposeAsync();
+    }
+}
+
+/// <summary>Stands for a service that a later issue supplies: every call answers empty or not at all.</summary>
+public class Stub : DispatchProxy
+{
+    public static T Of<T>() where T : class => Create<T, Stub>();
+
+    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+    {
+        var type = targetMethod!.ReturnType;
+        if (type == typeof(Task))
+        {
+            return Task.CompletedTask;
+        }
+
+        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+        {
+            var resultType = type.GenericTypeArguments[0];
+            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(resultType).Invoke(null, [Empty(resultType)]);
+        }
+
+        return Empty(type);
+    }
+
+    private static object? Empty(Type type) =>
+        type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IReadOnlyList<>)
+            ? Array.CreateInstance(type.GenericTypeArguments[0], 0)
+            : type.IsValueType ? Activator.CreateInstance(type) : null;
+}

@@ -32,14 +32,20 @@ public sealed class Launcher : IAsyncDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(UserDataRoot, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(UserDataRoot, "config"));
         Directory.CreateDirectory(Path.Combine(UserDataRoot, "home"));
+        Directory.CreateDirectory(Path.Combine(UserDataRoot, "data"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(UserDataRoot, recursive: true);
     }
 
     public static async Task<Launcher> StartAsync(bool keepUserData = false)
     {
-        if (!keepUserData && Directory.Exists(Path.Combine(UserDataRoot, "data")))
+        var userData = Path.Combine(UserDataRoot, "data");
+        if (!keepUserData && Directory.Exists(userData))
         {
-            Directory.Delete(Path.Combine(UserDataRoot, "data"), recursive: true);
+            Directory.Delete(userData, recursive: true);
         }
+
+        // GetFolderPath answers "" for a folder that does not exist.
+        Directory.CreateDirectory(userData);
 
         return new Launcher(await StandInServer.StartAsync());
     }

@@ -16,6 +16,18 @@ public sealed partial class StandInServer
     /// <summary>Test hook: how long the offline-licence route waits before it refuses.</summary>
     public TimeSpan OfflineLicenseDelay { get; set; }
 
+    /// <summary>Test hook: how long the bootstrap route waits before it answers (a slow server).</summary>
+    public TimeSpan BootstrapDelay { get; set; }
+
+    /// <summary>Test hook: every session token the server issued stops being accepted.</summary>
+    public void ExpireSessions()
+    {
+        lock (_gate)
+        {
+            _sessions.Clear();
+        }
+    }
+
     private void MapAuthRoutes(WebApplication app)
     {
         app.MapGet("api/launcher/bootstrap", Bootstrap);
@@ -85,8 +97,9 @@ public sealed partial class StandInServer
         });
     }
 
-    private IResult Bootstrap(HttpRequest http)
+    private async Task<IResult> Bootstrap(HttpRequest http)
     {
+        await Task.Delay(BootstrapDelay);
         var release = (JsonObject)Data.Release.DeepClone();
         var current = ParseVersion(http.Query["current_version"]);
         release["update_available"] = current < ParseVersion(release["latest_version"]?.ToString());

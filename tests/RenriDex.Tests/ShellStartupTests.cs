@@ -62,4 +62,46 @@ public class ShellStartupTests
         Assert.Equal("offline-license-unavailable", offline!.ErrorCode);
         Assert.Equal("مجوز آفلاین معتبر برای ورود وجود ندارد.", offline.Message);
     }
+
+    [Fact]
+    public async Task WhileTheServerIsSlowRetryStartsAgainAndOfflineTriesTheLocalAccount()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        launcher.Server.BootstrapDelay = TimeSpan.FromSeconds(5);
+        var shell = Launcher.Shell(launcher.Start());
+
+        var startup = shell.InitializeAsync();
+        await Task.Delay(300);
+        launcher.Server.BootstrapDelay = TimeSpan.Zero;
+        shell.RetryStartupCommand.Execute(null);
+        await startup.WaitAsync(TimeSpan.FromSeconds(4));
+        Assert.False(shell.IsInitializing);
+        Assert.Equal("آفلاین", shell.ServerStatusText);
+        Assert.True(shell.IsLauncherAccessAllowed);
+
+        var offlineShell = Launcher.Shell(launcher.Start());
+        launcher.Server.BootstrapDelay = TimeSpan.FromSeconds(5);
+        startup = offlineShell.InitializeAsync();
+        await Task.Delay(300);
+        offlineShell.UseOfflineStartupCommand.Execute(null);
+        await startup.WaitAsync(TimeSpan.FromSeconds(4));
+        Assert.False(offlineShell.IsAuthenticated);
+        Assert.StartsWith("زمان اتصال به سرور تمام شد", offlineShell.LoginError);
+    }
+
+    [Fact]
+    public async Task ASessionTheServerNoLongerAcceptsSendsTheShellBackToSignIn()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var services = launcher.Start();
+        Assert.True((await services.Authentication.LoginAsync("player", "renri-pass-1")).Succeeded);
+        var shell = Launcher.Shell(services);
+        await shell.InitializeAsync();
+        Assert.True(shell.IsAuthenticated);
+
+        launcher.Server.ExpireSessions();
+        await Launcher.RunAsync(shell.RefreshLauncherCommand, () => !shell.IsRefreshingConnection);
+
+        Assert.False(shell.IsAuthenticated);
+    }
 }

@@ -190,6 +190,10 @@ public sealed class MainWindowViewModel : ObservableObject, INavigationService
         {
             SetServerStatus("متصل", true);
         }
+        else
+        {
+            IsAuthenticated = false;
+        }
         OnPropertyChanged(nameof(UserDisplayName));
         OnPropertyChanged(nameof(UserInitials));
         OnPropertyChanged(nameof(SelectedAvatarId));
@@ -900,7 +904,7 @@ public sealed class MainWindowViewModel : ObservableObject, INavigationService
         IsRefreshingConnection = true;
         try
         {
-            using var timeoutCts = new CancellationTokenSource(StartupOnlineTimeout);
+            using var timeoutCts = _startupCancellation = new CancellationTokenSource(StartupOnlineTimeout);
             var bootstrap = await _authentication.GetBootstrapAsync(timeoutCts.Token);
 
             ApplyNetworkNotice(bootstrap);
@@ -968,6 +972,18 @@ public sealed class MainWindowViewModel : ObservableObject, INavigationService
         }
         catch (Exception exception)
         {
+            var startupAction = _startupAction;
+            _startupAction = StartupAction.None;
+            if (startupAction == StartupAction.Retry)
+            {
+                await InitializeAsync();
+                return;
+            }
+            if (startupAction == StartupAction.Offline)
+            {
+                await CompleteOfflineStartupAsync(GetStartupNetworkMessage(exception));
+                return;
+            }
             var result = await _authentication.SwitchToOfflineAsync();
             if (result.Succeeded && result.Session is not null)
             {
@@ -984,6 +1000,7 @@ public sealed class MainWindowViewModel : ObservableObject, INavigationService
         {
             IsRefreshingConnection = false;
             IsInitializing = false;
+            StartMandatoryUpdatePolling();
         }
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for the product's API server (the launcher's Laravel API), which cannot be had here.
 // One host class: tests start it in-process on a free loopback port, Program.cs runs it from the command line.
-// Each area's routes live in their own file as a part of this class (AuthRoutes.cs, ...); its data comes
-// from standin-data.json (StandInData.cs).
+// Each area's routes live in their own file as a part of this class (AuthRoutes.cs, CatalogRoutes.cs, ...);
+// its data comes from standin-data.json (StandInData.cs) and the package files from the content/ folder beside it.
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -41,8 +41,10 @@ public sealed partial class StandInServer : IAsyncDisposable
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonOptions.PropertyNamingPolicy);
         var app = builder.Build();
-        var server = new StandInServer(app, StandInData.Load(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "standin-data.json")));
+        var dataPath = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "standin-data.json"));
+        var server = new StandInServer(app, StandInData.Load(dataPath));
         server.MapAuthRoutes(app);
+        server.MapCatalogRoutes(app, Path.Combine(Path.GetDirectoryName(dataPath)!, "content"));
         await app.StartAsync();
         return server;
     }

@@ -58,11 +58,11 @@ public sealed class Launcher : IAsyncDisposable
         return services;
     }
 
-    /// <summary>The shell on the real sign-in services; the services later issues supply answer empty.</summary>
+    /// <summary>The shell on the real sign-in and catalog services; the services later issues supply answer empty.</summary>
     public static MainWindowViewModel Shell(LauncherServices services) => new(
-        Stub.Of<ICatalogService>(),
-        Stub.Of<ILauncherCommerceService>(),
-        Stub.Of<ILibraryService>(),
+        services.Catalog,
+        services.Catalog,
+        services.Catalog,
         Stub.Of<IDownloadService>(),
         services.Authentication,
         Stub.Of<IProductOperationService>(),
@@ -72,17 +72,34 @@ public sealed class Launcher : IAsyncDisposable
         services.AvatarPreferences,
         services.GuideSeen);
 
-    /// <summary>Runs an (async void) command and waits until the view model says it is done.</summary>
-    public static async Task RunAsync(System.Windows.Input.ICommand command, Func<bool> done)
+    /// <summary>The shell of a new start of the program, signed in as the stand-in's player.</summary>
+    public static async Task<MainWindowViewModel> SignInAsync(LauncherServices services)
     {
-        Assert.True(command.CanExecute(null));
-        command.Execute(null);
-        for (var waited = 0; !done() && waited < 15_000; waited += 20)
+        var shell = Shell(services);
+        await shell.InitializeAsync();
+        shell.Login = "player";
+        shell.Password = "renri-pass-1";
+        await RunAsync(shell.LoginCommand, () => shell.IsAuthenticated && !shell.IsBusy);
+        return shell;
+    }
+
+    /// <summary>Runs an (async void) command and waits until the view model says it is done.</summary>
+    public static async Task RunAsync(System.Windows.Input.ICommand command, Func<bool> done, object? parameter = null)
+    {
+        Assert.True(command.CanExecute(parameter));
+        command.Execute(parameter);
+        await UntilAsync(done);
+    }
+
+    /// <summary>Waits until the view model (which loads in the background) says it is done.</summary>
+    public static async Task UntilAsync(Func<bool> done, int milliseconds = 15_000)
+    {
+        for (var waited = 0; !done() && waited < milliseconds; waited += 20)
         {
             await Task.Delay(20);
         }
 
-        Assert.True(done(), "the command did not finish in time");
+        Assert.True(done(), "the view model did not get there in time");
     }
 
     public async ValueTask DisposeAsync()

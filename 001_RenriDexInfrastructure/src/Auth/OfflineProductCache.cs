@@ -40,12 +40,12 @@ public sealed class OfflineProductCache
         {
             var cachedDetails = details with
             {
+                Mods = details.Mods.Select(mod => mod with { ArchivePassword = null }).ToArray(),
                 Manifest = details.Manifest is null
                         ? null
                         : details.Manifest with { ArchivePassword = null },
                 Updates = details.Updates?.Select(update => update with { ArchivePassword = null }).ToArray()
             };
-            cachedDetails.Mods = details.Mods.Select(mod => mod with { ArchivePassword = null }).ToArray();
             var updatedDetails = cache.Details.ToDictionary(item => item.Key, item => item.Value);
             updatedDetails[details.Summary.Id] = cachedDetails;
             return cache with { Details = updatedDetails };

@@ -14,11 +14,15 @@ public sealed class LauncherServices : IDisposable
             new DeviceIdentityService(options.AppVersion),
             new SecureTokenStore(),
             new OfflineLicenseStore());
+        Catalog = new LaravelCatalogLibraryService(options, Authentication);
     }
 
     public LauncherApiOptions Options { get; }
 
     public LaravelAuthenticationService Authentication { get; }
+
+    /// <summary>The store, the library and checkout: one service for ICatalogService, ILibraryService and ILauncherCommerceService.</summary>
+    public LaravelCatalogLibraryService Catalog { get; }
 
     public AvatarPreferenceStore AvatarPreferences { get; } = new();
 
@@ -26,6 +30,7 @@ public sealed class LauncherServices : IDisposable
 
     public void Dispose()
     {
+        Catalog.Dispose();
         Authentication.Dispose();
     }
 }

@@ -10,12 +10,10 @@ namespace RenriDex.Infrastructure.Api;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
-    private sealed record ModAccessDto(string Type, bool Locked, string UnlockSource, long? PriceToman);
     private sealed record ModWarningDto(string Text, string Level);
     private sealed record GameSettingsDto(string Command);
     private sealed record ClubSummaryDto(ClubPointsDto Points, ClubLevelDto Level, ClubRankDto Rank, ClubVipDto Vip, string ClubUrl);
     private sealed record ClubPointsDto(long Balance, long LifetimeEarned);
     private sealed record ClubLevelDto(string Title, string Badge, string ColorKey, int Number, int Total, long Xp, string NextTitle, long? NextMinXp, long XpToNext, int ProgressPercent);
     private sealed record ClubRankDto(int? Position, int Members);
-    private sealed record ClubVipDto(bool Active, DateTimeOffset? ExpiresAt, int DaysLeft, int PointsBonusPercent, string PageUrl);
 }

@@ -16,18 +16,6 @@ using Cts = System.Threading.CancellationTokenSource;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
-    private sealed record InstallationDto(
-        string InstallFolderName,
-        bool RequiresAdministrator,
-        OptionFileDto OptionFile,
-        bool ExtractEnabled,
-        bool DeleteArchivesAfterInstall,
-        bool AskBeforeDeleteArchives,
-        bool CleanTempAfterInstall,
-        long InstalledSizeBytes,
-        long TemporarySizeBytes,
-        long OptionFileSizeBytes);
-
     private sealed record OptionFileDto(bool Enabled, string FolderName);
 
     private sealed record LaunchDto(
@@ -50,7 +38,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         string? ContentProtectionSignature = null,
         string? ContentProtectionKeyId = null);
 
-    private sealed record ContentProtectionDto(
+    private sealed partial record ContentProtectionDto(
         IReadOnlyList<string>? FolderMarkers = null,
         IReadOnlyList<string>? ExactPaths = null,
         IReadOnlyList<string>? ExcludedPaths = null,

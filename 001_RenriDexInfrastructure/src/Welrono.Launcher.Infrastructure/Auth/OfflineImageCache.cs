@@ -16,12 +16,7 @@ public sealed partial class OfflineImageCache
     private static readonly HttpClient Client = CreateClient();
 
     // Only WebP is decoded, one frame at most and without metadata.
-    private static readonly DecoderOptions WebpOnlyDecoder = new()
-    {
-        Configuration = new Configuration(new WebpConfigurationModule()),
-        SkipMetadata = true,
-        MaxFrames = 1,
-    };
+    private static readonly Configuration WebpOnlyDecoder = new(new WebpConfigurationModule());
 
     private const long MaxTranscodeBytes = 15_728_640;
 

@@ -41,6 +41,6 @@ public sealed class NotificationsViewModel : ObservableObject
     {
         if (!Uri.TryCreate(notification.ActionUrl, UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps) return;
         try { Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true }); }
-        catch { ErrorMessage = "Unable to open this notification link"; }
+        catch { ErrorMessage = "باز کردن لینک این اعلان ممکن نشد."; }
     }
 }

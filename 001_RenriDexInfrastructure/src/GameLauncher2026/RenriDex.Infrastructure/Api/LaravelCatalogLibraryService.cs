@@ -16,7 +16,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         using var response = await SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<CatalogItemDto>>(_jsonOptions, cancellationToken)
-            ?? throw new LauncherApiException("empty_response", "المنتج لم تُرجع بيانات.");
+            ?? throw new LauncherApiException("empty_response", "سرور اطلاعات این محصول را نفرستاد.");
         var summary = MapCatalogItem(envelope.Data);
         var accessId = HasVerifiedAccess(envelope.Data) ? envelope.Data.Ownership!.AccessId : null;
         ProductManifest? manifest = null;

@@ -57,6 +57,9 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         _authentication.CurrentSession?.IsOffline == true ||
         exception.Code is "network_unavailable" or "api_timeout";
 
+    private bool CanUseOfflineSnapshot(Exception exception) =>
+        exception is LauncherApiException apiException && CanUseOfflineCache(apiException);
+
     private IReadOnlyList<ProductSummary> FilterLicensedProducts(IReadOnlyList<ProductSummary> products)
     {
         var ids = _authentication.CurrentSession?.OfflineProductIds;

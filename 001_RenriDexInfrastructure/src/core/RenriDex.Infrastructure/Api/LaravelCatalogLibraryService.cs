@@ -9,26 +9,6 @@ namespace RenriDex.Infrastructure.Api;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
-    private sealed record CatalogItemDto(
-        long Id,
-        long ProductId,
-        string Title,
-        string Excerpt,
-        string Version,
-        string EditionKey,
-        string HeroUrl,
-        string CardImageUrl,
-        bool IsFree,
-        OwnershipDto Ownership,
-        ActionsDto Actions,
-        string WebUrl,
-        CapabilitiesDto Capabilities,
-        SupportDto Support,
-        UsageGuideDto UsageGuide,
-        TutorialsDto Tutorials,
-        VipAccessDto VipAccess,
-        GameSettingsDto GameSettings);
-
     private sealed record VipAccessDto(
         bool Enabled,
         bool UnlockedBySubscription);

@@ -3,12 +3,10 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RenriDex.Core.Contracts;
 using RenriDex.Core.Models;
-using RenriDex.Infrastructure.Installation;
 namespace RenriDex.Infrastructure.Api;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
-    private sealed record LauncherGuideDto(long Id, string Title, string Summary, string Content, int SortOrder, DateTimeOffset? PublishedAt);
     private sealed record ManifestDto(
         int SchemaVersion,
         int ManifestRevision,

@@ -5,6 +5,7 @@ public enum ProductAccessKind
     Paid,
     Free,
     ProductCredit = Free,
+    PurchaseRequired = Paid,
 }
 
 public enum ProductLocalState
@@ -21,6 +22,8 @@ public enum ProductLocalState
     NotInstalled = NotOwned,
     Available = ReadyToDownload,
     Downloaded = ReadyToInstall,
+    Preloading = Downloading,
+    MockPlayable = Installed,
 }
 
 public enum ProductOperationStage

@@ -10,7 +10,7 @@ namespace RenriDex.Infrastructure.Api;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
-    public async Task<long> CreateTradeInClaimAsync(long saleItemId, CancellationToken cancellationToken = default)
+    public async Task<long> ClaimFreeProductAsync(long saleItemId, CancellationToken cancellationToken = default)
     {
         using var request = CreateAuthenticatedRequest(HttpMethod.Post, $"{ApiText.LaunchpadTradeInsPrefix}{saleItemId}{ApiText.LaunchpadTradeInsClaimsSuffix}");
         request.Headers.TryAddWithoutValidation(ApiText.IdempotencyHeader, Guid.NewGuid().ToString());
@@ -24,7 +24,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         return envelope.Data.AccessId;
     }
 
-    public async Task<LauncherCheckoutResult> CreateCheckoutAsync(string state, CancellationToken cancellationToken = default)
+    public async Task<LauncherCheckoutResult> ConsumeCheckoutAsync(string state, CancellationToken cancellationToken = default)
     {
         using var request = CreateAuthenticatedRequest(HttpMethod.Post, ApiText.ArcadeCheckoutsPath);
         request.Content = JsonContent.Create(new { state }, options: _jsonOptions);
@@ -41,7 +41,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
             envelope.Data.ModGrantSource);
     }
 
-    public async Task<IReadOnlyList<CatalogItemDto>> GetCatalogAsync(CancellationToken cancellationToken = default)
+    private async Task<IReadOnlyList<CatalogItemDto>> GetAllCatalogItemsAsync(CancellationToken cancellationToken)
     {
         var items = new List<CatalogItemDto>();
 
@@ -65,7 +65,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         return items;
     }
 
-    public async Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken = default)
+    private async Task<IReadOnlyList<LibraryItemDto>> GetAllLibraryItemsAsync(CancellationToken cancellationToken)
     {
         var items = new List<LibraryItemDto>();
 
@@ -87,27 +87,6 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         }
 
         return items;
-    }
-
-    public async Task<LauncherClubSummary?> GetMyClubAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Get, ApiText.MyClubPath);
-        using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
-        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
-
-        var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<ClubSummaryDto>>(_jsonOptions, cancellationToken).ConfigureAwait(false)
-            ?? throw new LauncherApiException(ApiText.EmptyResponseCode, ApiText.MyClubResponseEmpty, null);
-
-        if (envelope.Data is null)
-        {
-            return null;
-        }
-
-        return new LauncherClubSummary
-        {
-            Id = envelope.Data.Id,
-            Name = envelope.Data.Name
-        };
     }
 
     private async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
@@ -132,7 +111,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            throw new LauncherApiException(code ?? ApiText.SessionExpirada, string.IsNullOrWhiteSpace(message) ? ApiText.SessionInvalid : message, response.StatusCode);
+            throw new LauncherApiException(code ?? ApiText.SessionExpirada, ApiText.SessionInvalid, response.StatusCode);
         }
 
         if (response.StatusCode == HttpStatusCode.Forbidden)

@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RenriDex.Core.Constants;
 using RenriDex.Core.Contracts;
 using RenriDex.Core.Models;
 
@@ -11,7 +10,7 @@ namespace RenriDex.Infrastructure.Api;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
-    private async Task<IReadOnlyList<ModSummary>> GetCatalogModsForAccessAsync(long accessId, CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<ModSummary>> GetModsAsync(long accessId, ProductManifest? manifest, CancellationToken cancellationToken)
     {
         using var request = CreateAuthenticatedRequest(HttpMethod.Get, $"api/v1/product-access/{accessId}/catalog-mods");
         using var response = await SendAsync(request, cancellationToken);
@@ -47,11 +46,11 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         ApiDiagnosticsLog.Write($"Каталог модов для product_access_id={accessId}: получено модов: {mods.Count}.");
         return mods.Select(x => new ModSummary(
             x.Id,
-            x.Name ?? OfflineCachedProductCatalog.ModPlaceholder,
+            x.Name ?? "ماد",
             x.ShortDescription ?? x.Description ?? string.Empty,
             x.Version ?? string.Empty,
             FormatBytes(x.SizeBytes),
-            x.Group?.Title ?? "Дополнения",
+            x.Group?.Title ?? "سایر",
             x.ImageUrl ?? string.Empty,
             x.Group?.IsExclusive == true ? x.Group.Key : null,
             x.Priority,
@@ -62,18 +61,18 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
                 .OrderBy(f => f.Order)
                 .Select(f => new ProductPackageFile(
                     f.FileId,
-                    f.Title ?? f.FileName ?? "Файл",
+                    f.Title ?? f.FileName ?? "فایل",
                     f.FileName ?? string.Empty,
                     f.SizeBytes,
                     f.Sha256 ?? string.Empty,
                     f.PartNumber ?? 1,
                     f.Order))
                 .ToArray(),
-            IsMandatory: false,
-            IsAdvanced: false,
+            IsInstalled: false,
+            IsEnabled: false,
             ArchivePassword: x.Package?.ArchivePassword,
-            SingleFileExe: string.Equals(x.Package?.InstallMode, "single_exe", StringComparison.OrdinalIgnoreCase),
-            Description: x.Description ?? string.Empty,
+            IsPermanent: string.Equals(x.Package?.InstallMode, "single_exe", StringComparison.OrdinalIgnoreCase),
+            FullDescription: x.Description ?? string.Empty,
             Access: MapModAccess(x.Access),
             WarningText: x.Warning?.Text,
             WarningLevel: x.Warning?.Level)).ToArray();
@@ -83,75 +82,16 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
     {
         if (_authentication.CurrentSession?.IsOffline != true)
         {
-            throw new LauncherApiException("Внутренняя ошибка: попытка оффлайн-доступа без активной оффлайн-сессии.", "offline_unexpected", null);
+            throw new LauncherApiException("offline_unexpected", "نشست آفلاین فعال نیست؛ اطلاعات آفلاین محصول در دسترس نیست.", null);
         }
 
         var ownedIds = _authentication.CurrentSession.OfflineProductIds;
         if (ownedIds is null || !ownedIds.Contains(productId))
         {
-            throw new LauncherApiException("Продукт отсутствует в вашей библиотеке.", "offline_product_not_owned", null);
+            throw new LauncherApiException("offline_product_not_owned", "این محصول در مجوز آفلاین حساب شما نیست.", null);
         }
 
         var details = await _offlineCache.GetProductDetailsAsync(userId, productId, cancellationToken);
-        return details ?? throw new LauncherApiException("Нет данных о продукте в оффлайн-кэше. Запустите лаунчер с интернетом хотя бы один раз.", "offline_product_missing", null);
-    }
-
-    public async Task<ProductDetails> GetProductDetailsAsync(long productId, long userId, CancellationToken cancellationToken)
-    {
-        var session = _authentication.CurrentSession ?? throw new UnauthorizedAccessException();
-        if (session.IsOffline)
-        {
-            return await GetProductDetailsOfflineAsync(productId, userId, cancellationToken);
-        }
-
-        using var response = await _httpClient.GetAsync($"api/v1/products/{productId}?user_id={userId}", cancellationToken);
-        (response.StatusCode, _) = await ApiResponseMonitor.RecordHttpResponseAsync(
-            response,
-            "products_by_id",
-            false,
-            cancellationToken);
-
-        await EnsureSuccessAsync(response, cancellationToken);
-
-        var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<CatalogItemDto>>(_jsonOptions, cancellationToken);
-
-        var item = envelope?.Data?.FirstOrDefault(x => x.Id == productId)
-            ?? envelope?.Data?.FirstOrDefault()
-            ?? throw new LauncherApiException("Продукт не найден.", "not_found", response.StatusCode);
-
-        var downloads = _downloads.GetMany();
-        var summary = ProductSummaryMapper.Enrich(Map(item), downloads);
-        var accessId = item.Id > 0 ? item.Id : productId;
-        IReadOnlyList<ProductDownloadPart> downloadParts = Array.Empty<ProductDownloadPart>();
-
-        try
-        {
-            downloadParts = await GetProductDownloadsAsync(accessId, cancellationToken);
-            if (downloadParts.Count > 0)
-            {
-                summary = ApplyDownloadPartsToSummary(summary, downloadParts);
-            }
-        }
-        catch (UnauthorizedAccessException)
-        {
-            throw;
-        }
-        catch
-        {
-            // Карточка продукта не должна падать из-за недоступности загрузки: есть локальный каталог и оффлайн-кэш.
-        }
-
-        ApiDiagnosticsLog.Write($"Детали продукта {productId}: product_access_id={accessId}, дополнений из каталога={_offlineCache.ReadModCatalog(productId).Count}");
-
-        return new ProductDetails(
-            summary,
-            $"Полная информация о продукте {summary.Title} с сервера Laravel.",
-            MapAccess(session.Plan),
-            await GetManifestAsync(productId, cancellationToken),
-            await GetModsAsync(productId, cancellationToken, accessId, returnEmptyOnNotFound: true),
-            await GetProductUpdatesAsync(productId, cancellationToken),
-            IsInstalled: false,
-            downloadParts,
-            Array.Empty<string>());
+        return details ?? throw new LauncherApiException("offline_product_missing", "اطلاعات این محصول در حافظهٔ آفلاین نیست. یک بار لانچر را با اینترنت اجرا کنید.", null);
     }
 }

@@ -1,9 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using RenriDex.Core.Contracts;
-using RenriDex.Core.Enums;
 using RenriDex.Core.Models;
-using RenriDex.Core.Options;
 
 namespace RenriDex.Infrastructure.Api;
 
@@ -29,7 +27,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
     /// <summary>
     /// Starts a browser checkout for one sale item.
     /// </summary>
-    public async Task<LauncherCheckout> CreateCheckoutAsync(long saleItemId, CancellationToken cancellationToken)
+    public async Task<LauncherCheckout> BeginCheckoutAsync(long saleItemId, CancellationToken cancellationToken = default)
     {
         using var request = CreateAuthenticatedRequest(
             HttpMethod.Post,
@@ -55,7 +53,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
     /// <summary>
     /// Starts a browser checkout for one mod, or returns null when the mod is already available in the launcher.
     /// </summary>
-    public async Task<LauncherCheckout?> CreateModCheckoutAsync(long modId, CancellationToken cancellationToken)
+    public async Task<LauncherCheckout?> BeginModCheckoutAsync(long modId, CancellationToken cancellationToken = default)
     {
         using var request = CreateAuthenticatedRequest(
             HttpMethod.Post,

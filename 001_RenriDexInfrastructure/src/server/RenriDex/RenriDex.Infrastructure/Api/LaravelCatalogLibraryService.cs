@@ -44,94 +44,37 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
     public async Task<IReadOnlyList<ProductSummary>> GetLauncherProductsAsync(CancellationToken cancellationToken = default)
     {
-        var result = await GetAllCatalogItemsAsync(cancellationToken);
-        _catalogCache = result.ToDictionary(static item => item.Id);
-        return result.Select(MapCatalogItem).ToArray();
+        var userId = RequireCurrentUserId();
+        try
+        {
+            var result = await GetAllCatalogItemsAsync(cancellationToken);
+            _catalogCache = result.ToDictionary(static item => item.Id);
+            var products = result.Select(MapCatalogItem).ToArray();
+            await _offlineCache.SaveLauncherProductsAsync(userId, products, cancellationToken);
+            return products;
+        }
+        catch (LauncherApiException exception) when (CanUseOfflineCache(exception))
+        {
+            // Offline or unreachable: the catalog this account last saw; an offline licence limits it to its products.
+            var cached = await _offlineCache.GetLauncherProductsAsync(userId, cancellationToken);
+            if (cached.Count == 0)
+            {
+                throw;
+            }
+
+            return _authentication.CurrentSession?.IsOffline == true ? FilterLicensedProducts(cached) : cached;
+        }
     }
 
     public async Task<IReadOnlyList<ProductSummary>> GetOwnedProductsAsync(CancellationToken cancellationToken = default)
     {
+        if (_catalogCache.Count == 0)
+        {
+            await GetLauncherProductsAsync(cancellationToken);
+        }
+
         var items = await GetAllLibraryItemsAsync(cancellationToken);
         return items.Select(item => MapLibraryItem(item, _catalogCache)).ToArray();
-    }
-
-    public async Task<IReadOnlyList<LauncherSlide>> GetLauncherSlidesAsync(CancellationToken cancellationToken = default)
-    {
-        var items = await GetAllCatalogItemsAsync(cancellationToken);
-        var result = new List<LauncherSlide>();
-        
-        foreach (var item in items)
-        {
-            var slides = item.LauncherSlides ?? [];
-            foreach (var s in slides)
-            {
-                var image = s.Image;
-                if (image is not null && IsHttpUrl(image.Url))
-                {
-                    result.Add(new LauncherSlide(
-                        image.Url!,
-                        s.Title ?? string.Empty,
-                        s.Description ?? string.Empty,
-                        s.CallToActionText ?? string.Empty,
-                        s.CallToActionUri ?? string.Empty
-                    ));
-                }
-            }
-        }
-        
-        return result;
-    }
-
-    public async Task<IReadOnlyList<LauncherNotification>> GetLauncherNotificationsAsync(CancellationToken cancellationToken = default)
-    {
-        try
-        {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Get, "/api/launcher/notifications");
-            using var response = await SendAsync(request, cancellationToken);
-            if (response.StatusCode == HttpStatusCode.Unauthorized)
-            {
-                return [];
-            }
-
-            await EnsureSuccessAsync(response, cancellationToken);
-
-            var payload = await response.Content.ReadFromJsonAsync<NotificationsResponseDto>(
-                               _jsonOptions,
-                               cancellationToken)
-                           ?? throw new LauncherApiException(
-                               "The notifications service returned an invalid response.",
-                               LauncherApiErrorKind.InvalidResponse);
-
-            StoreOfflineImage(OfflineCatalogSnapshot.ManagedNotificationImageUrl, payload.ManagedImage?.Uri);
-            var result = (payload.Data ?? [])
-                .Where(static item => item.Id > 0 && !item.IsRead)
-                .Select(item =>
-                {
-                    var imageUrl = !item.IsTextOnly &&
-                                   item.Image is not null &&
-                                   IsHttpUrl(item.Image.Url)
-                        ? item.Image.Url!
-                        : OfflineCatalogSnapshot.ManagedNotificationImageUrl;
-                    StoreOfflineImage(imageUrl, item.Image?.Uri);
-
-                    return new LauncherNotification(
-                        item.Id,
-                        string.IsNullOrWhiteSpace(item.Title) ? "پیام جدید" : item.Title.Trim(),
-                        item.IsTextOnly ? "" : item.Content?.Trim() ?? "",
-                        imageUrl,
-                        item.IsTextOnly,
-                        item.CreatedAt);
-                })
-                .ToArray();
-            await CacheOfflineSnapshotAsync(
-                cancellationToken: cancellationToken,
-                notifications: result);
-            return result;
-        }
-        catch (Exception exception) when (CanUseOfflineSnapshot(exception))
-        {
-            return (await _offlineCache.GetAsync(cancellationToken))?.Notifications ?? [];
-        }
     }
 
     public async Task MarkLauncherNotificationsReadAsync(
@@ -165,445 +108,28 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         }
     }
 
-    public async Task<IReadOnlyList<LauncherGuide>> GetLauncherGuidesAsync(CancellationToken cancellationToken = default)
-    {
-        var items = await GetAllCatalogItemsAsync(cancellationToken);
-        var result = new List<LauncherGuide>();
-        
-        foreach (var item in items)
-        {
-            var guides = item.LauncherGuides ?? [];
-            foreach (var g in guides)
-            {
-                if (!string.IsNullOrWhiteSpace(g.Guide))
-                {
-                    result.Add(new LauncherGuide(
-                        g.Title ?? string.Empty,
-                        g.Guide
-                    ));
-                }
-            }
-        }
-        
-        return result;
-    }
-
-    public async Task<LauncherClubSummary> GetClubSummaryAsync(CancellationToken cancellationToken = default)
-    {
-        return new LauncherClubSummary(
-            919,
-            17,
-            false,
-            "https://telegram.me/example_community",
-            "https://telegram.me/example_premium"
-        );
-    }
-
     public async Task<ProductDetails> GetProductAsync(long productId, CancellationToken cancellationToken = default)
     {
-        var items = await GetAllCatalogItemsAsync(cancellationToken);
-        var item = items.FirstOrDefault(i => i.Id == productId);
-        if (item is null)
+        var userId = RequireCurrentUserId();
+        if (_authentication.CurrentSession?.IsOffline == true)
         {
-            throw new LauncherApiException(
-                "محصول موردنظر در دسترس نیست.",
-                LauncherApiErrorKind.ProductUnavailable);
-        }
-        
-        using var request = new HttpRequestMessage(HttpMethod.Get, $"/api/launcher/catalog/items/{productId}");
-        using var response = await SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        var payload = await response.Content.ReadFromJsonAsync<CatalogItemResponseDto>(_jsonOptions, cancellationToken)
-            ?? throw new LauncherApiException(
-                "اطلاعات محصول از سرور دریافت نشد.",
-                LauncherApiErrorKind.InvalidResponse);
-
-        var details = payload.Data ?? item;
-        var selectedFile = SelectCatalogInstallerFile(details.Files)
-            ?? throw new LauncherApiException(
-                "فایل قابل نصب این محصول در دسترس نیست.",
-                LauncherApiErrorKind.ProductUnavailable);
-        var version = details.Version ?? ra.aaw.ez();
-
-        return new ProductDetails(
-            details.Id,
-            details.Title ?? ra.aaw.dny(),
-            version,
-            details.Excerpt ?? string.Empty,
-            details.HeroUrl ?? string.Empty,
-            details.CardImageUrl ?? details.HeroUrl ?? string.Empty,
-            [],
-            [],
-            [
-                new ProductUpdate(
-                    version,
-                    ra.aaw.chO(),
-                    ra.aaw.aab(),
-                    [])
-            ],
-            [],
-            [],
-            new ProductFileAccessInfo(
-                details.VipAccess?.Enabled == true
-                    ? ProductAccessKind.Vip
-                    : details.IsFree
-                        ? ProductAccessKind.Free
-                        : ProductAccessKind.Paid,
-                false,
-                (details.VipAccess?.Enabled == true && !details.VipAccess.UnlockedBySubscription)
-                    || (!details.IsFree && details.Capabilities?.CanBuyOrClaim != false),
-                false,
-                ProductAccessVisual.Owned,
-                new ProductAccessChip(
-                    ra.aaw.bqJ(),
-                    ra.aaw.bqk(),
-                    ProductAccessChipStyle.Primary),
-                (details.VipAccess?.Enabled == true
-                    ? ra.aaw.aaK()
-                    : !details.IsFree
-                        ? ra.aaw.cey()
-                        : ra.aaw.aaG()),
-                null,
-                null,
-                (details.VipAccess?.Enabled == true
-                    ? "اشتراک در دسترس باشد و به حساب شما متصل شود."
-                    : !details.IsFree
-                        ? ra.aaw.bml()
-                        : ra.aaw.aaH()),
-                (details.VipAccess?.Enabled == true
-                    ? ra.aaw.xT()
-                    : !details.IsFree
-                        ? ra.aaw.dnm()
-                        : ra.aaw.aat()),
-                (details.VipAccess?.Enabled == true
-                    ? ra.aaw.ahC()
-                    : !details.IsFree
-                        ? ra.aaw.xT()
-                        : ra.aaw.VA()),
-                true,
-                0,
-                false,
-                -2L,
-                details.IsFree,
-                null,
-                0,
-                null,
-                null),
-            true);
-    }
-
-    public async Task<long> ClaimFreeProductAsync(long saleItemId, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Post, "/launcher/commerce/claim");
-        request.Content = JsonContent.Create(new { sale_item_id = saleItemId }, options: _jsonOptions);
-        using var response = await SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-
-        var payload = await response.Content.ReadFromJsonAsync<ClaimResultDto>(_jsonOptions, cancellationToken)
-            ?? throw new LauncherApiException(
-                "The launcher service returned an invalid response.",
-                LauncherApiErrorKind.InvalidResponse);
-        if (!payload.Success)
-        {
-            throw new LauncherApiException(
-                "محصول فعال نصب پیدا نشد.",
-                LauncherApiErrorKind.ProductUnavailable);
+            return await GetProductDetailsOfflineAsync(productId, userId, cancellationToken);
         }
 
-        return payload.AccessId;
-    }
-
-    public async Task<LauncherCheckout> BeginCheckoutAsync(long saleItemId, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Post, "/launcher/commerce/checkout");
-        request.Content = JsonContent.Create(new { sale_item_id = saleItemId }, options: _jsonOptions);
-        using var response = await SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-
-        var payload = await response.Content.ReadFromJsonAsync<CheckoutDto>(_jsonOptions, cancellationToken)
-            ?? throw new LauncherApiException(
-                "The checkout service returned an invalid response.",
-                LauncherApiErrorKind.InvalidResponse);
-        return new LauncherCheckout(
-            payload.GatewayUrl ?? string.Empty,
-            payload.StatusUrl ?? string.Empty,
-            payload.ConsumeUrl ?? string.Empty,
-            payload.State,
-            payload.ExpiresAt);
-    }
-
-    public async Task<LauncherCheckoutResult> ConsumeCheckoutAsync(string state, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Post, "/launcher/commerce/checkout/consume");
-        request.Content = JsonContent.Create(new { state }, options: _jsonOptions);
-        using var response = await SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-
-        var payload = await response.Content.ReadFromJsonAsync<CheckoutResultDto>(_jsonOptions, cancellationToken)
-            ?? throw new LauncherApiException(
-                "The checkout service returned an invalid response.",
-                LauncherApiErrorKind.InvalidResponse);
-        return new LauncherCheckoutResult(
-            payload.Success,
-            payload.Status,
-            payload.Message ?? string.Empty,
-            payload.OrderId,
-            payload.AccessId);
-    }
-
-    public async Task<LauncherCheckout> BeginModCheckoutAsync(long modId, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Post, "/launcher/mods/checkout");
-        request.Content = JsonContent.Create(new { mod_id = modId }, options: _jsonOptions);
-        using var response = await SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-
-        var payload = await response.Content.ReadFromJsonAsync<CheckoutDto>(_jsonOptions, cancellationToken)
-            ?? throw new LauncherApiException(
-                "The checkout service returned an invalid response.",
-                LauncherApiErrorKind.InvalidResponse);
-        return new LauncherCheckout(
-            payload.GatewayUrl ?? string.Empty,
-            payload.StatusUrl ?? string.Empty,
-            payload.ConsumeUrl ?? string.Empty,
-            payload.State,
-            payload.ExpiresAt);
-    }
-
-    private async Task<ProductDetails> GetOnlineProductAsync(long userId, long productId, CancellationToken cancellationToken)
-    {
-        var catalogTask = GetAllCatalogItemsAsync(cancellationToken);
-        var libraryTask = GetAllLibraryItemsAsync(cancellationToken);
-        var librariesTask = FetchStructuredInstalledLibrariesAsync("805307", cancellationToken);
-
-        await Task.WhenAll(catalogTask, libraryTask, librariesTask);
-
-        var catalogItems = await catalogTask;
-        var libraryItems = await libraryTask;
-        var structuredLibraries = await librariesTask;
-
-        var catalog = catalogItems.ToDictionary(static item => item.Id);
-        var libraryBySaleItemId = libraryItems.ToDictionary(static item => item.SaleItem.Id);
-
-        if (!catalog.TryGetValue(productId, out var item))
-        {
-            throw new LauncherApiException(
-                ra.aaw.BB(),
-                LauncherApiErrorKind.ProductUnavailable);
-        }
-
-        if (!string.IsNullOrWhiteSpace(item.HeroUrl))
-        {
-            await _offlineImageCache.EnsureCachedAsync(item.HeroUrl, cancellationToken);
-        }
-        if (!string.IsNullOrWhiteSpace(item.CardImageUrl))
-        {
-            await _offlineImageCache.EnsureCachedAsync(item.CardImageUrl, cancellationToken);
-        }
-
-        var isFree = item.IsFree;
-        var isOwned = HasVerifiedAccess(item);
-        var libraryItem = libraryBySaleItemId.GetValueOrDefault(productId);
-
-        var versionText = item.Version ?? ra.aaw.ajJ();
-
-        // Parse screenshots
-        var screenshots = item.Screenshots ?? [];
-        var mods = await GetModsAsync(libraryItem?.AccessId ?? 0L, libraryItem?.Product?.Manifest, cancellationToken);
-
-        // Parse updates
-        var updates = await GetUpdatesAsync(libraryItem?.AccessId ?? 0L, cancellationToken);
-
-        // Parse installed files from manifest
-        var files = libraryItem?.Product?.Manifest?.Files?.Count > 0
-            ? libraryItem.Product.Manifest.Files.Select(static f => new ProductFile(f.Name, f.Size, f.Sha256 ?? "")).ToArray()
-            : [];
-
-        var supportsModManager = item.Capabilities?.SupportsModManager == true;
-        var selectedFile = SelectCatalogInstallerFile(files);
-        var signedFileAccess = libraryItem?.Download is null
-            ? null
-            : new ProductFileAccessInfo(
-                item.VipAccess?.Enabled == true
-                    ? ProductAccessKind.Vip
-                    : item.IsFree
-                        ? ProductAccessKind.Free
-                        : ProductAccessKind.Paid,
-                false,
-                false,
-                false,
-                ProductAccessVisual.Owned,
-                new ProductAccessChip(
-                    ra.aaw.bqJ(),
-                    ra.aaw.bqk(),
-                    ProductAccessChipStyle.Primary),
-                ra.aaw.MA(),
-                null,
-                null,
-                ra.aaw.aaJ(),
-                ra.aaw.MA(),
-                ra.aaw.aaM(),
-                true,
-                0,
-                false,
-                -2L,
-                false,
-                null,
-                0,
-                null,
-                new ProductFileDownloadDescriptor(
-                    libraryItem.AccessId,
-                    libraryItem.Download.Mirrors,
-                    libraryItem.Download.Sha256,
-                    libraryItem.Download.SizeBytes));
-
-        // VIP
-        var vipAccess = item.VipAccess is not null
-            ? new VipAccessInfo(
-                item.VipAccess.Enabled,
-                item.VipAccess.SubscriptionProductId)
-            : null;
-
-        var displayVersion = isOwned && selectedFile?.Version is { Length: > 0 }
-            ? selectedFile.Version
-            : versionText;
-
-        var details = new ProductDetails(
-            item.Id, item.Title ?? ra.aaw.dny(), displayVersion, item.Excerpt ?? string.Empty, item.HeroUrl ?? string.Empty, item.CardImageUrl ?? string.Empty,
-            mods, screenshots, updates, files, [],
-            new ProductFileAccessInfo(
-                item.VipAccess?.Enabled == true
-                    ? ProductAccessKind.Vip
-                    : item.IsFree
-                        ? ProductAccessKind.Free
-                        : ProductAccessKind.Paid,
-                false,
-                (item.VipAccess?.Enabled == true && !item.VipAccess.UnlockedBySubscription)
-                    || (!item.IsFree && item.Capabilities?.CanBuyOrClaim != false),
-                false,
-                ProductAccessVisual.Owned,
-                new ProductAccessChip(
-                    ra.aaw.bqJ(),
-                    ra.aaw.bqk(),
-                    ProductAccessChipStyle.Primary),
-                (item.VipAccess?.Enabled == true
-                    ? ra.aaw.aaK()
-                    : item.IsFree
-                        ? ra.aaw.lb()
-                        : ra.aaw.cey()),
-                null,
-                null,
-                (item.VipAccess?.Enabled == true
-                    ? "اشتراک در دسترس باشد و به حساب شما متصل شود."
-                    : item.IsFree
-                        ? ra.aaw.aaH()
-                        : ra.aaw.bml()),
-                (item.VipAccess?.Enabled == true
-                    ? ra.aaw.xT()
-                    : item.IsFree
-                        ? ra.aaw.aat()
-                        : ra.aaw.dnm()),
-                (item.VipAccess?.Enabled == true
-                    ? ra.aaw.ahC()
-                    : item.IsFree
-                        ? ra.aaw.VA()
-                        : ra.aaw.xT()),
-                true,
-                0,
-                false,
-                -2L,
-                item.IsFree,
-                null,
-                0,
-                null,
-                null),
-            isOwned,
-            supportsModManager,
-            vipAccess,
-            signedFileAccess);
-
-        _offlineCache.Upsert(details, librariesTask.IsCompletedSuccessfully ? librariesTask.Result : null);
-        return details;
-    }
-
-    private async Task<ProductDetails> GetOfflineProductAsync(
-        long userId,
-        long productId,
-        CancellationToken cancellationToken)
-    {
-        var snapshot = await _offlineCache.GetAsync(cancellationToken);
-        var details = snapshot?.Product(productId);
-        if (details is null || !details.Access.IsOwned || details.Files.Count == 0)
-        {
-            throw new LauncherApiException(
-                "محصول مجاز قبلی به‌صورت آفلاین در دسترس نیست.",
-                LauncherApiErrorKind.Offline);
-        }
-        foreach (var imageUrl in new[] { details.HeroImageUrl, details.CardImageUrl })
-        {
-            if (!string.IsNullOrWhiteSpace(imageUrl)
-                && !await _offlineImageCache.EnsureCachedAsync(imageUrl, cancellationToken))
-            {
-                throw new LauncherApiException(
-                    "تصویر محصول هنوز در کش آفلاین ذخیره نشده است.",
-                    LauncherApiErrorKind.Offline);
-            }
-        }
-
-        return details;
-    }
-
-    private async Task ActivateOfflineSessionAsync(CancellationToken cancellationToken)
-    {
-        if (_authentication is not LaravelAuthenticationService authentication)
-        {
-            throw new LauncherApiException(
-                "نشست محلی آماده نیست.",
-                LauncherApiErrorKind.Unauthorized);
-        }
-
-        await AuthenticationStartupCache.ActivateOfflineStartupSessionAsync(
-            authentication,
-            withBalance: false,
-            cancellationToken);
-    }
-
-    private async Task<ProductManifest?> GetManifestAsync(long accessId, CancellationToken cancellationToken)
-    {
         try
         {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Post, $"/launcher/catalog/access/{accessId}/manifest");
-            request.Content = new StringContent("{}", System.Text.Encoding.UTF8, "application/json");
-            using var response = await SendAsync(request, cancellationToken);
-            await EnsureSuccessAsync(response, cancellationToken);
-
-            var raw = await response.Content.ReadAsStringAsync(cancellationToken);
-            var dto = JsonSerializer.Deserialize<ManifestDto>(raw, _jsonOptions);
-            if (dto?.Success != true) return null;
-
-            var files = ParseManifestFiles(raw);
-            var version = dto.Version ?? ra.aaw.aca();
-            var name = dto.Name ?? "Product";
-
-            return new ProductManifest(
-                name,
-                version,
-                "",
-                "",
-                [],
-                files,
-                true,
-                dto.Signing?.SignedManifest,
-                dto.Signing?.Signature,
-                null,
-                1,
-                dto.EffectiveContentProtectionJson is null
-                    ? null
-                    : MapContentProtection(ParseSignedContentProtection(dto.EffectiveContentProtectionJson)));
+            return await GetDetailsAsync(productId, cancellationToken, userId);
         }
-        catch
+        catch (LauncherApiException exception) when (CanUseOfflineCache(exception))
         {
-            return null;
+            // The server cannot be reached: the details this account last received, if any.
+            var cached = await _offlineCache.GetProductDetailsAsync(userId, productId, cancellationToken);
+            if (cached is null)
+            {
+                throw;
+            }
+
+            return cached;
         }
     }
 
@@ -663,43 +189,6 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
             gateFiles);
     }
 
-    private async Task<IReadOnlyList<ModSummary>> GetModsAsync(
-        long accessId, 
-        ProductManifest? manifest, 
-        CancellationToken cancellationToken)
-    {
-        if (manifest?.Mods is { Count: > 0 })
-        {
-            return manifest.Mods.Select(m => new ModSummary(
-                m.Name, m.Version, m.Filename, m.SizeBytes, m.Sha256, m.Target, m.Description,
-                m.Core, m.Access
-            )).ToArray();
-        }
-
-        if (accessId <= 0)
-        {
-            return [];
-        }
-
-        try
-        {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Post, $"/launcher/mods/access/{accessId}");
-            request.Content = new StringContent("{}", System.Text.Encoding.UTF8, "application/json");
-            using var response = await SendAsync(request, cancellationToken);
-            await EnsureSuccessAsync(response, cancellationToken);
-
-            var payload = await response.Content.ReadFromJsonAsync<IReadOnlyList<ModDto>>(_jsonOptions, cancellationToken);
-            return payload?.Select(m => new ModSummary(
-                m.Name, m.Version, m.Filename, m.SizeBytes, m.Sha256, m.Target, m.Description,
-                Core: m.Core, Access: MapModAccess(m.Access)
-            )).ToArray() ?? [];
-        }
-        catch
-        {
-            return [];
-        }
-    }
-
     private static ModAccessInfo? MapModAccess(ModAccessDto? dto)
     {
         if (dto is null)
@@ -730,73 +219,17 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
             using var response = await SendAsync(request, cancellationToken);
             await EnsureSuccessAsync(response, cancellationToken);
 
-            var payload = await response.Content.ReadFromJsonAsync<UpdatesResponseDto>(_jsonOptions, cancellationToken);
-            return payload?.Updates?.Select(u => new ProductUpdate(
-                u.Version ?? ra.aaw.ajJ(), u.Date ?? ra.aaw.TA(), u.Notes ?? string.Empty, u.Highlights ?? []
+            var payload = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<UpdateDto>>>(_jsonOptions, cancellationToken);
+            return payload?.Data?.Select(u => new ProductUpdate(
+                u.Id, u.Version, u.Title, u.Description, u.Changelog, u.IsMandatory, u.HasOptionFile, u.OptionFile?.FolderName ?? "",
+                u.PublishedAt, u.Package?.TotalSizeBytes ?? 0, MapPackageFiles(u.Package?.Files), u.InstalledSizeBytes,
+                u.TemporarySizeBytes, u.OptionFileSizeBytes, u.Package?.ArchivePassword
             )).ToArray() ?? [];
         }
         catch
         {
             return [];
         }
-    }
-
-    private async Task<IReadOnlyList<CatalogItemDto>> GetAllCatalogItemsAsync(CancellationToken cancellationToken)
-    {
-        const int pageSize = 100;
-        var page = 1;
-        Dictionary<long, CatalogItemDto>? result = null;
-
-        while (true)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/launcher/catalog/items?page=" + page.ToString(CultureInfo.InvariantCulture) + "&per_page=" + pageSize.ToString(CultureInfo.InvariantCulture));
-            using var response = await SendAsync(request, cancellationToken);
-            await EnsureSuccessAsync(response, cancellationToken);
-            
-            var payload = await response.Content.ReadFromJsonAsync<CatalogResponseDto>(_jsonOptions, cancellationToken)
-                ?? throw new LauncherApiException(ra.aaw.bkL(), LauncherApiErrorKind.InvalidResponse);
-                
-            var items = payload.Data ?? [];
-            result ??= new Dictionary<long, CatalogItemDto>(payload.Total);
-            foreach (var item in items)
-            {
-                result[item.Id] = item;
-            }
-
-            if (items.Length == 0 || result.Count >= payload.Total)
-            {
-                break;
-            }
-            page++;
-        }
-
-        return result?.Values.ToArray() ?? [];
-    }
-
-    private async Task<IReadOnlyList<LibraryItemDto>> GetAllLibraryItemsAsync(CancellationToken cancellationToken)
-    {
-        const int pageSize = 100;
-        var page = 1;
-        var result = new List<LibraryItemDto>();
-
-        while (true)
-        {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Get, "/launcher/library?page=" + Uri.EscapeDataString(page.ToString(CultureInfo.InvariantCulture)) + "&per_page=" + Uri.EscapeDataString(pageSize.ToString(CultureInfo.InvariantCulture)) + "&with_files=false");
-            using var response = await SendAsync(request, cancellationToken);
-            await EnsureSuccessAsync(response, cancellationToken);
-            
-            var payload = await response.Content.ReadFromJsonAsync<LibraryResponseDto>(_jsonOptions, cancellationToken)
-                ?? throw new LauncherApiException(ra.aaw.bkL(), LauncherApiErrorKind.InvalidResponse);
-                
-            var items = payload.Data ?? [];
-            result.AddRange(items);
-            if (items.Length == 0 || result.Count >= payload.Total)
-            {
-                break;
-            }
-            page++;
-        }
-        return result;
     }
 
     private HttpRequestMessage CreateAuthenticatedRequest(HttpMethod method, string path)
@@ -806,7 +239,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         {
             throw new LauncherApiException(
                 ra.aaw.Eh(),
-                LauncherApiErrorKind.Unauthorized);
+                "برای ادامه وارد حساب کاربری شوید.");
         }
 
         return new HttpRequestMessage(method, path)
@@ -830,49 +263,15 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         {
             ApiDiagnosticsLog.Write("http_transport_failed: " + exception.GetType().FullName);
             throw new LauncherApiException(
-                "سرویس محلی مدیریت محصول در دسترس نیست.",
-                LauncherApiErrorKind.Offline);
+                "network_unavailable",
+                "سرور لانچر در دسترس نیست. اتصال اینترنت را بررسی کنید.");
         }
         catch (TaskCanceledException exception) when (!cancellationToken.IsCancellationRequested)
         {
             ApiDiagnosticsLog.Write("http_timeout: " + exception.GetType().FullName);
             throw new LauncherApiException(
-                "پاسخ سرویس محلی مدیریت محصول در زمان مقرر دریافت نشد.",
-                LauncherApiErrorKind.Timeout);
-        }
-    }
-
-    private async Task EnsureSuccessAsync(
-        HttpResponseMessage response,
-        CancellationToken cancellationToken)
-    {
-        if (response.IsSuccessStatusCode)
-        {
-            return;
-        }
-        try
-        {
-            var errorDto = await response.Content.ReadFromJsonAsync<ErrorEnvelope>(_jsonOptions);
-            var message = errorDto?.Message ?? "API connection failed";
-            var code = errorDto?.Error;
-            throw new LauncherApiException(
-                message,
-                code switch
-                {
-                    "authentication_required" => LauncherApiErrorKind.Unauthorized,
-                    "payment_required" => LauncherApiErrorKind.PaymentRequired,
-                    _ => LauncherApiErrorKind.ServerError
-                },
-                response.StatusCode,
-                (int)response.StatusCode);
-        }
-        catch (JsonException exception)
-        {
-            ApiDiagnosticsLog.Write("http_error_decode_failed: " + exception.GetType().FullName);
-            throw new LauncherApiException(
-                "سرویس محلی مدیریت محصول در دسترس نیست.",
-                LauncherApiErrorKind.InvalidResponse,
-                response.StatusCode);
+                "api_timeout",
+                "پاسخ سرور لانچر در زمان مقرر دریافت نشد. دوباره تلاش کنید.");
         }
     }
 

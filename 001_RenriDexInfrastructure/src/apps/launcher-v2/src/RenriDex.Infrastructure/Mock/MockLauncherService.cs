@@ -47,8 +47,8 @@ public sealed class MockLauncherService : ICatalogService, ILibraryService, IDow
     {
         return Task.FromResult<IReadOnlyList<DownloadItem>>(new[]
         {
-            new DownloadItem(1, 2, "Black Desert", "Installing files", 62, "Metin2OfficialExperience", "2 dk", paused: false, canPause: true, canResume: false),
-            new DownloadItem(2, 4, "Comedy Show", "Queued (c#)", 0, "Bilinmiyor", "Sırada", paused: false, canPause: false, canResume: false)
+            new DownloadItem(1, 2, "Black Desert", "Installing files", 62, "Metin2OfficialExperience", "2 dk", false, true, false),
+            new DownloadItem(2, 4, "Comedy Show", "Queued (c#)", 0, "Bilinmiyor", "Sırada", false, false, false)
         });
     }
 
@@ -106,7 +106,7 @@ public sealed class MockLauncherService : ICatalogService, ILibraryService, IDow
     {
         if (string.IsNullOrWhiteSpace(login) || string.IsNullOrWhiteSpace(password))
         {
-            return Task.FromResult(AuthenticationResult.Failure("Kullanıcı adı ve şifre gerekiyor.", "mock-empty-credentials"));
+            return Task.FromResult(AuthenticationResult.Failure("mock-empty-credentials", "Kullanıcı adı ve şifre gerekiyor."));
         }
 
         CurrentSession = new AuthSession(
@@ -127,7 +127,7 @@ public sealed class MockLauncherService : ICatalogService, ILibraryService, IDow
     public Task<AuthenticationResult> RestoreSessionAsync(CancellationToken cancellationToken = default)
     {
         return Task.FromResult(CurrentSession is null
-            ? AuthenticationResult.Failure("Kayıtlı oturum bulunamadı.", "mock-no-session")
+            ? AuthenticationResult.Failure("mock-no-session", "Kayıtlı oturum bulunamadı.")
             : AuthenticationResult.Success(CurrentSession));
     }
 
@@ -147,7 +147,7 @@ public sealed class MockLauncherService : ICatalogService, ILibraryService, IDow
     {
         if (CurrentSession is null)
         {
-            return Task.FromResult(AuthenticationResult.Failure("Kayıtlı oturum bulunamadı.", "mock-no-session"));
+            return Task.FromResult(AuthenticationResult.Failure("mock-no-session", "Kayıtlı oturum bulunamadı."));
         }
 
         CurrentSession = CurrentSession with

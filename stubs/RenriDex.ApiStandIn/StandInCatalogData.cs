@@ -1,0 +1,118 @@
+// Stand-in for the product's API server: the store's data (products with their manifests, updates and mods,
+// who owns what, slides, notifications, guides and club summaries), read from standin-data.json, and the
+// package files the manifests name, built at start from the text files under content/.
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace RenriDex.ApiStandIn;
+
+public sealed partial class StandInData
+{
+    public List<ProductData> Products { get; set; } = [];
+
+    /// <summary>Who owns which sale item, under which access id; a "vip" access holds while the user's VIP is active.</summary>
+    public List<AccessData> Accesses { get; set; } = [];
+
+    /// <summary>Locked mods a user has bought or been granted.</summary>
+    public List<ModGrantData> ModGrants { get; set; } = [];
+
+    public List<JsonObject> Slides { get; set; } = [];
+
+    /// <summary>Notifications as the API answers them, less is_read; read_by lists the users who have read each.</summary>
+    public List<JsonObject> Notifications { get; set; } = [];
+
+    public List<JsonObject> Guides { get; set; } = [];
+
+    /// <summary>Each user's club summary as the API answers it, with the user's id in user_id.</summary>
+    public List<JsonObject> Clubs { get; set; } = [];
+
+    /// <summary>
+    /// Builds each package file a manifest, update or mod names (its "content" folder under contentRoot) into
+    /// packageRoot/file_name and puts the file's size and SHA-256 in its place.
+    /// </summary>
+    internal void BuildPackages(string contentRoot, string packageRoot)
+    {
+        Directory.CreateDirectory(packageRoot);
+        foreach (var product in Products)
+        {
+            product.Manifest["download"]!["total_size_bytes"] = BuildFiles(product.Manifest["download"]!, contentRoot, packageRoot);
+            foreach (var update in product.Updates)
+            {
+                update["package"]!["total_size_bytes"] = BuildFiles(update["package"]!, contentRoot, packageRoot);
+            }
+
+            foreach (var mod in product.Mods)
+            {
+                mod["size_bytes"] = BuildFiles(mod["package"]!, contentRoot, packageRoot);
+            }
+        }
+    }
+
+    private static long BuildFiles(JsonNode package, string contentRoot, string packageRoot)
+    {
+        long total = 0;
+        foreach (var file in package["files"]!.AsArray().Select(node => node!.AsObject()))
+        {
+            var path = Path.Combine(packageRoot, (string)file["file_name"]!);
+            BuildPackage(Path.Combine(contentRoot, (string)file["content"]!), path);
+            file.Remove("content");
+            var bytes = File.ReadAllBytes(path);
+            file["size_bytes"] = bytes.LongLength;
+            file["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
+            total += bytes.LongLength;
+        }
+
+        return total;
+    }
+
+    // For now a package is its folder's text files one after another, each under a line naming it.
+    private static void BuildPackage(string folder, string destination)
+    {
+        using var output = File.Create(destination);
+        foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+        {
+            output.Write(System.Text.Encoding.UTF8.GetBytes($"--- {Path.GetRelativePath(folder, file).Replace('\\', '/')} ---\n"));
+            output.Write(File.ReadAllBytes(file));
+        }
+    }
+}
+
+public sealed class ProductData
+{
+    /// <summary>The catalog item as the API answers it, less what depends on the user: ownership, actions, VIP unlock.</summary>
+    public JsonObject Item { get; set; } = [];
+
+    public string Slug { get; set; } = "";
+
+    public string Sku { get; set; } = "";
+
+    public JsonObject Manifest { get; set; } = [];
+
+    public List<JsonObject> Updates { get; set; } = [];
+
+    /// <summary>Mods as the API answers them; access.type is "free", "purchase" (paid checkout) or "granted" (given on request).</summary>
+    public List<JsonObject> Mods { get; set; } = [];
+
+    public long Id => (long)Item["id"]!;
+
+    public bool IsFree => (bool?)Item["is_free"] == true;
+
+    public bool VipEnabled => (bool?)Item["vip_access"]?["enabled"] == true;
+}
+
+public sealed class AccessData
+{
+    public long UserId { get; set; }
+    public long SaleItemId { get; set; }
+    public long AccessId { get; set; }
+
+    /// <summary>"purchase", "claim" or "vip".</summary>
+    public string Source { get; set; } = "purchase";
+}
+
+public sealed class ModGrantData
+{
+    public long UserId { get; set; }
+    public long ModId { get; set; }
+    public string Source { get; set; } = "purchase";
+}

@@ -4,6 +4,7 @@ using RenriDex.ApiStandIn;
 using RenriDex.Core.Contracts;
 using RenriDex.Infrastructure;
 using RenriDex.Infrastructure.Api;
+using RenriDex.Modules.Home;
 using RenriDex.Modules.Shell;
 
 // The services share the user's data folder and static state, so tests run one at a time.
@@ -81,6 +82,15 @@ public sealed class Launcher : IAsyncDisposable
         shell.Password = "renri-pass-1";
         await RunAsync(shell.LoginCommand, () => shell.IsAuthenticated && !shell.IsBusy);
         return shell;
+    }
+
+    /// <summary>A new start of the program signed in, with its store page loaded.</summary>
+    public async Task<(MainWindowViewModel Shell, HomeViewModel Home)> OpenStoreAsync()
+    {
+        var shell = await SignInAsync(Start());
+        var home = Assert.IsType<HomeViewModel>(shell.CurrentPage);
+        await UntilAsync(() => !home.IsLoading);
+        return (shell, home);
     }
 
     /// <summary>Runs an (async void) command and waits until the view model says it is done.</summary>

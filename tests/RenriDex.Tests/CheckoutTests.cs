@@ -1,0 +1,71 @@
+using RenriDex.Modules.ProductDetails;
+
+namespace RenriDex.Tests;
+
+public class CheckoutTests
+{
+    private const string BrowserDidNotOpen = "پرداخت ایمن در مرورگر سیستم باز نشد.";
+
+    [Fact]
+    public async Task FreeProductIsClaimedWithoutACheckout()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var (shell, home) = await launcher.OpenStoreAsync();
+        var page = await ProductDetailsTests.OpenAsync(shell, home, 101);
+        Assert.True(page.IsProductLocked);
+
+        await Launcher.RunAsync(page.SmartActionCommand, () => page.IsProductContentVisible);
+
+        Assert.Null(launcher.Server.LastCheckoutState);
+        Assert.Equal(page.Details!.Summary.AccessId, launcher.Server.Data.Accesses.Single(access => access.SaleItemId == 101).AccessId);
+    }
+
+    // The payment site would send the browser back to renridex://checkout?token=<state>; the shell tries five
+    // times, two seconds apart, so the unpaid return takes about eight seconds.
+    [Fact]
+    public async Task CheckoutReturnStaysUnpaidUntilThePaymentGoesThroughThenOpensTheBoughtProduct()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var (shell, home) = await launcher.OpenStoreAsync();
+        var page = await ProductDetailsTests.OpenAsync(shell, home, 103);
+
+        // No browser on this machine: the checkout was begun, but its payment link could not be shown.
+        await Launcher.RunAsync(page.SmartActionCommand, () => page.OperationError != "");
+        Assert.Equal(BrowserDidNotOpen, page.OperationError);
+        var returnLink = new Uri("renridex://checkout?token=" + launcher.Server.LastCheckoutState);
+
+        await shell.HandleLauncherUriAsync(returnLink);
+        Assert.Equal("دریافت سفارش ناموفق بود: پرداخت این سفارش هنوز انجام نشده است.", shell.ServerStatusText);
+        Assert.Same(page, shell.CurrentPage);
+
+        launcher.Server.MarkCheckoutPaid(launcher.Server.LastCheckoutState!);
+        await shell.HandleLauncherUriAsync(returnLink);
+        var bought = Assert.IsType<ProductDetailsViewModel>(shell.CurrentPage);
+        Assert.Equal(103, bought.Product.Id);
+        await Launcher.UntilAsync(() => bought.IsProductContentVisible);
+    }
+
+    [Fact]
+    public async Task LockedModIsGrantedWithoutPaymentOrBoughtThroughModCheckout()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var (shell, home) = await launcher.OpenStoreAsync();
+        var page = await ProductDetailsTests.OpenAsync(shell, home, 102);
+
+        page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 403));
+        Assert.Equal(403, page.PendingPurchaseMod!.Model.Id);
+        await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.ModOperationDetail == "وضعیت دسترسی شما بررسی شد.");
+        Assert.False(page.Mods.Single(mod => mod.Model.Id == 403).IsLocked);
+        Assert.Null(launcher.Server.LastCheckoutState);
+
+        page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 402));
+        await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.OperationError != "");
+        Assert.Equal(BrowserDidNotOpen, page.OperationError);
+        Assert.True(page.Mods.Single(mod => mod.Model.Id == 402).IsLocked);
+
+        launcher.Server.MarkCheckoutPaid(launcher.Server.LastCheckoutState!);
+        await shell.HandleLauncherUriAsync(new Uri("renridex://checkout?token=" + launcher.Server.LastCheckoutState));
+        Assert.Same(page, shell.CurrentPage);
+        Assert.False(page.Mods.Single(mod => mod.Model.Id == 402).IsLocked);
+    }
+}

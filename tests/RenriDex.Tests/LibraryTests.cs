@@ -1,0 +1,27 @@
+using RenriDex.Core.Contracts;
+using RenriDex.Modules.Library;
+
+namespace RenriDex.Tests;
+
+public class LibraryTests
+{
+    [Fact]
+    public async Task LibraryListsTheUsersProductsAndAnExpiredSessionAsksToSignInAgain()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var services = launcher.Start();
+        Assert.True((await services.Authentication.LoginAsync("player", "renri-pass-1")).Succeeded);
+
+        // Opened before the store: it still shows what the catalog says of each product.
+        var library = new LibraryViewModel(services.Catalog, Stub.Of<IProductOperationService>(), _ => { });
+        await Launcher.UntilAsync(() => !library.IsLoading);
+        Assert.Equal([102L, 104L], library.Products.Select(product => product.Id));
+        Assert.Equal([5002L, 5004L], library.Products.Select(product => product.AccessId!.Value));
+        Assert.True(library.Products[1].VipAccessEnabled);
+        Assert.EndsWith("بایت", library.Products[0].SizeText);
+
+        launcher.Server.ExpireSessions();
+        await Launcher.RunAsync(library.RefreshCommand, () => !library.IsLoading);
+        Assert.Equal("نشست شما منقضی شده است. دوباره وارد شوید.", library.ErrorMessage);
+    }
+}

@@ -1,0 +1,84 @@
+using RenriDex.Core.Contracts;
+using RenriDex.Core.Models;
+using RenriDex.Infrastructure;
+using RenriDex.Modules.Home;
+using RenriDex.Modules.ProductDetails;
+
+namespace RenriDex.Tests;
+
+public class ProductDetailsTests
+{
+    [Fact]
+    public async Task ProductPageShowsTheOwnedProductsDetailsUpdatesAndModsAndLocksTheRest()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var (shell, home) = await launcher.OpenStoreAsync();
+
+        var page = await OpenAsync(shell, home, 102);
+        Assert.True(page.IsProductContentVisible);
+        var manifest = page.Details!.Manifest!;
+        Assert.Equal(5002, manifest.AccessId);
+        var served = launcher.Server.Data.Products.Single(product => product.Id == 102).Manifest["download"]!["files"]![0]!;
+        Assert.Equal(("football-2021.7z", (string)served["sha256"]!, (long)served["size_bytes"]!),
+            (manifest.Files[0].FileName, manifest.Files[0].Sha256, manifest.Files[0].SizeBytes));
+        Assert.Equal(["1.1.0", "1.2.0"], page.Updates.Select(update => update.Version));
+        Assert.Equal("football-2021-update-1.2.0.7z", page.Updates[1].Files.Single().FileName);
+        Assert.Equal([(401L, false), (402L, true), (403L, true)], page.Mods.Select(mod => (mod.Model.Id, mod.IsLocked)));
+        Assert.True(page.IsOnlineSupportVisible && page.IsTutorialsVisible && page.IsUsageGuideVisible);
+
+        var notOwned = await OpenAsync(shell, home, 103);
+        Assert.True(notOwned.IsProductLocked);
+        Assert.Null(notOwned.Details);
+        Assert.Equal("این محصول رایگان نیست", notOwned.LockedProductTitle);
+
+        var byVip = await OpenAsync(shell, home, 104);
+        Assert.True(byVip.IsUnlockedByVip);
+        Assert.True(byVip.CanBuyPermanently);
+    }
+
+    [Fact]
+    public async Task UnreachableServerShowsTheLastDetailsOfAProductAndOtherwiseSaysSo()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var services = launcher.Start();
+        Assert.True((await services.Authentication.LoginAsync("player", "renri-pass-1")).Succeeded);
+        var products = await services.Catalog.GetLauncherProductsAsync();
+        using (var online = await LoadedPageAsync(services, products, 102))
+        {
+            Assert.True(online.IsProductContentVisible);
+        }
+
+        await launcher.Server.DisposeAsync();
+
+        using var cached = await LoadedPageAsync(services, products, 102);
+        Assert.True(cached.IsProductContentVisible);
+        Assert.Equal(5002, cached.Details!.Manifest!.AccessId);
+        Assert.Equal(["1.1.0", "1.2.0"], cached.Updates.Select(update => update.Version));
+
+        using var neverOpened = await LoadedPageAsync(services, products, 104);
+        Assert.True(neverOpened.IsOwnedButManifestUnavailable);
+        Assert.Equal("سرور لانچر در دسترس نیست. اتصال اینترنت را بررسی کنید.", neverOpened.OperationError);
+    }
+
+    internal static async Task<ProductDetailsViewModel> OpenAsync(Modules.Shell.MainWindowViewModel shell, HomeViewModel home, long productId)
+    {
+        shell.ShowProduct(home.Products.Single(product => product.Id == productId));
+        var page = Assert.IsType<ProductDetailsViewModel>(shell.CurrentPage);
+        await Launcher.UntilAsync(() => !page.IsLoading);
+        return page;
+    }
+
+    private static async Task<ProductDetailsViewModel> LoadedPageAsync(LauncherServices services, IReadOnlyList<ProductSummary> products, long productId)
+    {
+        var page = new ProductDetailsViewModel(
+            services.Catalog,
+            services.Catalog,
+            Stub.Of<IProductOperationService>(),
+            Stub.Of<IProductUpdateService>(),
+            Stub.Of<IProductDialogService>(),
+            products.Single(product => product.Id == productId),
+            () => { });
+        await Launcher.UntilAsync(() => !page.IsLoading);
+        return page;
+    }
+}

@@ -49,7 +49,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
     private long RequireCurrentUserId()
     {
-        var session = _authentication.CurrentSession ?? throw new LauncherApiException("unauthenticated", "برای مشاهده اطلاعات پشتیبانی وارد حساب شوید.");
+        var session = _authentication.CurrentSession ?? throw new LauncherApiException("unauthenticated", "برای ادامه وارد حساب کاربری شوید.");
         return session.User.Id;
     }
 

@@ -19,15 +19,6 @@ public sealed partial class StandInServer
     /// <summary>Test hook: how long the bootstrap route waits before it answers (a slow server).</summary>
     public TimeSpan BootstrapDelay { get; set; }
 
-    /// <summary>Test hook: every session token the server issued stops being accepted.</summary>
-    public void ExpireSessions()
-    {
-        lock (_gate)
-        {
-            _sessions.Clear();
-        }
-    }
-
     private void MapAuthRoutes(WebApplication app)
     {
         app.MapGet("api/launcher/bootstrap", Bootstrap);

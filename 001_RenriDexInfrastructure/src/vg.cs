@@ -178,7 +178,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         return links;
     }
 
-    public async Task<ProductStorageUsage> GetStorageUsageAsync(ProductDetails product, bool forceRefresh, CancellationToken cancellationToken)
+    public async Task<ProductStorageUsage> GetStorageUsageIncludingDownloadsAsync(ProductDetails product, bool forceRefresh, CancellationToken cancellationToken)
     {
         if (!HasInstallLocation(product)) return new ProductStorageUsage(0, 0, 0, 0);
 

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RenriDex.Core.Enums;
 using RenriDex.Core.Contracts;
 using RenriDex.Core.Models;
 
@@ -142,7 +141,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     private static readonly TimeSpan LockedFileOpenDelay = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan PreparedDownloadReuseWindow = TimeSpan.FromSeconds(60);
 
-    private sealed record InstalledModMarker(
+    private record InstalledModMarker(
         long ModId,
         string Version,
         bool Enabled,

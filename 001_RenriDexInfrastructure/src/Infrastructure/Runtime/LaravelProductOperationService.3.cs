@@ -134,7 +134,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 destination,
                 file.SizeBytes,
                 file.Sha256,
-                ct => ResolvePackageUrlAsync(new ResolveVersionPackageDto(update.SourceVersionId, file.SourcePackageId), ct),
+                ct => PrepareUpdateDownloadAsync(RequireManifest(product), update.Id, file, destination, ct),
                 download =>
                 {
                     progress.Report(new ProductOperationProgress(

@@ -578,7 +578,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         {
             if (updateAvailable)
             {
-                throw new InvalidOperationException(ra.aaw.BN() + product.Manifest?.Version + ra.aaw.Cu()
+                throw new InvalidOperationException(ra.aaw.BN() + product.Manifest?.ManifestRevision + ra.aaw.Cu()
                     + ex.Message, ex);
             }
 
@@ -613,23 +613,21 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
 
         var updates = refreshed.Updates?
-            .Select(update => IsCachedMountedReschedule(update, original.Updates)
-                    && update.Channel?.IsRevocationEmpty == true
-                    && update.Channel.CurrentProducerResource is not null
+            .Select(update => string.IsNullOrEmpty(update.ArchivePassword)
+                    && original.Updates?.FirstOrDefault(cached => cached.Id == update.Id) is { ArchivePassword.Length: > 0 } cachedUpdate
                     ? update with
                     {
-                        Channel = update.Channel with { RevocationEmpty = false },
+                        ArchivePassword = cachedUpdate.ArchivePassword,
                     }
                     : update)
             .ToArray();
         var mods = refreshed.Mods
-            .Select(mod => IsCachedMountedReschedule(mod, original.Updates) &&
-                original.Mods.FirstOrDefault(cached => cached.VariantId == mod.VariantId) is
-                { AccessibleContainer: not null } cachedMod
+            .Select(mod => string.IsNullOrEmpty(mod.ArchivePassword) &&
+                original.Mods.FirstOrDefault(cached => cached.Id == mod.Id && cached.Version == mod.Version) is
+                { ArchivePassword.Length: > 0 } cachedMod
                     ? mod with
                     {
-                        AccessibleContainer = cachedMod.AccessibleContainer,
-                        Channel = cachedMod.Channel,
+                        ArchivePassword = cachedMod.ArchivePassword,
                     }
                     : mod)
             .ToArray();

@@ -445,7 +445,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
     }
 
-    public async Task DownloadUpdateAsync(
+    private async Task DownloadUpdateThroughGateAsync(
         ProductDetails product,
         ProductUpdate update,
         IProgress<ProductOperationProgress> progress,
@@ -488,7 +488,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
     }
 
-    private async Task DownloadUpdateCoreAsync(ProductDetails product, ProductUpdate update, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default)
+    private async Task DownloadUpdateFromMirrorsAsync(ProductDetails product, ProductUpdate update, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default)
     {
         var manifest = RequireManifest(product);
         var runtime = GetOrCreateUpdateState(product, update);
@@ -715,7 +715,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         ValidateUpdate(update);
         EnsureOperationFreeSpace(
             GetInstallDirectory(product),
-            new(update.TotalSizeBytes * AppApiClient.DiskWriteMultiplier, deleteArchivesAfterInstall ? 0 : update.TotalSizeBytes * AppApiClient.DiskWriteMultiplier),
+            ProductSpaceCalculator.ForUpdate(update),
             "استخراج و نصب به‌روزرسانی",
             "حفظ آرشیو به‌روزرسانی");
         var runtime = GetOrCreateUpdateState(product, update);
@@ -822,7 +822,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
     }
 
-    private async Task<PreparedDownloadDto> PrepareUpdateDownloadAsync(ProductManifest manifest, long updateId, ProductPackageFile file, string destination, CancellationToken token)
+    private async Task<PreparedDownloadDto> PrepareUpdateMirrorDownloadAsync(ProductManifest manifest, long updateId, ProductPackageFile file, string destination, CancellationToken token)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, $"api/v1/access/{manifest.AccessId}/mirrors/prepare");
         request.Headers.Authorization = new("Bearer", manifest.DownloadTicket);

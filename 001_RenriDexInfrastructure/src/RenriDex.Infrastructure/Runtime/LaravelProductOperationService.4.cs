@@ -109,7 +109,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
         public void Report(
             Action<ResilientDownloadProgress> reportProgress,
-            bool force,
+            bool force = false,
             int retryAttempt = 0,
             TimeSpan retryDelay = default,
             string? retryReason = null)

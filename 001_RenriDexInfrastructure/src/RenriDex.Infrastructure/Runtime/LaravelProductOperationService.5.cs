@@ -18,16 +18,26 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         double BytesPerSecond,
         int RetryAttempt,
         TimeSpan RetryDelay,
-        string RetryReason,
+        string? RetryReason = null,
         long? FileBytesOnDisk = null)
     {
         public long DisplayFileBytes => FileBytesOnDisk ?? FileBytes;
+
+        public long CompletedBytes => DisplayFileBytes;
+
+        public long ReceivedBytes => FileBytes;
+
+        public string? Message => RetryReason;
+
+        public string? ProviderName => null;
+
+        public string? CurrentFile => null;
     }
 
     private sealed class RetryableDownloadException : IOException
     {
-        public RetryableDownloadException(string message, TimeSpan? retryAfter = null, Exception? innerException = null)
-            : base(message, innerException)
+        public RetryableDownloadException(string message, TimeSpan? retryAfter = null, Exception? cause = null)
+            : base(message, cause)
         {
             RetryAfter = retryAfter;
         }

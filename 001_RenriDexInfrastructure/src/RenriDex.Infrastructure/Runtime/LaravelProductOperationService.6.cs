@@ -15,7 +15,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         CancellationToken cancellationToken,
         string operation)
     {
-        LaravelProductManifest manifest = RequireManifest(product);
+        var manifest = RequireManifest(product);
         long access = manifest.AccessId;
         SemaphoreSlim gate = GetProductActivityLock(access);
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);

@@ -179,7 +179,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                     InstalledAt = DateTimeOffset.UtcNow
                 });
                 var markerSizeDelta = GetModMarkerFileSize(product) - markerFileSizeBefore;
-                _ = ApplyModStorageDelta(
+                ApplyModStorageDelta(
                     product,
                     storageBefore,
                     CaptureModStorageSnapshot(product, mod),

@@ -139,7 +139,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         var enableRoot = Path.Combine(packageRoot, "Enable");
         var hasEnableRoot = payloadRootName == "Install" && Directory.Exists(enableRoot);
         if (payloadRootName == "Install" && !hasEnableRoot) throw new InvalidDataException("پکیج کامل مود فاقد پوشه Enable است.");
-        var allTargetRoots = mod.Files.Append(new ProductPackageFile(0, mod.InstallTarget ?? "game", 0L, string.Empty)).Select(file => GetModTargetRoot(product, ResolveTargetKind(mod, packageRoot, file))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var allTargetRoots = mod.Files.Append(new ProductPackageFile(0, mod.InstallTarget ?? "game", "", 0L, string.Empty, 0, 0)).Select(file => GetModTargetRoot(product, ResolveTargetKind(mod, packageRoot, file))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         foreach (var candidate in allTargetRoots) VerifyInstalledFiles(candidate, ResolveInstallPaths(candidate, ParsePackageLines(Path.Combine(packageRoot, "install.txt"))));
         VerifyStartupFiles(targetRoot, Path.Combine(packageRoot, "startup.txt"));
         foreach (var candidate in allTargetRoots) VerifyUninstallFiles(candidate, ResolveInstallPaths(candidate, ParsePackageLines(Path.Combine(packageRoot, "uninstall.txt"))));
@@ -154,7 +154,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         files = files.Concat(ResolveStartupPaths(startupRoot, ParsePackageLines(Path.Combine(packageRoot, "startup.txt")))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var uninstallRoot = targetKind == "documents" ? Path.Combine(targetRoot, "Uninstall") : Path.Combine(targetRoot, "Sider", "Uninstall");
         files = files.Concat(ResolveInstallPaths(uninstallRoot, ParsePackageLines(Path.Combine(packageRoot, "uninstall.txt")))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var marker = new InstalledModMarker(mod.Id, mod.Version, false, GetModPackageFingerprint(mod), files, targetKind);
+        var marker = new InstalledModMarker(mod.Id, mod.Version, false, DateTimeOffset.UtcNow, files, targetKind, GetModPackageFingerprint(mod));
         SaveModMarker(product, marker);
 
         try
@@ -215,7 +215,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         Directory.CreateDirectory(packageRoot);
         var download = await _api.GetFromJsonAsync<ProductDownloadManifest>($"/api/v1/products/{product.Id}/mods/{mod.Id}/download-manifest", _json, cancellationToken) ?? throw new InvalidOperationException("manifest دانلود مود فیفا دریافت نشد.");
         await TrySendActivationCheckAsync(download, cancellationToken);
-        if (!download.Mod.Files.Select(file => new ProductPackageFile(file.FileId, file.Type, file.Size, file.Sha256)).SequenceEqual(mod.Files))
+        if (!download.Mod.Files.Select(file => new ProductPackageFile(file.FileId, file.Type, file.Type, file.Size, file.Sha256, 0, 0)).SequenceEqual(mod.Files))
         {
             throw new ProductOperationHttpException(
                 "لایسنس فعلی اجازه نسخه دانلودی را نمی‌دهد. بسته کنونی حفظ شده و در صورت لزوم لایسنس را تمدید یا تغییر دهید.",

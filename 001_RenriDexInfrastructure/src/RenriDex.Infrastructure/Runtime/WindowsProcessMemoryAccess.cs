@@ -1,5 +1,3 @@
-using RenriDex.Core.Abstractions;
-
 namespace RenriDex.Infrastructure.Runtime;
 
 internal sealed record CpuCompatibilityApplyResult(

@@ -61,7 +61,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
         SaveState(GetOrCreateState(product) with
         {
-            State = ProductLocalState.Baixando,
+            State = ProductLocalState.Downloading,
             TotalBytes = manifest.TotalSizeBytes,
             Error = null,
             UpdatedAt = DateTimeOffset.UtcNow
@@ -74,7 +74,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         var initialProgressMessage = completedBeforeFile <= 0
             ? "Preparando partes"
             : $"Retomando {existing.Verified + existing.NeedsHash}/{existing.Total} partes";
-        UpdateStateInMemory(manifest.AccessId, ProductLocalState.Baixando, completedBeforeFile, manifest.TotalSizeBytes, initialProgressMessage);
+        UpdateStateInMemory(manifest.AccessId, ProductLocalState.Downloading, completedBeforeFile, manifest.TotalSizeBytes, initialProgressMessage);
         progress?.Report(new ProductOperationProgress(ProductOperationStage.Download, manifest.TotalSizeBytes == 0 ? 0 : (completedBeforeFile * 100d) / manifest.TotalSizeBytes, completedBeforeFile, manifest.TotalSizeBytes, 0, initialProgressMessage));
 
         var completedBytes = 0L;
@@ -95,7 +95,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                     var completedForCurrentFile = Math.Min(file.SizeBytes, downloadProgress.CompletedBytes);
                     var liveCompletedBytes = Math.Min(manifest.TotalSizeBytes, completedBeforeCurrentFile + completedForCurrentFile);
                     var progressCompletedBytes = Math.Max(displayFloor, liveCompletedBytes);
-                    UpdateStateInMemory(manifest.AccessId, ProductLocalState.Baixando, progressCompletedBytes, manifest.TotalSizeBytes);
+                    UpdateStateInMemory(manifest.AccessId, ProductLocalState.Downloading, progressCompletedBytes, manifest.TotalSizeBytes);
                     progress?.Report(new ProductOperationProgress(
                         ProductOperationStage.Download,
                         manifest.TotalSizeBytes == 0 ? 0 : (progressCompletedBytes * 100d) / manifest.TotalSizeBytes,
@@ -127,7 +127,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
         SaveState(GetOrCreateState(product) with
         {
-            State = ProductLocalState.Pronto,
+            State = ProductLocalState.Downloaded,
             DownloadedBytes = manifest.TotalSizeBytes,
             TotalBytes = manifest.TotalSizeBytes,
             CurrentFile = "Download verificado",

@@ -75,35 +75,8 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
     }
 
-    public async Task<IReadOnlyList<DirectDownloadLink>> GetDirectDownloadLinksAsync(ProductDetails product, CancellationToken cancellationToken = default)
-    {
-        SemaphoreSlim? apiSemaphore = null;
-        try
-        {
-            var manifest = RequireManifest(product);
-            var plan = await ResolveDownloadPlanAsync(manifest, cancellationToken).ConfigureAwait(false);
-            apiSemaphore = plan.ApiSemaphore;
-            var links = new List<DirectDownloadLink>(plan.Files.Count);
-            for (var i = 0; i < plan.Files.Count; i++)
-            {
-                var file = plan.Files[i];
-                string? url = plan.Provider switch
-                {
-                    DownloadProvider.Direct => file.Url,
-                    DownloadProvider.SourceForge => await GetSourceForgeDirectUrlAsync(manifest, file, plan.RequestHeaders, cancellationToken).ConfigureAwait(false),
-                    _ => null
-                };
-                if (string.IsNullOrWhiteSpace(url)) throw new InvalidOperationException($"Não foi possível resolver o link direto do arquivo {file.Path} no provedor {FormatProvider(plan.Provider)}.");
-                links.Add(new DirectDownloadLink(file.Path, url!, i < plan.Files.Count - 1 ? plan.StartupDelaySeconds : 0));
-            }
-
-            return links;
-        }
-        finally
-        {
-            apiSemaphore?.Release();
-        }
-    }
+    public Task<IReadOnlyList<DirectDownloadLink>> GetDirectDownloadLinksAsync(ProductDetails product, CancellationToken cancellationToken = default)
+        => PlanProductDownloadLinksAsync(product, cancellationToken);
 
     private static bool IsSameOrInside(string candidate, string directory)
     {
@@ -141,7 +114,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     {
         var manifest = RequireManifest(product);
         ValidateInstallFolder(manifest.InstallFolderName);
-        var normalizedRoot = Path.GetPathRoot(Path.GetFullPath(driveRoot));
+        var normalizedRoot = OperatingSystem.IsWindows() ? Path.GetPathRoot(Path.GetFullPath(driveRoot)) : Path.GetFullPath(driveRoot);
         if (string.IsNullOrWhiteSpace(normalizedRoot) || !Directory.Exists(normalizedRoot))
         {
             throw new DirectoryNotFoundException("A unidade selecionada não está disponível.");
@@ -176,7 +149,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             InstallDrive = normalizedRoot,
             InstallDirectory = installDirectory,
             DownloadDirectoryOverride = downloadDirectoryOverride,
-            State = adopted ? ProductLocalState.Installed : (installDirectoryChanged ? ProductLocalState.NotInstalled : state.State),
+            State = adopted ? ProductLocalState.Installed : (installDirectoryChanged ? ProductLocalState.Available : state.State),
             DownloadedBytes = installDirectoryChanged && !adopted ? 0 : state.DownloadedBytes,
             CurrentFile = installDirectoryChanged || adopted ? "Aguardando instalação." : state.CurrentFile,
             Error = adopted ? null : state.Error,
@@ -250,7 +223,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         var hasCompletePackage = HasCompleteDownloadedPackage(manifest, state);
         SaveState(state with
         {
-            State = hasCompletePackage ? ProductLocalState.Downloaded : ProductLocalState.NotInstalled,
+            State = hasCompletePackage ? ProductLocalState.Downloaded : ProductLocalState.Available,
             DownloadedBytes = hasCompletePackage ? manifest.TotalSizeBytes : 0,
             TotalBytes = manifest.TotalSizeBytes,
             CurrentFile = "Aguardando download.",
@@ -301,7 +274,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
         if (state is null)
         {
-            return product.Summary.State;
+            return ProductLocalState.Available;
         }
 
         var interruptedStates = new[] { ProductLocalState.Downloading, ProductLocalState.Processing, ProductLocalState.Installed };
@@ -359,7 +332,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
             var localState = HasCompleteDownloadedPackage(manifest, state)
                 ? ProductLocalState.Downloaded
-                : ProductLocalState.NotInstalled;
+                : ProductLocalState.Available;
             SaveState(state with
             {
                 State = localState,
@@ -376,15 +349,15 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         {
             SaveState(state with
             {
-                State = ProductLocalState.NotInstalled,
+                State = ProductLocalState.Available,
                 DownloadedBytes = 0,
                 CurrentFile = "Aguardando download.",
                 UpdatedAt = DateTimeOffset.UtcNow
             });
-            return ProductLocalState.NotInstalled;
+            return ProductLocalState.Available;
         }
 
-        if (state.State == ProductLocalState.NotInstalled)
+        if (state.State == ProductLocalState.Available)
         {
             var partialBytes = string.IsNullOrWhiteSpace(state.InstallDirectory)
                 ? 0L
@@ -454,7 +427,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 .FirstOrDefault();
             if (state is null)
             {
-                return product.State;
+                return ProductLocalState.Available;
             }
 
             var interruptedStates = new[] { ProductLocalState.Downloading, ProductLocalState.Processing };
@@ -479,7 +452,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             {
                 var fallbackState = state.TotalBytes > 0 && state.DownloadedBytes >= state.TotalBytes
                     ? ProductLocalState.Downloaded
-                    : ProductLocalState.NotInstalled;
+                    : ProductLocalState.Available;
                 SaveStateUnsafe(state with
                 {
                     State = fallbackState,

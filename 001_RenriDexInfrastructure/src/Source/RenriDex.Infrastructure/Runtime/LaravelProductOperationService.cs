@@ -45,11 +45,11 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         lock (_stateLock)
         {
             if (_states.TryGetValue(manifest.AccessId, out var current)) return current;
-            return new(product.Summary.Id, manifest.AccessId, product.Summary.Title, Runtime.IT.Strings.S16(), Runtime.IT.Strings.S16(), ProductLocalState.NotInstalled, 0, manifest.TotalSizeBytes, Runtime.IT.Strings.S16(), 0, null, DateTimeOffset.UtcNow);
+            return new(product.Summary.Id, manifest.AccessId, product.Summary.Title, Runtime.IT.Strings.S16(), Runtime.IT.Strings.S16(), ProductLocalState.Available, 0, manifest.TotalSizeBytes, Runtime.IT.Strings.S16(), 0, null, DateTimeOffset.UtcNow);
         }
     }
 
-    private void UpdateStateInMemory(long accessId, ProductLocalState state, long downloadedBytes, long totalBytes, string currentFile, double bytesPerSecond, string? error)
+    private void UpdateStateInMemory(long accessId, ProductLocalState state, long downloadedBytes, long totalBytes, string currentFile = "", double bytesPerSecond = 0, string? error = null)
     {
         lock (_stateLock)
         {
@@ -378,7 +378,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
     }
 
-    private void UpdateModState(ProductDetails product, ModSummary mod, ModOperationLocalState state, long downloadedBytes, long totalBytes, string currentFile, double bytesPerSecond, string? error, bool persist = false)
+    private void UpdateModState(ProductDetails product, ModSummary mod, ModOperationLocalState state, long downloadedBytes, long totalBytes, string currentFile = "", double bytesPerSecond = 0, string? error = null, bool persist = false)
     {
         var current = GetOrCreateModState(product, mod);
         lock (_stateLock)

@@ -21,6 +21,10 @@ public enum ProductLocalState
     NotInstalled = NotOwned,
     Available = ReadyToDownload,
     Downloaded = ReadyToInstall,
+    Preparing,
+    Failed,
+    Blocked = NotOwned,
+    Processing = Installing,
 }
 
 public enum ProductOperationStage
@@ -38,6 +42,11 @@ public enum ProductOperationStage
     ConfirmingWithServer,
     RepairingInstall,
     WritingInstallReceipt,
+    Enabling,
+    Disabling,
+    Download = Downloading,
+    Finalizing = InstallCompleted,
+    Ready = Completed,
 }
 
 public enum ModOperationLocalState
@@ -54,6 +63,12 @@ public enum ModOperationLocalState
     NotInstalled = Available,
     Installed = Completed,
     Patching = Installing,
+    WaitingForFiles,
+    Running = Downloading,
+    Working = Installing,
+    Verified = Downloaded,
+    Idle = Available,
+    Absent = Available,
 }
 
 public enum ProductLaunchStatus
@@ -79,4 +94,11 @@ public enum ProductUpdateLocalState
     Failed = 6,
     Idle = Available,
     Downloaded = ReadyToInstall,
+    Queued = 7,
+    Preparing = 8,
+    Completed = ReadyToInstall,
+    Extracted = ReadyToInstall,
+    Extracting = Installing,
+    NotDownloaded = Available,
+    Error = Failed,
 }

@@ -1,0 +1,361 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Net;
+using System.Text.Json.Nodes;
+using RenriDex.Core.Contracts;
+using RenriDex.Core.Models;
+
+// Members and types the parts call whose engines later issues write: each issue replaces its group.
+namespace RenriDex.Infrastructure.Runtime
+{
+    public sealed partial class LaravelProductOperationService
+    {
+        // Issue 8: the download engine and the downloads queue.
+        public Task<IReadOnlyList<DownloadItem>> GetQueueAsync(CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 8");
+        public Task PauseAsync(long queueId) => throw new NotImplementedException("issue 8");
+        public Task ResumeAsync(long queueId) => throw new NotImplementedException("issue 8");
+        public Task CancelAsync(long queueId) => throw new NotImplementedException("issue 8");
+        public Task DismissAsync(long queueId) => throw new NotImplementedException("issue 8");
+        private Task TransferFileAdaptiveAsync(string destination, long expectedSize, string? sha256, Func<CancellationToken, Task<PreparedDownloadDto>> prepare, Action<ResilientDownloadProgress> report, Action? persist, CancellationToken token, bool integrityRepair) => throw new NotImplementedException("issue 8");
+        private Task DownloadMultiChunkAsync(string destination, DownloadSourceState sourceState, ChunkPartState chunk, MultiChunkRuntime runtime, Func<CancellationToken, Task<PreparedDownloadDto>> prepare, SemaphoreSlim checkpointGate, CancellationTokenSource group, Action signalRangeUnsupported, Action signalSourceChanged, Action<ResilientDownloadProgress>? report, Action? persist, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private Task DownloadProductByAccessIdAsync(long accessId, IProgress<ProductOperationProgress> progress, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private Task<PreparedDownloadDto> PrepareDownloadWithFreshTokenAsync(long accessId, string fileName, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private Task<string> GetOrCreateDownloadSessionIdAsync(string destination, string identity, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private Task<HttpResponseMessage> SendWithHeaderTimeoutAsync(HttpRequestMessage request, HttpCompletionOption option, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private Task<bool> VerifyFileAsync(string path, string? sha256, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private ChunkDownloadState? ReadChunkState(string path) => throw new NotImplementedException("issue 8");
+        private static ChunkDownloadState CreateChunkState(long expectedSize, string sha256, int chunkCount, long initialCurrentBytes) => throw new NotImplementedException("issue 8");
+        private static void SaveChunkStateAtomic(string destination, ChunkDownloadState state) => throw new NotImplementedException("issue 8");
+        private static void DeleteChunkState(string path) => throw new NotImplementedException("issue 8");
+        private static void ResetDownloadFile(string path) => throw new NotImplementedException("issue 8");
+        private static Task SaveMultiChunkCheckpointAsync(string destination, MultiChunkRuntime runtime, SemaphoreSlim? gate, Action? persist, CancellationToken token) => throw new NotImplementedException("issue 8");
+        private static void TryPersistDownloadCheckpoint(Action? persist) => throw new NotImplementedException("issue 8");
+        private static DownloadValidationSummary ValidateExistingParts(string root, IReadOnlyList<ProductPackageFile> files) => throw new NotImplementedException("issue 8");
+        private static bool IsFileLockedError(IOException exception) => throw new NotImplementedException("issue 8");
+        private static TimeSpan? GetServerRetryDelay(HttpResponseMessage response) => throw new NotImplementedException("issue 8");
+        private static bool IsTransientPreparationStatus(HttpStatusCode code) => throw new NotImplementedException("issue 8");
+        private static bool IsRefreshableDownloadStatus(HttpStatusCode code) => throw new NotImplementedException("issue 8");
+        private static bool LooksLikeArchiveBody(HttpResponseMessage response, long expectedSize) => throw new NotImplementedException("issue 8");
+        private static void ValidateChunkResponse(HttpResponseMessage response, long start, long endInclusive, long expectedSize) => throw new NotImplementedException("issue 8");
+        private static long ValidateDownloadResponse(HttpResponseMessage response, long partialLength, long expectedSize) => throw new NotImplementedException("issue 8");
+        private static byte[] Truncate(byte[] bytes, int max) => throw new NotImplementedException("issue 8");
+        private static string NormalizeApiResponseMessage(string content) => throw new NotImplementedException("issue 8");
+        private static double GetSpeed(long totalBytes, long downloadedBefore, DateTimeOffset startedAt) => throw new NotImplementedException("issue 8");
+
+        private static class LaravelProductOperationStrings
+        {
+            public static string OperationSourceChangedText() => throw new NotImplementedException("issue 8");
+            public static string RuntimeFileIncompleteText() => throw new NotImplementedException("issue 8");
+        }
+
+        // Issue 9: install a downloaded product; uninstall.
+        public Task InstallAsync(ProductDetails product, bool deleteArchivesAfterInstall, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 9");
+        private static Task<(int ExitCode, string Output)> RunSevenZipAsync(string sevenZip, string[] args, string? password, TimeSpan timeout, CancellationToken token) => throw new NotImplementedException("issue 9");
+        private static Task DeletePathRobustAsync(string path, CancellationToken token) => throw new NotImplementedException("issue 9");
+        private static void DeleteDirectoryIfExists(string path) => throw new NotImplementedException("issue 9");
+        private static int CountFilesRecursive(string dir) => throw new NotImplementedException("issue 9");
+        private static void ReportMergeProgress(FileMoveCounter counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
+        private static Task CopyTreeWithRollbackAsync(string source, string destination, string backup, UpdateTransaction transaction, CancellationToken token, FileMoveCounter? counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
+        private static Task CopyFileWithRollbackAsync(string source, string destination, string backup, UpdateTransaction transaction, CancellationToken token, FileMoveCounter? counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
+        private static void MakeWritable(string path) => throw new NotImplementedException("issue 9");
+        private static bool IsShellJunkFile(string path) => throw new NotImplementedException("issue 9");
+
+        private sealed record LedgerProductState(string InstallDirectory, long InstallGeneration);
+
+        private static class EntitlementLedger
+        {
+            public static LedgerProductState GetProductState(string slug) => throw new NotImplementedException("issue 9");
+            public static string UninstallProduct(string slug) => throw new NotImplementedException("issue 9");
+            public static bool RemoveProtectedInstallRoot(string slug, string installDirectory, long generation) => throw new NotImplementedException("issue 9");
+            public static void RecordIssueReject(int processId, string slug, string kind, string reason) => throw new NotImplementedException("issue 10");
+            public static void ValidateSealedInstallComponents(string slug, ProductManifest manifest) => throw new NotImplementedException("issue 10");
+        }
+
+        // Issue 10: launch, content protection and the launch sessions.
+        public bool HasActiveLaunchSessions => throw new NotImplementedException("issue 10");
+        public Task StopAllLaunchSessionsAsync() => throw new NotImplementedException("issue 10");
+        public Task<ProductLaunchResult> LaunchAsync(ProductDetails product, bool cpuFixEnabled, bool siderEnabled, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 10");
+        private void ValidateSealedInstallComponents() => throw new NotImplementedException("issue 10");
+        private ProductDetails? TryGetProductFromLedger(string slug) => throw new NotImplementedException("issue 10");
+        private static bool HasExitedSafely(Process process) => throw new NotImplementedException("issue 10");
+        private static void StopProcess(Process process) => throw new NotImplementedException("issue 10");
+        private static void StopMatchingSiderProcesses(string siderExecutablePath, int exceptPid) => throw new NotImplementedException("issue 10");
+        private Task StopSiderProcessesAsync(ProductLaunchSession session) => throw new NotImplementedException("issue 10");
+        private void AdvanceToNextGameInstance(ProductLaunchSession session) => throw new NotImplementedException("issue 10");
+        private Task CompleteOwnedPipeRoundAsync(ProductLaunchSession session, string productSlug, byte[] keyBytes, int expectedProcessId, FileStream integrityHandle, IntegrityTarget integrity, string policyText, Process? game) => throw new NotImplementedException("issue 10");
+        private static Task<bool> WaitForPipeRoundEndWhileProcessRunsAsync(Process game, NamedPipeServerStream pipe, CancellationToken token) => throw new NotImplementedException("issue 10");
+        private static Task<bool> TryWriteContentKeyRequestAsync(NamedPipeServerStream pipe, bool allowAdvisoryReset, CancellationToken token) => throw new NotImplementedException("issue 10");
+        private void ReportIntegrity(NamedPipeServerStream pipe, int peerProcessId, PipePeer peer) => throw new NotImplementedException("issue 10");
+        private EntitlementDecisionResult GetMaterialDecision(string productSlug) => throw new NotImplementedException("issue 10");
+        private string? ResolveSiderExecutable() => throw new NotImplementedException("issue 10");
+        private Task<GameProfile> GetGameProfileAsync() => throw new NotImplementedException("issue 10");
+
+        private sealed partial record ProductLaunchSession
+        {
+            public NamedPipeServerStream Pipe => throw new NotImplementedException("issue 10");
+            public SemaphoreSlim PipeAvailableForNextGame => throw new NotImplementedException("issue 10");
+            public CancellationTokenSource SessionCts => throw new NotImplementedException("issue 10");
+            public string ProductSlug => throw new NotImplementedException("issue 10");
+            public byte[] KeyBytes => throw new NotImplementedException("issue 10");
+            public FileStream IntegrityHandle => throw new NotImplementedException("issue 10");
+            public IntegrityTarget Integrity => throw new NotImplementedException("issue 10");
+            public string PolicyText => throw new NotImplementedException("issue 10");
+            public void Dispose() => throw new NotImplementedException("issue 10");
+        }
+
+        private sealed record GameProfile(IReadOnlyList<string> LauncherDownloadHosts, string SiderRuntimeSHA256);
+        private sealed record PipePeer(bool Allowed, string Reason, bool DebuggerDetected);
+        private sealed record EntitlementDecisionResult { public static EntitlementDecisionResult Cached => throw new NotImplementedException("issue 10"); }
+        private sealed record ProcessIntegrityFlags(bool Tampered);
+        private sealed record ProtectedLauncherMessage<T>(T Body);
+        private enum IntegrityCheckFailureKind { Runtime, DebuggerAttached, PeerIdentityMismatch, FileMutated }
+
+        private sealed class IntegrityCheckFailureException(string message, IntegrityCheckFailureKind kind) : Exception(message)
+        {
+            public IntegrityCheckFailureKind Kind { get; } = kind;
+        }
+
+        private sealed class EntitlementTimedOutException(string reason) : Exception(reason)
+        {
+            public string Reason { get; } = reason;
+        }
+
+        private static class ContentKeyPipe
+        {
+            public static TimeSpan HandshakeTimeout => throw new NotImplementedException("issue 10");
+            public static int KeyLength => throw new NotImplementedException("issue 10");
+            public static string HandshakeMarker => throw new NotImplementedException("issue 10");
+            public static int MaxPeerMessageLength => throw new NotImplementedException("issue 10");
+            public static string DeliveryKeyPurpose => throw new NotImplementedException("issue 10");
+            public static string ClientIntegrityFlagsMessageType => throw new NotImplementedException("issue 10");
+            public static Task<(string? Line, bool MacValid)> ReadLineAndHmacAsync(NamedPipeServerStream pipe, byte[] marker, string purpose, CancellationToken token) => throw new NotImplementedException("issue 10");
+            public static int GetNamedPipeClientProcessId(nint handle) => throw new NotImplementedException("issue 10");
+            public static Task<string> DealContentKeyAsync(NamedPipeServerStream pipe, string productSlug, byte[] keyBytes, CancellationToken token, Action checkIntegrity, string policyText, Func<Task<EntitlementDecisionResult>> policyGate) => throw new NotImplementedException("issue 10");
+            public static byte[]? TryReadV1Frame(NamedPipeServerStream pipe, int maxLength) => throw new NotImplementedException("issue 10");
+        }
+
+        private static class ProcessIntegrity
+        {
+            public static PipePeer InspectNamedPipePeer(NamedPipeServerStream pipe, int processId) => throw new NotImplementedException("issue 10");
+            public static void AssertSessionEvidence(Process? game, NamedPipeServerStream pipe) => throw new NotImplementedException("issue 10");
+            public static void AssertIntegrityUnchanged(FileStream handle, IntegrityTarget integrity) => throw new NotImplementedException("issue 10");
+            public static void ReportRuntimeIntegrityFlags(byte[] report, int processId, string productSlug) => throw new NotImplementedException("issue 10");
+            public static void ReportRuntimeIntegrityFlags(ProtectedLauncherMessage<ProcessIntegrityFlags> flags, int processId) => throw new NotImplementedException("issue 10");
+            public static Task<bool> TryTerminateRunningProgramAsync(string installDirectory, TimeSpan timeout) => throw new NotImplementedException("issue 9");
+        }
+
+        private static class PeerReport
+        {
+            public static ProtectedLauncherMessage<T> DecodeV1<T>(byte[] message, string purpose, string messageType, int version) => throw new NotImplementedException("issue 10");
+        }
+
+        private static class EntitlementTimeoutReason
+        {
+            public static string HandshakeTimedOut => throw new NotImplementedException("issue 10");
+        }
+
+        private static class EntitlementRejectReason
+        {
+            public static string DebuggerAttached => throw new NotImplementedException("issue 10");
+            public static string RuntimeVeto => throw new NotImplementedException("issue 10");
+            public static string IntegrityVeto => throw new NotImplementedException("issue 10");
+            public static string FromIntegrityCheckFailureKind(IntegrityCheckFailureKind kind) => throw new NotImplementedException("issue 10");
+        }
+
+        private static class EntitlementRejectKind
+        {
+            public static string GameDisconnected => throw new NotImplementedException("issue 10");
+            public static string ForUnknownPreDeliveryReason(string reason) => throw new NotImplementedException("issue 10");
+        }
+
+        private static class EntitlementIncidentRecovery
+        {
+            public static string MessageFor(string incident) => throw new NotImplementedException("issue 10");
+        }
+
+        private static class SiderEncryption
+        {
+            public static bool IsEncryptedFile(byte[] header) => throw new NotImplementedException("issue 10");
+            public static string ReadKeyId(byte[] header) => throw new NotImplementedException("issue 10");
+        }
+
+        // Issue 11: product updates.
+        private Task<bool> TryEnsureGameDataMutationLockedAsync(CancellationToken token) => throw new NotImplementedException("issue 11");
+        private void ReleaseGameDataMutation() => throw new NotImplementedException("issue 11");
+        private static Task SafeMoveDirectoryAsync(string destination, string source, CancellationToken token) => throw new NotImplementedException("issue 11");
+        private void EnsureOwnedInstallDirectory(ProductDetails product) => throw new NotImplementedException("issue 11");
+        private string? ResolveArchivePassword(ProductDetails product) => throw new NotImplementedException("issue 11");
+        private static Task<string> ReadProblemAsync(HttpResponseMessage response) => throw new NotImplementedException("issue 11");
+        private Task<MirrorDownloadResult> DownloadFilesWithSimultaneousPartsAsync(object urls, string purpose, IReadOnlyList<string> hosts, ValvodexVoicePackBuilder.PendingFile[] files, object parts, string directory, CancellationToken token, Action<MirrorFileCompleted> fileCompleted, Action<long, long, string> bytesChanged, Action<double, double> speedChanged) => throw new NotImplementedException("issue 11");
+
+        private sealed record MirrorDownloadResult(long TotalBytes);
+        private sealed record MirrorFileCompleted(int Index);
+        private sealed record OperationOwner(string Kind, long ProductId, string AccessId, long OperationId, string Operation, DateTimeOffset StartedAt);
+        internal enum ProductKind { Game }
+
+        private static class ValvodexVoicePackBuilder
+        {
+            public sealed record PendingFile(string FileName, long SizeBytes, string Sha256);
+        }
+
+        private static class AppApiClient
+        {
+            public static long DiskWriteMultiplier => throw new NotImplementedException("issue 11");
+        }
+
+        // Issue 12: mods.
+        private Task ResumeModInstallAsync(ProductDetails product, ModSummary mod, IProgress<ProductOperationProgress> progress, CancellationToken token) => throw new NotImplementedException("issue 12");
+        private Task EnsureSessionAuthorizationAsync(CancellationToken token) => throw new NotImplementedException("issue 12");
+        private SemaphoreSlim GetProductActivityLock(long accessId) => throw new NotImplementedException("issue 12");
+        private static void ValidateMod(ModSummary mod) => throw new NotImplementedException("issue 12");
+        private static string GetSafePackageFileName(string fileName, long fileId) => throw new NotImplementedException("issue 12");
+        private static IReadOnlyList<string> ParsePackageLines(string path) => throw new NotImplementedException("issue 12");
+        private static string[] ResolveInstallPaths(string root, IReadOnlyList<string> lines) => throw new NotImplementedException("issue 12");
+        private static string[] ResolveStartupPaths(string root, IReadOnlyList<string> lines) => throw new NotImplementedException("issue 12");
+        private static string[] ResolveUninstallPaths(string root, IReadOnlyList<string> lines) => throw new NotImplementedException("issue 12");
+        private static string ResolveTargetKind(ModSummary mod, string packageRoot, ProductPackageFile file) => throw new NotImplementedException("issue 12");
+        private static void VerifyInstalledFiles(string root, string[] paths) => throw new NotImplementedException("issue 12");
+        private static void VerifyUninstallFiles(string root, string[] paths) => throw new NotImplementedException("issue 12");
+        private static void VerifyEnableFiles(string root, string[] paths) => throw new NotImplementedException("issue 12");
+        private static void VerifyStartupFiles(string root, string listPath) => throw new NotImplementedException("issue 12");
+        private static void WriteInstallListWithEnableOrder(string targetRoot, string installList, string? enableList) => throw new NotImplementedException("issue 12");
+        private static void RequireFilesPresent(string root, IEnumerable<string> paths) => throw new NotImplementedException("issue 12");
+        private Task InvokeProtocolAsync(ProductDetails product, string action, string? minimumSiderVersion) => throw new NotImplementedException("issue 12");
+        private Task InvokeEnableProtocolAsync(ProductDetails product, string? minimumSiderVersion) => throw new NotImplementedException("issue 12");
+        private Task InvokeBackendProtocolAsync(ProductDetails product, string action, string modId) => throw new NotImplementedException("issue 12");
+        private Task InvokeBackendRemoveProtocolAsync(ProductDetails product, string modId) => throw new NotImplementedException("issue 12");
+        private void CleanupModInstall(ProductDetails product, InstalledModMarker marker) => throw new NotImplementedException("issue 12");
+        private void RemoveEmptyModMarker(ProductDetails product) => throw new NotImplementedException("issue 12");
+        private static void ThrowIfStorageWriteFailure(ModStorageSnapshot snapshot) => throw new NotImplementedException("issue 12");
+        private void RemoveModInstall(ProductDetails product, ModSummary mod, InstalledModMarker marker) => throw new NotImplementedException("issue 12");
+        private void RemoveMarker(ProductDetails product, long modId) => throw new NotImplementedException("issue 12");
+        private static void RemoveProtectedFile(string root, string path) => throw new NotImplementedException("issue 12");
+        private void LogProductEvent(string name, JsonObject data) => throw new NotImplementedException("issue 12");
+        private Task TrySendActivationCheckAsync(object manifest, CancellationToken token) => throw new NotImplementedException("issue 12");
+        private IDisposable AcquireLock(string key) => throw new NotImplementedException("issue 12");
+        private static string GetProductLockKey(long productId) => throw new NotImplementedException("issue 12");
+        private static bool IsCacheFileUsable(string path, long size, string? sha256) => throw new NotImplementedException("issue 12");
+        private static bool IsLocalDescriptorAvailable(string path) => throw new NotImplementedException("issue 12");
+        private static bool IsLocalFileDescriptorAvailable(string path) => throw new NotImplementedException("issue 12");
+        private string[] GetLocalDownloadFileNames(long fileId) => throw new NotImplementedException("issue 12");
+        private Task DeleteAssociatedLocalDownloadsAsync(long fileId, CancellationToken token) => throw new NotImplementedException("issue 12");
+        private Task DownloadToCacheAsync(string url, byte[] apiKey, string localPath, long size, string? sha256, CancellationToken token, ChunkDownloadState? chunkState = null) => throw new NotImplementedException("issue 12");
+        private static void PlacePayloadFile(string source, string target) => throw new NotImplementedException("issue 12");
+        private static PayloadCopyResult MovePayload(string payloadRoot, string targetRoot, CancellationToken token, IProgress<ProductOperationProgress> progress, ProductOperationStage stage, double start = 0, double end = 100) => throw new NotImplementedException("issue 12");
+        private static string SafeCombineRelativePath(string root, string relative) => throw new NotImplementedException("issue 12");
+        private static string AppendTrailingSeparator(string path) => throw new NotImplementedException("issue 12");
+        private static Task<byte[]> ReadBoundedResponseAsync(HttpResponseMessage response, int max, CancellationToken token) => throw new NotImplementedException("issue 12");
+
+        private sealed partial record PreparedDownloadDto
+        {
+            public PreparedDownloadDto(ProductPackageFile file, ProductFileDownloadDto download, string downloadUrl, string localPath, bool alreadyValid) : this(null, file.FileName, file.SizeBytes, file.Sha256) => throw new NotImplementedException("issue 12");
+            public ProductPackageFile File => throw new NotImplementedException("issue 12");
+            public string DownloadUrl => throw new NotImplementedException("issue 12");
+            public string? ExternalDownloadUrl => throw new NotImplementedException("issue 12");
+            public string LocalPath => throw new NotImplementedException("issue 12");
+            public bool AlreadyValid => throw new NotImplementedException("issue 12");
+            public ChunkDownloadState? ChunkState { get => throw new NotImplementedException("issue 12"); set => throw new NotImplementedException("issue 12"); }
+        }
+
+        private sealed record IdentifiedInstalledModMarker(ModContentIdentity ContentIdentity) : InstalledModMarker(0, "", false, default, []);
+        private sealed record ModContentIdentity(long PackageFileId, string InstallSha256, string IdentitySha256);
+        private sealed record ProductFileAuthorizationRequest(long ProductId, long ProductFileId, string ProductVersion, DateTimeOffset? ExpiresAt, string Kind, long ModId, long FileId, long Size, string Sha256);
+        private sealed record ProductFileDownloadDto(ProductFileIdentity File, string? ExternalDownloadUrl, string? DownloadUrl);
+        private sealed record ProductFileIdentity(long FileId, long Size, string Sha256, string? Md5);
+        private sealed record ProductDownloadManifest(ProductDownloadMod Mod, ModInstallIdentity InstallIdentity)
+        {
+            public static implicit operator ProductManifest(ProductDownloadManifest manifest) => throw new NotImplementedException("issue 12");
+        }
+
+        private sealed record ProductDownloadMod(IReadOnlyList<ProductDownloadModFile> Files, string IntegrityRoot);
+        private sealed record ProductDownloadModFile(long FileId, string Type, long Size, string Sha256);
+        private sealed record ModInstallIdentity(long PackageFileId, string InstallSha256);
+
+        private sealed class ProductOperationHttpException(string message, HttpStatusCode statusCode, string? reason = null, Exception? innerException = null)
+            : Exception(message, innerException)
+        {
+            public HttpStatusCode StatusCode { get; } = statusCode;
+
+            public string? Reason { get; } = reason;
+        }
+
+        private static class BootstrapPackageParser
+        {
+            public static string ModPayloadDirectory => throw new NotImplementedException("issue 12");
+            public static string FacingPayloadDirectory => throw new NotImplementedException("issue 12");
+        }
+    }
+
+    /// <summary>Members of other model shapes that alien parts read; the issue in each comment adapts or replaces them.</summary>
+    internal static class PendingModelMembers
+    {
+        extension(IAuthenticationService authentication)
+        {
+            public bool RequiresOnlineVerification => throw new NotImplementedException("issue 10");
+            public string? CurrentApiKey => throw new NotImplementedException("issue 12");
+            public Task DeactivateInstallationAsync(string slug, CancellationToken token) => throw new NotImplementedException("issue 9");
+        }
+
+        extension(NamedPipeServerStream pipe)
+        {
+            public bool InAllowedImpersonationLevel() => throw new NotImplementedException("issue 10");
+        }
+
+        extension(ContentProtectionPolicy policy)
+        {
+            public bool IsProtectedPath(string relativePath) => throw new NotImplementedException("issue 10");
+        }
+
+        extension(ProductUpdate update)
+        {
+            public string Sha256 => throw new NotImplementedException("issue 11");
+            public object ArchiveParts => throw new NotImplementedException("issue 11");
+        }
+
+        extension(ProductDetails product)
+        {
+            public long Id => throw new NotImplementedException("issue 12");
+            public string Version => throw new NotImplementedException("issue 12");
+            public PendingProductFile File => throw new NotImplementedException("issue 12");
+            public string DefaultInstallPath => throw new NotImplementedException("issue 11");
+            public LaravelProductOperationService.ProductKind Kind => throw new NotImplementedException("issue 11");
+        }
+
+        extension(ProductManifest manifest)
+        {
+            public PendingManifestProduct Product => throw new NotImplementedException("issue 12");
+            public PendingModContent Images => throw new NotImplementedException("issue 12");
+            public PendingModContent Text => throw new NotImplementedException("issue 12");
+            public object DownloadUrlsEnvelope => throw new NotImplementedException("issue 11");
+            public object ExtractInstructions => throw new NotImplementedException("issue 11");
+            public string DownloadTicket => throw new NotImplementedException("issue 11");
+        }
+
+        extension(ModSummary mod)
+        {
+            public string? MinimumSiderVersion => throw new NotImplementedException("issue 12");
+        }
+    }
+
+    internal sealed record PendingProductFile(long FileId);
+    internal sealed record PendingManifestProduct(long Id, PendingProductFile File, string Version, DateTimeOffset? ExpiresAt);
+
+    internal sealed class PendingModContent
+    {
+        public bool Exists => throw new NotImplementedException("issue 12");
+        public bool SameFileIdentity(string installDirectory, out bool identical) => throw new NotImplementedException("issue 12");
+    }
+}
+
+namespace RenriDex.Infrastructure.Runtime.LaravelOperations
+{
+    // Issue 11: the update installer's extraction.
+    internal sealed record OperationResult(string Status, string BytesPerSecond, string EstimatedSeconds, IReadOnlyList<ExtractedDestination> Destinations);
+
+    internal sealed record ExtractedDestination(string RelativePath, long RequiredIncreaseBytes);
+
+    internal static class NativeSiderOperations
+    {
+        public static Task<OperationResult> ExtractArchivesAsync(string siderExecutable, string siderSha256, string sourceDirectory, string destinationDirectory, object instructions, string? password, bool deleteArchives, IProgress<OperationResult> progress, Action<string> logger, bool forceRecomputeSourceHashes) => throw new NotImplementedException("issue 11");
+    }
+}

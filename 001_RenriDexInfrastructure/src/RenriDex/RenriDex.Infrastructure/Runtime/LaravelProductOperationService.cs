@@ -53,14 +53,14 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             var root = Path.GetPathRoot(normalized);
             if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
             {
-                throw new DirectoryNotFoundException("A pasta temporária escolhida não está disponível.");
+                throw new DirectoryNotFoundException("پوشهٔ انتخاب‌شده برای فایل‌های موقت در دسترس نیست.");
             }
 
             if (!string.IsNullOrWhiteSpace(state.InstallDirectory)
                 && IsSameOrInside(normalized, state.InstallDirectory)
                 && !string.Equals(normalized, Path.Combine(state.InstallDirectory, InternalFolder), StringComparison.OrdinalIgnoreCase))
             {
-                throw new InvalidOperationException("Escolha uma pasta fora do diretório de instalação do produto.");
+                throw new InvalidOperationException("پوشه‌ای بیرون از پوشهٔ نصب این محصول انتخاب کنید.");
             }
 
             Directory.CreateDirectory(normalized);
@@ -117,7 +117,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         var normalizedRoot = OperatingSystem.IsWindows() ? Path.GetPathRoot(Path.GetFullPath(driveRoot)) : Path.GetFullPath(driveRoot);
         if (string.IsNullOrWhiteSpace(normalizedRoot) || !Directory.Exists(normalizedRoot))
         {
-            throw new DirectoryNotFoundException("A unidade selecionada não está disponível.");
+            throw new DirectoryNotFoundException("درایو انتخاب‌شده در دسترس نیست.");
         }
 
         var installDirectory = Path.Combine(normalizedRoot, RenriDexFolder, manifest.InstallFolderName);
@@ -219,7 +219,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     {
         var manifest = RequireManifest(product);
         var state = GetOrCreateState(product);
-        if (string.IsNullOrWhiteSpace(state.InstallDirectory)) throw new InvalidOperationException("Defina um drive para a instalação.");
+        if (string.IsNullOrWhiteSpace(state.InstallDirectory)) throw new InvalidOperationException("ابتدا درایو نصب را انتخاب کنید.");
         var hasCompletePackage = HasCompleteDownloadedPackage(manifest, state);
         SaveState(state with
         {

@@ -49,13 +49,16 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
     private long RequireCurrentUserId()
     {
-        var session = _authentication.CurrentSession ?? throw new LauncherApiException("unauthenticated", "برای مشاهده اطلاعات پشتیبانی وارد حساب شوید.");
+        var session = _authentication.CurrentSession ?? throw new LauncherApiException("unauthenticated", "برای ادامه وارد حساب کاربری شوید.");
         return session.User.Id;
     }
 
     private bool CanUseOfflineCache(LauncherApiException exception) =>
         _authentication.CurrentSession?.IsOffline == true ||
         exception.Code is "network_unavailable" or "api_timeout";
+
+    private bool CanUseOfflineSnapshot(Exception exception) =>
+        exception is LauncherApiException apiException && CanUseOfflineCache(apiException);
 
     private IReadOnlyList<ProductSummary> FilterLicensedProducts(IReadOnlyList<ProductSummary> products)
     {

@@ -5,6 +5,7 @@ public enum ProductAccessKind
     Paid,
     Free,
     ProductCredit = Free,
+    PurchaseRequired = Paid,
 }
 
 public enum ProductLocalState
@@ -25,6 +26,8 @@ public enum ProductLocalState
     Failed,
     Blocked = NotOwned,
     Processing = Installing,
+    Preloading = Downloading,
+    MockPlayable = Installed,
 }
 
 public enum ProductOperationStage

@@ -45,6 +45,7 @@ public sealed partial class StandInServer : IAsyncDisposable
         var server = new StandInServer(app, StandInData.Load(dataPath));
         server.MapAuthRoutes(app);
         server.MapCatalogRoutes(app, Path.Combine(Path.GetDirectoryName(dataPath)!, "content"));
+        server.MapDownloadRoutes(app);
         await app.StartAsync();
         return server;
     }

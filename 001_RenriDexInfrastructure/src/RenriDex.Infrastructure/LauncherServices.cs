@@ -1,5 +1,6 @@
 using RenriDex.Infrastructure.Api;
 using RenriDex.Infrastructure.Auth;
+using RenriDex.Infrastructure.Runtime;
 
 namespace RenriDex.Infrastructure;
 
@@ -15,6 +16,7 @@ public sealed class LauncherServices : IDisposable
             new SecureTokenStore(),
             new OfflineLicenseStore());
         Catalog = new LaravelCatalogLibraryService(options, Authentication);
+        ProductOperations = new LaravelProductOperationService(options, Authentication, Catalog);
     }
 
     public LauncherApiOptions Options { get; }
@@ -24,12 +26,16 @@ public sealed class LauncherServices : IDisposable
     /// <summary>The store, the library and checkout: one service for ICatalogService, ILibraryService and ILauncherCommerceService.</summary>
     public LaravelCatalogLibraryService Catalog { get; }
 
+    /// <summary>Download, install, launch, updates and mods: one service for IProductOperationService, IProductUpdateService and IDownloadService.</summary>
+    public LaravelProductOperationService ProductOperations { get; }
+
     public AvatarPreferenceStore AvatarPreferences { get; } = new();
 
     public GuideSeenStore GuideSeen { get; } = new();
 
     public void Dispose()
     {
+        ProductOperations.Dispose();
         Catalog.Dispose();
         Authentication.Dispose();
     }

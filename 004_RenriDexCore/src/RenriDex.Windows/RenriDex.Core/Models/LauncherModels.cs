@@ -22,6 +22,10 @@ public enum ProductLocalState
     NotInstalled = NotOwned,
     Available = ReadyToDownload,
     Downloaded = ReadyToInstall,
+    Preparing,
+    Failed,
+    Blocked = NotOwned,
+    Processing = Installing,
     Preloading = Downloading,
     MockPlayable = Installed,
 }
@@ -41,6 +45,11 @@ public enum ProductOperationStage
     ConfirmingWithServer,
     RepairingInstall,
     WritingInstallReceipt,
+    Enabling,
+    Disabling,
+    Download = Downloading,
+    Finalizing = InstallCompleted,
+    Ready = Completed,
 }
 
 public enum ModOperationLocalState
@@ -57,6 +66,12 @@ public enum ModOperationLocalState
     NotInstalled = Available,
     Installed = Completed,
     Patching = Installing,
+    WaitingForFiles,
+    Running = Downloading,
+    Working = Installing,
+    Verified = Downloaded,
+    Idle = Available,
+    Absent = Available,
 }
 
 public enum ProductLaunchStatus
@@ -82,4 +97,11 @@ public enum ProductUpdateLocalState
     Failed = 6,
     Idle = Available,
     Downloaded = ReadyToInstall,
+    Queued = 7,
+    Preparing = 8,
+    Completed = ReadyToInstall,
+    Extracted = ReadyToInstall,
+    Extracting = Installing,
+    NotDownloaded = Available,
+    Error = Failed,
 }

@@ -33,10 +33,10 @@ public partial class App : Application
             _services.Catalog,
             _services.Catalog,
             _services.Catalog,
-            _services.Operations,
+            _services.ProductOperations,
             _services.Authentication,
-            _services.Operations,
-            _services.Operations,
+            _services.ProductOperations,
+            _services.ProductOperations,
             new ProductDialogService(),
             _services.LauncherUpdates, // the launcher self-update service (issue 13)
             _services.AvatarPreferences,

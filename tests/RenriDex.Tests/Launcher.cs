@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using RenriDex.ApiStandIn;
 using RenriDex.Core.Contracts;
-using RenriDex.Core.Models;
 using RenriDex.Infrastructure;
 using RenriDex.Infrastructure.Api;
 using RenriDex.Modules.Home;
@@ -60,16 +59,16 @@ public sealed class Launcher : IAsyncDisposable
         return services;
     }
 
-    /// <summary>The shell as the app builds it, with a user at its dialogs; the launcher's self-update answers empty until it is written.</summary>
-    public static MainWindowViewModel Shell(LauncherServices services, UserDialogs? dialogs = null) => new(
+    /// <summary>The shell as the app builds it, with a cautious user at its dialogs; the launcher's self-update answers empty until it is written.</summary>
+    public static MainWindowViewModel Shell(LauncherServices services) => new(
         services.Catalog,
         services.Catalog,
         services.Catalog,
-        services.Operations,
+        services.ProductOperations,
         services.Authentication,
-        services.Operations,
-        services.Operations,
-        dialogs ?? new UserDialogs(),
+        services.ProductOperations,
+        services.ProductOperations,
+        new ProductOperationsTests.Dialogs(),
         Stub.Of<ILauncherUpdateService>(),
         services.AvatarPreferences,
         services.GuideSeen);
@@ -118,42 +117,6 @@ public sealed class Launcher : IAsyncDisposable
         _started.ForEach(services => services.Dispose());
         await Server.DisposeAsync();
     }
-}
-
-/// <summary>The user at the product page's dialogs: says yes to every question, picks <see cref="Location"/> (none: cancels), keeps the cores.</summary>
-public sealed class UserDialogs : IProductDialogService
-{
-    public InstallLocationChoice? Location { get; set; }
-
-    public IReadOnlyList<DirectDownloadLink>? ShownLinks { get; private set; }
-
-    public bool IsElevated => true;
-
-    public string? SelectInstallDrive(ProductDetails product, ProductSpaceRequirement requirement) => Location?.DriveRoot;
-
-    public InstallLocationChoice? SelectInstallLocation(ProductDetails product, ProductSpaceRequirement requirement, string currentDownloadDirectory) => Location;
-
-    public string? SelectDownloadFolder(ProductDetails product, string currentFolder) => Location?.DownloadDirectory;
-
-    public IReadOnlyList<int>? SelectCpuCores(IReadOnlyList<CpuCoreInfo> cores, IReadOnlyList<int> current) => current;
-
-    public void ShowDirectDownloadLinks(ProductDetails product, IReadOnlyList<DirectDownloadLink> links, string downloadFolder) => ShownLinks = links;
-
-    public bool ConfirmDeleteArchives(ProductDetails product) => true;
-
-    public bool ConfirmLaunchWithoutCpuFix(ProductDetails product, string reason) => true;
-
-    public bool ConfirmReinstallUpdate(ProductDetails product, ProductUpdate update) => true;
-
-    public bool ConfirmForgetUpdate(ProductDetails product, ProductUpdate update) => true;
-
-    public bool ConfirmUninstall(ProductDetails product) => true;
-
-    public bool ConfirmCancelDownload(string title) => true;
-
-    public bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel) => true;
-
-    public bool RequestElevatedRelaunch() => false;
 }
 
 /// <summary>Stands for a service that a later issue supplies: every call answers empty or not at all.</summary>

@@ -257,7 +257,7 @@ public class ProductOperationsTests
     }
 
     /// <summary>The user's answers in the product page's dialogs, and what the page showed in them.</summary>
-    private sealed class Dialogs : IProductDialogService
+    internal sealed class Dialogs : IProductDialogService
     {
         public InstallLocationChoice? InstallLocation { get; init; }
         public string? DownloadFolder { get; set; }

@@ -72,8 +72,9 @@ namespace RenriDex.Infrastructure.Runtime
         }
 
         // Issue 10: launch, content protection and the launch sessions.
-        public bool HasActiveLaunchSessions => throw new NotImplementedException("issue 10");
-        public Task StopAllLaunchSessionsAsync() => throw new NotImplementedException("issue 10");
+        // Nothing is launched before issue 10, so no session runs: the shell asks on sign-out and on close.
+        public bool HasActiveLaunchSessions => false;
+        public Task StopAllLaunchSessionsAsync() => Task.CompletedTask;
         public Task<ProductLaunchResult> LaunchAsync(ProductDetails product, bool cpuFixEnabled, bool siderEnabled, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 10");
         private void ValidateSealedInstallComponents() => throw new NotImplementedException("issue 10");
         private ProductDetails? TryGetProductFromLedger(string slug) => throw new NotImplementedException("issue 10");

@@ -9,7 +9,7 @@ namespace RenriDex.Tests;
 public class HomeTests
 {
     [Fact]
-    public async Task HomeShowsTheStoreAsTheUserOwnsItAndPagesAndSearchesIt()
+    public Task HomeShowsTheStoreAsTheUserOwnsItAndPagesAndSearchesIt() => UiThread.RunAsync(async () =>
     {
         await using var launcher = await Launcher.StartAsync();
         var template = launcher.Server.Data.Products.Single(product => product.Id == 103);
@@ -37,7 +37,7 @@ public class HomeTests
         home.SearchText = "۲۰۲۲";
         Assert.Equal(1, home.CurrentPage);
         Assert.Equal(103, Assert.Single(home.PagedProducts).Id);
-    }
+    });
 
     [Fact]
     public async Task ProductSlideOpensItsProductAndLinkSlideGoesToTheBrowser()

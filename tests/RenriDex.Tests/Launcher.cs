@@ -119,6 +119,51 @@ public sealed class Launcher : IAsyncDisposable
     }
 }
 
+/// <summary>
+/// A UI thread for a test: the body runs on one thread with a message loop, as the app's view models do, so
+/// what they post back from background work never runs beside the test's own reads.
+/// </summary>
+public sealed class UiThread : SynchronizationContext
+{
+    private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+
+    public override void Post(SendOrPostCallback d, object? state)
+    {
+        if (!_queue.IsAddingCompleted)
+        {
+            try { _queue.Add((d, state)); }
+            catch (InvalidOperationException) { } // the test is over: what the view model posts late is dropped
+        }
+    }
+
+    public static Task RunAsync(Func<Task> body)
+    {
+        var done = new TaskCompletionSource();
+        var thread = new Thread(() =>
+        {
+            var context = new UiThread();
+            SetSynchronizationContext(context);
+            var task = body();
+            task.ContinueWith(_ => context._queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (callback, state) in context._queue.GetConsumingEnumerable())
+            {
+                callback(state);
+            }
+
+            if (task.Exception is { } failure)
+            {
+                done.SetException(failure.InnerExceptions);
+            }
+            else
+            {
+                done.SetResult();
+            }
+        });
+        thread.Start();
+        return done.Task;
+    }
+}
+
 /// <summary>Stands for a service that a later issue supplies: every call answers empty or not at all.</summary>
 public class Stub : DispatchProxy
 {

@@ -1,9 +1,9 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using RenriDex.ApiStandIn;
-using RenriDex.Core.Contracts;
 using RenriDex.Infrastructure;
 using RenriDex.Infrastructure.Api;
+using RenriDex.Infrastructure.Runtime;
 using RenriDex.Modules.Home;
 using RenriDex.Modules.Shell;
 
@@ -51,15 +51,15 @@ public sealed class Launcher : IAsyncDisposable
         return new Launcher(await StandInServer.StartAsync());
     }
 
-    /// <summary>A start of the program: its services, for a launcher of the given version.</summary>
-    public LauncherServices Start(string appVersion = "1.1.0")
+    /// <summary>A start of the program: its services, for a launcher of the given version (installed where the self-update is told).</summary>
+    public LauncherServices Start(string appVersion = "1.1.0", LauncherUpdateService? launcherUpdates = null)
     {
-        var services = new LauncherServices(new LauncherApiOptions(Server.BaseAddress, appVersion));
+        var services = new LauncherServices(new LauncherApiOptions(Server.BaseAddress, appVersion), launcherUpdates);
         _started.Add(services);
         return services;
     }
 
-    /// <summary>The shell as the app builds it, with a cautious user at its dialogs; the launcher's self-update answers empty until it is written.</summary>
+    /// <summary>The shell as the app builds it, with a cautious user at its dialogs.</summary>
     public static MainWindowViewModel Shell(LauncherServices services) => new(
         services.Catalog,
         services.Catalog,
@@ -69,7 +69,7 @@ public sealed class Launcher : IAsyncDisposable
         services.ProductOperations,
         services.ProductOperations,
         new ProductOperationsTests.Dialogs(),
-        Stub.Of<ILauncherUpdateService>(),
+        services.LauncherUpdates,
         services.AvatarPreferences,
         services.GuideSeen);
 

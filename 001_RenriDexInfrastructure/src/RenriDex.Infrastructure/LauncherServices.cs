@@ -7,9 +7,11 @@ namespace RenriDex.Infrastructure;
 /// <summary>Creates the launcher's real services from the API options, in one place for the app and the tests.</summary>
 public sealed class LauncherServices : IDisposable
 {
-    public LauncherServices(LauncherApiOptions options)
+    /// <param name="launcherUpdates">The launcher's self-update; by default for the running program.</param>
+    public LauncherServices(LauncherApiOptions options, LauncherUpdateService? launcherUpdates = null)
     {
         Options = options;
+        LauncherUpdates = launcherUpdates ?? new LauncherUpdateService();
         Authentication = new LaravelAuthenticationService(
             options,
             new DeviceIdentityService(options.AppVersion),
@@ -28,6 +30,9 @@ public sealed class LauncherServices : IDisposable
 
     /// <summary>Download, install, launch, updates and mods: one service for IProductOperationService, IProductUpdateService and IDownloadService.</summary>
     public LaravelProductOperationService ProductOperations { get; }
+
+    /// <summary>Downloads a launcher release and starts the updater beside the launcher.</summary>
+    public LauncherUpdateService LauncherUpdates { get; }
 
     public AvatarPreferenceStore AvatarPreferences { get; } = new();
 

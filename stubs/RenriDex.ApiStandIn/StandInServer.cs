@@ -29,7 +29,7 @@ public sealed partial class StandInServer : IAsyncDisposable
 
     public Uri BaseAddress => new(_app.Urls.First().TrimEnd('/') + "/");
 
-    /// <summary>Starts on the --urls given, else on a free 127.0.0.1 port; --data names another data file.</summary>
+    /// <summary>Starts on the --urls given, else on a free 127.0.0.1 port; --data names another data file, --release-key signs the launcher release.</summary>
     public static async Task<StandInServer> StartAsync(params string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -46,6 +46,7 @@ public sealed partial class StandInServer : IAsyncDisposable
         server.MapAuthRoutes(app);
         server.MapCatalogRoutes(app, Path.Combine(Path.GetDirectoryName(dataPath)!, "content"));
         server.MapDownloadRoutes(app);
+        server.MapLauncherReleaseRoutes(app, builder.Configuration["release-key"]);
         await app.StartAsync();
         return server;
     }

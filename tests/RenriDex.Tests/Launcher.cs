@@ -191,3 +191,44 @@ public class Stub : DispatchProxy
             ? Array.CreateInstance(type.GenericTypeArguments[0], 0)
             : type.IsValueType ? Activator.CreateInstance(type) : null;
 }
+
+/// <summary>
+/// A test's scratch folder to install the stand-in launcher in (never the test's own folder), and the test's own
+/// key that signs the releases it installs, with its public half as the pinned key.
+/// </summary>
+public abstract class ScratchInstall : IDisposable
+{
+    protected readonly string _root = Directory.CreateTempSubdirectory("renridex-install-").FullName;
+    protected readonly System.Security.Cryptography.RSA _key = System.Security.Cryptography.RSA.Create(2048);
+
+    protected string Install => Path.Combine(_root, "install");
+
+    protected static string Executable => OperatingSystem.IsWindows() ? "RenriDex.exe" : "RenriDex";
+
+    /// <summary>The stand-in launcher built at this version by the test project.</summary>
+    protected static string StandIn(string version) => Path.Combine(AppContext.BaseDirectory, "launcher", version);
+
+    /// <summary>Installs the stand-in launcher of this version, and the given files beside it.</summary>
+    protected void InstallLauncher(string version, params string[] besides)
+    {
+        Directory.CreateDirectory(Install);
+        foreach (var file in Directory.GetFiles(StandIn(version)).Concat(besides))
+            File.Copy(file, Path.Combine(Install, Path.GetFileName(file)));
+    }
+
+    protected Version? InstalledVersion() => AssemblyName.GetAssemblyName(Path.Combine(Install, "RenriDex.dll")).Version;
+
+    /// <summary>Writes the key's public half as a PEM file and answers its path.</summary>
+    protected string PublicKey()
+    {
+        var path = Path.Combine(_root, "launcher_public_key.pem");
+        File.WriteAllText(path, _key.ExportSubjectPublicKeyInfoPem());
+        return path;
+    }
+
+    public void Dispose()
+    {
+        _key.Dispose();
+        Directory.Delete(_root, true);
+    }
+}

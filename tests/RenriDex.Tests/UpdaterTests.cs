@@ -1,24 +1,13 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Reflection;
 using System.Security.Cryptography;
 
 namespace RenriDex.Tests;
 
 // Runs the updater as the launcher starts it, on packages of the stand-in launcher signed with the test's own key.
-public sealed class UpdaterTests : IDisposable
+public sealed class UpdaterTests : ScratchInstall
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("renridex-updater-").FullName;
-    private readonly RSA _key = RSA.Create(2048);
-
-    private string Install => Path.Combine(_root, "install");
     private string UpdateRoot => Path.Combine(_root, "data", "RenriDex", "Updates");
-
-    public void Dispose()
-    {
-        _key.Dispose();
-        Directory.Delete(_root, true);
-    }
 
     [Fact]
     public void AppliesASignedUpdateAndRelaunchesTheNewLauncher()
@@ -58,17 +47,6 @@ public sealed class UpdaterTests : IDisposable
             Assert.Contains($"{installed}.0 --updated", File.ReadAllText(Path.Combine(Install, "launched.txt")));
     }
 
-    private static string StandIn(string version) => Path.Combine(AppContext.BaseDirectory, "launcher", version);
-
-    private void InstallLauncher(string version)
-    {
-        Directory.CreateDirectory(Install);
-        foreach (var file in Directory.GetFiles(StandIn(version)))
-            File.Copy(file, Path.Combine(Install, Path.GetFileName(file)));
-    }
-
-    private Version? InstalledVersion() => AssemblyName.GetAssemblyName(Path.Combine(Install, "RenriDex.dll")).Version;
-
     private string Package(string version, bool escape = false)
     {
         var package = Path.Combine(_root, $"RenriDex-{version}.zip");
@@ -84,13 +62,12 @@ public sealed class UpdaterTests : IDisposable
     private Dictionary<string, string> Arguments(string package, string version)
     {
         var bytes = File.ReadAllBytes(package);
-        var publicKey = Path.Combine(_root, "launcher_public_key.pem");
-        File.WriteAllText(publicKey, _key.ExportSubjectPublicKeyInfoPem());
+        var publicKey = PublicKey();
         using var exited = Process.Start("dotnet", "--version");
         exited.WaitForExit();
         return new()
         {
-            ["package"] = package, ["install"] = Install, ["executable"] = OperatingSystem.IsWindows() ? "RenriDex.exe" : "RenriDex",
+            ["package"] = package, ["install"] = Install, ["executable"] = Executable,
             ["version"] = version, ["sha256"] = Convert.ToHexString(SHA256.HashData(bytes)), ["pid"] = exited.Id.ToString(),
             ["status"] = Path.Combine(_root, "updater.status"),
             ["signature"] = Convert.ToBase64String(_key.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)),

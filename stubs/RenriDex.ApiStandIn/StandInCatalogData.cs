@@ -28,52 +28,72 @@ public sealed partial class StandInData
 
     /// <summary>
     /// Builds each package file a manifest, update or mod names (its "content" folder under contentRoot) into
-    /// packageRoot/file_name and puts the file's size and SHA-256 in its place.
+    /// packageRoot/file_name and puts the file's size and SHA-256 in its place, and each package's total size.
     /// </summary>
     internal void BuildPackages(string contentRoot, string packageRoot)
     {
         Directory.CreateDirectory(packageRoot);
+        foreach (var package in Packages())
+        {
+            BuildFiles(package, contentRoot, packageRoot);
+        }
+
+        CountPackageSizes();
+    }
+
+    /// <summary>The packages of every product: its manifest's download, its updates' and its mods'.</summary>
+    internal IEnumerable<JsonNode> Packages() => Products.SelectMany(product =>
+        product.Updates.Select(update => update["package"]!).Append(product.Manifest["download"]!).Concat(product.Mods.Select(mod => mod["package"]!)));
+
+    /// <summary>Puts each package's total size (a mod's size) in its place, from the sizes of its files.</summary>
+    internal void CountPackageSizes()
+    {
+        static long Total(JsonNode package) => package["files"]!.AsArray().Sum(file => (long)file!["size_bytes"]!);
         foreach (var product in Products)
         {
-            product.Manifest["download"]!["total_size_bytes"] = BuildFiles(product.Manifest["download"]!, contentRoot, packageRoot);
+            product.Manifest["download"]!["total_size_bytes"] = Total(product.Manifest["download"]!);
             foreach (var update in product.Updates)
             {
-                update["package"]!["total_size_bytes"] = BuildFiles(update["package"]!, contentRoot, packageRoot);
+                update["package"]!["total_size_bytes"] = Total(update["package"]!);
             }
 
             foreach (var mod in product.Mods)
             {
-                mod["size_bytes"] = BuildFiles(mod["package"]!, contentRoot, packageRoot);
+                mod["size_bytes"] = Total(mod["package"]!);
             }
         }
     }
 
-    private static long BuildFiles(JsonNode package, string contentRoot, string packageRoot)
+    // Files that name the same content folder are the volumes of one package: it is split over them in the order of their part numbers.
+    private static void BuildFiles(JsonNode package, string contentRoot, string packageRoot)
     {
-        long total = 0;
-        foreach (var file in package["files"]!.AsArray().Select(node => node!.AsObject()))
+        foreach (var volumes in package["files"]!.AsArray().Select(node => node!.AsObject()).GroupBy(file => (string)file["content"]!))
         {
-            var path = Path.Combine(packageRoot, (string)file["file_name"]!);
-            BuildPackage(Path.Combine(contentRoot, (string)file["content"]!), path);
-            file.Remove("content");
-            var bytes = File.ReadAllBytes(path);
-            file["size_bytes"] = bytes.LongLength;
-            file["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
-            total += bytes.LongLength;
+            var whole = BuildPackage(Path.Combine(contentRoot, volumes.Key));
+            var parts = volumes.OrderBy(file => (int?)file["part_number"] ?? 1).ToArray();
+            var partSize = (whole.Length + parts.Length - 1) / parts.Length;
+            for (var index = 0; index < parts.Length; index++)
+            {
+                var bytes = whole.Skip(index * partSize).Take(partSize).ToArray();
+                File.WriteAllBytes(Path.Combine(packageRoot, (string)parts[index]["file_name"]!), bytes);
+                parts[index].Remove("content");
+                parts[index]["size_bytes"] = bytes.LongLength;
+                parts[index]["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
+            }
         }
-
-        return total;
     }
 
     // For now a package is its folder's text files one after another, each under a line naming it.
-    private static void BuildPackage(string folder, string destination)
+    private static byte[] BuildPackage(string folder)
     {
-        using var output = File.Create(destination);
+        using var output = new MemoryStream();
         foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
         {
             output.Write(System.Text.Encoding.UTF8.GetBytes($"--- {Path.GetRelativePath(folder, file).Replace('\\', '/')} ---\n"));
             output.Write(File.ReadAllBytes(file));
         }
+
+        return output.ToArray();
     }
 }
 

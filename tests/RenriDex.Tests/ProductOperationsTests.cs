@@ -210,7 +210,7 @@ public class ProductOperationsTests
         Assert.Equal((false, "همه هسته‌های منطقی"), (last.IsCpuFixEnabled, last.ManualCpuSummary));
     }
 
-    private static async Task<ProductDetailsViewModel> OpenAsync(LauncherServices services, long productId, Dialogs dialogs, bool signIn = false)
+    internal static async Task<ProductDetailsViewModel> OpenAsync(LauncherServices services, long productId, Dialogs dialogs, bool signIn = false)
     {
         if (signIn)
         {
@@ -249,7 +249,7 @@ public class ProductOperationsTests
         }
     }
 
-    private sealed class TempFolder : IDisposable
+    internal sealed class TempFolder : IDisposable
     {
         public string Path { get; } = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "renridex-" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -257,7 +257,7 @@ public class ProductOperationsTests
     }
 
     /// <summary>The user's answers in the product page's dialogs, and what the page showed in them.</summary>
-    private sealed class Dialogs : IProductDialogService
+    internal sealed class Dialogs : IProductDialogService
     {
         public InstallLocationChoice? InstallLocation { get; init; }
         public string? DownloadFolder { get; set; }
@@ -265,6 +265,7 @@ public class ProductOperationsTests
         public IReadOnlyList<CpuCoreInfo>? OfferedCores { get; private set; }
         public IReadOnlyList<int>? OfferedSelection { get; private set; }
         public IReadOnlyList<DirectDownloadLink>? Links { get; set; }
+        public bool CancelDownload { get; set; }
         public bool IsElevated => true;
 
         public InstallLocationChoice? SelectInstallLocation(ProductDetails product, ProductSpaceRequirement requirement, string currentDownloadDirectory) => InstallLocation;
@@ -283,7 +284,7 @@ public class ProductOperationsTests
         public bool ConfirmReinstallUpdate(ProductDetails product, ProductUpdate update) => false;
         public bool ConfirmForgetUpdate(ProductDetails product, ProductUpdate update) => false;
         public bool ConfirmUninstall(ProductDetails product) => false;
-        public bool ConfirmCancelDownload(string title) => false;
+        public bool ConfirmCancelDownload(string title) => CancelDownload;
         public bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel) => false;
         public bool RequestElevatedRelaunch() => false;
     }

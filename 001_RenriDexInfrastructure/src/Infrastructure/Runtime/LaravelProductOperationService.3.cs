@@ -67,6 +67,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                             UpdatedAt = DateTimeOffset.UtcNow
                         };
                         _resumeQueueOperations.Remove(queueId);
+                        _finishedQueueOperations.Add(queueId);
                         SaveUpdateStatesUnsafe();
                     }
                 }
@@ -130,7 +131,8 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             var destination = SafeCombine(destinationRoot, file.FileName);
             var completedBeforeFile = completedBytes;
             var displayFloor = Math.Max(completedBeforeFile, reportedBytes);
-            await DownloadFileResilientAsync(
+            var integrityRepairs = 0;
+            while (!await DownloadFileResilientAsync(
                 destination,
                 file.SizeBytes,
                 file.Sha256,
@@ -146,7 +148,10 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                         string.IsNullOrWhiteSpace(download.Message) ? file.FileName : $"{file.FileName} - {download.Message}"));
                 },
                 PersistUpdateStates,
-                cancellationToken);
+                cancellationToken,
+                integrityRepairs++))
+            {
+            }
 
             completedBytes += file.SizeBytes;
             PersistUpdateStates();

@@ -164,13 +164,10 @@ public sealed partial class LaravelProductOperationService
         var state = GetOrCreateState(product);
         lock (_stateLock)
         {
-            if (_cancelledQueueOperations.Remove(state.AccessId))
-            {
-                return;
-            }
-
-            SaveStateUnsafe((_states.GetValueOrDefault(state.AccessId) ?? state) with { State = ProductLocalState.Paused, BytesPerSecond = 0, Error = error, UpdatedAt = DateTimeOffset.UtcNow });
+            _states.TryAdd(state.AccessId, state);
         }
+
+        MarkQueueItemPaused(state.AccessId, error);
     }
 
     // The same members under the names their callers use.

@@ -10,44 +10,6 @@ namespace RenriDex.Infrastructure.Runtime
 {
     public sealed partial class LaravelProductOperationService
     {
-        // Issue 8: the download engine and the downloads queue.
-        public Task<IReadOnlyList<DownloadItem>> GetQueueAsync(CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 8");
-        public Task PauseAsync(long queueId) => throw new NotImplementedException("issue 8");
-        public Task ResumeAsync(long queueId) => throw new NotImplementedException("issue 8");
-        public Task CancelAsync(long queueId) => throw new NotImplementedException("issue 8");
-        public Task DismissAsync(long queueId) => throw new NotImplementedException("issue 8");
-        private Task TransferFileAdaptiveAsync(string destination, long expectedSize, string? sha256, Func<CancellationToken, Task<PreparedDownloadDto>> prepare, Action<ResilientDownloadProgress> report, Action? persist, CancellationToken token, bool integrityRepair) => throw new NotImplementedException("issue 8");
-        private Task DownloadMultiChunkAsync(string destination, DownloadSourceState sourceState, ChunkPartState chunk, MultiChunkRuntime runtime, Func<CancellationToken, Task<PreparedDownloadDto>> prepare, SemaphoreSlim checkpointGate, CancellationTokenSource group, Action signalRangeUnsupported, Action signalSourceChanged, Action<ResilientDownloadProgress>? report, Action? persist, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private Task DownloadProductByAccessIdAsync(long accessId, IProgress<ProductOperationProgress> progress, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private Task<PreparedDownloadDto> PrepareDownloadWithFreshTokenAsync(long accessId, string fileName, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private Task<string> GetOrCreateDownloadSessionIdAsync(string destination, string identity, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private Task<HttpResponseMessage> SendWithHeaderTimeoutAsync(HttpRequestMessage request, HttpCompletionOption option, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private Task<bool> VerifyFileAsync(string path, string? sha256, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private ChunkDownloadState? ReadChunkState(string path) => throw new NotImplementedException("issue 8");
-        private static ChunkDownloadState CreateChunkState(long expectedSize, string sha256, int chunkCount, long initialCurrentBytes) => throw new NotImplementedException("issue 8");
-        private static void SaveChunkStateAtomic(string destination, ChunkDownloadState state) => throw new NotImplementedException("issue 8");
-        private static void DeleteChunkState(string path) => throw new NotImplementedException("issue 8");
-        private static void ResetDownloadFile(string path) => throw new NotImplementedException("issue 8");
-        private static Task SaveMultiChunkCheckpointAsync(string destination, MultiChunkRuntime runtime, SemaphoreSlim? gate, Action? persist, CancellationToken token) => throw new NotImplementedException("issue 8");
-        private static void TryPersistDownloadCheckpoint(Action? persist) => throw new NotImplementedException("issue 8");
-        private static DownloadValidationSummary ValidateExistingParts(string root, IReadOnlyList<ProductPackageFile> files) => throw new NotImplementedException("issue 8");
-        private static bool IsFileLockedError(IOException exception) => throw new NotImplementedException("issue 8");
-        private static TimeSpan? GetServerRetryDelay(HttpResponseMessage response) => throw new NotImplementedException("issue 8");
-        private static bool IsTransientPreparationStatus(HttpStatusCode code) => throw new NotImplementedException("issue 8");
-        private static bool IsRefreshableDownloadStatus(HttpStatusCode code) => throw new NotImplementedException("issue 8");
-        private static bool LooksLikeArchiveBody(HttpResponseMessage response, long expectedSize) => throw new NotImplementedException("issue 8");
-        private static void ValidateChunkResponse(HttpResponseMessage response, long start, long endInclusive, long expectedSize) => throw new NotImplementedException("issue 8");
-        private static long ValidateDownloadResponse(HttpResponseMessage response, long partialLength, long expectedSize) => throw new NotImplementedException("issue 8");
-        private static byte[] Truncate(byte[] bytes, int max) => throw new NotImplementedException("issue 8");
-        private static string NormalizeApiResponseMessage(string content) => throw new NotImplementedException("issue 8");
-        private static double GetSpeed(long totalBytes, long downloadedBefore, DateTimeOffset startedAt) => throw new NotImplementedException("issue 8");
-
-        private static class LaravelProductOperationStrings
-        {
-            public static string OperationSourceChangedText() => throw new NotImplementedException("issue 8");
-            public static string RuntimeFileIncompleteText() => throw new NotImplementedException("issue 8");
-        }
-
         // Issue 9: install a downloaded product; uninstall.
         public Task InstallAsync(ProductDetails product, bool deleteArchivesAfterInstall, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 9");
         private static Task<(int ExitCode, string Output)> RunSevenZipAsync(string sevenZip, string[] args, string? password, TimeSpan timeout, CancellationToken token) => throw new NotImplementedException("issue 9");

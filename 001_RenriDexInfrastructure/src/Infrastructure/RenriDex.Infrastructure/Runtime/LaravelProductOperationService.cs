@@ -36,7 +36,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 _resumeQueueOperations[accessId] = ct => DownloadProductByAccessIdAsync(accessId, progress, ct);
             }
 
-            await DownloadProductCoreAsync(freshProduct, progress, operationToken.Token);
+            await DownloadProductFilesAsync(freshProduct, progress, operationToken.Token);
         }
         finally
         {
@@ -85,7 +85,8 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             var completedBeforeCurrentFile = completedBytes;
             var displayFloor = Math.Max(completedBeforeCurrentFile, completedBeforeFile);
 
-            await DownloadFileResilientAsync(
+            var integrityRepairs = 0;
+            while (!await DownloadFileResilientAsync(
                 destination,
                 file.SizeBytes,
                 file.Sha256,
@@ -95,18 +96,21 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                     var completedForCurrentFile = Math.Min(file.SizeBytes, downloadProgress.CompletedBytes);
                     var liveCompletedBytes = Math.Min(manifest.TotalSizeBytes, completedBeforeCurrentFile + completedForCurrentFile);
                     var progressCompletedBytes = Math.Max(displayFloor, liveCompletedBytes);
-                    UpdateStateInMemory(manifest.AccessId, ProductLocalState.Downloading, progressCompletedBytes, manifest.TotalSizeBytes);
+                    UpdateStateInMemory(manifest.AccessId, ProductLocalState.Downloading, progressCompletedBytes, manifest.TotalSizeBytes, bytesPerSecond: downloadProgress.BytesPerSecond);
                     progress?.Report(new ProductOperationProgress(
                         ProductOperationStage.Download,
                         manifest.TotalSizeBytes == 0 ? 0 : (progressCompletedBytes * 100d) / manifest.TotalSizeBytes,
                         progressCompletedBytes,
                         manifest.TotalSizeBytes,
-                        0,
+                        downloadProgress.BytesPerSecond,
                         downloadProgress.ProviderName,
                         downloadProgress.CurrentFile ?? file.FileName));
                 },
                 () => PersistCurrentState(manifest.AccessId),
-                cancellationToken);
+                cancellationToken,
+                integrityRepairs++))
+            {
+            }
 
             completedBytes += file.SizeBytes;
             PersistCurrentState(manifest.AccessId);
@@ -130,12 +134,12 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             State = ProductLocalState.Downloaded,
             DownloadedBytes = manifest.TotalSizeBytes,
             TotalBytes = manifest.TotalSizeBytes,
-            CurrentFile = "Download verificado",
+            CurrentFile = "دانلود کامل و بررسی شد",
             Error = null,
             UpdatedAt = DateTimeOffset.UtcNow
         });
 
-        progress?.Report(new ProductOperationProgress(ProductOperationStage.Finalizing, 100, manifest.TotalSizeBytes, manifest.TotalSizeBytes, 0, "Download verificado"));
+        progress?.Report(new ProductOperationProgress(ProductOperationStage.Finalizing, 100, manifest.TotalSizeBytes, manifest.TotalSizeBytes, 0, "دانلود کامل و بررسی شد"));
     }
 
     private async Task<bool> DownloadFileResilientAsync(
@@ -225,7 +229,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
         if (integrityRepairCount >= 1)
         {
-            throw new InvalidDataException($"Arquivo {Path.GetFileName(destination)} permanece invalido mesmo apos a unica repeticao permitida. A instalacao foi bloqueada.");
+            throw new InvalidDataException($"فایل {Path.GetFileName(destination)} پس از یک بار دانلود دوباره هم با SHA-256 آن نمی‌خواند؛ دانلود متوقف شد.");
         }
 
         registerIntegrityRepair?.Invoke();

@@ -61,11 +61,15 @@ public class DownloadTests
         page.Dispose();
         services.Dispose();
 
+        // The new start lists the paused download, and the downloads page continues it.
         var next = launcher.Start();
         await Launcher.SignInAsync(next);
         var resumed = await OpenAsync(next, Champions, dialogs);
         Assert.Equal("ادامهٔ دانلود", resumed.SmartActionLabel);
-        await Launcher.RunAsync(resumed.SmartActionCommand, () => resumed.SmartActionLabel == "نصب بازی");
+        using var queue = new DownloadsViewModel(next.ProductOperations, dialogs, _ => Task.CompletedTask);
+        await Launcher.UntilAsync(() => queue.Items.Count == 1);
+        Assert.True(queue.Items[0].IsPaused);
+        await Launcher.RunAsync(queue.ResumeCommand, () => resumed.SmartActionLabel == "نصب بازی", queue.Items[0]);
         Assert.Equal("bytes=40-", launcher.Server.DownloadRequests.Last(request => request.FileName == Volumes[0]).Range);
         Assert.Contains(new DownloadPreparation(Volumes[0], 410), launcher.Server.Preparations);
         Assert.Equal(Package(launcher, Volumes[0]), File.ReadAllBytes(Path.Combine(DownloadFolder(drive, "Champions Edition"), Volumes[0])));

@@ -143,6 +143,11 @@ public sealed partial class LaravelProductOperationService
                         throw;
                     }
 
+                    if (prepared.Url is not { IsAbsoluteUri: true })
+                    {
+                        throw new InvalidDataException(ra.aaw.ld());
+                    }
+
                     preparedAt = DateTimeOffset.UtcNow;
                 }
 

@@ -58,6 +58,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // The window warned of a running game (HasRunningGame): the games stop with the launcher.
+        _services?.ProductOperations.StopAllLaunchSessionsAsync().GetAwaiter().GetResult();
         _services?.Dispose();
         _instance?.Dispose();
         base.OnExit(e);

@@ -44,8 +44,9 @@ public sealed partial class StandInServer : IAsyncDisposable
         var dataPath = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "standin-data.json"));
         var server = new StandInServer(app, StandInData.Load(dataPath));
         server.MapAuthRoutes(app);
-        server.MapCatalogRoutes(app, Path.Combine(Path.GetDirectoryName(dataPath)!, "content"));
+        server.MapCatalogRoutes(app, server.StageContent(Path.Combine(Path.GetDirectoryName(dataPath)!, "content")));
         server.MapDownloadRoutes(app);
+        server.MapLaunchRoutes(app);
         server.MapLauncherReleaseRoutes(app, builder.Configuration["release-key"]);
         await app.StartAsync();
         return server;

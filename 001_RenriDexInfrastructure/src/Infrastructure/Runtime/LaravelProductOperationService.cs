@@ -48,7 +48,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 throw new EntitlementTimedOutException(EntitlementTimeoutReason.HandshakeTimedOut);
             }
 
-            var handshakeProductSlug = handshake.Line!["k".Length..];
+            var handshakeProductSlug = handshake.Line![1..handshake.Line!.LastIndexOf('.')];
             // The handshake parser ensures the separator, so the process id parses.
             var handshakeProcessId = int.Parse(handshake.Line[(handshake.Line.LastIndexOf('.') + 1)..], System.Globalization.CultureInfo.InvariantCulture);
             if (!string.Equals(handshakeProductSlug, productSlug, StringComparison.Ordinal)
@@ -182,7 +182,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             {
                 rejectKind = EntitlementRejectKind.GameDisconnected;
             }
-            EntitlementLedger.RecordIssueReject(
+            RecordIssueReject(
                 Environment.ProcessId,
                 productSlug,
                 rejectKind,
@@ -245,10 +245,11 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
             if (!exited)
             {
-                lock (_launchSessions)
+                lock (_stateLock)
                 {
                     RemoveExitedLaunchSessionUnsafe(accessId);
                 }
+                session.PipeAvailableForNextGame.Release();
                 continue;
             }
 
@@ -332,9 +333,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         while (true)
         {
             ProductLaunchSession? session;
-            lock (_launchSessions)
+            lock (_stateLock)
             {
-                if (!_launchSessions.TryGetValue(accessId, out session) || !session.SessionCts.IsCancellationRequested)
+                if (!_launchSessions.TryGetValue(accessId, out session) || session.SessionCts.IsCancellationRequested)
                     return;
             }
 
@@ -562,7 +563,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
             // The sealed components used for the installed runtime check above
             // must remain the single source consumed by the subsequent registration.
-            EntitlementLedger.ValidateSealedInstallComponents(product.Summary.Slug, fresh);
+            ValidateSealedInstallComponents(product.Summary.Slug, fresh);
 
             return product;
         }
@@ -582,7 +583,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                     + ex.Message, ex);
             }
 
-            var ledgerProduct = TryGetProductFromLedger(product.Summary.Slug);
+            var ledgerProduct = TryGetProductFromLedger(product);
             if (ledgerProduct?.Manifest is { } ledgerManifest)
             {
                 ValidateManifest(ledgerManifest);

@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -28,6 +30,42 @@ internal static class CpuCompatibilityService
         }
 
         return Enumerable.Range(0, Environment.ProcessorCount).Select(index => new CpuCoreInfo(index, 0, 0, true, index)).ToArray();
+    }
+
+    /// <summary>
+    /// The CPU fix on a started process: the chosen logical processors, else the automatic choice (one logical processor
+    /// of each physical performance core). Nothing changes when the choice is every processor.
+    /// </summary>
+    public static CpuCompatibilityApplyResult Apply(Process process, IReadOnlyList<int>? chosen)
+    {
+        var cores = GetCores();
+        var manual = chosen is { Count: > 0 };
+        var strategy = manual ? "manual" : "performance-cores";
+        var selected = manual
+            ? cores.Where(core => chosen!.Contains(core.LogicalIndex)).ToArray()
+            : cores.Where(core => core.IsPerformanceCore).GroupBy(core => core.CoreIndex).Select(core => core.First()).ToArray();
+        byte? efficiency = manual || selected.Length == 0 ? null : selected.Max(core => core.EfficiencyClass);
+        if (selected.Length == 0)
+        {
+            return new(CpuCompatibilityApplyStatus.Failed, 0, null, strategy, "هسته‌های انتخاب‌شده در این سیستم نیستند؛ هسته‌ها را دوباره انتخاب کنید.");
+        }
+
+        if (selected.Length == cores.Count)
+        {
+            return new(CpuCompatibilityApplyStatus.NotRequired, selected.Length, efficiency, strategy, "همهٔ هسته‌ها در اختیار بازی است.");
+        }
+
+        try
+        {
+            // The affinity mask covers the first processor group, where a process starts.
+            process.ProcessorAffinity = (nint)selected.Where(core => core.LogicalIndex < 64).Aggregate(0L, (mask, core) => mask | (1L << core.LogicalIndex));
+            return new(CpuCompatibilityApplyStatus.Applied, selected.Length, efficiency, strategy, $"بازی روی {selected.Length} هسته اجرا شد.");
+        }
+        catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or NotSupportedException)
+        {
+            return new(CpuCompatibilityApplyStatus.Failed, selected.Length, efficiency, strategy,
+                "تنظیم هسته‌های CPU برای بازی ممکن نشد: " + exception.Message, (exception as Win32Exception)?.NativeErrorCode);
+        }
     }
 
     private static List<CpuCoreInfo>? TryReadWindowsCores()

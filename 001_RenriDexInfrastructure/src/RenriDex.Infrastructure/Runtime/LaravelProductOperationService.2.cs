@@ -383,7 +383,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             if (!expectedModules.TryGetValue(relative, out string? expected))
             {
                 undeclared++;
-                string mode = dll ? (enforceDll ? " / DLL 模块，本次继续运行" : " / DLL 模块，本次继续运行") : " / 脚本模块，本次继续运行";
+                string mode = dll ? (enforceDll ? " / DLL 模块，已阻断" : " / DLL 模块，本次继续运行") : " / 脚本模块，本次继续运行";
                 LogRuntime($"【{contentKeyId} 模块】{relative} 系统完整性 {sha256}{mode}。");
                 RecordSecurityEvent(dll ? "content.module.unknown_dll" : "content.module.unknown_lua", relative, sha256);
             }
@@ -421,7 +421,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     private string BuildContentProtectionPolicy(string contentKeyId, ContentProtectionPolicy? policy)
     {
         StringBuilder builder = new();
-        builder.Append("MinecraftBanner content protection v3\n").Append(contentKeyId).Append('\n');
+        builder.Append("RenriDex content protection v3\n").Append(contentKeyId).Append('\n');
 
         if (policy is null)
         {
@@ -560,6 +560,6 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     private static string SiderLaunchMarkerPath(string artifact)
     {
         string safeName = string.Concat(artifact.Select(ch => char.IsLetterOrDigit(ch) ? ch : '_'));
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MinecraftBanner", "SiderDll_" + safeName + ".launch");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Auth.AppIdentity.Manufacturer, "SiderDll_" + safeName + ".launch");
     }
 }

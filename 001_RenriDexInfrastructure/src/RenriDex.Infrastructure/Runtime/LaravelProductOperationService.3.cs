@@ -67,6 +67,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             try { SaveUpdateStatesUnsafe(); } catch { }
             try { SaveModStatesUnsafe(); } catch { }
         }
+        _disposeCancellation.Cancel();
         foreach (var operation in activeOperations)
         {
             try { operation.Cancel(); }

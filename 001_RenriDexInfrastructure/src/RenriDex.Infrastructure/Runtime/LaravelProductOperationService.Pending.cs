@@ -29,117 +29,11 @@ namespace RenriDex.Infrastructure.Runtime
             public static LedgerProductState GetProductState(string slug) => throw new NotImplementedException("issue 9");
             public static string UninstallProduct(string slug) => throw new NotImplementedException("issue 9");
             public static bool RemoveProtectedInstallRoot(string slug, string installDirectory, long generation) => throw new NotImplementedException("issue 9");
-            public static void RecordIssueReject(int processId, string slug, string kind, string reason) => throw new NotImplementedException("issue 10");
-            public static void ValidateSealedInstallComponents(string slug, ProductManifest manifest) => throw new NotImplementedException("issue 10");
         }
 
-        // Issue 10: launch, content protection and the launch sessions.
-        // Nothing is launched before issue 10, so no session runs: the shell asks on sign-out and on close.
-        public bool HasActiveLaunchSessions => false;
-        public Task StopAllLaunchSessionsAsync() => Task.CompletedTask;
-        public Task<ProductLaunchResult> LaunchAsync(ProductDetails product, bool cpuFixEnabled, bool siderEnabled, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 10");
-        private void ValidateSealedInstallComponents() => throw new NotImplementedException("issue 10");
-        private ProductDetails? TryGetProductFromLedger(string slug) => throw new NotImplementedException("issue 10");
-        private static bool HasExitedSafely(Process process) => throw new NotImplementedException("issue 10");
-        private static void StopProcess(Process process) => throw new NotImplementedException("issue 10");
-        private static void StopMatchingSiderProcesses(string siderExecutablePath, int exceptPid) => throw new NotImplementedException("issue 10");
-        private Task StopSiderProcessesAsync(ProductLaunchSession session) => throw new NotImplementedException("issue 10");
-        private void AdvanceToNextGameInstance(ProductLaunchSession session) => throw new NotImplementedException("issue 10");
-        private Task CompleteOwnedPipeRoundAsync(ProductLaunchSession session, string productSlug, byte[] keyBytes, int expectedProcessId, FileStream integrityHandle, IntegrityTarget integrity, string policyText, Process? game) => throw new NotImplementedException("issue 10");
-        private static Task<bool> WaitForPipeRoundEndWhileProcessRunsAsync(Process game, NamedPipeServerStream pipe, CancellationToken token) => throw new NotImplementedException("issue 10");
-        private static Task<bool> TryWriteContentKeyRequestAsync(NamedPipeServerStream pipe, bool allowAdvisoryReset, CancellationToken token) => throw new NotImplementedException("issue 10");
-        private void ReportIntegrity(NamedPipeServerStream pipe, int peerProcessId, PipePeer peer) => throw new NotImplementedException("issue 10");
-        private EntitlementDecisionResult GetMaterialDecision(string productSlug) => throw new NotImplementedException("issue 10");
-        private string? ResolveSiderExecutable() => throw new NotImplementedException("issue 10");
-        private Task<GameProfile> GetGameProfileAsync() => throw new NotImplementedException("issue 10");
-
-        private sealed partial record ProductLaunchSession
+        private static partial class ProcessIntegrity
         {
-            public NamedPipeServerStream Pipe => throw new NotImplementedException("issue 10");
-            public SemaphoreSlim PipeAvailableForNextGame => throw new NotImplementedException("issue 10");
-            public CancellationTokenSource SessionCts => throw new NotImplementedException("issue 10");
-            public string ProductSlug => throw new NotImplementedException("issue 10");
-            public byte[] KeyBytes => throw new NotImplementedException("issue 10");
-            public FileStream IntegrityHandle => throw new NotImplementedException("issue 10");
-            public IntegrityTarget Integrity => throw new NotImplementedException("issue 10");
-            public string PolicyText => throw new NotImplementedException("issue 10");
-            public void Dispose() => throw new NotImplementedException("issue 10");
-        }
-
-        private sealed record GameProfile(IReadOnlyList<string> LauncherDownloadHosts, string SiderRuntimeSHA256);
-        private sealed record PipePeer(bool Allowed, string Reason, bool DebuggerDetected);
-        private sealed record EntitlementDecisionResult { public static EntitlementDecisionResult Cached => throw new NotImplementedException("issue 10"); }
-        private sealed record ProcessIntegrityFlags(bool Tampered);
-        private sealed record ProtectedLauncherMessage<T>(T Body);
-        private enum IntegrityCheckFailureKind { Runtime, DebuggerAttached, PeerIdentityMismatch, FileMutated }
-
-        private sealed class IntegrityCheckFailureException(string message, IntegrityCheckFailureKind kind) : Exception(message)
-        {
-            public IntegrityCheckFailureKind Kind { get; } = kind;
-        }
-
-        private sealed class EntitlementTimedOutException(string reason) : Exception(reason)
-        {
-            public string Reason { get; } = reason;
-        }
-
-        private static class ContentKeyPipe
-        {
-            public static TimeSpan HandshakeTimeout => throw new NotImplementedException("issue 10");
-            public static int KeyLength => throw new NotImplementedException("issue 10");
-            public static string HandshakeMarker => throw new NotImplementedException("issue 10");
-            public static int MaxPeerMessageLength => throw new NotImplementedException("issue 10");
-            public static string DeliveryKeyPurpose => throw new NotImplementedException("issue 10");
-            public static string ClientIntegrityFlagsMessageType => throw new NotImplementedException("issue 10");
-            public static Task<(string? Line, bool MacValid)> ReadLineAndHmacAsync(NamedPipeServerStream pipe, byte[] marker, string purpose, CancellationToken token) => throw new NotImplementedException("issue 10");
-            public static int GetNamedPipeClientProcessId(nint handle) => throw new NotImplementedException("issue 10");
-            public static Task<string> DealContentKeyAsync(NamedPipeServerStream pipe, string productSlug, byte[] keyBytes, CancellationToken token, Action checkIntegrity, string policyText, Func<Task<EntitlementDecisionResult>> policyGate) => throw new NotImplementedException("issue 10");
-            public static byte[]? TryReadV1Frame(NamedPipeServerStream pipe, int maxLength) => throw new NotImplementedException("issue 10");
-        }
-
-        private static class ProcessIntegrity
-        {
-            public static PipePeer InspectNamedPipePeer(NamedPipeServerStream pipe, int processId) => throw new NotImplementedException("issue 10");
-            public static void AssertSessionEvidence(Process? game, NamedPipeServerStream pipe) => throw new NotImplementedException("issue 10");
-            public static void AssertIntegrityUnchanged(FileStream handle, IntegrityTarget integrity) => throw new NotImplementedException("issue 10");
-            public static void ReportRuntimeIntegrityFlags(byte[] report, int processId, string productSlug) => throw new NotImplementedException("issue 10");
-            public static void ReportRuntimeIntegrityFlags(ProtectedLauncherMessage<ProcessIntegrityFlags> flags, int processId) => throw new NotImplementedException("issue 10");
             public static Task<bool> TryTerminateRunningProgramAsync(string installDirectory, TimeSpan timeout) => throw new NotImplementedException("issue 9");
-        }
-
-        private static class PeerReport
-        {
-            public static ProtectedLauncherMessage<T> DecodeV1<T>(byte[] message, string purpose, string messageType, int version) => throw new NotImplementedException("issue 10");
-        }
-
-        private static class EntitlementTimeoutReason
-        {
-            public static string HandshakeTimedOut => throw new NotImplementedException("issue 10");
-        }
-
-        private static class EntitlementRejectReason
-        {
-            public static string DebuggerAttached => throw new NotImplementedException("issue 10");
-            public static string RuntimeVeto => throw new NotImplementedException("issue 10");
-            public static string IntegrityVeto => throw new NotImplementedException("issue 10");
-            public static string FromIntegrityCheckFailureKind(IntegrityCheckFailureKind kind) => throw new NotImplementedException("issue 10");
-        }
-
-        private static class EntitlementRejectKind
-        {
-            public static string GameDisconnected => throw new NotImplementedException("issue 10");
-            public static string ForUnknownPreDeliveryReason(string reason) => throw new NotImplementedException("issue 10");
-        }
-
-        private static class EntitlementIncidentRecovery
-        {
-            public static string MessageFor(string incident) => throw new NotImplementedException("issue 10");
-        }
-
-        private static class SiderEncryption
-        {
-            public static bool IsEncryptedFile(byte[] header) => throw new NotImplementedException("issue 10");
-            public static string ReadKeyId(byte[] header) => throw new NotImplementedException("issue 10");
         }
 
         // Issue 11: product updates.
@@ -149,8 +43,11 @@ namespace RenriDex.Infrastructure.Runtime
         private void EnsureOwnedInstallDirectory(ProductDetails product) => throw new NotImplementedException("issue 11");
         private string? ResolveArchivePassword(ProductDetails product) => throw new NotImplementedException("issue 11");
         private static Task<string> ReadProblemAsync(HttpResponseMessage response) => throw new NotImplementedException("issue 11");
+        private string? ResolveSiderExecutable() => throw new NotImplementedException("issue 11");
+        private Task<GameProfile> GetGameProfileAsync() => throw new NotImplementedException("issue 11");
         private Task<MirrorDownloadResult> DownloadFilesWithSimultaneousPartsAsync(object urls, string purpose, IReadOnlyList<string> hosts, ValvodexVoicePackBuilder.PendingFile[] files, object parts, string directory, CancellationToken token, Action<MirrorFileCompleted> fileCompleted, Action<long, long, string> bytesChanged, Action<double, double> speedChanged) => throw new NotImplementedException("issue 11");
 
+        private sealed record GameProfile(IReadOnlyList<string> LauncherDownloadHosts, string SiderRuntimeSHA256);
         private sealed record MirrorDownloadResult(long TotalBytes);
         private sealed record MirrorFileCompleted(int Index);
         private sealed record OperationOwner(string Kind, long ProductId, string AccessId, long OperationId, string Operation, DateTimeOffset StartedAt);
@@ -254,19 +151,8 @@ namespace RenriDex.Infrastructure.Runtime
     {
         extension(IAuthenticationService authentication)
         {
-            public bool RequiresOnlineVerification => throw new NotImplementedException("issue 10");
             public string? CurrentApiKey => throw new NotImplementedException("issue 12");
             public Task DeactivateInstallationAsync(string slug, CancellationToken token) => throw new NotImplementedException("issue 9");
-        }
-
-        extension(NamedPipeServerStream pipe)
-        {
-            public bool InAllowedImpersonationLevel() => throw new NotImplementedException("issue 10");
-        }
-
-        extension(ContentProtectionPolicy policy)
-        {
-            public bool IsProtectedPath(string relativePath) => throw new NotImplementedException("issue 10");
         }
 
         extension(ProductUpdate update)

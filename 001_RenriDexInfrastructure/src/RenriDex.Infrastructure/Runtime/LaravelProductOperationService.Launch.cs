@@ -81,6 +81,13 @@ public sealed partial class LaravelProductOperationService
         try
         {
             product = await RefreshProductForOperationAsync(product, cancellationToken).ConfigureAwait(false);
+            // The server may have published a mandatory update since the page was shown.
+            if (product.Updates?.Where(update => update.IsMandatory && GetUpdateState(product, update) != ProductUpdateLocalState.Installed)
+                    .OrderBy(update => update.Version, StringComparer.OrdinalIgnoreCase).FirstOrDefault() is { } pendingUpdate)
+            {
+                throw new InvalidOperationException($"برای اجرای بازی «{pendingUpdate.Title}» با شمارهٔ «{pendingUpdate.Version}» را نصب کنید.");
+            }
+
             var launch = RequireManifest(product).Launch;
             var root = GetInstallDirectory(product);
             var game = ResolveLaunchFile(root, launch.MainExecutablePath);

@@ -1,6 +1,7 @@
 // Stand-in for the product's API server: the store's data (products with their manifests, updates and mods,
 // who owns what, slides, notifications, guides and club summaries), read from standin-data.json, and the
-// package files the manifests name, built at start from the text files under content/.
+// package files the manifests name, built at start as 7-Zip archives of the folders under content/.
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -69,7 +70,7 @@ public sealed partial class StandInData
     {
         foreach (var volumes in package["files"]!.AsArray().Select(node => node!.AsObject()).GroupBy(file => (string)file["content"]!))
         {
-            var whole = BuildPackage(Path.Combine(contentRoot, volumes.Key));
+            var whole = BuildPackage(Path.Combine(contentRoot, volumes.Key), (string?)package["archive_password"]);
             var parts = volumes.OrderBy(file => (int?)file["part_number"] ?? 1).ToArray();
             var partSize = (whole.Length + parts.Length - 1) / parts.Length;
             for (var index = 0; index < parts.Length; index++)
@@ -83,17 +84,27 @@ public sealed partial class StandInData
         }
     }
 
-    // For now a package is its folder's text files one after another, each under a line naming it.
-    private static byte[] BuildPackage(string folder)
+    // A package is a 7-Zip archive of its folder, encrypted with the package's archive password when it names one,
+    // built with 7-Zip's command line (Debian's 7zz; 7z on Windows); its volumes are the archive split in bytes, as 7-Zip splits.
+    private static byte[] BuildPackage(string folder, string? password)
     {
-        using var output = new MemoryStream();
-        foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+        var archive = Path.Combine(Path.GetTempPath(), "renridex-standin-" + Guid.NewGuid().ToString("N") + ".7z");
+        string[] arguments = ["a", "-bd", .. password is null ? Array.Empty<string>() : ["-p" + password], "--", archive, "."];
+        using var sevenZip = Process.Start(new ProcessStartInfo(OperatingSystem.IsWindows() ? "7z" : "7zz", arguments)
         {
-            output.Write(System.Text.Encoding.UTF8.GetBytes($"--- {Path.GetRelativePath(folder, file).Replace('\\', '/')} ---\n"));
-            output.Write(File.ReadAllBytes(file));
+            WorkingDirectory = folder,
+            RedirectStandardOutput = true,
+        })!;
+        var output = sevenZip.StandardOutput.ReadToEnd();
+        sevenZip.WaitForExit();
+        try
+        {
+            return sevenZip.ExitCode == 0 ? File.ReadAllBytes(archive) : throw new InvalidOperationException($"7-Zip could not pack {folder}: {output}");
         }
-
-        return output.ToArray();
+        finally
+        {
+            File.Delete(archive);
+        }
     }
 }
 

@@ -32,7 +32,7 @@ public sealed class Launcher : IAsyncDisposable
         Environment.SetEnvironmentVariable("HOME", Path.Combine(UserDataRoot, "home"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(UserDataRoot, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(UserDataRoot, "config"));
-        Directory.CreateDirectory(Path.Combine(UserDataRoot, "home"));
+        Directory.CreateDirectory(Path.Combine(UserDataRoot, "home", "Documents")); // the user's documents, where option folders go
         Directory.CreateDirectory(Path.Combine(UserDataRoot, "data"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(UserDataRoot, recursive: true);
     }

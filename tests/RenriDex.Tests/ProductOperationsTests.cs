@@ -259,13 +259,15 @@ public class ProductOperationsTests
     /// <summary>The user's answers in the product page's dialogs, and what the page showed in them.</summary>
     internal sealed class Dialogs : IProductDialogService
     {
-        public InstallLocationChoice? InstallLocation { get; init; }
+        public InstallLocationChoice? InstallLocation { get; set; }
         public string? DownloadFolder { get; set; }
         public IReadOnlyList<int>? Cores { get; set; }
         public IReadOnlyList<CpuCoreInfo>? OfferedCores { get; private set; }
         public IReadOnlyList<int>? OfferedSelection { get; private set; }
         public IReadOnlyList<DirectDownloadLink>? Links { get; set; }
         public bool CancelDownload { get; set; }
+        public bool DeleteArchives { get; set; }
+        public bool Uninstall { get; set; }
         public bool IsElevated => true;
 
         public InstallLocationChoice? SelectInstallLocation(ProductDetails product, ProductSpaceRequirement requirement, string currentDownloadDirectory) => InstallLocation;
@@ -279,11 +281,11 @@ public class ProductOperationsTests
         }
 
         public string? SelectInstallDrive(ProductDetails product, ProductSpaceRequirement requirement) => InstallLocation?.DriveRoot;
-        public bool ConfirmDeleteArchives(ProductDetails product) => false;
+        public bool ConfirmDeleteArchives(ProductDetails product) => DeleteArchives;
         public bool ConfirmLaunchWithoutCpuFix(ProductDetails product, string reason) => false;
         public bool ConfirmReinstallUpdate(ProductDetails product, ProductUpdate update) => false;
         public bool ConfirmForgetUpdate(ProductDetails product, ProductUpdate update) => false;
-        public bool ConfirmUninstall(ProductDetails product) => false;
+        public bool ConfirmUninstall(ProductDetails product) => Uninstall;
         public bool ConfirmCancelDownload(string title) => CancelDownload;
         public bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel) => false;
         public bool RequestElevatedRelaunch() => false;

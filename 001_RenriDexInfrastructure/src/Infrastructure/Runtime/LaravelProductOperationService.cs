@@ -438,9 +438,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     public async Task UninstallAsync(ProductDetails product, CancellationToken cancellationToken = default)
     {
-        var state = EntitlementLedger.GetProductState(product.Summary.Slug);
+        var state = GetOrCreateState(product);
         var installDir = string.IsNullOrWhiteSpace(state.InstallDirectory)
-            ? EntitlementLedger.UninstallProduct(product.Summary.Slug)
+            ? GetInstallDirectory(product)
             : state.InstallDirectory;
         var closed = await ProcessIntegrity.TryTerminateRunningProgramAsync(installDir, TimeSpan.FromSeconds(10));
         if (!closed)
@@ -449,15 +449,14 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         // Remove exactly the recorded install root: the same path and
         // generation that owned the running program, never a merely similar
         // name or an older generation.
-        var cleanupSucceeded = EntitlementLedger.RemoveProtectedInstallRoot(
-            product.Summary.Slug,
+        var cleanupSucceeded = await RemoveProtectedInstallRootAsync(
+            product,
             installDir,
-            state.InstallGeneration);
+            cancellationToken);
         if (!cleanupSucceeded)
         {
             throw new IOException(ra.aaw.Ce());
         }
-        await _authentication.DeactivateInstallationAsync(product.Summary.Slug, cancellationToken).ConfigureAwait(false);
         LogRuntimeThrottled(
             ra.aaw.CcZ() + product.Summary.Slug + ra.aaw.Bg(),
             ra.aaw.Cf() + product.Summary.Slug + ra.aaw.ah());

@@ -10,30 +10,13 @@ namespace RenriDex.Infrastructure.Runtime
 {
     public sealed partial class LaravelProductOperationService
     {
-        // Issue 9: install a downloaded product; uninstall.
-        public Task InstallAsync(ProductDetails product, bool deleteArchivesAfterInstall, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 9");
-        private static Task<(int ExitCode, string Output)> RunSevenZipAsync(string sevenZip, string[] args, string? password, TimeSpan timeout, CancellationToken token) => throw new NotImplementedException("issue 9");
-        private static Task DeletePathRobustAsync(string path, CancellationToken token) => throw new NotImplementedException("issue 9");
-        private static void DeleteDirectoryIfExists(string path) => throw new NotImplementedException("issue 9");
-        private static int CountFilesRecursive(string dir) => throw new NotImplementedException("issue 9");
-        private static void ReportMergeProgress(FileMoveCounter counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
-        private static Task CopyTreeWithRollbackAsync(string source, string destination, string backup, UpdateTransaction transaction, CancellationToken token, FileMoveCounter? counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
-        private static Task CopyFileWithRollbackAsync(string source, string destination, string backup, UpdateTransaction transaction, CancellationToken token, FileMoveCounter? counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
-        private static void MakeWritable(string path) => throw new NotImplementedException("issue 9");
-        private static bool IsShellJunkFile(string path) => throw new NotImplementedException("issue 9");
-
-        private sealed record LedgerProductState(string InstallDirectory, long InstallGeneration);
-
+        // Issue 10: launch, content protection and the launch sessions.
         private static class EntitlementLedger
         {
-            public static LedgerProductState GetProductState(string slug) => throw new NotImplementedException("issue 9");
-            public static string UninstallProduct(string slug) => throw new NotImplementedException("issue 9");
-            public static bool RemoveProtectedInstallRoot(string slug, string installDirectory, long generation) => throw new NotImplementedException("issue 9");
             public static void RecordIssueReject(int processId, string slug, string kind, string reason) => throw new NotImplementedException("issue 10");
             public static void ValidateSealedInstallComponents(string slug, ProductManifest manifest) => throw new NotImplementedException("issue 10");
         }
 
-        // Issue 10: launch, content protection and the launch sessions.
         // Nothing is launched before issue 10, so no session runs: the shell asks on sign-out and on close.
         public bool HasActiveLaunchSessions => false;
         public Task StopAllLaunchSessionsAsync() => Task.CompletedTask;
@@ -97,14 +80,13 @@ namespace RenriDex.Infrastructure.Runtime
             public static byte[]? TryReadV1Frame(NamedPipeServerStream pipe, int maxLength) => throw new NotImplementedException("issue 10");
         }
 
-        private static class ProcessIntegrity
+        private static partial class ProcessIntegrity
         {
             public static PipePeer InspectNamedPipePeer(NamedPipeServerStream pipe, int processId) => throw new NotImplementedException("issue 10");
             public static void AssertSessionEvidence(Process? game, NamedPipeServerStream pipe) => throw new NotImplementedException("issue 10");
             public static void AssertIntegrityUnchanged(FileStream handle, IntegrityTarget integrity) => throw new NotImplementedException("issue 10");
             public static void ReportRuntimeIntegrityFlags(byte[] report, int processId, string productSlug) => throw new NotImplementedException("issue 10");
             public static void ReportRuntimeIntegrityFlags(ProtectedLauncherMessage<ProcessIntegrityFlags> flags, int processId) => throw new NotImplementedException("issue 10");
-            public static Task<bool> TryTerminateRunningProgramAsync(string installDirectory, TimeSpan timeout) => throw new NotImplementedException("issue 9");
         }
 
         private static class PeerReport
@@ -256,7 +238,6 @@ namespace RenriDex.Infrastructure.Runtime
         {
             public bool RequiresOnlineVerification => throw new NotImplementedException("issue 10");
             public string? CurrentApiKey => throw new NotImplementedException("issue 12");
-            public Task DeactivateInstallationAsync(string slug, CancellationToken token) => throw new NotImplementedException("issue 9");
         }
 
         extension(NamedPipeServerStream pipe)

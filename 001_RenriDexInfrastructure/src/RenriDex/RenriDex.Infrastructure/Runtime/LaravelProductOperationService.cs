@@ -314,7 +314,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         if (state.State == ProductLocalState.Installed
             && !IsInstalled(product))
         {
-            var installRoot = state.InstallDirectory ?? "paçn" + "ão definido";
+            var installRoot = state.InstallDirectory ?? "não definido";
             var driveRoot = string.IsNullOrWhiteSpace(installRoot) ? null : Path.GetPathRoot(installRoot);
             if (!string.IsNullOrWhiteSpace(driveRoot) && !Directory.Exists(driveRoot))
             {
@@ -325,7 +325,6 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             if (Directory.Exists(installRoot) && File.Exists(Path.Combine(installRoot, InstallMarkerFileName)))
             {
                 LogRuntimeThrottled("install-marker-incomplete", $"A instalação está marcada como concluída, mas os arquivos principais ainda não foram encontrados em {installRoot}.");
-                return ProductLocalState.Installed;
             }
 
             LogRuntime($"Instalação de {installRoot} não encontrada: pasta existe={Directory.Exists(installRoot)}, marcador existe={File.Exists(Path.Combine(installRoot, InstallMarkerFileName))}");

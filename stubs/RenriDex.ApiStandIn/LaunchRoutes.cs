@@ -8,6 +8,9 @@ public sealed partial class StandInServer
 {
     private const string GameStandIn = "RenriDex.GameStandIn";
 
+    /// <summary>The content folders the packages are built from: content/ beside the data file, with the stand-in game in each product's game.</summary>
+    public string ContentFolder { get; private set; } = "";
+
     /// <summary>Copies the content folders beside the package folder and puts the stand-in game into each product's game; answers the copy.</summary>
     private string StageContent(string contentRoot)
     {
@@ -29,7 +32,7 @@ public sealed partial class StandInServer
             }
         }
 
-        return staged;
+        return ContentFolder = staged;
     }
 
     private void MapLaunchRoutes(WebApplication app)

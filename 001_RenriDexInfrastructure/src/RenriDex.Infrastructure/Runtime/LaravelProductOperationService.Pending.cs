@@ -10,32 +10,6 @@ namespace RenriDex.Infrastructure.Runtime
 {
     public sealed partial class LaravelProductOperationService
     {
-        // Issue 9: install a downloaded product; uninstall.
-        public Task InstallAsync(ProductDetails product, bool deleteArchivesAfterInstall, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default) => throw new NotImplementedException("issue 9");
-        private static Task<(int ExitCode, string Output)> RunSevenZipAsync(string sevenZip, string[] args, string? password, TimeSpan timeout, CancellationToken token) => throw new NotImplementedException("issue 9");
-        private static Task DeletePathRobustAsync(string path, CancellationToken token) => throw new NotImplementedException("issue 9");
-        private static void DeleteDirectoryIfExists(string path) => throw new NotImplementedException("issue 9");
-        private static int CountFilesRecursive(string dir) => throw new NotImplementedException("issue 9");
-        private static void ReportMergeProgress(FileMoveCounter counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
-        private static Task CopyTreeWithRollbackAsync(string source, string destination, string backup, UpdateTransaction transaction, CancellationToken token, FileMoveCounter? counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
-        private static Task CopyFileWithRollbackAsync(string source, string destination, string backup, UpdateTransaction transaction, CancellationToken token, FileMoveCounter? counter, Action<double>? onProgress) => throw new NotImplementedException("issue 9");
-        private static void MakeWritable(string path) => throw new NotImplementedException("issue 9");
-        private static bool IsShellJunkFile(string path) => throw new NotImplementedException("issue 9");
-
-        private sealed record LedgerProductState(string InstallDirectory, long InstallGeneration);
-
-        private static class EntitlementLedger
-        {
-            public static LedgerProductState GetProductState(string slug) => throw new NotImplementedException("issue 9");
-            public static string UninstallProduct(string slug) => throw new NotImplementedException("issue 9");
-            public static bool RemoveProtectedInstallRoot(string slug, string installDirectory, long generation) => throw new NotImplementedException("issue 9");
-        }
-
-        private static partial class ProcessIntegrity
-        {
-            public static Task<bool> TryTerminateRunningProgramAsync(string installDirectory, TimeSpan timeout) => throw new NotImplementedException("issue 9");
-        }
-
         // Issue 11: product updates.
         private Task<bool> TryEnsureGameDataMutationLockedAsync(CancellationToken token) => throw new NotImplementedException("issue 11");
         private void ReleaseGameDataMutation() => throw new NotImplementedException("issue 11");
@@ -152,7 +126,6 @@ namespace RenriDex.Infrastructure.Runtime
         extension(IAuthenticationService authentication)
         {
             public string? CurrentApiKey => throw new NotImplementedException("issue 12");
-            public Task DeactivateInstallationAsync(string slug, CancellationToken token) => throw new NotImplementedException("issue 9");
         }
 
         extension(ProductUpdate update)

@@ -133,14 +133,14 @@ public class InstallTests
         Assert.Equal("شروع دانلود", (await OpenAsync(services, Football, dialogs)).SmartActionLabel);
     });
 
-    private static async Task<ProductDetailsViewModel> DownloadAsync(LauncherServices services, long productId, Dialogs dialogs)
+    internal static async Task<ProductDetailsViewModel> DownloadAsync(LauncherServices services, long productId, Dialogs dialogs)
     {
         var page = await OpenAsync(services, productId, dialogs);
         await Launcher.RunAsync(page.SmartActionCommand, () => page.SmartActionLabel == "نصب بازی");
         return page;
     }
 
-    private static Task InstallAsync(ProductDetailsViewModel page) =>
+    internal static Task InstallAsync(ProductDetailsViewModel page) =>
         Launcher.RunAsync(page.SmartActionCommand, () => page.ProgressText == Installed || page.OperationError != "");
 
     private static string Content(string product, string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "content", product, "game", file));

@@ -21,8 +21,8 @@ public class ProductDetailsTests
         var served = launcher.Server.Data.Products.Single(product => product.Id == 102).Manifest["download"]!["files"]![0]!;
         Assert.Equal(("football-2021.7z", (string)served["sha256"]!, (long)served["size_bytes"]!),
             (manifest.Files[0].FileName, manifest.Files[0].Sha256, manifest.Files[0].SizeBytes));
-        Assert.Equal(["1.1.0", "1.2.0"], page.Updates.Select(update => update.Version));
-        Assert.Equal("football-2021-update-1.2.0.7z", page.Updates[1].Files.Single().FileName);
+        Assert.Equal(["1.2.0", "1.1.0"], page.Updates.Select(update => update.Version));
+        Assert.Equal("football-2021-update-1.2.0.7z", page.Updates[0].Files.Single().FileName);
         Assert.Equal([(401L, false), (402L, true), (403L, true)], page.Mods.Select(mod => (mod.Model.Id, mod.IsLocked)));
         Assert.True(page.IsOnlineSupportVisible && page.IsTutorialsVisible && page.IsUsageGuideVisible);
 
@@ -53,7 +53,7 @@ public class ProductDetailsTests
         using var cached = await LoadedPageAsync(services, products, 102);
         Assert.True(cached.IsProductContentVisible);
         Assert.Equal(5002, cached.Details!.Manifest!.AccessId);
-        Assert.Equal(["1.1.0", "1.2.0"], cached.Updates.Select(update => update.Version));
+        Assert.Equal(["1.2.0", "1.1.0"], cached.Updates.Select(update => update.Version));
 
         using var neverOpened = await LoadedPageAsync(services, products, 104);
         Assert.True(neverOpened.IsOwnedButManifestUnavailable);

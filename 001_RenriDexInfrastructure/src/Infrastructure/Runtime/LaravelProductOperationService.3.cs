@@ -139,6 +139,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 ct => PrepareUpdateDownloadAsync(RequireManifest(product), update.Id, file, destination, ct),
                 download =>
                 {
+                    UpdateUpdateState(product, update, ProductUpdateLocalState.Downloading, displayFloor + Math.Min(download.ReceivedBytes, file.SizeBytes), file.FileName);
                     progress.Report(new ProductOperationProgress(
                         ProductOperationStage.Downloading,
                         (displayFloor + Math.Min(download.ReceivedBytes, file.SizeBytes)) * 100d / update.TotalSizeBytes,
@@ -156,7 +157,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             completedBytes += file.SizeBytes;
             PersistUpdateStates();
             var completedDownloadBytes = Math.Max(completedBytes, reportedBytes);
-            UpdateUpdateState(product, update, ProductUpdateLocalState.Queued, completedDownloadBytes, AppStrings.FileDownloaded);
+            UpdateUpdateState(product, update, ProductUpdateLocalState.Downloading, completedDownloadBytes, AppStrings.FileDownloaded);
             progress.Report(new ProductOperationProgress(ProductOperationStage.Downloading, completedDownloadBytes * 100d / update.TotalSizeBytes, completedDownloadBytes, update.TotalSizeBytes, 0, file.FileName));
             DeleteSessionSidecar(destination);
         }

@@ -445,23 +445,6 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
     }
 
-    private async Task DownloadUpdateThroughGateAsync(
-        ProductDetails product,
-        ProductUpdate update,
-        IProgress<ProductOperationProgress> progress,
-        CancellationToken cancellationToken = default)
-    {
-        await _gameDataMutationGate.WaitAsync(cancellationToken);
-        try
-        {
-            await DownloadUpdateCoreAsync(product, update, progress, cancellationToken);
-        }
-        finally
-        {
-            ReleaseGameDataMutation();
-        }
-    }
-
     public Task PauseUpdateAsync(ProductDetails product, ProductUpdate update)
     {
         var manifest = RequireManifest(product);
@@ -485,210 +468,6 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 CurrentFile = currentFile,
                 UpdatedAt = DateTimeOffset.UtcNow
             };
-        }
-    }
-
-    private async Task DownloadUpdateFromMirrorsAsync(ProductDetails product, ProductUpdate update, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default)
-    {
-        var manifest = RequireManifest(product);
-        var runtime = GetOrCreateUpdateState(product, update);
-        var operationId = CreateUpdateQueueId(manifest.AccessId, update.Id);
-        int holdsGameDataMutation = 0;
-        lock (_stateLock)
-        {
-            if (_updateTransitionIds.Contains(operationId))
-            {
-                UpdateUpdateStateInMemory(manifest.AccessId, update.Id, runtime.State, runtime.DownloadedBytes, update.TotalSizeBytes, "در حال ورود به صف");
-            }
-        }
-        try
-        {
-            var hasGameDataMutation = await TryEnsureGameDataMutationLockedAsync(cancellationToken);
-            holdsGameDataMutation = hasGameDataMutation ? 1 : 0;
-            lock (_stateLock)
-            {
-                if (_updateTransitionIds.Contains(operationId))
-                {
-                    UpdateUpdateStateInMemory(
-                        manifest.AccessId,
-                        update.Id,
-                        ProductUpdateLocalState.Downloading,
-                        runtime.DownloadedBytes,
-                        update.TotalSizeBytes,
-                        hasGameDataMutation ? "در حال آماده‌سازی دانلود آپدیت" : "در انتظار نصب بازی");
-                }
-                else
-                {
-                    UpdateUpdateStateInMemory(
-                        manifest.AccessId,
-                        update.Id,
-                        runtime.State,
-                        runtime.DownloadedBytes,
-                        update.TotalSizeBytes,
-                        hasGameDataMutation ? "آماده‌سازی دانلود لغو شد" : "در انتظار نصب بازی");
-                }
-            }
-            if (!hasGameDataMutation)
-                throw new OperationCanceledException("به‌دلیل نصب بازی در حال اجرا، این آپدیت لغو شد.", cancellationToken);
-            lock (_stateLock)
-            {
-                if (!_updateTransitionIds.Contains(operationId))
-                    throw new OperationCanceledException("آماده‌سازی دانلود آپدیت لغو شد.", cancellationToken);
-            }
-            ValidateUpdate(update);
-            progress.Report(new("آماده‌سازی فایل‌های آپدیت...", update.TotalSizeBytes, update.TotalSizeBytes));
-            var destinationDirectory = UpdateDownloadDirectory(product, update.Id);
-            var tempDirectory = Path.Combine(GetDownloadRoot(product), "_updates", $"{update.Id}-{Guid.NewGuid():N}");
-            var hasOwnedTemporaryDirectory = false;
-            try
-            {
-                // Pause/restart and repeated queue entries must continue the original
-                // archive directory. A random folder per technical operation is created
-                // only for first-time downloads or after a destructive reset.
-                var hasExistingDestination = Directory.Exists(destinationDirectory);
-                var targetDirectory = hasExistingDestination ? destinationDirectory : tempDirectory;
-                var required = update.TotalSizeBytes * 2;
-                if (product.Kind == ProductKind.Game)
-                {
-                    EnsureFreeSpace(targetDirectory, required, "دانلود آپدیت");
-                }
-                else
-                {
-                    EnsureFreeSpace(targetDirectory, required, "ثبت فایل‌های جدید");
-                    EnsureFreeSpace(product.DefaultInstallPath, update.TotalSizeBytes * 12 / 10, "ثبت نصب به‌روزرسانی");
-                }
-                if (!hasExistingDestination)
-                {
-                    // Register cleanup before the first filesystem object is created.
-                    // Pause/continue keeps a distinct destination directory and must
-                    // never be removed by the marker ownership logic.
-                    hasOwnedTemporaryDirectory = true;
-                    Directory.CreateDirectory(targetDirectory);
-                }
-                else
-                {
-                    await File.WriteAllTextAsync(Path.Combine(targetDirectory, ".owner.json"), JsonSerializer.Serialize(new OperationOwner(
-                        "product-update",
-                        product.Id,
-                        manifest.AccessId.ToString(),
-                        update.Id,
-                        "update",
-                        DateTimeOffset.UtcNow), _json), cancellationToken);
-                }
-                var pendingFiles = update.Files.Where(file =>
-                    !File.Exists(Path.Combine(targetDirectory, file.FileName)) ||
-                    new FileInfo(Path.Combine(targetDirectory, file.FileName)).Length != file.SizeBytes).ToList();
-                var pendingMap = pendingFiles.Select(file => new ValvodexVoicePackBuilder.PendingFile(
-                    file.FileName,
-                    file.SizeBytes,
-                    file.Sha256)).ToArray();
-                var profile = await GetGameProfileAsync();
-                var reportedBytes = 0L;
-                var reportedTotalBytes = update.TotalSizeBytes;
-                string? reportedFile = null;
-                var model = await DownloadFilesWithSimultaneousPartsAsync(
-                    manifest.DownloadUrlsEnvelope,
-                    "launcher-update",
-                    profile.LauncherDownloadHosts,
-                    pendingMap,
-                    update.ArchiveParts,
-                    targetDirectory,
-                    cancellationToken,
-                    fileCompleted =>
-                    {
-                        var file = pendingFiles[fileCompleted.Index];
-                        UpdateUpdateStateInMemory(
-                            manifest.AccessId,
-                            update.Id,
-                            ProductUpdateLocalState.Downloading,
-                            update.Files
-                                .Where(candidate =>
-                                    !pendingMap.Select(pending => pending.FileName)
-                                        .Contains(candidate.FileName, StringComparer.OrdinalIgnoreCase)
-                                    || string.Equals(candidate.FileName, file.FileName, StringComparison.OrdinalIgnoreCase))
-                                .Sum(candidate => candidate.SizeBytes),
-                            update.TotalSizeBytes,
-                            $"فایل {fileCompleted.Index + 1} از {pendingFiles.Count}: {Path.GetFileName(file.FileName)}");
-                    },
-                    (downloadedBytes, totalBytes, currentFile) =>
-                    {
-                        reportedBytes = downloadedBytes;
-                        reportedTotalBytes = totalBytes;
-                        reportedFile = currentFile;
-                        UpdateUpdateStateInMemory(
-                            manifest.AccessId,
-                            update.Id,
-                            ProductUpdateLocalState.Downloading,
-                            downloadedBytes,
-                            totalBytes,
-                            currentFile);
-                    },
-                    (bytesPerSecond, estimatedSeconds) =>
-                        progress.Report(new(reportedFile ?? "در حال دانلود...", reportedBytes, reportedTotalBytes, bytesPerSecond, estimatedSeconds)));
-                await File.WriteAllTextAsync(Path.Combine(targetDirectory, ".owner.json"), JsonSerializer.Serialize(new OperationOwner(
-                    "product-update", product.Id, manifest.AccessId.ToString(), update.Id, "update", DateTimeOffset.UtcNow), _json), cancellationToken);
-                if (!hasExistingDestination)
-                {
-                    EnsureFreeSpace(destinationDirectory, update.TotalSizeBytes * 2, "جایگذاری اتمی آپدیت");
-                    await SafeMoveDirectoryAsync(destinationDirectory, tempDirectory, cancellationToken);
-                    hasOwnedTemporaryDirectory = false;
-                }
-                LogRuntime($"دانلود{(hasExistingDestination ? " ادامه‌یافته" : "")} فایل‌های آپدیت {update.Id}: {model.TotalBytes} بایت");
-                progress.Report(new("فایل‌های آپدیت تأیید شدند", model.TotalBytes, model.TotalBytes));
-                UpdateUpdateStateInMemory(manifest.AccessId, update.Id, ProductUpdateLocalState.Extracted, model.TotalBytes, model.TotalBytes, "فایل‌های آپدیت تأیید شدند");
-            }
-            catch
-            {
-                if (hasOwnedTemporaryDirectory && Directory.Exists(tempDirectory))
-                {
-                    Directory.Delete(tempDirectory, true);
-                }
-                throw;
-            }
-            finally
-            {
-                lock (_stateLock)
-                {
-                    _updateTransitionIds.Remove(operationId);
-                }
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            // A queue/app shutdown may request a pause before this worker
-            // observes its cancellation. Count that intent as already accepted
-            // so the operation is idempotent and never stays visually active.
-            lock (_stateLock)
-            {
-                _cancelledQueueOperations.Remove(operationId);
-            }
-            lock (_stateLock)
-            {
-                var visibleDownloading = _activeQueueOperations.ContainsKey(operationId);
-                UpdateUpdateStateInMemory(
-                    manifest.AccessId,
-                    update.Id,
-                    visibleDownloading ? ProductUpdateLocalState.Downloading : ProductUpdateLocalState.Paused,
-                    visibleDownloading ? runtime.DownloadedBytes : GetCurrentUpdateDownloadedBytes(product, update),
-                    update.TotalSizeBytes,
-                    visibleDownloading ? "متوقف‌شده" : "توقف به‌صورت امن پردازش می‌شود");
-            }
-            LogRuntime("دانلود آپدیت متوقف شد. پیشرفت فایل‌های دانلود شده حفظ شد و می‌توان بعداً از همین‌جا ادامه داد.");
-            throw;
-        }
-        catch (Exception ex)
-        {
-            lock (_stateLock)
-            {
-                UpdateUpdateStateInMemory(manifest.AccessId, update.Id, ProductUpdateLocalState.Error, runtime.DownloadedBytes, update.TotalSizeBytes, ex.Message);
-            }
-            LogRuntime($"دانلود آپدیت انجام نشد: {ex.GetType().Name}: {ex.Message}");
-            throw;
-        }
-        finally
-        {
-            if (holdsGameDataMutation > 0)
-                ReleaseGameDataMutation();
         }
     }
 
@@ -720,15 +499,18 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             "حفظ آرشیو به‌روزرسانی");
         var runtime = GetOrCreateUpdateState(product, update);
         var expectedDownloadDirectory = UpdateDownloadDirectory(product, update.Id);
+        var workDirectory = Path.Combine(GetInstallDirectory(product), ra.aaw.@as(), "update-" + update.Id);
+        var transaction = new UpdateTransaction();
         try
         {
+            EnsureOwnedInstallDirectory(product);
             lock (_stateLock)
             {
                 UpdateUpdateStateInMemory(manifest.AccessId, update.Id, ProductUpdateLocalState.Extracting, update.TotalSizeBytes, update.TotalSizeBytes, null);
             }
             var result = await Task.Run(async () =>
             {
-                var phaseBytes = checked(update.TotalSizeBytes * AppApiClient.DiskWriteMultiplier);
+                var phaseBytes = update.TotalSizeBytes;
                 var currentPhase = "فایل‌های شما در حال استخراج";
                 lock (_stateLock)
                 {
@@ -756,21 +538,17 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                             currentPhase);
                     }
                 });
-                var extracted = await NativeSiderOperations.ExtractArchivesAsync(
-                    ResolveSiderExecutable() ?? throw new InvalidDataException(NativeSiderNotReadyMessage),
-                    (await GetGameProfileAsync()).SiderRuntimeSHA256,
+                var extracted = await ExtractUpdateArchivesAsync(
+                    product,
+                    update,
                     expectedDownloadDirectory,
-                    GetInstallDirectory(product),
-                    manifest.ExtractInstructions,
-                    ResolveArchivePassword(product),
-                    deleteArchivesAfterInstall,
+                    Path.Combine(workDirectory, "package"),
                     progress: phase,
-                    logger: LogRuntime,
-                    forceRecomputeSourceHashes: true);
+                    cancellationToken);
                 var totalRequiredBytes = 0L;
                 foreach (var item in extracted.Destinations)
                 {
-                    var destinationPath = Path.Combine(product.DefaultInstallPath, item.RelativePath);
+                    var destinationPath = Path.Combine(GetInstallDirectory(product), item.RelativePath);
                     var destination = new DirectoryInfo(destinationPath);
                     if (!destination.Exists)
                     {
@@ -782,9 +560,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                     }
                 }
                 EnsureFreeSpace(GetInstallDirectory(product), totalRequiredBytes, "جایگذاری به‌روزرسانی");
+                await PlaceUpdateAsync(product, update, workDirectory, transaction, progress, cancellationToken);
                 return extracted;
             }, cancellationToken);
-            EnsureOwnedInstallDirectory(product);
             LogRuntime(result.Status);
             var markerPath = Path.Combine(GetInstallDirectory(product), ".renridex-updates.json");
             var markers = new List<InstalledUpdateMarker>();
@@ -802,6 +580,10 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             markers.RemoveAll(x => x.Id == update.Id);
             markers.Add(new(update.Id, update.Version, update.Sha256, DateTimeOffset.UtcNow));
             await File.WriteAllTextAsync(markerPath, JsonSerializer.Serialize(markers.OrderBy(x => x.InstalledAt), _json), cancellationToken);
+            if (deleteArchivesAfterInstall)
+            {
+                DeleteDirectoryIfExists(expectedDownloadDirectory);
+            }
             progress.Report(new(result.Status, null, null));
             LogRuntime($"نصب به‌روزرسانی {update.Id} کامل شد.");
             lock (_stateLock)
@@ -812,6 +594,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
         catch (Exception ex)
         {
+            transaction.Rollback();
             try { SaveUpdateState(runtime with { State = ProductUpdateLocalState.Extracted, DownloadedBytes = update.TotalSizeBytes, TotalBytes = update.TotalSizeBytes, CurrentFile = "فایل‌های دانلودشده آماده نصب هستند.", Error = ex.Message, UpdatedAt = DateTimeOffset.UtcNow }); } catch { }
             LogRuntime($"نصب به‌روزرسانی انجام نشد: {ex.GetType().Name}: {ex.Message}");
             lock (_stateLock)
@@ -820,29 +603,10 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             }
             throw;
         }
-    }
-
-    private async Task<PreparedDownloadDto> PrepareUpdateMirrorDownloadAsync(ProductManifest manifest, long updateId, ProductPackageFile file, string destination, CancellationToken token)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Get, $"api/v1/access/{manifest.AccessId}/mirrors/prepare");
-        request.Headers.Authorization = new("Bearer", manifest.DownloadTicket);
-        request.Content = JsonContent.Create(new { updateId, fileName = file.FileName, height = 0 });
-        using var response = await _api.SendAsync(request, token);
-        if (!response.IsSuccessStatusCode)
+        finally
         {
-            throw new HttpRequestException(await ReadProblemAsync(response), null, response.StatusCode);
+            DeleteDirectoryIfExists(workDirectory);
         }
-        var model = await response.Content.ReadFromJsonAsync<PreparedDownloadDto>(cancellationToken: token)
-            ?? throw new InvalidDataException("پاسخ آماده‌سازی دانلود معتبر نبود.");
-        for (var attempt = 1; !File.Exists(destination); attempt++)
-        {
-            if (attempt > 5)
-            {
-                throw new FileNotFoundException("فایل دانلودشده پس از تأیید دانلود در مسیر مقصد پیدا نشد.", destination);
-            }
-            await Task.Delay(TimeSpan.FromSeconds(2), token);
-        }
-        return model;
     }
 
     private static void ValidateUpdate(ProductUpdate update)

@@ -39,7 +39,6 @@ public sealed partial class LaravelProductOperationService
     private readonly HashSet<long> _manuallyPausedQueueOperations = [];
     private readonly HashSet<long> _cancelledQueueOperations = [];
     private readonly HashSet<long> _launchingProducts = [];
-    private readonly HashSet<long> _updateTransitionIds = [];
     private readonly Dictionary<long, ProductLaunchSession> _launchSessions = [];
     private readonly Dictionary<long, SemaphoreSlim> _storageScanLocks = [];
     private readonly Dictionary<string, SemaphoreSlim> _modOperationLocks = [];

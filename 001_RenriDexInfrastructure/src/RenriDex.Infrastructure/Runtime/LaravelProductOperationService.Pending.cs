@@ -142,30 +142,6 @@ namespace RenriDex.Infrastructure.Runtime
             public static string ReadKeyId(byte[] header) => throw new NotImplementedException("issue 10");
         }
 
-        // Issue 11: product updates.
-        private Task<bool> TryEnsureGameDataMutationLockedAsync(CancellationToken token) => throw new NotImplementedException("issue 11");
-        private void ReleaseGameDataMutation() => throw new NotImplementedException("issue 11");
-        private static Task SafeMoveDirectoryAsync(string destination, string source, CancellationToken token) => throw new NotImplementedException("issue 11");
-        private void EnsureOwnedInstallDirectory(ProductDetails product) => throw new NotImplementedException("issue 11");
-        private string? ResolveArchivePassword(ProductDetails product) => throw new NotImplementedException("issue 11");
-        private static Task<string> ReadProblemAsync(HttpResponseMessage response) => throw new NotImplementedException("issue 11");
-        private Task<MirrorDownloadResult> DownloadFilesWithSimultaneousPartsAsync(object urls, string purpose, IReadOnlyList<string> hosts, ValvodexVoicePackBuilder.PendingFile[] files, object parts, string directory, CancellationToken token, Action<MirrorFileCompleted> fileCompleted, Action<long, long, string> bytesChanged, Action<double, double> speedChanged) => throw new NotImplementedException("issue 11");
-
-        private sealed record MirrorDownloadResult(long TotalBytes);
-        private sealed record MirrorFileCompleted(int Index);
-        private sealed record OperationOwner(string Kind, long ProductId, string AccessId, long OperationId, string Operation, DateTimeOffset StartedAt);
-        internal enum ProductKind { Game }
-
-        private static class ValvodexVoicePackBuilder
-        {
-            public sealed record PendingFile(string FileName, long SizeBytes, string Sha256);
-        }
-
-        private static class AppApiClient
-        {
-            public static long DiskWriteMultiplier => throw new NotImplementedException("issue 11");
-        }
-
         // Issue 12: mods.
         private Task ResumeModInstallAsync(ProductDetails product, ModSummary mod, IProgress<ProductOperationProgress> progress, CancellationToken token) => throw new NotImplementedException("issue 12");
         private Task EnsureSessionAuthorizationAsync(CancellationToken token) => throw new NotImplementedException("issue 12");
@@ -269,19 +245,11 @@ namespace RenriDex.Infrastructure.Runtime
             public bool IsProtectedPath(string relativePath) => throw new NotImplementedException("issue 10");
         }
 
-        extension(ProductUpdate update)
-        {
-            public string Sha256 => throw new NotImplementedException("issue 11");
-            public object ArchiveParts => throw new NotImplementedException("issue 11");
-        }
-
         extension(ProductDetails product)
         {
             public long Id => throw new NotImplementedException("issue 12");
             public string Version => throw new NotImplementedException("issue 12");
             public PendingProductFile File => throw new NotImplementedException("issue 12");
-            public string DefaultInstallPath => throw new NotImplementedException("issue 11");
-            public LaravelProductOperationService.ProductKind Kind => throw new NotImplementedException("issue 11");
         }
 
         extension(ProductManifest manifest)
@@ -289,9 +257,6 @@ namespace RenriDex.Infrastructure.Runtime
             public PendingManifestProduct Product => throw new NotImplementedException("issue 12");
             public PendingModContent Images => throw new NotImplementedException("issue 12");
             public PendingModContent Text => throw new NotImplementedException("issue 12");
-            public object DownloadUrlsEnvelope => throw new NotImplementedException("issue 11");
-            public object ExtractInstructions => throw new NotImplementedException("issue 11");
-            public string DownloadTicket => throw new NotImplementedException("issue 11");
         }
 
         extension(ModSummary mod)
@@ -307,18 +272,5 @@ namespace RenriDex.Infrastructure.Runtime
     {
         public bool Exists => throw new NotImplementedException("issue 12");
         public bool SameFileIdentity(string installDirectory, out bool identical) => throw new NotImplementedException("issue 12");
-    }
-}
-
-namespace RenriDex.Infrastructure.Runtime.LaravelOperations
-{
-    // Issue 11: the update installer's extraction.
-    internal sealed record OperationResult(string Status, string BytesPerSecond, string EstimatedSeconds, IReadOnlyList<ExtractedDestination> Destinations);
-
-    internal sealed record ExtractedDestination(string RelativePath, long RequiredIncreaseBytes);
-
-    internal static class NativeSiderOperations
-    {
-        public static Task<OperationResult> ExtractArchivesAsync(string siderExecutable, string siderSha256, string sourceDirectory, string destinationDirectory, object instructions, string? password, bool deleteArchives, IProgress<OperationResult> progress, Action<string> logger, bool forceRecomputeSourceHashes) => throw new NotImplementedException("issue 11");
     }
 }

@@ -22,7 +22,7 @@ public enum ProductLocalState
     NotInstalled = NotOwned,
     Available = ReadyToDownload,
     Downloaded = ReadyToInstall,
-    Preparing,
+    Preparing = RightExpired + 1,
     Failed,
     Blocked = NotOwned,
     Processing = Installing,

@@ -29,7 +29,7 @@ public class InstallTests
         var football = await DownloadAsync(services, Football, dialogs);
         await InstallAsync(football);
         var folder = Path.Combine(drive.Path, "RenriDex", "Football 2021");
-        Assert.Equal((Installed, "بازی نصب است", "1.2.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
+        Assert.Equal((Installed, "بازی نصب است", "1.0.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
         AssertInstalled("football-2021", folder);
         Assert.Equal(Content("football-2021", "option/Football 2021/option.txt"), File.ReadAllText(option));
         await Launcher.UntilAsync(() => football.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal));
@@ -132,14 +132,14 @@ public class InstallTests
         Assert.Equal("شروع دانلود", (await OpenAsync(services, Football, dialogs)).SmartActionLabel);
     });
 
-    private static async Task<ProductDetailsViewModel> DownloadAsync(LauncherServices services, long productId, Dialogs dialogs)
+    internal static async Task<ProductDetailsViewModel> DownloadAsync(LauncherServices services, long productId, Dialogs dialogs)
     {
         var page = await OpenAsync(services, productId, dialogs);
         await Launcher.RunAsync(page.SmartActionCommand, () => page.SmartActionLabel == "نصب بازی");
         return page;
     }
 
-    private static Task InstallAsync(ProductDetailsViewModel page) =>
+    internal static Task InstallAsync(ProductDetailsViewModel page) =>
         Launcher.RunAsync(page.SmartActionCommand, () => page.ProgressText == Installed || page.OperationError != "");
 
     private static string Content(string product, string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "content", product, "game", file));

@@ -268,6 +268,8 @@ public class ProductOperationsTests
         public bool CancelDownload { get; set; }
         public bool DeleteArchives { get; set; }
         public bool Uninstall { get; set; }
+        public bool ReinstallUpdate { get; set; }
+        public bool ForgetUpdate { get; set; }
         public bool IsElevated => true;
 
         public InstallLocationChoice? SelectInstallLocation(ProductDetails product, ProductSpaceRequirement requirement, string currentDownloadDirectory) => InstallLocation;
@@ -283,8 +285,8 @@ public class ProductOperationsTests
         public string? SelectInstallDrive(ProductDetails product, ProductSpaceRequirement requirement) => InstallLocation?.DriveRoot;
         public bool ConfirmDeleteArchives(ProductDetails product) => DeleteArchives;
         public bool ConfirmLaunchWithoutCpuFix(ProductDetails product, string reason) => false;
-        public bool ConfirmReinstallUpdate(ProductDetails product, ProductUpdate update) => false;
-        public bool ConfirmForgetUpdate(ProductDetails product, ProductUpdate update) => false;
+        public bool ConfirmReinstallUpdate(ProductDetails product, ProductUpdate update) => ReinstallUpdate;
+        public bool ConfirmForgetUpdate(ProductDetails product, ProductUpdate update) => ForgetUpdate;
         public bool ConfirmUninstall(ProductDetails product) => Uninstall;
         public bool ConfirmCancelDownload(string title) => CancelDownload;
         public bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel) => false;

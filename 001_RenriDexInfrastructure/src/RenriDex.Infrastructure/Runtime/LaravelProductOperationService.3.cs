@@ -499,7 +499,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             "حفظ آرشیو به‌روزرسانی");
         var runtime = GetOrCreateUpdateState(product, update);
         var expectedDownloadDirectory = UpdateDownloadDirectory(product, update.Id);
-        var workDirectory = Path.Combine(GetInstallDirectory(product), ra.aaw.@as(), "update-" + update.Id);
+        var workDirectory = Path.Combine(GetInstallDirectory(product), ra.aaw.@as());
         var transaction = new UpdateTransaction();
         try
         {

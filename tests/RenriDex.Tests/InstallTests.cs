@@ -30,7 +30,7 @@ public class InstallTests
         var football = await DownloadAsync(services, Football, dialogs);
         await InstallAsync(football);
         var folder = Path.Combine(drive.Path, "RenriDex", "Football 2021");
-        Assert.Equal((Installed, "بازی نصب است", "1.2.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
+        Assert.Equal((Installed, "بازی نصب است", "1.0.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
         AssertInstalled(launcher.Server, "football-2021", folder);
         Assert.Equal(Content("football-2021", "option/Football 2021/option.txt"), File.ReadAllText(option));
         await Launcher.UntilAsync(() => football.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal));

@@ -172,7 +172,8 @@ public class ProductOperationsTests
             page.OpenDownloadFolderCommand.Execute(null);
             var installDirectory = Path.Combine(drive.Path, "RenriDex", "Football 2021");
             await Launcher.UntilAsync(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
-            Assert.Equal(new[] { installDirectory, Path.Combine(installDirectory, "_internal") }, File.ReadAllLines(opened));
+            // Two browsers started one after the other: either may write first.
+            Assert.Equal(new[] { installDirectory, Path.Combine(installDirectory, "_internal") }, File.ReadAllLines(opened).Order());
             Assert.True(Directory.Exists(Path.Combine(installDirectory, "_internal")));
             Assert.Equal("", page.OperationError);
         }

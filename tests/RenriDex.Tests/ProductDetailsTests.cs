@@ -23,7 +23,7 @@ public class ProductDetailsTests
             (manifest.Files[0].FileName, manifest.Files[0].Sha256, manifest.Files[0].SizeBytes));
         Assert.Equal(["1.1.0", "1.2.0"], page.Updates.Select(update => update.Version));
         Assert.Equal("football-2021-update-1.2.0.7z", page.Updates[1].Files.Single().FileName);
-        Assert.Equal([(401L, false), (402L, true), (403L, true)], page.Mods.Select(mod => (mod.Model.Id, mod.IsLocked)));
+        Assert.Equal([(401L, false), (402L, true), (403L, true), (404L, false)], page.Mods.Select(mod => (mod.Model.Id, mod.IsLocked)));
         Assert.True(page.IsOnlineSupportVisible && page.IsTutorialsVisible && page.IsUsageGuideVisible);
 
         var notOwned = await OpenAsync(shell, home, 103);

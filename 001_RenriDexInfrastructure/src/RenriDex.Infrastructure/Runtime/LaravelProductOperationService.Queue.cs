@@ -33,9 +33,10 @@ public sealed partial class LaravelProductOperationService
                     UpdateStateToText(item.State.State is ProductUpdateLocalState.Queued or ProductUpdateLocalState.Preparing ? item.State.State : ProductUpdateLocalState.Downloading)));
             var mods = _modStates.Values
                 .Where(state => state.State is ModOperationLocalState.Queued or ModOperationLocalState.Running or ModOperationLocalState.Paused or ModOperationLocalState.Failed
-                    or ModOperationLocalState.WaitingForFiles or ModOperationLocalState.Installing)
+                    or ModOperationLocalState.WaitingForFiles or ModOperationLocalState.Installing
+                    || (state.State == ModOperationLocalState.Installed && _finishedQueueOperations.Contains(state.QueueId)))
                 .Select(state => CreateQueueItem(state.QueueId, state.ProductId, $"{state.ModTitle} — {state.ProductTitle}", FormatQueueBytes(state.DownloadedBytes, state.TotalBytes),
-                    state.DownloadedBytes, state.TotalBytes, state.BytesPerSecond, state.State == ModOperationLocalState.Installing, false, state.State == ModOperationLocalState.Failed,
+                    state.DownloadedBytes, state.TotalBytes, state.BytesPerSecond, state.State == ModOperationLocalState.Installing, state.State == ModOperationLocalState.Installed, state.State == ModOperationLocalState.Failed,
                     ModStateToText(state.State is ModOperationLocalState.Queued or ModOperationLocalState.WaitingForFiles ? state.State : ModOperationLocalState.Running)));
             return Task.FromResult<IReadOnlyList<DownloadItem>>(products.Concat(updates).Concat(mods).OrderBy(item => item.Id).ToArray());
         }
@@ -176,6 +177,8 @@ public sealed partial class LaravelProductOperationService
                     _modStates[ModKey(mod.AccessId, mod.ModId, mod.Version)] = mod with { State = ModOperationLocalState.Absent, DownloadedBytes = 0, BytesPerSecond = 0, UpdatedAt = DateTimeOffset.UtcNow };
                     SaveModStatesUnsafe();
                 }
+
+                DeleteModDownload(mod);
             }
 
             return;

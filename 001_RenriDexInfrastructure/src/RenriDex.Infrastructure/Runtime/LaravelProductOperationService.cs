@@ -114,158 +114,61 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     public bool IsModEnabled(ProductDetails product, ModSummary mod)
     {
         var marker = ReadModMarkers(product).FirstOrDefault(item => item.ModId == mod.Id);
-        return marker is not null && AreInstalledModFilesPresent(product, marker) && IsCurrentModPackage(marker, mod);
-    }
-
-    public async Task InstallAndEnableModAsync(ProductDetails product, ModSummary mod, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default)
-    {
-        if (!HasInstallLocation(product)) throw new InvalidOperationException("فیفا نصب نشده و محل نصب نامعتبر است.");
-        var previousMarkerSize = GetModMarkerFileSize(product);
-        var snapshot=CaptureModStorageSnapshot(product,mod);
-        var packageRoot = await EnsureModPackageAsync(product, mod, progress, cancellationToken);
-        using var guard = AcquireLock(GetProductLockKey(product.Id));
-        var manifest = await _api.GetFromJsonAsync<ProductManifest>($"/api/v1/products/{product.Id}/manifest", _json, cancellationToken) ?? throw new InvalidOperationException("manifest فیفا دریافت نشد.");
-        await TrySendActivationCheckAsync(manifest, cancellationToken);
-        if (!IsModPackageCacheValid(packageRoot, mod) || !manifest.Images.Exists || !manifest.Text.Exists)
-        {
-            var reason = !manifest.Images.Exists || !manifest.Text.Exists ? "image/text install is missing" : "installed ModPackage marker is not current";
-            throw new ProductOperationHttpException("محتوای فیفا هنگام نصب تغییر کرد؛ instruction فعال‌سازی action=none است و بسته جدید نصب نشده است.", HttpStatusCode.Conflict, reason);
-        }
-        progress.Report(new ProductOperationProgress(ProductOperationStage.Installing, 78, message: "نصب ادامه ایندیت با امنیت مسیر"));
-        var targetKind = ResolveTargetKind(mod, packageRoot);
-        var targetRoot = GetModTargetRoot(product, targetKind);
-        var payloadRootName = targetKind == "documents" && Directory.Exists(Path.Combine(packageRoot, "Documents")) ? "Documents" : "Install";
-        var payloadRoot = FindPayloadDirectory(packageRoot, payloadRootName);
-        var enableRoot = Path.Combine(packageRoot, "Enable");
-        var hasEnableRoot = payloadRootName == "Install" && Directory.Exists(enableRoot);
-        if (payloadRootName == "Install" && !hasEnableRoot) throw new InvalidDataException("پکیج کامل مود فاقد پوشه Enable است.");
-        var allTargetRoots = mod.Files.Append(new ProductPackageFile(0, mod.InstallTarget ?? "game", "", 0L, string.Empty, 0, 0)).Select(file => GetModTargetRoot(product, ResolveTargetKind(mod, packageRoot, file))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        foreach (var candidate in allTargetRoots) VerifyInstalledFiles(candidate, ResolveInstallPaths(candidate, ParsePackageLines(Path.Combine(packageRoot, "install.txt"))));
-        VerifyStartupFiles(targetRoot, Path.Combine(packageRoot, "startup.txt"));
-        foreach (var candidate in allTargetRoots) VerifyUninstallFiles(candidate, ResolveInstallPaths(candidate, ParsePackageLines(Path.Combine(packageRoot, "uninstall.txt"))));
-        if (hasEnableRoot) VerifyEnableFiles(enableRoot, ResolveInstallPaths(targetRoot, ParsePackageLines(Path.Combine(packageRoot, "enable.txt"))));
-        if (hasEnableRoot) WriteInstallListWithEnableOrder(targetRoot, Path.Combine(packageRoot, "install.txt"), Path.Combine(packageRoot, "enable.txt"));
-        else File.Copy(Path.Combine(packageRoot, "install.txt"), Path.Combine(GetInstallDirectory(product), "Install.txt"), true);
-        await InvokeProtocolAsync(product,"install",mod.MinimumSiderVersion);
-        CopyPayload(payloadRoot, targetRoot, cancellationToken, progress, ProductOperationStage.Installing);
-
-        var files = ResolveInstallPaths(targetRoot, ParsePackageLines(Path.Combine(packageRoot, "install.txt")));
-        var startupRoot = targetKind == "documents" ? Path.Combine(targetRoot, "Game Startup") : Path.Combine(targetRoot, "Sider", "Game Startup");
-        files = files.Concat(ResolveStartupPaths(startupRoot, ParsePackageLines(Path.Combine(packageRoot, "startup.txt")))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var uninstallRoot = targetKind == "documents" ? Path.Combine(targetRoot, "Uninstall") : Path.Combine(targetRoot, "Sider", "Uninstall");
-        files = files.Concat(ResolveInstallPaths(uninstallRoot, ParsePackageLines(Path.Combine(packageRoot, "uninstall.txt")))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var marker = new InstalledModMarker(mod.Id, mod.Version, false, DateTimeOffset.UtcNow, files, targetKind, GetModPackageFingerprint(mod));
-        SaveModMarker(product, marker);
-
-        try
-        {
-            progress.Report(new ProductOperationProgress(ProductOperationStage.Enabling, 92, message: $"فعال‌سازی با فراخوانی Sider (exit code ۰)"));
-            await InvokeEnableProtocolAsync(product,mod.MinimumSiderVersion);
-            if (!HasInstallLocation(product))
-            {
-                throw new ProductOperationHttpException("محتوای فیفا هنگام نصب مود تغییر کرده است.", HttpStatusCode.Conflict, "install location disappeared");
-            }
-            if (!manifest.Images.SameFileIdentity(GetInstallDirectory(product), out var finalImageIdentity) || !manifest.Text.SameFileIdentity(GetInstallDirectory(product), out var finalTextIdentity))
-            {
-                throw new ProductOperationHttpException("محتوای فیفا هنگام نصب مود تغییر کرده است.", HttpStatusCode.Conflict, !finalImageIdentity ? "image file identity changed" : "text file identity changed");
-            }
-            WriteInstallListWithEnableOrder(targetRoot,Path.Combine(packageRoot,"install.txt"),
-                hasEnableRoot?Path.Combine(packageRoot,"enable.txt"):null);
-            foreach (var candidate in allTargetRoots) RequireFilesPresent(candidate, ResolveInstallPaths(candidate, ParsePackageLines(Path.Combine(packageRoot, "install.txt"))));
-            RequireFilesPresent(targetRoot, files);
-            var activeEnableFiles = hasEnableRoot
-                ? ResolveInstallPaths(targetRoot, ParsePackageLines(Path.Combine(packageRoot, "enable.txt")))
-                : files;
-            SaveModMarker(product, marker with
-            {
-                Enabled = true,
-                Files = activeEnableFiles.Concat(marker.Files).Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
-            });
-            try{await InvokeBackendProtocolAsync(product,"install_backend",mod.Id.ToString());}catch(Exception exception){var warningPath=Path.Combine(targetRoot,"install_backend_warning.txt");File.WriteAllText(warningPath,exception.ToString());RequireFilesPresent(targetRoot,new[]{warningPath});}
-        }
-        catch (ProductOperationHttpException)
-        {
-            CleanupModInstall(product, marker);
-            if(previousMarkerSize<=0) { RemoveEmptyModMarker(product); }
-            ThrowIfStorageWriteFailure(snapshot);
-            throw;
-        }
-        catch (InvalidDataException exception)
-        {
-            CleanupModInstall(product, marker);
-            if(previousMarkerSize<=0) { RemoveEmptyModMarker(product); }
-            ThrowIfStorageWriteFailure(snapshot);
-            throw new ProductOperationHttpException("نصب مود ناقص لغو شد و فایل‌های نصب‌شده پاک شدند.", HttpStatusCode.BadRequest, exception.Message, exception);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            CleanupModInstall(product, marker);
-            if(previousMarkerSize<=0) { RemoveEmptyModMarker(product); }
-            ThrowIfStorageWriteFailure(snapshot);
-            throw;
-        }
-        progress.Report(new ProductOperationProgress(ProductOperationStage.Completed, 100));
+        return marker is { Enabled: true } && AreInstalledModFilesPresent(product, marker) && IsCurrentModPackage(marker, mod);
     }
 
     private async Task<string> EnsureModPackageAsync(ProductDetails product, ModSummary mod, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken)
     {
         var packageRoot = GetModPackageRoot(product, mod);
-        using var guard = AcquireLock($"{GetProductLockKey(product.Id)}-mod-package-{mod.Id}-{mod.Version}");
-        DeleteDirectoryIfExists(packageRoot);
-        Directory.CreateDirectory(packageRoot);
-        var download = await _api.GetFromJsonAsync<ProductDownloadManifest>($"/api/v1/products/{product.Id}/mods/{mod.Id}/download-manifest", _json, cancellationToken) ?? throw new InvalidOperationException("manifest دانلود مود فیفا دریافت نشد.");
-        await TrySendActivationCheckAsync(download, cancellationToken);
-        if (!download.Mod.Files.Select(file => new ProductPackageFile(file.FileId, file.Type, file.Type, file.Size, file.Sha256, 0, 0)).SequenceEqual(mod.Files))
+        // A package extracted before (a mod enabled again) is used as it is; only a missing or stale one is fetched.
+        if (IsModPackageCacheValid(packageRoot, mod))
         {
-            throw new ProductOperationHttpException(
-                "لایسنس فعلی اجازه نسخه دانلودی را نمی‌دهد. بسته کنونی حفظ شده و در صورت لزوم لایسنس را تمدید یا تغییر دهید.",
-                HttpStatusCode.Forbidden,
-                "subscribed mod file set does not match requested version");
+            return packageRoot;
         }
-        var existingInstall=ReadModMarkers(product).FirstOrDefault(item=>item.ModId==mod.Id);
-        if(existingInstall is { Enabled: true })
-        {
-            var refreshed = await _api.GetFromJsonAsync<ProductManifest>($"/api/v1/products/{product.Id}/manifest", _json, cancellationToken) ?? throw new ProductOperationHttpException("بررسی مجدد فعال‌سازی فیفا پاسخ معتبر نداد.",HttpStatusCode.ServiceUnavailable);
-            await TrySendActivationCheckAsync(refreshed, cancellationToken);
-            var packageIdentityChanged = existingInstall is not IdentifiedInstalledModMarker identified
-                || identified.ContentIdentity.PackageFileId != download.InstallIdentity.PackageFileId
-                || !identified.ContentIdentity.InstallSha256.Equals(download.InstallIdentity.InstallSha256, StringComparison.OrdinalIgnoreCase)
-                || !identified.ContentIdentity.IdentitySha256.Equals(download.Mod.IntegrityRoot, StringComparison.OrdinalIgnoreCase);
-            if (refreshed.Product.Version != product.Version || refreshed.Product.File.FileId != product.File.FileId || packageIdentityChanged)
-            {
-                throw new ProductOperationHttpException("نسخه مود قبل از اعمال روی فایل‌های فیفا تغییر کرده بود؛ instruction فعال‌سازی action=none است و اعمال قدیمی متوقف شد.",HttpStatusCode.Conflict,"enabled mod package changed before payload mutation");
-            }
-        }
-        var i = 0;
-        var startedAt = DateTimeOffset.UtcNow;
-        var totalBytes = Math.Max(1, download.Mod.Files.Sum(x => x.Size));
+
+        var manifest = RequireManifest(product);
+        var downloadRoot = GetModDownloadRoot(product, mod);
+        var totalBytes = Math.Max(1, mod.Files.Sum(x => x.SizeBytes));
         var downloadedBefore = CalculateExistingModDownloadBytes(product, mod);
-        byte[] apiKeyBytes = Encoding.UTF8.GetBytes(_authentication.CurrentApiKey ?? string.Empty);
-        var requestPreflight=new object();HashSet<long> requested=new(),verified=new(); List<PreparedDownloadDto> pending=new(); var last=download.Mod.Files.Count;
-        async Task<PreparedDownloadDto?> prepare(ProductPackageFile x){
-            lock(requestPreflight){if(!requested.Add(x.FileId)||verified.Contains(x.FileId)) return null;}
-            var p=await PrepareModDownloadAsync(download, mod.Id, x,Path.Combine(packageRoot,GetSafePackageFileName(x.FileName,x.FileId)),cancellationToken);
-            var operation=Interlocked.Increment(ref i);lock(requestPreflight) { if(p.AlreadyValid) verified.Add(x.FileId);else pending.Add(p); }
-            var reported=Math.Clamp(operation,0,last);
-            progress.Report(new ProductOperationProgress(ProductOperationStage.Downloading, reported * 100d / last,reported,last,GetSpeed(totalBytes,downloadedBefore,startedAt),x.FileName));return p;
+        UpdateModState(product, mod, ModOperationLocalState.Running, downloadedBefore, totalBytes);
+        var completedBytes = 0L;
+        var archives = new List<string>();
+        foreach (var file in mod.Files.OrderBy(x => x.Order))
+        {
+            var destination = SafeCombine(downloadRoot, GetSafePackageFileName(file.FileName, file.FileId));
+            var integrityRepairs = 0;
+            while (!await DownloadFileResilientAsync(
+                destination,
+                file.SizeBytes,
+                file.Sha256,
+                ct => PrepareMarketModDownloadAsync(manifest, mod.Id, file, destination, ct),
+                download =>
+                {
+                    var done = Math.Min(totalBytes, completedBytes + Math.Min(file.SizeBytes, download.CompletedBytes));
+                    UpdateModState(product, mod, ModOperationLocalState.Running, done, totalBytes, file.FileName, download.BytesPerSecond);
+                    progress.Report(new ProductOperationProgress(ProductOperationStage.Downloading, done * 70d / totalBytes, done, totalBytes, download.BytesPerSecond, currentFile: file.FileName));
+                },
+                null,
+                cancellationToken,
+                integrityRepairs++))
+            {
+            }
+
+            completedBytes += file.SizeBytes;
+            archives.Add(destination);
         }
-        await Task.WhenAll(mod.Files.Select(async x=>{var p=await prepare(x);if(p?.ExternalDownloadUrl is not {Length:>0} external)return;await DownloadToCacheAsync(external,apiKeyBytes,p.LocalPath,x.SizeBytes,x.Sha256,cancellationToken);p.ChunkState=ReadChunkState(p.LocalPath);}));
-        progress.Report(new ProductOperationProgress(ProductOperationStage.Downloading, 100,last,last,GetSpeed(totalBytes,downloadedBefore,startedAt)));
-        progress.Report(new ProductOperationProgress(ProductOperationStage.Verifying, 0,message:VerifyPhasePrefix+0+"/"+last));
-        for(var index=0;index<pending.Count;index++) {
-            var p=pending[index];
-            await DownloadToCacheAsync(p.DownloadUrl,apiKeyBytes,p.LocalPath,p.SizeBytes,p.Sha256,cancellationToken,p.ChunkState);
-            p.ChunkState=ReadChunkState(p.LocalPath);
-            progress.Report(new ProductOperationProgress(ProductOperationStage.Verifying,(index+1)*100d/pending.Count,index+1,pending.Count,GetSpeed(totalBytes,downloadedBefore,startedAt),p.File.FileName));
-        }
-        progress.Report(new ProductOperationProgress(ProductOperationStage.Verifying, 100,message:VerifyPhasePrefix+pending.Count+"/"+pending.Count));
+
+        UpdateModState(product, mod, ModOperationLocalState.Installing, totalBytes, totalBytes, mod.Title);
+        progress.Report(new ProductOperationProgress(ProductOperationStage.Installing, 75, currentFile: mod.Title));
+        await ExtractModPackageAsync(archives, packageRoot, mod.ArchivePassword, cancellationToken);
         WriteModPackageCacheMarker(packageRoot, mod);
+        DeleteDirectoryIfExists(downloadRoot);
         RemoveOldModCaches(product, mod);
         return packageRoot;
     }
 
     private string GetModDownloadRoot(ProductDetails product, ModSummary mod)
-        => Path.Combine(GetDownloadRoot(product), "mods", mod.Id.ToString(), GetSafePathSegment(mod.Version, "v"));
+        => GetModDownloadRoot(GetDownloadRoot(product), mod.Id, mod.Version);
 
     private long CalculateExistingModDownloadBytes(ProductDetails product, ModSummary mod)
     {
@@ -315,9 +218,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     public async Task DisableModAsync(ProductDetails product, ModSummary mod, IProgress<ProductOperationProgress> progress, CancellationToken cancellationToken = default)
     {
         progress.Report(new ProductOperationProgress(ProductOperationStage.Disabling, 15));
-        using var guard = AcquireLock(GetProductLockKey(product.Id));
+        using var guard = await AcquireProductMutationAsync(product, "غیرفعال‌سازی ماد", cancellationToken);
         var marker = ReadModMarkers(product).FirstOrDefault(item => item.ModId == mod.Id);
-        if (marker is null)
+        if (marker is not { Enabled: true })
         {
             progress.Report(new ProductOperationProgress(ProductOperationStage.Completed, 100, message: "مود فعال نیست"));
             return;
@@ -338,19 +241,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             return;
         }
 
-        await InvokeProtocolAsync(product,marker.Enabled?"disable":"uninstall", mod.MinimumSiderVersion);
-        var packageRoot = GetModPackageRoot(product, mod);
-        if(IsModPackageCacheValid(packageRoot,mod)) {
-            var focPath=Path.Combine(packageRoot,"focuninstall.txt");
-            if(!File.Exists(focPath)) focPath=Path.Combine(packageRoot,"clearfocon.txt");
-            if(File.Exists(focPath)) {
-                var paths=ResolveUninstallPaths(marker.TargetKind=="documents"?Path.Combine(GetInstallDirectory(product),"Sider"):GetInstallDirectory(product),ParsePackageLines(focPath));
-                var root=marker.TargetKind=="documents"?Path.GetDirectoryName(paths.Select(Path.GetDirectoryName).FirstOrDefault(x=>!string.IsNullOrEmpty(x)))??Path.GetDirectoryName(GetInstallDirectory(product)):Path.Combine(GetInstallDirectory(product),"Sider");
-                foreach(var file in paths) try { RemoveProtectedFile(root,file); } catch(Exception ex) { LogProductEvent("mod_focuninstall_remove_error",new JsonObject{["mod_id"]=mod.Id,["path"]=file,["message"]=ex.Message}); }
-            }
-        }
         RemoveModInstall(product, mod, marker);
-        await InvokeBackendRemoveProtocolAsync(product,mod.Id.ToString());
         var updated = marker with { Enabled = false };
         if (updated.Files.Count > 0) SaveModMarker(product, updated);
         else RemoveMarker(product, mod.Id);
@@ -423,38 +314,6 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
         safe = safe.Replace('/', '_').Replace('\\', '_').Trim('.', ' ');
         return string.IsNullOrWhiteSpace(safe) ? fallback : safe;
-    }
-
-    private async Task<PreparedDownloadDto> PrepareModDownloadAsync(ProductManifest manifest, long modId, ProductPackageFile file, string destination, CancellationToken token)
-    {
-        var request = new ProductFileAuthorizationRequest(manifest.Product.Id, manifest.Product.File.FileId, manifest.Product.Version, manifest.Product.ExpiresAt, "mod", modId, file.FileId, file.SizeBytes, file.Sha256 ?? string.Empty);
-        var response = await _api.PostAsJsonAsync("api/product-file-downloads", request, _json, token);
-        if (response.StatusCode == HttpStatusCode.Conflict && response.Content.Headers.ContentLength is <= 16 * 1024)
-        {
-            var summary = await response.Content.ReadFromJsonAsync<RenriDex.Core.Models.LicenseAuthorizationResult>(_json, token);
-            if (summary is not null && !summary.IsAllowed) throw new RenriDex.Core.Models.LicenseAuthorizationException(summary);
-        }
-        response.EnsureSuccessStatusCode();
-        var bytes = await ReadBoundedResponseAsync(response, 16 * 1024, token);
-        var download = JsonSerializer.Deserialize<ProductFileDownloadDto>(Encoding.UTF8.GetString(bytes), _json) ?? throw new InvalidDataException("پاسخ دانلود مود نامعتبر است.");
-        if (download.File.FileId != file.FileId || download.File.Size != file.SizeBytes || !string.Equals(download.File.Sha256, file.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("ماهیت فایل مود با manifest مطابقت ندارد.");
-        if (download.File.Md5 is not { Length: > 0 }) throw new InvalidDataException("پاسخ دانلود مود، شناسه MD5 ترافیک فیفا را ارسال نکرده است.");
-        if (!IsLocalDescriptorAvailable(destination) && !string.Equals(GetLocalDownloadFileNames(manifest.Product.File.FileId)[0],file.FileName,StringComparison.OrdinalIgnoreCase)) await DeleteAssociatedLocalDownloadsAsync(manifest.Product.File.FileId,token);
-        if (IsCacheFileUsable(destination, file.SizeBytes, file.Sha256))
-        {
-            return new PreparedDownloadDto(file, download, string.Empty, destination, true);
-        }
-        if (File.Exists(destination)) File.Delete(destination);
-        if (!string.IsNullOrWhiteSpace(download.ExternalDownloadUrl))
-        {
-            return new PreparedDownloadDto(file, download, download.ExternalDownloadUrl, destination, false);
-        }
-        var directUrl = download.DownloadUrl;
-        if (string.IsNullOrWhiteSpace(directUrl))
-        {
-            throw new InvalidDataException("پاسخ سرور آدرس دانلود ندارد.");
-        }
-        return new PreparedDownloadDto(file, download, new Uri(_api.BaseAddress!,directUrl).ToString(), destination, false);
     }
 
     private IReadOnlyList<InstalledModMarker> ReadModMarkers(ProductDetails product)
@@ -546,7 +405,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             addedBytes += new FileInfo(target).Length - previous;
             copiedFiles.Add(relative);
             var update = progressStart + (index + 1) * (progressEnd - progressStart) / files.Length;
-            progress.Report(new ProductOperationProgress(stage, update, index + 1, files.Length, 0d, relative));
+            progress.Report(new ProductOperationProgress(stage, update, currentFile: relative));
         }
 
         return new PayloadCopyResult(copiedFiles, addedBytes);

@@ -12,7 +12,7 @@ namespace RenriDex.Infrastructure.Runtime;
 
 public sealed partial class LaravelProductOperationService : IProductOperationService, IProductUpdateService, IDownloadService, IDisposable
 {
-    public async Task InstallModAsync(
+    public async Task InstallAndEnableModAsync(
         ProductDetails product,
         ModSummary mod,
         IProgress<ProductOperationProgress> progress,
@@ -62,15 +62,15 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             }
             UpdateModState(product, mod, ModOperationLocalState.Working, runtime.DownloadedBytes, totalBytes, runtime.CurrentFile, 0, null);
             var packageRoot = await EnsureModPackageAsync(product, mod, progress, operationCts.Token);
-            UpdateModState(product, mod, ModOperationLocalState.Verified, totalBytes, totalBytes, AppText.Get("storage.installed"), 0, null);
+            UpdateModState(product, mod, ModOperationLocalState.Installing, totalBytes, totalBytes, AppText.Get("storage.installed"), 0, null);
             var sourceRoot = FindPayloadDirectory(packageRoot, BootstrapPackageParser.ModPayloadDirectory);
             if (!mod.IsPermanent)
                 _ = FindPayloadDirectory(packageRoot, BootstrapPackageParser.FacingPayloadDirectory);
             var targetKind = ResolveTargetKind(mod, sourceRoot);
             var targetRoot = GetModTargetRoot(product, targetKind);
             var copyResult = mod.IsPermanent
-                ? MovePayload(sourceRoot, targetRoot, operationCts.Token, progress, ProductOperationStage.Finalizing, 82, 99)
-                : CopyPayload(sourceRoot, targetRoot, operationCts.Token, progress, ProductOperationStage.Finalizing, 82, 99);
+                ? MovePayload(sourceRoot, targetRoot, operationCts.Token, progress, ProductOperationStage.Installing, 82, 99)
+                : CopyPayload(sourceRoot, targetRoot, operationCts.Token, progress, ProductOperationStage.Installing, 82, 99);
             var markerSizeBefore = GetModMarkerFileSize(product);
             SaveModMarker(product, new InstalledModMarker(mod.Id, mod.Version, true, DateTimeOffset.UtcNow, copyResult.Files, targetKind, GetModPackageFingerprint(mod), mod.IsPermanent));
             var metadataBytes = GetModMarkerFileSize(product) - markerSizeBefore;
@@ -94,7 +94,11 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             ApplyModStorageDelta(product, before, CaptureModStorageSnapshot(product, mod), storageDelta);
             UpdateModState(product, mod, ModOperationLocalState.Installed, totalBytes, totalBytes, AppText.Get("storage.installed"), 0, null);
             lock (_stateLock)
+            {
                 _resumeQueueOperations.Remove(runtime.QueueId);
+                _finishedQueueOperations.Add(runtime.QueueId);
+            }
+
             progress.Report(new ProductOperationProgress(ProductOperationStage.Ready, 100, totalBytes, totalBytes, 0, mod.Title));
         }
         catch (OperationCanceledException)

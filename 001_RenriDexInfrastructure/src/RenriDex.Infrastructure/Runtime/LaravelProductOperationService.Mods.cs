@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using RenriDex.Core.Models;
 
 namespace RenriDex.Infrastructure.Runtime;
@@ -75,13 +74,14 @@ public sealed partial class LaravelProductOperationService
         var extracting = packageRoot + ".extracting";
         DeleteDirectoryIfExists(extracting);
         var sevenZip = FindSevenZip();
-        foreach (var archive in archives.Where(archive => !Regex.IsMatch(archive, @"\.(?!001$)\d{3}$")))
+        foreach (var archive in archives.Where(archive => !int.TryParse(Path.GetExtension(archive).TrimStart('.'), out var volume) || volume <= 1))
         {
-            var (exitCode, output) = await RunSevenZipAsync(sevenZip, ["x", "-y", "-o" + extracting, archive], password, ExtractStallLimit, token);
+            var (exitCode, output) = await RunSevenZipAsync(sevenZip, ["x", "-y", "-bd", "-o" + extracting, "--", archive], password, ExtractStallLimit, token);
             if (exitCode != 0)
             {
                 DeleteDirectoryIfExists(extracting);
-                throw new InvalidDataException($"بستهٔ ماد {Path.GetFileName(archive)} باز نشد (7-Zip، کد {exitCode}): {output.Trim()}");
+                var errors = output.Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase));
+                throw new InvalidDataException($"7-Zip بستهٔ ماد {Path.GetFileName(archive)} را باز نکرد (کد {exitCode}): {string.Join(" ", errors)}".TrimEnd());
             }
         }
 

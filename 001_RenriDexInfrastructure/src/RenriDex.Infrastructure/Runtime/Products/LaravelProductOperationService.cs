@@ -16,7 +16,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         ProductDetails product,
         ModSummary mod,
         IProgress<ProductOperationProgress> progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         await EnsureSessionAuthorizationAsync(cancellationToken);
         if (_authentication.CurrentSession?.IsOffline ?? false)

@@ -1,3 +1,4 @@
+using RenriDex.ApiStandIn;
 using RenriDex.Core.Models;
 using RenriDex.Infrastructure;
 using RenriDex.Modules.ProductDetails;
@@ -29,8 +30,8 @@ public class InstallTests
         var football = await DownloadAsync(services, Football, dialogs);
         await InstallAsync(football);
         var folder = Path.Combine(drive.Path, "RenriDex", "Football 2021");
-        Assert.Equal((Installed, "بازی نصب است", "1.2.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
-        AssertInstalled("football-2021", folder);
+        Assert.Equal((Installed, "بازی نصب است", "1.0.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
+        AssertInstalled(launcher.Server, "football-2021", folder);
         Assert.Equal(Content("football-2021", "option/Football 2021/option.txt"), File.ReadAllText(option));
         await Launcher.UntilAsync(() => football.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal));
         var archives = Path.Combine(folder, "_internal");
@@ -42,7 +43,7 @@ public class InstallTests
         await InstallAsync(champions);
         folder = Path.Combine(drive.Path, "RenriDex", "Champions Edition");
         Assert.Equal((Installed, "بازی نصب است", "2.0.0"), (champions.ProgressText, champions.RuntimeReadinessLabel, champions.DisplayVersion));
-        AssertInstalled("champions-edition", folder);
+        AssertInstalled(launcher.Server, "champions-edition", folder);
         Assert.Empty(Directory.GetFiles(Path.Combine(folder, "_internal")));
         await Launcher.UntilAsync(() => champions.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal));
         Assert.Equal(new ProductStorageUsage(SizeOf(folder), 0, 0, 0), services.ProductOperations.GetCachedStorageUsage(champions.Product));
@@ -70,14 +71,14 @@ public class InstallTests
         await InstallAsync(page);
         var moved = Path.Combine(other.Path, "RenriDex", "Champions Edition");
         Assert.Equal((Installed, moved), (page.ProgressText, services.ProductOperations.GetInstallDirectory(page.Details!)));
-        AssertInstalled("champions-edition", moved);
+        AssertInstalled(launcher.Server, "champions-edition", moved);
 
         // Installed again where it is: the package is merged over the installed files, a damaged one is replaced.
         File.WriteAllText(Path.Combine(moved, "readme.txt"), "damaged");
         page.ChangeInstallLocationCommand.Execute(null);
         await InstallAsync(page);
         Assert.Equal(Installed, page.ProgressText);
-        AssertInstalled("champions-edition", moved);
+        AssertInstalled(launcher.Server, "champions-edition", moved);
         Assert.False(Directory.Exists(Path.Combine(moved, "_temp")));
     });
 
@@ -132,25 +133,25 @@ public class InstallTests
         Assert.Equal("شروع دانلود", (await OpenAsync(services, Football, dialogs)).SmartActionLabel);
     });
 
-    private static async Task<ProductDetailsViewModel> DownloadAsync(LauncherServices services, long productId, Dialogs dialogs)
+    internal static async Task<ProductDetailsViewModel> DownloadAsync(LauncherServices services, long productId, Dialogs dialogs)
     {
         var page = await OpenAsync(services, productId, dialogs);
         await Launcher.RunAsync(page.SmartActionCommand, () => page.SmartActionLabel == "نصب بازی");
         return page;
     }
 
-    private static Task InstallAsync(ProductDetailsViewModel page) =>
+    internal static Task InstallAsync(ProductDetailsViewModel page) =>
         Launcher.RunAsync(page.SmartActionCommand, () => page.ProgressText == Installed || page.OperationError != "");
 
     private static string Content(string product, string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "content", product, "game", file));
 
     /// <summary>The install folder holds the package's files (its option folder aside) and the install marker.</summary>
-    private static void AssertInstalled(string product, string folder)
+    private static void AssertInstalled(StandInServer server, string product, string folder)
     {
-        var content = Path.Combine(AppContext.BaseDirectory, "content", product, "game");
+        var content = Path.Combine(server.ContentFolder, product, "game");
         var files = Directory.GetFiles(content, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(content, file)).Where(file => !file.StartsWith("option")).ToArray();
         Assert.Equal(files.Append(".mw-install.json").Order(), Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(folder, file)).Where(file => !file.StartsWith("_internal")).Order());
-        Assert.All(files, file => Assert.Equal(Content(product, file), File.ReadAllText(Path.Combine(folder, file))));
+        Assert.All(files, file => Assert.Equal(File.ReadAllText(Path.Combine(content, file)), File.ReadAllText(Path.Combine(folder, file))));
     }
 
     private static long SizeOf(string folder) => Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);

@@ -271,6 +271,8 @@ public class ProductOperationsTests
         public bool ReinstallUpdate { get; set; }
         public bool ForgetUpdate { get; set; }
         public bool IsElevated => true;
+        public string? ModWarning { get; private set; }
+        public bool EnableModWithWarning { get; set; }
 
         public InstallLocationChoice? SelectInstallLocation(ProductDetails product, ProductSpaceRequirement requirement, string currentDownloadDirectory) => InstallLocation;
         public string? SelectDownloadFolder(ProductDetails product, string currentFolder) => DownloadFolder;
@@ -289,7 +291,12 @@ public class ProductOperationsTests
         public bool ConfirmForgetUpdate(ProductDetails product, ProductUpdate update) => ForgetUpdate;
         public bool ConfirmUninstall(ProductDetails product) => Uninstall;
         public bool ConfirmCancelDownload(string title) => CancelDownload;
-        public bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel) => false;
+        public bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel)
+        {
+            ModWarning = warningText;
+            return EnableModWithWarning;
+        }
+
         public bool RequestElevatedRelaunch() => false;
     }
 }

@@ -30,5 +30,5 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
     private sealed record ModGroupDto(string Key, string Title, bool IsExclusive);
     private sealed record ModCompatibilityDto(IReadOnlyList<string> BaseVersions, IReadOnlyList<string> UpdateVersions, bool IsCompatible);
 
-    private sealed record UpdateDto(long Id, string Version, string Title, string Description, string Changelog, bool IsMandatory, bool HasOptionFile, OptionFileDto? OptionFile, DateTimeOffset? PublishedAt, UpdatePackageDto? Package, long InstalledSizeBytes = 0, long TemporarySizeBytes = 0, long OptionFileSizeBytes = 0);
+    private sealed record UpdateDto(long Id, string Version, string Title, string Description, string Changelog, bool IsMandatory, bool HasOptionFile, OptionFileDto? OptionFile, DateTimeOffset? PublishedAt, ManifestDownloadDto? Package, long InstalledSizeBytes = 0, long TemporarySizeBytes = 0, long OptionFileSizeBytes = 0);
 }

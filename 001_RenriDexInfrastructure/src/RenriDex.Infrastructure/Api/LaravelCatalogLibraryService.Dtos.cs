@@ -2,12 +2,10 @@ using RenriDex.Core.Contracts;
 
 namespace RenriDex.Infrastructure.Api;
 
-// The answers of the library, update, claim and checkout routes, which no other part of the class declares.
+// The answers of the library, claim and checkout routes, which no other part of the class declares.
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {
     private sealed record LibraryItemDto(long AccessId, LibraryProductDto? Product, LibrarySaleItemDto SaleItem, IReadOnlyList<LibraryFileDto>? Files);
-
-    private sealed record UpdatePackageDto(long TotalSizeBytes, IReadOnlyList<ManifestFileDto>? Files, string? ArchivePassword = null);
 
     private sealed record ClaimResultDto(long AccessId);
 

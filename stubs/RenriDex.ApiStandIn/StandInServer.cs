@@ -64,7 +64,7 @@ public sealed partial class StandInServer : IAsyncDisposable
     internal static IResult Error(int status, string code, string message, Dictionary<string, string[]>? errors = null) =>
         Results.Json(new { code, message, errors }, statusCode: status);
 
-    internal static IResult Unauthenticated() => Error(401, "unauthorized", "Unauthenticated.");
+    internal static IResult Unauthenticated() => Error(401, "unauthorized", "نشست ورود منقضی شده است. دوباره وارد شوید.");
 
     /// <summary>The session of the request's bearer token, or null when it has none that is valid.</summary>
     internal StandInSession? Authenticate(HttpRequest request)

@@ -22,6 +22,6 @@ public class LibraryTests
 
         launcher.Server.ExpireSessions();
         await Launcher.RunAsync(library.RefreshCommand, () => !library.IsLoading);
-        Assert.Equal("نشست شما منقضی شده است. دوباره وارد شوید.", library.ErrorMessage);
+        Assert.Equal("نشست ورود منقضی شده است. دوباره وارد شوید.", library.ErrorMessage);
     }
 }

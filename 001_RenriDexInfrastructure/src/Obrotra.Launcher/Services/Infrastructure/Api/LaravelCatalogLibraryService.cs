@@ -111,7 +111,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            throw new LauncherApiException(code ?? ApiText.SessionExpirada, ApiText.SessionInvalid, response.StatusCode);
+            throw new LauncherApiException(code ?? ApiText.SessionExpirada, string.IsNullOrWhiteSpace(message) ? ApiText.SessionInvalid : message, response.StatusCode);
         }
 
         if (response.StatusCode == HttpStatusCode.Forbidden)

@@ -381,7 +381,6 @@ public sealed class LaravelAuthenticationService : IAuthenticationService, IDisp
                                     or LauncherApiException                                               // server refused
                                     or System.Security.Cryptography.CryptographicException                // offline keys unavailable / invalid
                                     or System.Text.Json.JsonException                                     // malformed envelope
-                                    or PlatformNotSupportedException                                      // no DPAPI on this system
                                     || error is OperationCanceledException && !cancellationToken.IsCancellationRequested) // licence call timed out
         {
             // Remember why it failed so the settings page can show it.

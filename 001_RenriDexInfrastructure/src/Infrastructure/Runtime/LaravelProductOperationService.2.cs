@@ -141,7 +141,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     private static readonly TimeSpan LockedFileOpenDelay = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan PreparedDownloadReuseWindow = TimeSpan.FromSeconds(60);
 
-    private record InstalledModMarker(
+    private sealed record InstalledModMarker(
         long ModId,
         string Version,
         bool Enabled,

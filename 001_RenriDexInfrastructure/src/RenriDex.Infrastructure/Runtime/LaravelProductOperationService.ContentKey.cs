@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Win32.SafeHandles;
 using RenriDex.Core.Contracts;
 using RenriDex.Core.Models;
 
@@ -348,7 +349,10 @@ public sealed partial class LaravelProductOperationService
         }
 
         public static int GetNamedPipeClientProcessId(nint handle)
-            => OperatingSystem.IsWindows() && GetNamedPipeClientProcessIdByHandle(handle, out var processId) ? (int)processId : -1;
+        {
+            using var pipe = new SafePipeHandle(handle, ownsHandle: false);
+            return OperatingSystem.IsWindows() && LaravelProductOperationService.GetNamedPipeClientProcessId(pipe, out var processId) ? (int)processId : -1;
+        }
 
         /// <summary>After the server's word and the integrity checks, the key and the policy; the game answers its result, or a veto.</summary>
         public static async Task<string> DealContentKeyAsync(NamedPipeServerStream pipe, string productSlug, byte[] keyBytes, CancellationToken token, Action checkIntegrity, string policyText, Func<Task<EntitlementDecisionResult>> policyGate)
@@ -411,9 +415,6 @@ public sealed partial class LaravelProductOperationService
             await pipe.ReadExactlyAsync(payload, token).ConfigureAwait(false);
             return payload;
         }
-
-        [DllImport("kernel32.dll", EntryPoint = "GetNamedPipeClientProcessId", SetLastError = true)]
-        private static extern bool GetNamedPipeClientProcessIdByHandle(nint pipe, out uint clientProcessId);
     }
 
     private static partial class ProcessIntegrity

@@ -1,7 +1,6 @@
 // Stand-in for the product's API server: what a launch needs from it. A game is a Windows program that cannot be had
 // here, so each product's game package carries the stand-in game (stubs/RenriDex.GameStandIn, built beside the
 // server) under the names its manifest and its catalog item give the game's executable and its settings program.
-// The content key of a protected game is never issued: the route refuses every request.
 namespace RenriDex.ApiStandIn;
 
 public sealed partial class StandInServer
@@ -33,13 +32,6 @@ public sealed partial class StandInServer
         }
 
         return ContentFolder = staged;
-    }
-
-    private void MapLaunchRoutes(WebApplication app)
-    {
-        app.MapPost("api/launcher/access/{accessId:long}/content-key", (HttpRequest http, long accessId) => Authenticate(http) is null
-            ? Unauthenticated()
-            : Error(403, "content_key_unavailable", "کلید محتوای این بازی صادر نمی‌شود."));
     }
 
     private static void PlaceGame(string executable)

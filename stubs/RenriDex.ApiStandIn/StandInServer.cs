@@ -46,7 +46,6 @@ public sealed partial class StandInServer : IAsyncDisposable
         server.MapAuthRoutes(app);
         server.MapCatalogRoutes(app, server.StageContent(Path.Combine(Path.GetDirectoryName(dataPath)!, "content")));
         server.MapDownloadRoutes(app);
-        server.MapLaunchRoutes(app);
         server.MapLauncherReleaseRoutes(app, builder.Configuration["release-key"]);
         await app.StartAsync();
         return server;

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -41,9 +39,7 @@ public sealed partial class LaravelProductOperationService
         }
     }
 
-    private sealed record ContentKeyDto(string Key);
-
-    private async Task<(ProductLaunchResult? Refusal, ProtectedLaunch? Guard)> PrepareProtectedLaunchAsync(ProductDetails product, string root, string game, string? sider, CancellationToken token)
+    private (ProductLaunchResult? Refusal, ProtectedLaunch? Guard) PrepareProtectedLaunch(ProductDetails product, string root, string game, string? sider)
     {
         var launch = product.Manifest!.Launch;
         var keyId = launch.ContentKeyId;
@@ -86,7 +82,7 @@ public sealed partial class LaravelProductOperationService
             return Refuse(DescribeHandshakeFailure(integrity.FailReason, null));
         }
 
-        var key = await RequestContentKeyAsync(product.Manifest, keyId, token).ConfigureAwait(false);
+        var key = FindContentKey(keyId);
         if (key is null)
         {
             handle.Dispose();
@@ -99,29 +95,12 @@ public sealed partial class LaravelProductOperationService
         return (null, new ProtectedLaunch(launch.ContentGate, policyText, integrity, handle, locks, key, pipe, pipeName));
     }
 
-    /// <summary>The content key the server issues to this user's copy of the product, for one launch.</summary>
-    private async Task<byte[]?> RequestContentKeyAsync(ProductManifest manifest, string keyId, CancellationToken token)
+    /// <summary>The product's content key, from the licence the server issued for this account and device (the session's key vault).</summary>
+    private byte[]? FindContentKey(string keyId)
     {
-        try
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"{ra.aaw.Lw()}{manifest.AccessId}/content-key");
-            request.Headers.Authorization = new AuthenticationHeaderValue(ra.aaw.gi(), GetToken());
-            request.Content = JsonContent.Create(new { contentKeyId = keyId }, options: _json);
-            using var response = await _api.SendAsync(request, token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-            {
-                LogRuntime($"RUNTIME {manifest.AccessId} content key refused: HTTP {(int)response.StatusCode} {(await ReadApiErrorDetailsAsync(response, token)).Message}");
-                return null;
-            }
-
-            var key = Convert.FromBase64String((await response.Content.ReadFromJsonAsync<ApiEnvelope<ContentKeyDto>>(_json, token).ConfigureAwait(false))?.Data.Key ?? "");
-            return key.Length == ContentKeyPipe.KeyLength ? key : null;
-        }
-        catch (Exception exception) when (exception is HttpRequestException or JsonException or FormatException or InvalidOperationException)
-        {
-            LogRuntime($"RUNTIME {manifest.AccessId} content key unavailable: {exception.Message}");
-            return null;
-        }
+        var key = new byte[ContentKeyPipe.KeyLength];
+        return Convert.TryFromBase64String(_authentication.CurrentSession?.OfflineContentKeys?.Keys.GetValueOrDefault(keyId) ?? "", key, out var length)
+               && length == key.Length ? key : null;
     }
 
     /// <summary>Hands the key to the game's content gate, or to Sider; a failure is described for the user.</summary>

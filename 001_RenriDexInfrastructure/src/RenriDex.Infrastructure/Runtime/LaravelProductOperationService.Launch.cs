@@ -96,7 +96,7 @@ public sealed partial class LaravelProductOperationService
                 : null;
             if (launch.ContentGate || launch.ContentKeyId is not null || launch.ContentProtection is not null)
             {
-                (var refusal, guard) = await PrepareProtectedLaunchAsync(product, root, game, sider, cancellationToken).ConfigureAwait(false);
+                (var refusal, guard) = PrepareProtectedLaunch(product, root, game, sider);
                 if (refusal is not null)
                 {
                     return refusal;

@@ -27,8 +27,7 @@ public sealed partial class LaravelProductOperationService
         FileStream IntegrityHandle,
         List<FileStream> Locks,
         byte[] Key,
-        NamedPipeServerStream Pipe,
-        string PipeName) : IDisposable
+        NamedPipeServerStream Pipe) : IDisposable
     {
         public void Dispose()
         {
@@ -90,9 +89,9 @@ public sealed partial class LaravelProductOperationService
             return (new ProductLaunchResult(ProductLaunchStatus.ContentKeyUnavailable, "کلید محتوای این بازی از سرور دریافت نشد؛ اتصال اینترنت را بررسی کنید و دوباره تلاش کنید."), null);
         }
 
-        var pipeName = $"RenriDex.{keyId}.{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8))}";
-        var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        return (null, new ProtectedLaunch(launch.ContentGate, policyText, integrity, handle, locks, key, pipe, pipeName));
+        // The game finds the pipe by its content key id (IsValidContentKeyId keeps that a plain name).
+        var pipe = new NamedPipeServerStream("RenriDex." + keyId, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        return (null, new ProtectedLaunch(launch.ContentGate, policyText, integrity, handle, locks, key, pipe));
     }
 
     /// <summary>The product's content key, from the licence the server issued for this account and device (the session's key vault).</summary>

@@ -16,7 +16,6 @@ namespace RenriDex.Infrastructure.Runtime;
 /// </summary>
 public sealed partial class LaravelProductOperationService
 {
-    private const string ContentPipeVariable = "RENRIDEX_CONTENT_PIPE";
     private const string AlreadyRunningMessage = "این بازی هم‌اکنون در حال اجراست.";
     private const string ProductBusyMessage = "عملیات دیگری روی این بازی در حال انجام است؛ پس از پایان آن دوباره تلاش کنید.";
     private static readonly TimeSpan SiderStartGrace = TimeSpan.FromSeconds(2);
@@ -103,12 +102,11 @@ public sealed partial class LaravelProductOperationService
                 }
             }
 
-            var environment = guard?.PipeName;
             var cores = cpuFixEnabled ? GetManualCpuAffinity(product) : null;
             Process? siderProcess = null;
             if (sider is not null)
             {
-                siderProcess = StartLaunchProcess(sider, launch.SiderArguments, ResolveWorkingDirectory(root, launch.SiderWorkingDirectory, sider), launch.RunSiderAsAdministrator, environment);
+                siderProcess = StartLaunchProcess(sider, launch.SiderArguments, ResolveWorkingDirectory(root, launch.SiderWorkingDirectory, sider), launch.RunSiderAsAdministrator);
                 started.Add(siderProcess);
                 if (cpuFixEnabled && launch.CpuCompatibility.ApplyToSider && ApplyCpuFix(siderProcess, cores, product) is { } siderCpuFailure)
                 {
@@ -121,7 +119,7 @@ public sealed partial class LaravelProductOperationService
                 }
             }
 
-            var gameProcess = StartLaunchProcess(game, launch.Arguments, ResolveWorkingDirectory(root, launch.WorkingDirectory, game), false, environment);
+            var gameProcess = StartLaunchProcess(game, launch.Arguments, ResolveWorkingDirectory(root, launch.WorkingDirectory, game), false);
             started.Add(gameProcess);
             if (cpuFixEnabled && launch.CpuCompatibility.ApplyToGame && ApplyCpuFix(gameProcess, cores, product) is { } gameCpuFailure)
             {
@@ -195,7 +193,7 @@ public sealed partial class LaravelProductOperationService
         return IsSameOrInside(path, root) && Directory.Exists(path) ? path : Path.GetDirectoryName(executable)!;
     }
 
-    private static Process StartLaunchProcess(string executable, string? arguments, string workingDirectory, bool asAdministrator, string? contentPipe)
+    private static Process StartLaunchProcess(string executable, string? arguments, string workingDirectory, bool asAdministrator)
     {
         var start = new ProcessStartInfo(executable, arguments ?? "")
         {
@@ -205,10 +203,6 @@ public sealed partial class LaravelProductOperationService
         if (start.UseShellExecute)
         {
             start.Verb = "runas";
-        }
-        else if (contentPipe is not null)
-        {
-            start.Environment[ContentPipeVariable] = contentPipe;
         }
 
         try

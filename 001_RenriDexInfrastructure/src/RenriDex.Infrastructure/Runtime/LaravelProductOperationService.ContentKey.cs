@@ -1,12 +1,11 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Win32.SafeHandles;
 using RenriDex.Core.Contracts;
 using RenriDex.Core.Models;
 
@@ -28,8 +27,7 @@ public sealed partial class LaravelProductOperationService
         FileStream IntegrityHandle,
         List<FileStream> Locks,
         byte[] Key,
-        NamedPipeServerStream Pipe,
-        string PipeName) : IDisposable
+        NamedPipeServerStream Pipe) : IDisposable
     {
         public void Dispose()
         {
@@ -40,9 +38,7 @@ public sealed partial class LaravelProductOperationService
         }
     }
 
-    private sealed record ContentKeyDto(string Key);
-
-    private async Task<(ProductLaunchResult? Refusal, ProtectedLaunch? Guard)> PrepareProtectedLaunchAsync(ProductDetails product, string root, string game, string? sider, CancellationToken token)
+    private (ProductLaunchResult? Refusal, ProtectedLaunch? Guard) PrepareProtectedLaunch(ProductDetails product, string root, string game, string? sider)
     {
         var launch = product.Manifest!.Launch;
         var keyId = launch.ContentKeyId;
@@ -85,7 +81,7 @@ public sealed partial class LaravelProductOperationService
             return Refuse(DescribeHandshakeFailure(integrity.FailReason, null));
         }
 
-        var key = await RequestContentKeyAsync(product.Manifest, keyId, token).ConfigureAwait(false);
+        var key = FindContentKey(keyId);
         if (key is null)
         {
             handle.Dispose();
@@ -93,34 +89,17 @@ public sealed partial class LaravelProductOperationService
             return (new ProductLaunchResult(ProductLaunchStatus.ContentKeyUnavailable, "کلید محتوای این بازی از سرور دریافت نشد؛ اتصال اینترنت را بررسی کنید و دوباره تلاش کنید."), null);
         }
 
-        var pipeName = $"RenriDex.{keyId}.{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8))}";
-        var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        return (null, new ProtectedLaunch(launch.ContentGate, policyText, integrity, handle, locks, key, pipe, pipeName));
+        // The game finds the pipe by its content key id (IsValidContentKeyId keeps that a plain name).
+        var pipe = new NamedPipeServerStream("RenriDex." + keyId, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        return (null, new ProtectedLaunch(launch.ContentGate, policyText, integrity, handle, locks, key, pipe));
     }
 
-    /// <summary>The content key the server issues to this user's copy of the product, for one launch.</summary>
-    private async Task<byte[]?> RequestContentKeyAsync(ProductManifest manifest, string keyId, CancellationToken token)
+    /// <summary>The product's content key, from the licence the server issued for this account and device (the session's key vault).</summary>
+    private byte[]? FindContentKey(string keyId)
     {
-        try
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"{ra.aaw.Lw()}{manifest.AccessId}/content-key");
-            request.Headers.Authorization = new AuthenticationHeaderValue(ra.aaw.gi(), GetToken());
-            request.Content = JsonContent.Create(new { contentKeyId = keyId }, options: _json);
-            using var response = await _api.SendAsync(request, token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-            {
-                LogRuntime($"RUNTIME {manifest.AccessId} content key refused: HTTP {(int)response.StatusCode} {(await ReadApiErrorDetailsAsync(response, token)).Message}");
-                return null;
-            }
-
-            var key = Convert.FromBase64String((await response.Content.ReadFromJsonAsync<ApiEnvelope<ContentKeyDto>>(_json, token).ConfigureAwait(false))?.Data.Key ?? "");
-            return key.Length == ContentKeyPipe.KeyLength ? key : null;
-        }
-        catch (Exception exception) when (exception is HttpRequestException or JsonException or FormatException or InvalidOperationException)
-        {
-            LogRuntime($"RUNTIME {manifest.AccessId} content key unavailable: {exception.Message}");
-            return null;
-        }
+        var key = new byte[ContentKeyPipe.KeyLength];
+        return Convert.TryFromBase64String(_authentication.CurrentSession?.OfflineContentKeys?.Keys.GetValueOrDefault(keyId) ?? "", key, out var length)
+               && length == key.Length ? key : null;
     }
 
     /// <summary>Hands the key to the game's content gate, or to Sider; a failure is described for the user.</summary>
@@ -348,7 +327,10 @@ public sealed partial class LaravelProductOperationService
         }
 
         public static int GetNamedPipeClientProcessId(nint handle)
-            => OperatingSystem.IsWindows() && GetNamedPipeClientProcessIdByHandle(handle, out var processId) ? (int)processId : -1;
+        {
+            using var pipe = new SafePipeHandle(handle, ownsHandle: false);
+            return OperatingSystem.IsWindows() && LaravelProductOperationService.GetNamedPipeClientProcessId(pipe, out var processId) ? (int)processId : -1;
+        }
 
         /// <summary>After the server's word and the integrity checks, the key and the policy; the game answers its result, or a veto.</summary>
         public static async Task<string> DealContentKeyAsync(NamedPipeServerStream pipe, string productSlug, byte[] keyBytes, CancellationToken token, Action checkIntegrity, string policyText, Func<Task<EntitlementDecisionResult>> policyGate)
@@ -411,9 +393,6 @@ public sealed partial class LaravelProductOperationService
             await pipe.ReadExactlyAsync(payload, token).ConfigureAwait(false);
             return payload;
         }
-
-        [DllImport("kernel32.dll", EntryPoint = "GetNamedPipeClientProcessId", SetLastError = true)]
-        private static extern bool GetNamedPipeClientProcessIdByHandle(nint pipe, out uint clientProcessId);
     }
 
     private static partial class ProcessIntegrity

@@ -972,6 +972,7 @@ public sealed class MainWindowViewModel : ObservableObject, INavigationService
         }
         catch (Exception exception)
         {
+            _startupCancellation = null; // disposed with the try: a second press of Retry or Offline has nothing to cancel
             var startupAction = _startupAction;
             _startupAction = StartupAction.None;
             if (startupAction == StartupAction.Retry)

@@ -33,7 +33,8 @@ public class InstallTests
         Assert.Equal((Installed, "بازی نصب است", "1.0.0"), (football.ProgressText, football.RuntimeReadinessLabel, football.DisplayVersion));
         AssertInstalled(launcher.Server, "football-2021", folder);
         Assert.Equal(Content("football-2021", "option/Football 2021/option.txt"), File.ReadAllText(option));
-        await Launcher.UntilAsync(() => football.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal));
+        // The install empties the storage cache and the page measures again in the background; its text already showed the measure taken when the location was chosen.
+        await Launcher.UntilAsync(() => football.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal) && services.ProductOperations.GetCachedStorageUsage(football.Product) is not null);
         var archives = Path.Combine(folder, "_internal");
         Assert.True(File.Exists(Path.Combine(archives, "football-2021.7z")));
         Assert.Equal(new ProductStorageUsage(SizeOf(folder) - SizeOf(archives), SizeOf(archives), 0, 0), services.ProductOperations.GetCachedStorageUsage(football.Product));
@@ -45,7 +46,7 @@ public class InstallTests
         Assert.Equal((Installed, "بازی نصب است", "2.0.0"), (champions.ProgressText, champions.RuntimeReadinessLabel, champions.DisplayVersion));
         AssertInstalled(launcher.Server, "champions-edition", folder);
         Assert.Empty(Directory.GetFiles(Path.Combine(folder, "_internal")));
-        await Launcher.UntilAsync(() => champions.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal));
+        await Launcher.UntilAsync(() => champions.StorageBreakdownText.StartsWith("بازی نصب‌شده", StringComparison.Ordinal) && services.ProductOperations.GetCachedStorageUsage(champions.Product) is not null);
         Assert.Equal(new ProductStorageUsage(SizeOf(folder), 0, 0, 0), services.ProductOperations.GetCachedStorageUsage(champions.Product));
         Assert.Equal("بازی نصب است", (await OpenAsync(launcher.Start(), Champions, dialogs, signIn: true)).RuntimeReadinessLabel);
     });

@@ -332,8 +332,6 @@ public sealed partial class LaravelProductOperationService
         return new DownloadValidationSummary(files.Count, verified, needsHash, partial, missing, readyBytes);
     }
 
-    private ChunkDownloadState? ReadChunkState(string path) => TryReadChunkState(path);
-
     /// <summary>The file split into equal chunks; bytes already on disk from the start count toward the chunks they cover.</summary>
     private static ChunkDownloadState CreateChunkState(long expectedSize, string sha256, int chunkCount, long initialCurrentBytes)
     {
@@ -469,9 +467,6 @@ public sealed partial class LaravelProductOperationService
         var text = Regex.Replace(content, @"\s+", " ").Trim();
         return text.Length <= 300 ? text : text[..300] + "…";
     }
-
-    private static double GetSpeed(long totalBytes, long downloadedBefore, DateTimeOffset startedAt) =>
-        Math.Max(0, totalBytes - downloadedBefore) / Math.Max(0.1, (DateTimeOffset.UtcNow - startedAt).TotalSeconds);
 
     private static class LaravelProductOperationStrings
     {

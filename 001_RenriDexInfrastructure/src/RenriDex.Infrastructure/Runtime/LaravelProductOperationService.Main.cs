@@ -318,11 +318,6 @@ public sealed partial class LaravelProductOperationService
         }
     }
 
-    private long GetCurrentUpdateDownloadedBytes(ProductDetails product, ProductUpdate update)
-        => HasInstallLocation(product)
-            ? CalculateExistingDownloadBytes(UpdateDownloadDirectory(product, update.Id), update.Files)
-            : GetOrCreateUpdateState(product, update).DownloadedBytes;
-
     private void LogRuntime(string message)
     {
         try

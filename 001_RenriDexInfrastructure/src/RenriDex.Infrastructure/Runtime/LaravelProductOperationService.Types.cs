@@ -10,22 +10,7 @@ public sealed partial class LaravelProductOperationService
     private sealed record ApiEnvelope<T>(T Data);
 
     /// <summary>The server's answer to a prepare-download request: a signed URL for one package file.</summary>
-    private sealed partial record PreparedDownloadDto
-    {
-        [JsonConstructor]
-        public PreparedDownloadDto(Uri? url, string fileName, long sizeBytes, string sha256, DateTimeOffset? expiresAt = null)
-            => (Url, FileName, SizeBytes, Sha256, ExpiresAt) = (url, fileName, sizeBytes, sha256, expiresAt);
-
-        public Uri? Url { get; init; }
-
-        public string FileName { get; init; }
-
-        public long SizeBytes { get; init; }
-
-        public string Sha256 { get; init; }
-
-        public DateTimeOffset? ExpiresAt { get; init; }
-    }
+    private sealed record PreparedDownloadDto(Uri? Url, string FileName, long SizeBytes, string Sha256, DateTimeOffset? ExpiresAt = null);
 
     private sealed record ApiErrorDetails(string? Code, string? Message, object? Details);
 

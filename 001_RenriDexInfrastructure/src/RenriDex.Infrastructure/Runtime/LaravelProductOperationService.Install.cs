@@ -95,7 +95,6 @@ public sealed partial class LaravelProductOperationService
                 Array.ForEach(archives, archive => ResetDownloadFile(archive.Path));
             }
 
-            ResetUpdatesAfterBaseInstall(product);
             lock (_stateLock)
             {
                 _finishedQueueOperations.Remove(manifest.AccessId);

@@ -30,7 +30,6 @@ internal partial class aaw
             (3539, "\""), // av
             (3643, "\"."), // ax
             (3727, ".mw-install.json"), // Ba
-            (3743, "این محصول در دسترس نیست."), // BB
             (3830, "\" - error \""), // Bc
             (4089, ";"), // Bg
             (4210, "Blocked: "), // Bi
@@ -147,7 +146,6 @@ internal partial class aaw
             "unauthenticated", // Eh
             "device_mismatch", // EI
             "banned", // Ei
-            "—", // ez
             "—", // fA
             "Bearer", // gi
             "free", // gz
@@ -208,24 +206,6 @@ internal partial class aaw
             "آماده‌سازی دانلود به‌روزرسانی موقتاً ناموفق بود: ", // li
             "آماده‌سازی دانلود به‌روزرسانی ناموفق بود (HTTP ", // lJ
             "پاسخ آماده‌سازی دانلود به‌روزرسانی خالی بود.", // lj
-            "آمادهٔ دانلود", // MA
-            "نامشخص", // TA
-            "افزودن به کتابخانه", // VA
-            "گزینه‌های خرید", // xT
-            "نسخهٔ فعلی محصول", // aab
-            "رایگان", // aaG
-            "محصول رایگان دریافت و به کتابخانهٔ شما افزوده شود.", // aaH
-            "فایل‌های این محصول برای حساب شما آماده است.", // aaJ
-            "ویژهٔ مشترکان VIP", // aaK
-            "دانلود", // aaM
-            "دریافت رایگان", // aat
-            "—", // aca
-            "فعال‌سازی اشتراک", // ahC
-            "—", // ajJ
-            "پاسخ سرور خالی یا نامعتبر بود.", // bkL
-            "محصول خریداری و به کتابخانهٔ شما افزوده شود.", // bml
-            "در کتابخانه", // bqJ
-            "این محصول در کتابخانهٔ شماست.", // bqk
             "Content key has an unexpected length.", // CcE
             ".content-key-handshake", // CcF
             ".v1", // CcG
@@ -234,10 +214,6 @@ internal partial class aaw
             "-RUNTIME-VETO", // CcJ
             "-INTEGRITY-VETO", // CcK
             "api-error «", // CcZ
-            "نیاز به خرید", // cey
-            "نامشخص", // chO
-            "خرید محصول", // dnm
-            "بدون عنوان", // dny
             "debugger", // CMethod
             "runtime", // CBuffer
         })
@@ -304,97 +280,74 @@ internal partial class aaw
     public static string Eh() { return dkd[431] ?? dke(431, 12570, 15); }
     public static string EI() { return dkd[432] ?? dke(432, 12585, 15); }
     public static string Ei() { return dkd[433] ?? dke(433, 12600, 6); }
-    public static string ez() { return dkd[519] ?? dke(519, 12606, 3); }
-    public static string fA() { return dkd[572] ?? dke(572, 12609, 3); }
-    public static string gi() { return dkd[693] ?? dke(693, 12612, 6); }
-    public static string gz() { return dkd[727] ?? dke(727, 12618, 4); }
-    public static string Ha() { return dkd[729] ?? dke(729, 12622, 19); }
-    public static string iM() { return dkd[908] ?? dke(908, 12641, 55); }
-    public static string im() { return dkd[909] ?? dke(909, 12696, 24); }
-    public static string iN() { return dkd[910] ?? dke(910, 12720, 6); }
-    public static string @in() { return dkd[911] ?? dke(911, 12726, 32); }
-    public static string jn() { return dkd[1015] ?? dke(1015, 12758, 1); }
-    public static string jO() { return dkd[1016] ?? dke(1016, 12759, 4); }
-    public static string jo() { return dkd[1017] ?? dke(1017, 12763, 3); }
-    public static string jP() { return dkd[1018] ?? dke(1018, 12766, 9); }
-    public static string jp() { return dkd[1019] ?? dke(1019, 12775, 3); }
-    public static string jQ() { return dkd[1020] ?? dke(1020, 12778, 2); }
-    public static string jq() { return dkd[1021] ?? dke(1021, 12780, 85); }
-    public static string jR() { return dkd[1022] ?? dke(1022, 12865, 7); }
-    public static string jr() { return dkd[1023] ?? dke(1023, 12872, 7); }
-    public static string jS() { return dkd[1024] ?? dke(1024, 12879, 13); }
-    public static string js() { return dkd[1025] ?? dke(1025, 12892, 9); }
-    public static string jT() { return dkd[1026] ?? dke(1026, 12901, 1); }
-    public static string jt() { return dkd[1027] ?? dke(1027, 12902, 8); }
-    public static string jU() { return dkd[1028] ?? dke(1028, 12910, 28); }
-    public static string ju() { return dkd[1029] ?? dke(1029, 12938, 47); }
-    public static string jV() { return dkd[1030] ?? dke(1030, 12985, 36); }
-    public static string jv() { return dkd[1031] ?? dke(1031, 13021, 12); }
-    public static string jW() { return dkd[1032] ?? dke(1032, 13033, 26); }
-    public static string jw() { return dkd[1033] ?? dke(1033, 13059, 31); }
-    public static string jX() { return dkd[1034] ?? dke(1034, 13090, 66); }
-    public static string jx() { return dkd[1035] ?? dke(1035, 13156, 24); }
-    public static string jY() { return dkd[1036] ?? dke(1036, 13180, 8); }
-    public static string jy() { return dkd[1037] ?? dke(1037, 13188, 9); }
-    public static string jZ() { return dkd[1038] ?? dke(1038, 13197, 8); }
-    public static string jz() { return dkd[1039] ?? dke(1039, 13205, 10); }
-    public static string Lw() { return dkd[1189] ?? dke(1189, 13215, 20); }
-    public static string LX() { return dkd[1190] ?? dke(1190, 13235, 7); }
-    public static string Lx() { return dkd[1191] ?? dke(1191, 13242, 17); }
-    public static string LY() { return dkd[1192] ?? dke(1192, 13259, 18); }
-    public static string Ly() { return dkd[1193] ?? dke(1193, 13277, 25); }
-    public static string LZ() { return dkd[1194] ?? dke(1194, 13302, 108); }
-    public static string Lz() { return dkd[1195] ?? dke(1195, 13410, 24); }
-    public static string lA() { return dkd[1196] ?? dke(1196, 13434, 90); }
-    public static string la() { return dkd[1197] ?? dke(1197, 13524, 69); }
-    public static string lB() { return dkd[1198] ?? dke(1198, 13593, 61); }
-    public static string lb() { return dkd[1199] ?? dke(1199, 13654, 3); }
-    public static string lC() { return dkd[1200] ?? dke(1200, 13657, 60); }
-    public static string lc() { return dkd[1201] ?? dke(1201, 13717, 26); }
-    public static string lD() { return dkd[1202] ?? dke(1202, 13743, 10); }
-    public static string ld() { return dkd[1203] ?? dke(1203, 13753, 63); }
-    public static string lE() { return dkd[1204] ?? dke(1204, 13816, 6); }
-    public static string le() { return dkd[1205] ?? dke(1205, 13822, 115); }
-    public static string lF() { return dkd[1206] ?? dke(1206, 13937, 97); }
-    public static string lf() { return dkd[1207] ?? dke(1207, 14034, 76); }
-    public static string lG() { return dkd[1208] ?? dke(1208, 14110, 68); }
-    public static string lg() { return dkd[1209] ?? dke(1209, 14178, 67); }
-    public static string lH() { return dkd[1210] ?? dke(1210, 14245, 9); }
-    public static string lh() { return dkd[1211] ?? dke(1211, 14254, 132); }
-    public static string lI() { return dkd[1212] ?? dke(1212, 14386, 114); }
-    public static string li() { return dkd[1213] ?? dke(1213, 14500, 93); }
-    public static string lJ() { return dkd[1214] ?? dke(1214, 14593, 85); }
-    public static string lj() { return dkd[1215] ?? dke(1215, 14678, 84); }
-    public static string MA() { return dkd[1248] ?? dke(1248, 14762, 25); }
-    public static string TA() { return dkd[1976] ?? dke(1976, 14787, 12); }
-    public static string VA() { return dkd[2184] ?? dke(2184, 14799, 34); }
-    public static string xT() { return dkd[2482] ?? dke(2482, 14833, 28); }
-    public static string aab() { return dkd[2759] ?? dke(2759, 14861, 30); }
-    public static string aaG() { return dkd[2768] ?? dke(2768, 14891, 12); }
-    public static string aaH() { return dkd[2770] ?? dke(2770, 14903, 91); }
-    public static string aaJ() { return dkd[2774] ?? dke(2774, 14994, 79); }
-    public static string aaK() { return dkd[2776] ?? dke(2776, 15073, 29); }
-    public static string aaM() { return dkd[2780] ?? dke(2780, 15102, 12); }
-    public static string aat() { return dkd[2795] ?? dke(2795, 15114, 25); }
-    public static string aca() { return dkd[2965] ?? dke(2965, 15139, 3); }
-    public static string ahC() { return dkd[3488] ?? dke(3488, 15142, 32); }
-    public static string ajJ() { return dkd[3710] ?? dke(3710, 15174, 3); }
-    public static string bkL() { return dkd[9226] ?? dke(9226, 15177, 54); }
-    public static string bml() { return dkd[9435] ?? dke(9435, 15231, 80); }
-    public static string bqJ() { return dkd[9846] ?? dke(9846, 15311, 21); }
-    public static string bqk() { return dkd[9849] ?? dke(9849, 15332, 53); }
-    public static string CcE() { return dkd[11084] ?? dke(11084, 15385, 37); }
-    public static string CcF() { return dkd[11086] ?? dke(11086, 15422, 22); }
-    public static string CcG() { return dkd[11088] ?? dke(11088, 15444, 3); }
-    public static string CcH() { return dkd[11090] ?? dke(11090, 15447, 6); }
-    public static string CcI() { return dkd[11092] ?? dke(11092, 15453, 18); }
-    public static string CcJ() { return dkd[11094] ?? dke(11094, 15471, 13); }
-    public static string CcK() { return dkd[11096] ?? dke(11096, 15484, 15); }
-    public static string CcZ() { return dkd[11126] ?? dke(11126, 15499, 12); }
-    public static string cey() { return dkd[14037] ?? dke(14037, 15511, 22); }
-    public static string chO() { return dkd[14328] ?? dke(14328, 15533, 12); }
-    public static string dnm() { return dkd[20357] ?? dke(20357, 15545, 19); }
-    public static string dny() { return dkd[20381] ?? dke(20381, 15564, 19); }
-    public static string CMethod() { return dkd[20382] ?? dke(20382, 15583, 8); }
-    public static string CBuffer() { return dkd[20383] ?? dke(20383, 15591, 7); }
+    public static string fA() { return dkd[572] ?? dke(572, 12606, 3); }
+    public static string gi() { return dkd[693] ?? dke(693, 12609, 6); }
+    public static string gz() { return dkd[727] ?? dke(727, 12615, 4); }
+    public static string Ha() { return dkd[729] ?? dke(729, 12619, 19); }
+    public static string iM() { return dkd[908] ?? dke(908, 12638, 55); }
+    public static string im() { return dkd[909] ?? dke(909, 12693, 24); }
+    public static string iN() { return dkd[910] ?? dke(910, 12717, 6); }
+    public static string @in() { return dkd[911] ?? dke(911, 12723, 32); }
+    public static string jn() { return dkd[1015] ?? dke(1015, 12755, 1); }
+    public static string jO() { return dkd[1016] ?? dke(1016, 12756, 4); }
+    public static string jo() { return dkd[1017] ?? dke(1017, 12760, 3); }
+    public static string jP() { return dkd[1018] ?? dke(1018, 12763, 9); }
+    public static string jp() { return dkd[1019] ?? dke(1019, 12772, 3); }
+    public static string jQ() { return dkd[1020] ?? dke(1020, 12775, 2); }
+    public static string jq() { return dkd[1021] ?? dke(1021, 12777, 85); }
+    public static string jR() { return dkd[1022] ?? dke(1022, 12862, 7); }
+    public static string jr() { return dkd[1023] ?? dke(1023, 12869, 7); }
+    public static string jS() { return dkd[1024] ?? dke(1024, 12876, 13); }
+    public static string js() { return dkd[1025] ?? dke(1025, 12889, 9); }
+    public static string jT() { return dkd[1026] ?? dke(1026, 12898, 1); }
+    public static string jt() { return dkd[1027] ?? dke(1027, 12899, 8); }
+    public static string jU() { return dkd[1028] ?? dke(1028, 12907, 28); }
+    public static string ju() { return dkd[1029] ?? dke(1029, 12935, 47); }
+    public static string jV() { return dkd[1030] ?? dke(1030, 12982, 36); }
+    public static string jv() { return dkd[1031] ?? dke(1031, 13018, 12); }
+    public static string jW() { return dkd[1032] ?? dke(1032, 13030, 26); }
+    public static string jw() { return dkd[1033] ?? dke(1033, 13056, 31); }
+    public static string jX() { return dkd[1034] ?? dke(1034, 13087, 66); }
+    public static string jx() { return dkd[1035] ?? dke(1035, 13153, 24); }
+    public static string jY() { return dkd[1036] ?? dke(1036, 13177, 8); }
+    public static string jy() { return dkd[1037] ?? dke(1037, 13185, 9); }
+    public static string jZ() { return dkd[1038] ?? dke(1038, 13194, 8); }
+    public static string jz() { return dkd[1039] ?? dke(1039, 13202, 10); }
+    public static string Lw() { return dkd[1189] ?? dke(1189, 13212, 20); }
+    public static string LX() { return dkd[1190] ?? dke(1190, 13232, 7); }
+    public static string Lx() { return dkd[1191] ?? dke(1191, 13239, 17); }
+    public static string LY() { return dkd[1192] ?? dke(1192, 13256, 18); }
+    public static string Ly() { return dkd[1193] ?? dke(1193, 13274, 25); }
+    public static string LZ() { return dkd[1194] ?? dke(1194, 13299, 108); }
+    public static string Lz() { return dkd[1195] ?? dke(1195, 13407, 24); }
+    public static string lA() { return dkd[1196] ?? dke(1196, 13431, 90); }
+    public static string la() { return dkd[1197] ?? dke(1197, 13521, 69); }
+    public static string lB() { return dkd[1198] ?? dke(1198, 13590, 61); }
+    public static string lb() { return dkd[1199] ?? dke(1199, 13651, 3); }
+    public static string lC() { return dkd[1200] ?? dke(1200, 13654, 60); }
+    public static string lc() { return dkd[1201] ?? dke(1201, 13714, 26); }
+    public static string lD() { return dkd[1202] ?? dke(1202, 13740, 10); }
+    public static string ld() { return dkd[1203] ?? dke(1203, 13750, 63); }
+    public static string lE() { return dkd[1204] ?? dke(1204, 13813, 6); }
+    public static string le() { return dkd[1205] ?? dke(1205, 13819, 115); }
+    public static string lF() { return dkd[1206] ?? dke(1206, 13934, 97); }
+    public static string lf() { return dkd[1207] ?? dke(1207, 14031, 76); }
+    public static string lG() { return dkd[1208] ?? dke(1208, 14107, 68); }
+    public static string lg() { return dkd[1209] ?? dke(1209, 14175, 67); }
+    public static string lH() { return dkd[1210] ?? dke(1210, 14242, 9); }
+    public static string lh() { return dkd[1211] ?? dke(1211, 14251, 132); }
+    public static string lI() { return dkd[1212] ?? dke(1212, 14383, 114); }
+    public static string li() { return dkd[1213] ?? dke(1213, 14497, 93); }
+    public static string lJ() { return dkd[1214] ?? dke(1214, 14590, 85); }
+    public static string lj() { return dkd[1215] ?? dke(1215, 14675, 84); }
+    public static string CcE() { return dkd[11084] ?? dke(11084, 14759, 37); }
+    public static string CcF() { return dkd[11086] ?? dke(11086, 14796, 22); }
+    public static string CcG() { return dkd[11088] ?? dke(11088, 14818, 3); }
+    public static string CcH() { return dkd[11090] ?? dke(11090, 14821, 6); }
+    public static string CcI() { return dkd[11092] ?? dke(11092, 14827, 18); }
+    public static string CcJ() { return dkd[11094] ?? dke(11094, 14845, 13); }
+    public static string CcK() { return dkd[11096] ?? dke(11096, 14858, 15); }
+    public static string CcZ() { return dkd[11126] ?? dke(11126, 14873, 12); }
+    public static string CMethod() { return dkd[20382] ?? dke(20382, 14885, 8); }
+    public static string CBuffer() { return dkd[20383] ?? dke(20383, 14893, 7); }
 }

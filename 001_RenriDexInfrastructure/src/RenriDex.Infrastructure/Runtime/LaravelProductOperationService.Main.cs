@@ -19,7 +19,6 @@ public sealed partial class LaravelProductOperationService
     private const string InternalFolder = "_internal";
     private const string RenriDexFolder = "RenriDex";
     private const string InstallMarkerFileName = ".mw-install.json";
-    private const string NativeSiderNotReadyMessage = "Sider این بازی هنوز آماده نیست؛ بازی را یک بار از لانچر اجرا کنید و دوباره تلاش کنید.";
 
     private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web)
     {

@@ -45,7 +45,6 @@ public enum ProductOperationStage
     ConfirmingWithServer,
     RepairingInstall,
     WritingInstallReceipt,
-    Enabling,
     Disabling,
     Download = Downloading,
     Finalizing = InstallCompleted,
@@ -69,7 +68,6 @@ public enum ModOperationLocalState
     WaitingForFiles = Downloaded + 1,
     Running = Downloading,
     Working = Installing,
-    Verified = Downloaded,
     Idle = Available,
     Absent = Available,
 }
@@ -103,5 +101,4 @@ public enum ProductUpdateLocalState
     Extracted = ReadyToInstall,
     Extracting = Installing,
     NotDownloaded = Available,
-    Error = Failed,
 }

@@ -19,7 +19,6 @@ public sealed partial class LaravelProductOperationService
     private const string InternalFolder = "_internal";
     private const string RenriDexFolder = "RenriDex";
     private const string InstallMarkerFileName = ".mw-install.json";
-    private const string NativeSiderNotReadyMessage = "Sider این بازی هنوز آماده نیست؛ بازی را یک بار از لانچر اجرا کنید و دوباره تلاش کنید.";
 
     private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web)
     {
@@ -317,11 +316,6 @@ public sealed partial class LaravelProductOperationService
             _updateStates[UpdateKey(current.AccessId, current.UpdateId)] = current with { State = state, DownloadedBytes = downloadedBytes, CurrentFile = currentFile, UpdatedAt = DateTimeOffset.UtcNow };
         }
     }
-
-    private long GetCurrentUpdateDownloadedBytes(ProductDetails product, ProductUpdate update)
-        => HasInstallLocation(product)
-            ? CalculateExistingDownloadBytes(UpdateDownloadDirectory(product, update.Id), update.Files)
-            : GetOrCreateUpdateState(product, update).DownloadedBytes;
 
     private void LogRuntime(string message)
     {

@@ -45,8 +45,7 @@ public sealed partial class LaravelProductOperationService
             DeleteDirectoryIfExists(Path.Combine(installDirectory, ra.aaw.@as()));
             Directory.CreateDirectory(target);
 
-            // The volumes after the first (name.7z.002, ...) are read by 7-Zip with the first.
-            var firstVolumes = archives.Where(archive => !int.TryParse(Path.GetExtension(archive.Path).TrimStart('.'), out var volume) || volume <= 1).ToArray();
+            var firstVolumes = archives.Where(archive => IsFirstVolume(archive.Path)).ToArray();
             for (var index = 0; index < firstVolumes.Length; index++)
             {
                 var (file, path) = firstVolumes[index];
@@ -65,8 +64,7 @@ public sealed partial class LaravelProductOperationService
                     var (exitCode, output) = await RunSevenZipAsync(sevenZip, arguments, password, ExtractStallLimit, cancellationToken);
                     if (exitCode != 0)
                     {
-                        var errors = output.Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase)).Distinct();
-                        throw new InvalidDataException($"7-Zip فایل {file.FileName} را باز نکرد (کد {exitCode}): {string.Join(" ", errors)}".TrimEnd());
+                        throw new InvalidDataException($"7-Zip فایل {file.FileName} را باز نکرد (کد {exitCode}): {SevenZipErrors(output)}".TrimEnd());
                     }
                 }
             }
@@ -164,6 +162,13 @@ public sealed partial class LaravelProductOperationService
     /// Runs 7-Zip with these arguments and answers its exit code and what it wrote; a password is typed at its prompt
     /// (it never stands on the command line). 7-Zip is stopped when it writes nothing for the given time.
     /// </summary>
+    private static string SevenZipErrors(string output) =>
+        string.Join(" ", output.Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase)).Distinct());
+
+    /// <summary>A package file 7-Zip opens: a whole archive or the first of its volumes (name.7z.002, ... are read with it).</summary>
+    private static bool IsFirstVolume(string fileName) =>
+        !int.TryParse(Path.GetExtension(fileName).TrimStart('.'), out var volume) || volume <= 1;
+
     private static async Task<(int ExitCode, string Output)> RunSevenZipAsync(string sevenZip, string[] args, string? password, TimeSpan timeout, CancellationToken token)
     {
         var start = new ProcessStartInfo(sevenZip, args)

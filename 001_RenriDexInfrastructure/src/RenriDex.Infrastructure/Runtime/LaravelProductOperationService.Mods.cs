@@ -74,14 +74,13 @@ public sealed partial class LaravelProductOperationService
         var extracting = packageRoot + ".extracting";
         DeleteDirectoryIfExists(extracting);
         var sevenZip = FindSevenZip();
-        foreach (var archive in archives.Where(archive => !int.TryParse(Path.GetExtension(archive).TrimStart('.'), out var volume) || volume <= 1))
+        foreach (var archive in archives.Where(IsFirstVolume))
         {
             var (exitCode, output) = await RunSevenZipAsync(sevenZip, ["x", "-y", "-bd", "-o" + extracting, "--", archive], password, ExtractStallLimit, token);
             if (exitCode != 0)
             {
                 DeleteDirectoryIfExists(extracting);
-                var errors = output.Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase));
-                throw new InvalidDataException($"7-Zip بستهٔ ماد {Path.GetFileName(archive)} را باز نکرد (کد {exitCode}): {string.Join(" ", errors)}".TrimEnd());
+                throw new InvalidDataException($"7-Zip بستهٔ ماد {Path.GetFileName(archive)} را باز نکرد (کد {exitCode}): {SevenZipErrors(output)}".TrimEnd());
             }
         }
 

@@ -35,7 +35,7 @@ public sealed partial class LaravelProductOperationService
         var sevenZip = FindSevenZip();
         DeleteDirectoryIfExists(target);
         Directory.CreateDirectory(target);
-        foreach (var file in update.Files.OrderBy(file => file.Order).Where(file => !int.TryParse(Path.GetExtension(file.FileName).TrimStart('.'), out var volume) || volume <= 1))
+        foreach (var file in update.Files.OrderBy(file => file.Order).Where(file => IsFirstVolume(file.FileName)))
         {
             var archive = SafeCombine(downloadDirectory, file.FileName);
             if (!HasValidVerifiedMarker(archive, file.Sha256, file.SizeBytes) && !await VerifyFileAsync(archive, file.Sha256, token))

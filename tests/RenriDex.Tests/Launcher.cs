@@ -34,15 +34,25 @@ public sealed class Launcher : IAsyncDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(UserDataRoot, "config"));
         Directory.CreateDirectory(Path.Combine(UserDataRoot, "home", "Documents")); // the user's documents, where option folders go
         Directory.CreateDirectory(Path.Combine(UserDataRoot, "data"));
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(UserDataRoot, recursive: true);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(UserDataRoot, recursive: true); } catch (IOException) { }
+        };
     }
 
     public static async Task<Launcher> StartAsync(bool keepUserData = false)
     {
         var userData = Path.Combine(UserDataRoot, "data");
-        if (!keepUserData && Directory.Exists(userData))
+        for (var attempt = 1; !keepUserData && Directory.Exists(userData); attempt++)
         {
-            Directory.Delete(userData, recursive: true);
+            try
+            {
+                Directory.Delete(userData, recursive: true);
+            }
+            catch (IOException) when (attempt < 50)
+            {
+                await Task.Delay(100); // the last test's background work (its log, its image cache) may still be writing here
+            }
         }
 
         // GetFolderPath answers "" for a folder that does not exist.

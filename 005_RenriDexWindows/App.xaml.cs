@@ -38,7 +38,7 @@ public partial class App : Application
             _services.ProductOperations,
             _services.ProductOperations,
             new ProductDialogService(),
-            _services.LauncherUpdates, // the launcher self-update service (issue 13)
+            _services.LauncherUpdates,
             _services.AvatarPreferences,
             _services.GuideSeen);
         shell.LauncherUpdateInstallerStarted += Shutdown;

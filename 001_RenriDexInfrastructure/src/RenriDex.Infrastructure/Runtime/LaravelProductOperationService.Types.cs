@@ -4,7 +4,7 @@ using RenriDex.Core.Models;
 
 namespace RenriDex.Infrastructure.Runtime;
 
-// The records and small types the parts of the class use and the first commit did not ship.
+// The records and small types the parts of the class use.
 public sealed partial class LaravelProductOperationService
 {
     private sealed record ApiEnvelope<T>(T Data);

@@ -15,7 +15,7 @@ public sealed partial class OfflineImageCache
     private const long MaximumImageBytes = 26_214_400;
     private static readonly HttpClient Client = CreateClient();
 
-    // Only WebP is decoded, one frame at most and without metadata.
+    // Only WebP is decoded.
     private static readonly Configuration WebpOnlyDecoder = new(new WebpConfigurationModule());
 
     private const long MaxTranscodeBytes = 15_728_640;

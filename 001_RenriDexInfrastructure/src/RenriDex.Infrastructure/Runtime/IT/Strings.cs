@@ -1,6 +1,6 @@
 namespace RenriDex.Infrastructure.Runtime.IT;
 
-/// <summary>The runtime's string table (its data was not shipped): texts, file suffixes and folder names, worked out from each call site.</summary>
+/// <summary>The runtime's string table: texts, file suffixes and folder names.</summary>
 internal static class Strings
 {
     public static string S1(int code) => $"برای این محصول دسترسی معتبری ندارید (کد {code}).";

@@ -57,6 +57,35 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         _authentication.CurrentSession?.IsOffline == true ||
         exception.Code is "network_unavailable" or "api_timeout";
 
+    /// <summary>
+    /// The server's answer, saved for the signed-in account; when the server cannot be reached (or the session is
+    /// offline), what this account last saved, or the error when nothing was saved.
+    /// </summary>
+    private async Task<IReadOnlyList<T>> WithOfflineCopyAsync<T>(
+        Func<Task<T[]>> fromServer,
+        Func<long, IReadOnlyList<T>, CancellationToken, Task> save,
+        Func<long, CancellationToken, Task<IReadOnlyList<T>>> saved,
+        CancellationToken cancellationToken)
+    {
+        var userId = RequireCurrentUserId();
+        try
+        {
+            var items = await fromServer();
+            await save(userId, items, cancellationToken);
+            return items;
+        }
+        catch (LauncherApiException exception) when (CanUseOfflineCache(exception))
+        {
+            var cached = await saved(userId, cancellationToken);
+            if (cached.Count == 0)
+            {
+                throw;
+            }
+
+            return cached;
+        }
+    }
+
     private bool CanUseOfflineSnapshot(Exception exception) =>
         exception is LauncherApiException apiException && CanUseOfflineCache(apiException);
 

@@ -59,44 +59,47 @@ public sealed partial class LaravelCatalogLibraryService :
             IsHttpUrl(data.ClubUrl) ? data.ClubUrl : null);
     }
 
-    public async Task<IReadOnlyList<LauncherGuide>> GetLauncherGuidesAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Guides);
-        using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
-        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
+    public Task<IReadOnlyList<LauncherGuide>> GetLauncherGuidesAsync(CancellationToken cancellationToken = default) =>
+        WithOfflineCopyAsync(async () =>
+        {
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Guides);
+            using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
+            await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
-        var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<LauncherGuideDto>>>(_jsonOptions, cancellationToken)
-            .ConfigureAwait(false);
-        return (envelope?.Data ?? [])
-            .Select(x => new LauncherGuide(x.Id, x.Title, x.Summary, x.Content, x.SortOrder, x.PublishedAt))
-            .ToArray();
-    }
+            var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<LauncherGuideDto>>>(_jsonOptions, cancellationToken)
+                .ConfigureAwait(false);
+            return (envelope?.Data ?? [])
+                .Select(x => new LauncherGuide(x.Id, x.Title, x.Summary, x.Content, x.SortOrder, x.PublishedAt))
+                .ToArray();
+        }, _offlineCache.SaveLauncherGuidesAsync, _offlineCache.GetLauncherGuidesAsync, cancellationToken);
 
-    public async Task<IReadOnlyList<LauncherNotification>> GetLauncherNotificationsAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Notifications);
-        using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
-        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
+    public Task<IReadOnlyList<LauncherNotification>> GetLauncherNotificationsAsync(CancellationToken cancellationToken = default) =>
+        WithOfflineCopyAsync(async () =>
+        {
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Notifications);
+            using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
+            await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
-        var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<LauncherNotificationDto>>>(_jsonOptions, cancellationToken)
-            .ConfigureAwait(false);
-        return (envelope?.Data ?? [])
-            .Select(x => new LauncherNotification(x.Id, x.Title, x.Message, x.Type, x.ActionText, x.ActionUrl, x.PublishedAt, x.IsRead))
-            .ToArray();
-    }
+            var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<LauncherNotificationDto>>>(_jsonOptions, cancellationToken)
+                .ConfigureAwait(false);
+            return (envelope?.Data ?? [])
+                .Select(x => new LauncherNotification(x.Id, x.Title, x.Message, x.Type, x.ActionText, x.ActionUrl, x.PublishedAt, x.IsRead))
+                .ToArray();
+        }, _offlineCache.SaveLauncherNotificationsAsync, _offlineCache.GetLauncherNotificationsAsync, cancellationToken);
 
-    public async Task<IReadOnlyList<LauncherSlide>> GetLauncherSlidesAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Slides);
-        using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
-        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
+    public Task<IReadOnlyList<LauncherSlide>> GetLauncherSlidesAsync(CancellationToken cancellationToken = default) =>
+        WithOfflineCopyAsync(async () =>
+        {
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Slides);
+            using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
+            await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
-        var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<LauncherSlideDto>>>(_jsonOptions, cancellationToken)
-            .ConfigureAwait(false);
-        return (envelope?.Data ?? [])
-            .Select(x => new LauncherSlide(x.Id, x.Title, x.Description, x.ButtonText, x.ImageUrl, x.TargetType, x.TargetSaleItemId, x.TargetUrl, x.SortOrder))
-            .ToArray();
-    }
+            var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<IReadOnlyList<LauncherSlideDto>>>(_jsonOptions, cancellationToken)
+                .ConfigureAwait(false);
+            return (envelope?.Data ?? [])
+                .Select(x => new LauncherSlide(x.Id, x.Title, x.Description, x.ButtonText, x.ImageUrl, x.TargetType, x.TargetSaleItemId, x.TargetUrl, x.SortOrder))
+                .ToArray();
+        }, _offlineCache.SaveLauncherSlidesAsync, _offlineCache.GetLauncherSlidesAsync, cancellationToken);
 
     public async Task<ProductManifest> GetManifestAsync(long accessId, CancellationToken cancellationToken = default)
     {

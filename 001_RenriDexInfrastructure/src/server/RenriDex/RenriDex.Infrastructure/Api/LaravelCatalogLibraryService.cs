@@ -68,13 +68,19 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
     public async Task<IReadOnlyList<ProductSummary>> GetOwnedProductsAsync(CancellationToken cancellationToken = default)
     {
-        if (_catalogCache.Count == 0)
+        var products = await WithOfflineCopyAsync<ProductSummary>(async () =>
         {
-            await GetLauncherProductsAsync(cancellationToken);
-        }
+            if (_catalogCache.Count == 0)
+            {
+                await GetLauncherProductsAsync(cancellationToken);
+            }
 
-        var items = await GetAllLibraryItemsAsync(cancellationToken);
-        return items.Select(item => MapLibraryItem(item, _catalogCache)).ToArray();
+            var items = await GetAllLibraryItemsAsync(cancellationToken);
+            return items.Select(item => MapLibraryItem(item, _catalogCache)).ToArray();
+        }, _offlineCache.SaveOwnedProductsAsync, _offlineCache.GetOwnedProductsAsync, cancellationToken);
+
+        // An offline licence limits the library to its products.
+        return _authentication.CurrentSession?.IsOffline == true ? FilterLicensedProducts(products) : products;
     }
 
     public async Task MarkLauncherNotificationsReadAsync(
@@ -90,6 +96,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
             return;
         }
 
+        await _offlineCache.MarkLauncherNotificationsReadAsync(RequireCurrentUserId(), ids, cancellationToken);
         try
         {
             using var request = CreateAuthenticatedRequest(HttpMethod.Post, "/api/launcher/notifications/read");

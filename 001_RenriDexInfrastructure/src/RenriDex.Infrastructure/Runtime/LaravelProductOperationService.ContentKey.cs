@@ -94,11 +94,12 @@ public sealed partial class LaravelProductOperationService
         return (null, new ProtectedLaunch(launch.ContentGate, policyText, integrity, handle, locks, key, pipe));
     }
 
-    /// <summary>The product's content key, from the licence the server issued for this account and device (the session's key vault).</summary>
+    /// <summary>The product's content key, from the unexpired licence the server issued for this account and device (the session's key vault).</summary>
     private byte[]? FindContentKey(string keyId)
     {
         var key = new byte[ContentKeyPipe.KeyLength];
-        return Convert.TryFromBase64String(_authentication.CurrentSession?.OfflineContentKeys?.Keys.GetValueOrDefault(keyId) ?? "", key, out var length)
+        return _authentication.CurrentSession is { } session && session.OfflineExpiresAt > Auth.ServerClock.UtcNow
+               && Convert.TryFromBase64String(session.OfflineContentKeys?.Keys.GetValueOrDefault(keyId) ?? "", key, out var length)
                && length == key.Length ? key : null;
     }
 
@@ -140,10 +141,10 @@ public sealed partial class LaravelProductOperationService
             DescribeHandshakeFailure(exited ? ra.aaw.Ch() : reason ?? EntitlementTimeoutReason.HandshakeTimedOut, exited ? game.ExitCode : null).Trim());
     }
 
-    /// <summary>The server's word on the user's access, asked before each key hand-over while online.</summary>
+    /// <summary>The server's word on the user's access, asked before each key hand-over while online; an unreachable server refuses the hand-over.</summary>
     private EntitlementDecisionResult GetMaterialDecision(string productSlug)
     {
-        var product = GetProductAsync(productSlug, _disposeCancellation.Token).GetAwaiter().GetResult();
+        var product = _catalog.GetDetailsAsync(long.Parse(productSlug, System.Globalization.CultureInfo.InvariantCulture), _disposeCancellation.Token, _authentication.CurrentSession!.User.Id).GetAwaiter().GetResult();
         return HasValidEntitlement(product)
             ? new EntitlementDecisionResult(FromServer: true)
             : throw new UnauthorizedAccessException(Runtime.IT.Strings.S1(14120));

@@ -49,7 +49,7 @@ public sealed partial class LaravelProductOperationService
     private readonly SemaphoreSlim _downloadConnectionScheduler = new(MaximumConcurrentDownloadConnections, MaximumConcurrentDownloadConnections);
     private readonly SemaphoreSlim _gameDataMutationGate = new(1, 1);
 
-    public LaravelProductOperationService(LauncherApiOptions options, IAuthenticationService authentication, ICatalogService catalog)
+    public LaravelProductOperationService(LauncherApiOptions options, IAuthenticationService authentication, LaravelCatalogLibraryService catalog)
     {
         _authentication = authentication;
         _catalog = catalog;

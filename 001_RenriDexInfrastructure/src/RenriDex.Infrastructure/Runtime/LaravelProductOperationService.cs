@@ -38,7 +38,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private readonly HttpClient _api;
     private readonly IAuthenticationService _authentication;
-    private readonly ICatalogService _catalog;
+    private readonly Api.LaravelCatalogLibraryService _catalog;
     private readonly string _stateFile;
     private readonly string _updateStateFile;
     private readonly string _modStateFile;

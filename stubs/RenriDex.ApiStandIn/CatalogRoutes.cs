@@ -1,5 +1,5 @@
 // Stand-in for the product's API server: the store, library, product data, notifications, guides, slides,
-// club, claim and checkout routes. Every route needs the bearer token; what a user owns is decided here.
+// club, claim, checkout and uninstall routes. Every route needs the bearer token; what a user owns is decided here.
 // Billing never completes: a checkout stays unpaid unless a test marks it paid through MarkCheckoutPaid.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -16,6 +16,9 @@ public sealed partial class StandInServer
 
     /// <summary>The state of the last checkout begun, which the payment site would hand back in renridex://checkout?token=.</summary>
     public string? LastCheckoutState { get; private set; }
+
+    /// <summary>The installations the launcher reported removed: user, product and the session's device.</summary>
+    public List<(long UserId, long ProductId, string DeviceId)> ReleasedInstallations { get; } = [];
 
     /// <summary>Test hook: the payment of this checkout went through.</summary>
     public void MarkCheckoutPaid(string state)
@@ -52,6 +55,16 @@ public sealed partial class StandInServer
             Data.Products.FirstOrDefault(product => product.Id == id) is { } product
                 ? Results.Json(new { Data = CatalogItem(product, userId) })
                 : Error(404, "not_found", "این محصول در فروشگاه نیست.")));
+        app.MapPost("api/launcher/products/{id:long}/installation/deactivate", (HttpRequest http, long id) => Signed(http, userId =>
+        {
+            if (Data.Products.FirstOrDefault(product => product.Id == id) is not { } product || AccessOf(userId, product) is null)
+            {
+                return Error(403, "forbidden", "این محصول در حساب شما نیست.");
+            }
+
+            ReleasedInstallations.Add((userId, id, Authenticate(http)!.DeviceId));
+            return Results.Json(new { Data = new { Released = true } });
+        }));
         app.MapGet("api/client/v1/catalog/products/{accessId:long}/manifest", (HttpRequest http, long accessId) =>
             Owned(http, accessId, (product, _) => Results.Json(new { Data = product.Manifest })));
         app.MapPost("launcher/catalog/access/{accessId:long}/updates", (HttpRequest http, long accessId) =>

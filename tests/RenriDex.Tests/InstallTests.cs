@@ -101,6 +101,7 @@ public class InstallTests
         await Launcher.RunAsync(page.UninstallCommand, () => !page.IsUninstalling && page.ProgressText == "محتوای نصب شده حذف شد.");
         Assert.Equal(("بازی نصب نیست", "شروع دانلود", ""), (page.RuntimeReadinessLabel, page.SmartActionLabel, page.OperationError));
         Assert.False(Directory.Exists(folder));
+        Assert.Equal(Football, Assert.Single(launcher.Server.ReleasedInstallations).ProductId);
         Assert.Equal("شروع دانلود", (await OpenAsync(launcher.Start(), Football, dialogs, signIn: true)).SmartActionLabel);
     });
 

@@ -458,6 +458,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         {
             throw new IOException(ra.aaw.Ce());
         }
+        await _authentication.DeactivateInstallationAsync(product.Summary.Slug, cancellationToken).ConfigureAwait(false);
         LogRuntimeThrottled(
             ra.aaw.CcZ() + product.Summary.Slug + ra.aaw.Bg(),
             ra.aaw.Cf() + product.Summary.Slug + ra.aaw.ah());

@@ -419,6 +419,19 @@ public sealed class LaravelAuthenticationService : IAuthenticationService, IDisp
         return true;
     }
 
+    // Tells the server that this device's installation of the product is gone.
+    public async Task DeactivateInstallationAsync(string slug, CancellationToken cancellationToken = default)
+    {
+        using var response = await _httpClient.PostAsync(
+            "api/launcher/products/" + Uri.EscapeDataString(slug) + "/installation/deactivate",
+            content: null,
+            cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw await CreateApiExceptionAsync(response, cancellationToken);
+        }
+    }
+
     private async Task<AuthSession?> TryReadCachedOfflineLicenseAsync(
         long expectedUserId,
         string deviceKeyFingerprint,

@@ -25,4 +25,5 @@ public interface IAuthenticationService
     Task LogoutAsync(CancellationToken cancellationToken = default);
     string? LastOfflineLicenseError { get; }
     Task<bool> TryRefreshOfflineLicenseAsync(CancellationToken cancellationToken = default);
+    Task DeactivateInstallationAsync(string slug, CancellationToken cancellationToken = default);
 }

@@ -166,6 +166,9 @@ public sealed class MockLauncherService : ICatalogService, ILibraryService, IDow
     public Task<bool> TryRefreshOfflineLicenseAsync(CancellationToken cancellationToken = default)
         => Task.FromResult(true);
 
+    public Task DeactivateInstallationAsync(string slug, CancellationToken cancellationToken = default)
+        => Task.CompletedTask;
+
     public Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         CurrentSession = null;

@@ -29,11 +29,12 @@ public sealed class UpdaterTests : ScratchInstall
     [InlineData("downgrade", "Refusing to install 1.0.0 over installed 1.1.0.0. Downgrades are not allowed.")]
     [InlineData("escape", "Update package contains an unsafe path.")]
     [InlineData("missing", "Missing argument --sha256.")]
+    [InlineData("no start", "Launcher could not be started after the update.")]
     public void RefusesABadUpdateAndKeepsTheInstalledLauncher(string fault, string reason)
     {
         var (installed, incoming) = fault == "downgrade" ? ("1.1.0", "1.0.0") : ("1.0.0", "1.1.0");
         InstallLauncher(installed);
-        var arguments = Arguments(Package(incoming, escape: fault == "escape"), incoming);
+        var arguments = Arguments(Package(incoming, fault), incoming);
         if (fault == "sha256") arguments["sha256"] = new string('0', 64);
         if (fault == "signature") arguments["signature"] = Convert.ToBase64String(_key.SignData([1], HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
         if (fault == "missing") arguments.Remove("sha256");
@@ -47,14 +48,15 @@ public sealed class UpdaterTests : ScratchInstall
             Assert.Contains($"{installed}.0 --updated", File.ReadAllText(Path.Combine(Install, "launched.txt")));
     }
 
-    private string Package(string version, bool escape = false)
+    private string Package(string version, string? fault = null)
     {
         var package = Path.Combine(_root, $"RenriDex-{version}.zip");
         ZipFile.CreateFromDirectory(StandIn(version), package);
-        if (escape)
+        if (fault is "escape" or "no start")
         {
             using var archive = ZipFile.Open(package, ZipArchiveMode.Update);
-            archive.CreateEntry("../escaped.txt");
+            if (fault == "escape") archive.CreateEntry("../escaped.txt");
+            else archive.GetEntry("RenriDex.runtimeconfig.json")!.Open().SetLength(0); // a launcher that exits at once
         }
         return package;
     }

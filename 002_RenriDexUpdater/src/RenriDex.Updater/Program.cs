@@ -103,6 +103,8 @@ internal static class Program
             TryDeleteDirectory(staging);
             TryDeleteFile(package);
             Log(debugLog, XLf.t(KFM.idF) + targetVersion + XLf.t(TWg.JUM));
+            StartLauncherWithRetry(install, executable, debugLog);
+            return 0;
         }
         catch (Exception exception)
         {
@@ -114,9 +116,6 @@ internal static class Program
             catch { }
             return 1;
         }
-        // The new files are in place: a failed start must not roll them back.
-        StartLauncherWithRetry(install, executable, debugLog);
-        return 0;
     }
 
     private static void ReplaceFileRobustly(string source, string destination, string logPath)

@@ -11,7 +11,7 @@ public class CheckoutTests
     {
         await using var launcher = await Launcher.StartAsync();
         var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 101);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 101);
         Assert.True(page.IsProductLocked);
 
         await Launcher.RunAsync(page.SmartActionCommand, () => page.IsProductContentVisible);
@@ -27,7 +27,7 @@ public class CheckoutTests
     {
         await using var launcher = await Launcher.StartAsync();
         var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 103);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 103);
 
         // No browser on this machine: the checkout was begun, but its payment link could not be shown.
         await Launcher.RunAsync(page.SmartActionCommand, () => page.OperationError != "");
@@ -50,7 +50,7 @@ public class CheckoutTests
     {
         await using var launcher = await Launcher.StartAsync();
         var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 102);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 102);
 
         page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 403));
         Assert.Equal(403, page.PendingPurchaseMod!.Model.Id);

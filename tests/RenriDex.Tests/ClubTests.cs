@@ -20,7 +20,7 @@ public class ClubTests
         Assert.True(shell.CanOpenVipPage);
 
         // With the VIP lapsed its product is locked and offers the club's VIP page, which no browser here opens.
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 104);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 104);
         Assert.True(page.CanActivateWithVip);
         page.ActivateWithVipCommand.Execute(null);
         Assert.Equal("صفحهٔ فعال‌سازی با VIP در سامانه تنظیم نشده است.", page.OperationError);

@@ -69,8 +69,8 @@ public sealed class Launcher : IAsyncDisposable
         return services;
     }
 
-    /// <summary>The shell as the app builds it, with a cautious user at its dialogs.</summary>
-    public static MainWindowViewModel Shell(LauncherServices services) => new(
+    /// <summary>The shell as the app builds it, with a cautious user at its dialogs unless the test gives its own.</summary>
+    internal static MainWindowViewModel Shell(LauncherServices services, ProductOperationsTests.Dialogs? dialogs = null) => new(
         services.Catalog,
         services.Catalog,
         services.Catalog,
@@ -78,15 +78,15 @@ public sealed class Launcher : IAsyncDisposable
         services.Authentication,
         services.ProductOperations,
         services.ProductOperations,
-        new ProductOperationsTests.Dialogs(),
+        dialogs ?? new(),
         services.LauncherUpdates,
         services.AvatarPreferences,
         services.GuideSeen);
 
     /// <summary>The shell of a new start of the program, signed in as the stand-in's player.</summary>
-    public static async Task<MainWindowViewModel> SignInAsync(LauncherServices services)
+    internal static async Task<MainWindowViewModel> SignInAsync(LauncherServices services, ProductOperationsTests.Dialogs? dialogs = null)
     {
-        var shell = Shell(services);
+        var shell = Shell(services, dialogs);
         await shell.InitializeAsync();
         shell.Login = "player";
         shell.Password = "renri-pass-1";
@@ -172,34 +172,6 @@ public sealed class UiThread : SynchronizationContext
         thread.Start();
         return done.Task;
     }
-}
-
-/// <summary>Stands for a service that a later issue supplies: every call answers empty or not at all.</summary>
-public class Stub : DispatchProxy
-{
-    public static T Of<T>() where T : class => Create<T, Stub>();
-
-    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
-    {
-        var type = targetMethod!.ReturnType;
-        if (type == typeof(Task))
-        {
-            return Task.CompletedTask;
-        }
-
-        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-        {
-            var resultType = type.GenericTypeArguments[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(resultType).Invoke(null, [Empty(resultType)]);
-        }
-
-        return Empty(type);
-    }
-
-    private static object? Empty(Type type) =>
-        type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IReadOnlyList<>)
-            ? Array.CreateInstance(type.GenericTypeArguments[0], 0)
-            : type.IsValueType ? Activator.CreateInstance(type) : null;
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using RenriDex.Core.Contracts;
 using RenriDex.Modules.Library;
 
 namespace RenriDex.Tests;
@@ -9,12 +8,10 @@ public class LibraryTests
     public async Task LibraryListsTheUsersProductsAndAnExpiredSessionAsksToSignInAgain()
     {
         await using var launcher = await Launcher.StartAsync();
-        var services = launcher.Start();
-        Assert.True((await services.Authentication.LoginAsync("player", "renri-pass-1")).Succeeded);
+        var shell = await Launcher.SignInAsync(launcher.Start());
 
-        // Opened before the store: it still shows what the catalog says of each product.
-        var library = new LibraryViewModel(services.Catalog, Stub.Of<IProductOperationService>(), _ => { });
-        await Launcher.UntilAsync(() => !library.IsLoading);
+        await Launcher.RunAsync(shell.LibraryCommand, () => shell.CurrentPage is LibraryViewModel { IsLoading: false });
+        var library = (LibraryViewModel)shell.CurrentPage!;
         Assert.Equal([102L, 104L], library.Products.Select(product => product.Id));
         Assert.Equal([5002L, 5004L], library.Products.Select(product => product.AccessId!.Value));
         Assert.True(library.Products[1].VipAccessEnabled);

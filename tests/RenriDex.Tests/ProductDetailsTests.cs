@@ -1,8 +1,6 @@
-using RenriDex.Core.Contracts;
 using RenriDex.Core.Models;
-using RenriDex.Infrastructure;
-using RenriDex.Modules.Home;
 using RenriDex.Modules.ProductDetails;
+using RenriDex.Modules.Shell;
 
 namespace RenriDex.Tests;
 
@@ -14,7 +12,7 @@ public class ProductDetailsTests
         await using var launcher = await Launcher.StartAsync();
         var (shell, home) = await launcher.OpenStoreAsync();
 
-        var page = await OpenAsync(shell, home, 102);
+        var page = await OpenAsync(shell, home.Products, 102);
         Assert.True(page.IsProductContentVisible);
         var manifest = page.Details!.Manifest!;
         Assert.Equal(5002, manifest.AccessId);
@@ -26,12 +24,12 @@ public class ProductDetailsTests
         Assert.Equal([(401L, false), (402L, true), (403L, true), (404L, false)], page.Mods.Select(mod => (mod.Model.Id, mod.IsLocked)));
         Assert.True(page.IsOnlineSupportVisible && page.IsTutorialsVisible && page.IsUsageGuideVisible);
 
-        var notOwned = await OpenAsync(shell, home, 103);
+        var notOwned = await OpenAsync(shell, home.Products, 103);
         Assert.True(notOwned.IsProductLocked);
         Assert.Null(notOwned.Details);
         Assert.Equal("این محصول رایگان نیست", notOwned.LockedProductTitle);
 
-        var byVip = await OpenAsync(shell, home, 104);
+        var byVip = await OpenAsync(shell, home.Products, 104);
         Assert.True(byVip.IsUnlockedByVip);
         Assert.True(byVip.CanBuyPermanently);
     }
@@ -41,43 +39,29 @@ public class ProductDetailsTests
     {
         await using var launcher = await Launcher.StartAsync();
         var services = launcher.Start();
+        // Signed in without opening the store, which reads every product's details.
         Assert.True((await services.Authentication.LoginAsync("player", "renri-pass-1")).Succeeded);
+        var shell = Launcher.Shell(services);
         var products = await services.Catalog.GetLauncherProductsAsync();
-        using (var online = await LoadedPageAsync(services, products, 102))
-        {
-            Assert.True(online.IsProductContentVisible);
-        }
+        Assert.True((await OpenAsync(shell, products, 102)).IsProductContentVisible);
 
         await launcher.Server.DisposeAsync();
 
-        using var cached = await LoadedPageAsync(services, products, 102);
+        var cached = await OpenAsync(shell, products, 102);
         Assert.True(cached.IsProductContentVisible);
         Assert.Equal(5002, cached.Details!.Manifest!.AccessId);
         Assert.Equal(["1.2.0", "1.1.0"], cached.Updates.Select(update => update.Version));
 
-        using var neverOpened = await LoadedPageAsync(services, products, 104);
+        using var neverOpened = await OpenAsync(shell, products, 104);
         Assert.True(neverOpened.IsOwnedButManifestUnavailable);
         Assert.Equal("سرور لانچر در دسترس نیست. اتصال اینترنت را بررسی کنید.", neverOpened.OperationError);
     }
 
-    internal static async Task<ProductDetailsViewModel> OpenAsync(Modules.Shell.MainWindowViewModel shell, HomeViewModel home, long productId)
+    /// <summary>Opens a product's page as the shell does, and waits until it has loaded.</summary>
+    internal static async Task<ProductDetailsViewModel> OpenAsync(MainWindowViewModel shell, IEnumerable<ProductSummary> products, long productId)
     {
-        shell.ShowProduct(home.Products.Single(product => product.Id == productId));
+        shell.ShowProduct(products.Single(product => product.Id == productId));
         var page = Assert.IsType<ProductDetailsViewModel>(shell.CurrentPage);
-        await Launcher.UntilAsync(() => !page.IsLoading);
-        return page;
-    }
-
-    private static async Task<ProductDetailsViewModel> LoadedPageAsync(LauncherServices services, IReadOnlyList<ProductSummary> products, long productId)
-    {
-        var page = new ProductDetailsViewModel(
-            services.Catalog,
-            services.Catalog,
-            Stub.Of<IProductOperationService>(),
-            Stub.Of<IProductUpdateService>(),
-            Stub.Of<IProductDialogService>(),
-            products.Single(product => product.Id == productId),
-            () => { });
         await Launcher.UntilAsync(() => !page.IsLoading);
         return page;
     }

@@ -213,29 +213,22 @@ public class ProductOperationsTests
 
     internal static async Task<ProductDetailsViewModel> OpenAsync(LauncherServices services, long productId, Dialogs dialogs, bool signIn = false)
     {
-        if (signIn)
-        {
-            await Launcher.SignInAsync(services);
-        }
-
-        var product = (await services.Catalog.GetLauncherProductsAsync()).Single(item => item.Id == productId);
-        var page = new ProductDetailsViewModel(services.Catalog, services.Catalog, services.ProductOperations, services.ProductOperations, dialogs, product, () => { });
-        await Launcher.UntilAsync(() => !page.IsLoading);
-        return page;
+        var shell = signIn ? await Launcher.SignInAsync(services, dialogs) : Launcher.Shell(services, dialogs);
+        return await ProductDetailsTests.OpenAsync(shell, await services.Catalog.GetLauncherProductsAsync(), productId);
     }
 
     private static async Task<ProductSummary> HomeAsync(LauncherServices services)
     {
-        var home = new HomeViewModel(services.Catalog, services.ProductOperations, _ => { });
-        await Launcher.UntilAsync(() => !home.IsLoading && home.Products.Count > 0);
-        return home.Products.Single(product => product.Id == Owned);
+        var shell = Launcher.Shell(services);
+        await Launcher.RunAsync(shell.HomeCommand, () => shell.CurrentPage is HomeViewModel { IsLoading: false, Products.Count: > 0 });
+        return ((HomeViewModel)shell.CurrentPage!).Products.Single(product => product.Id == Owned);
     }
 
     private static async Task<ProductSummary> LibraryAsync(LauncherServices services)
     {
-        var library = new LibraryViewModel(services.Catalog, services.ProductOperations, _ => { });
-        await Launcher.UntilAsync(() => !library.IsLoading && library.Products.Count > 0);
-        return library.Products.Single(product => product.Id == Owned);
+        var shell = Launcher.Shell(services);
+        await Launcher.RunAsync(shell.LibraryCommand, () => shell.CurrentPage is LibraryViewModel { IsLoading: false, Products.Count: > 0 });
+        return ((LibraryViewModel)shell.CurrentPage!).Products.Single(product => product.Id == Owned);
     }
 
     /// <summary>What an install leaves: the game, its install marker and, optionally, one installed update.</summary>

@@ -85,7 +85,7 @@ public class ShellTests
     {
         await using var launcher = await Launcher.StartAsync();
         var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 103);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 103);
         Assert.True(page.IsProductLocked);
 
         launcher.Server.Data.Accesses.Add(new AccessData { UserId = 1, SaleItemId = 103, AccessId = 5003 });

@@ -1,3 +1,4 @@
+using RenriDex.Core.Models;
 using RenriDex.Modules.ProductDetails;
 
 namespace RenriDex.Tests;
@@ -46,11 +47,12 @@ public class CheckoutTests
     }
 
     [Fact]
-    public async Task LockedModIsGrantedWithoutPaymentOrBoughtThroughModCheckout()
+    public async Task LockedModIsGrantedWithoutPaymentOrBoughtThroughModCheckoutAndNotInstalledWhileLocked()
     {
         await using var launcher = await Launcher.StartAsync();
-        var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 102);
+        var services = launcher.Start();
+        var shell = await Launcher.SignInAsync(services);
+        var page = await ProductDetailsTests.OpenAsync(shell, await services.Catalog.GetLauncherProductsAsync(), 102);
 
         page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 403));
         Assert.Equal(403, page.PendingPurchaseMod!.Model.Id);
@@ -61,7 +63,13 @@ public class CheckoutTests
         page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 402));
         await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.OperationError != "");
         Assert.Equal(BrowserDidNotOpen, page.OperationError);
-        Assert.True(page.Mods.Single(mod => mod.Model.Id == 402).IsLocked);
+        var stadium = page.Mods.Single(mod => mod.Model.Id == 402).Model;
+        Assert.True(stadium.IsLocked);
+
+        // What a page that took the mod for unlocked would ask: the catalog still says locked.
+        var unlocked = stadium with { Access = stadium.Access! with { IsLocked = false } };
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => services.ProductOperations.InstallAndEnableModAsync(page.Details!, unlocked, new Progress<ProductOperationProgress>()));
+        Assert.Equal("این ماد قفل است؛ ابتدا آن را تهیه کنید.", refused.Message);
 
         launcher.Server.MarkCheckoutPaid(launcher.Server.LastCheckoutState!);
         await shell.HandleLauncherUriAsync(new Uri("renridex://checkout?token=" + launcher.Server.LastCheckoutState));

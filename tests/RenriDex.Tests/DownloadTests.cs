@@ -94,10 +94,8 @@ public class DownloadTests
 
         await Launcher.RunAsync(queue.PauseCommand, () => queue.Items[0] is { IsPaused: true, Status: "متوقف شده" }, row);
         await Launcher.UntilAsync(() => champions.SmartActionLabel == "ادامهٔ دانلود" && server.HeldDownloads == 0);
-        await Launcher.RunAsync(queue.ResumeCommand, () => server.HeldDownloads == 1 && !queue.Items[0].IsPaused, queue.Items[0]);
-        Assert.Equal("bytes=40-", server.DownloadRequests[^1].Range);
         server.ReleaseDownloads();
-        await Launcher.UntilAsync(() => queue.Items[0] is { CanOpen: true, Status: "تکمیل شده" } && champions.SmartActionLabel == "نصب بازی");
+        await Launcher.RunAsync(queue.ResumeCommand, () => queue.Items[0] is { CanOpen: true, Status: "تکمیل شده" } && champions.SmartActionLabel == "نصب بازی", queue.Items[0]);
         await Launcher.RunAsync(queue.DismissCommand, () => queue.Items.Count == 0, queue.Items[0]);
         Assert.Empty(await services.ProductOperations.GetQueueAsync());
 

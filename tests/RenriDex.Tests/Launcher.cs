@@ -40,10 +40,10 @@ public sealed class Launcher : IAsyncDisposable
         };
     }
 
-    public static async Task<Launcher> StartAsync(bool keepUserData = false)
+    public static async Task<Launcher> StartAsync()
     {
         var userData = Path.Combine(UserDataRoot, "data");
-        for (var attempt = 1; !keepUserData && Directory.Exists(userData); attempt++)
+        for (var attempt = 1; Directory.Exists(userData); attempt++)
         {
             try
             {

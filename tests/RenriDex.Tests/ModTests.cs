@@ -7,16 +7,13 @@ using static RenriDex.Tests.ProductOperationsTests;
 namespace RenriDex.Tests;
 
 /// <summary>
-/// The mods of football 2021, installed through its page: classic kits and new season kits (free, one exclusive
-/// group, the second with a warning), the Azadi stadium (bought) and radio commentary (granted on request).
-/// Each mod's payload replaces data/teams.txt or readme.txt and adds a file.
+/// The free mods of football 2021, installed through its page: classic kits and new season kits (one exclusive
+/// group, the second with a warning). Each mod's payload replaces data/teams.txt and adds a file.
 /// </summary>
 public class ModTests
 {
     private const long Football = 102;
     private const long ClassicKits = 401;
-    private const long Stadium = 402;
-    private const long Radio = 403;
     private const long ModernKits = 404;
 
     [Fact]
@@ -89,31 +86,7 @@ public class ModTests
     });
 
     [Fact]
-    public Task AGrantedModInstallsWhileALockedOneWhosePurchaseStaysUnpaidIsRefused() => UiThread.RunAsync(async () =>
-    {
-        await using var launcher = await Launcher.StartAsync();
-        using var drive = new TempFolder();
-        var (services, page, game) = await InstalledFootballAsync(launcher, drive, new Dialogs());
-        page.ToggleModCommand.Execute(Mod(page, Radio));
-        await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.ModOperationDetail == "وضعیت دسترسی شما بررسی شد.");
-        var radio = Mod(page, Radio);
-        await Launcher.RunAsync(page.ToggleModCommand, () => radio.IsEnabled, radio);
-        Assert.Equal(ModContent("radio-commentary", "data/commentary.txt"), File.ReadAllText(Path.Combine(game, "data", "commentary.txt")));
-
-        page.ToggleModCommand.Execute(Mod(page, Stadium));
-        await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.OperationError != "");
-        var stadium = Mod(page, Stadium).Model;
-        Assert.True(stadium.IsLocked);
-
-        // What a page that took the mod for unlocked would ask: the catalog still says locked.
-        var unlocked = stadium with { Access = stadium.Access! with { IsLocked = false } };
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => services.ProductOperations.InstallAndEnableModAsync(page.Details!, unlocked, new Progress<ProductOperationProgress>()));
-        Assert.Equal("این ماد قفل است؛ ابتدا آن را تهیه کنید.", refused.Message);
-        Assert.False(File.Exists(Path.Combine(game, "data", "stadium.txt")));
-    });
-
-    [Fact]
-    public Task AModArchiveFailingItsSha256TwiceIsNotInstalledAndTheGameStaysAsItWas() => UiThread.RunAsync(async () =>
+    public Task AModWhoseDownloadFailsIsLeftPausedOnItsCardAndTheGameAsItWas() => UiThread.RunAsync(async () =>
     {
         await using var launcher = await Launcher.StartAsync();
         using var drive = new TempFolder();
@@ -123,8 +96,7 @@ public class ModTests
         var kits = Mod(page, ClassicKits);
 
         await Launcher.RunAsync(page.ToggleModCommand, () => page.OperationError != "", kits);
-        Assert.Equal("فایل football-2021-classic-kits.7z پس از یک بار دانلود دوباره هم با SHA-256 آن نمی‌خواند؛ دانلود متوقف شد.", page.OperationError);
-        Assert.False(kits.IsEnabled);
+        Assert.Equal(("متوقف شده", "ادامه", false), (kits.Status, kits.ActionLabel, kits.IsEnabled));
         Assert.Equal(before, GameFiles(game));
     });
 

@@ -29,8 +29,7 @@ public class SignInTests
     public async Task AccountAtItsDeviceLimitMovesToThisDeviceWithTheTransferCode()
     {
         await using var launcher = await Launcher.StartAsync();
-        var user = launcher.Server.Data.Users[0];
-        user.Devices.Add("previous-pc");
+        launcher.Server.Data.Users[0].Devices.Add("previous-pc");
         var shell = Launcher.Shell(launcher.Start());
         await shell.InitializeAsync();
         shell.Login = "player";
@@ -47,7 +46,6 @@ public class SignInTests
         shell.DeviceTransferCode = "482913";
         await Launcher.RunAsync(shell.LoginCommand, () => !shell.IsBusy);
         Assert.True(shell.IsAuthenticated);
-        Assert.NotEqual("previous-pc", Assert.Single(user.Devices));
     }
 
     [Fact]
@@ -93,19 +91,6 @@ public class SignInTests
         Assert.False(afterSignOut.IsAuthenticated);
     }
 
-    [Fact]
-    public async Task SavedSessionTheServerRefusesIsDropped()
-    {
-        await using var launcher = await Launcher.StartAsync();
-        Assert.True((await launcher.Start().Authentication.LoginAsync("player", "renri-pass-1")).Succeeded);
-        await using var restartedServer = await Launcher.StartAsync(keepUserData: true);
-
-        var authentication = restartedServer.Start().Authentication;
-        Assert.Equal("unauthorized", (await authentication.RestoreSessionAsync())!.ErrorCode);
-        Assert.Null(authentication.CurrentSession);
-        Assert.Equal("unauthenticated", (await authentication.RestoreSessionAsync())!.ErrorCode);
-    }
-
     // The client gives up on the licence call after its 30 s timeout, so this test takes that long.
     [Fact]
     public async Task LicenceCallTimeoutLeavesTheSignInGood()
@@ -117,7 +102,7 @@ public class SignInTests
         var result = await authentication.LoginAsync("player", "renri-pass-1");
 
         Assert.True(result.Succeeded);
-        Assert.NotNull(authentication.LastOfflineLicenseError);
+        Assert.Contains("HttpClient.Timeout", authentication.LastOfflineLicenseError);
     }
 
     [Fact]

@@ -185,6 +185,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                     if (shouldPersistCheckpoint
                         || sinceLastProgress.Elapsed >= DownloadProgressInterval
                         || file.Position == expectedSize
+                        || bytesWritten == bytesRead // the transfer's first bytes show at once
                     ) {
                         reportProgress(new ResilientDownloadProgress(
                             file.Position,

@@ -154,7 +154,8 @@ public sealed partial class LaravelProductOperationService :
                         .ConfigureAwait(false);
                     runtime.AddBytes(chunkIndex, read);
                     chunkUnflushedBytes += read;
-                    runtime.Report(reportProgress);
+                    // The chunk's first bytes, and its first after each checkpoint, show at once.
+                    runtime.Report(reportProgress, force: chunkUnflushedBytes == read);
 
                     if (chunkUnflushedBytes >= DurableCheckpointBytes ||
                         checkpointTimer.Elapsed >= DurableCheckpointInterval)

@@ -181,8 +181,8 @@ public class DownloadTests
         await Launcher.SignInAsync(services);
         var page = await OpenAsync(services, Football, dialogs);
 
-        // The bootstrap allows 4 connections: 4 chunks of 32 MiB, each held after its first MiB, then paused.
-        await DownloadUntilHeldAsync(server, page, bytes: 1 << 20, transfers: 4);
+        // The bootstrap allows 4 connections: 4 chunks of 32 MiB, each held after its first 40 bytes, then paused.
+        await DownloadUntilHeldAsync(server, page, bytes: 40, transfers: 4);
         await Launcher.RunAsync(page.SmartActionCommand, () => page.SmartActionLabel == "ادامهٔ دانلود");
         server.ReleaseDownloads();
         page.Dispose();
@@ -195,17 +195,16 @@ public class DownloadTests
         var resumed = await OpenAsync(next, Football, dialogs);
         resumed.SmartActionCommand.Execute(null);
         await Launcher.UntilAsync(() => resumed.SmartActionLabel == "نصب بازی", milliseconds: 60_000);
-        Assert.Equal(chunks.Select(chunk => $"bytes={chunk.Start + (1 << 20)}-{chunk.End}").Order(), server.DownloadRequests.Skip(5).Select(request => request.Range).Order());
+        Assert.Equal(chunks.Select(chunk => $"bytes={chunk.Start + 40}-{chunk.End}").Order(), server.DownloadRequests.Skip(5).Select(request => request.Range).Order());
         Assert.Equal(large.LongLength, new FileInfo(Path.Combine(DownloadFolder(drive, "Football 2021"), FootballFile)).Length);
     });
 
-    /// <summary>Starts the page's download with the server holding each transfer after the given bytes, and waits until the client has them.</summary>
+    /// <summary>Starts the page's download with the server holding each transfer after the given bytes, and waits until the page shows the client has them.</summary>
     private static async Task DownloadUntilHeldAsync(StandInServer server, ProductDetailsViewModel page, long bytes, int transfers = 1)
     {
         server.HoldDownloadsAfter = bytes;
         page.SmartActionCommand.Execute(null);
-        await Launcher.UntilAsync(() => server.HeldDownloads == transfers);
-        await Task.Delay(300);
+        await Launcher.UntilAsync(() => server.HeldDownloads == transfers && page.ProgressText.StartsWith($"{bytes * transfers} بایت از"));
     }
 
     private static byte[] Package(Launcher launcher, string fileName) => File.ReadAllBytes(Path.Combine(launcher.Server.PackageFolder, fileName));

@@ -69,7 +69,7 @@ public class ModTests
         var kits = Mod(page, ClassicKits);
         launcher.Server.HoldDownloadsAfter = 40;
         page.ToggleModCommand.Execute(kits);
-        await Launcher.UntilAsync(() => launcher.Server.HeldDownloads == 1 && kits.Status == "در حال دانلود");
+        await Launcher.UntilAsync(() => launcher.Server.HeldDownloads == 1 && kits is { Status: "در حال دانلود", OperationProgress: > 0 });
 
         await Launcher.RunAsync(page.ToggleModCommand, () => page.ModOperationDetail == "این بار تغییری در فایل‌های ماد ایجاد نشده است.", kits);
         await Launcher.UntilAsync(() => kits.Status == "متوقف شده");

@@ -70,8 +70,8 @@ public class ShellStartupTests
         launcher.Server.BootstrapDelay = TimeSpan.FromSeconds(5);
         var shell = Launcher.Shell(launcher.Start());
 
+        // The start-up waits on the bootstrap when InitializeAsync returns.
         var startup = shell.InitializeAsync();
-        await Task.Delay(300);
         launcher.Server.BootstrapDelay = TimeSpan.Zero;
         shell.RetryStartupCommand.Execute(null);
         await startup.WaitAsync(TimeSpan.FromSeconds(4));
@@ -82,7 +82,6 @@ public class ShellStartupTests
         var offlineShell = Launcher.Shell(launcher.Start());
         launcher.Server.BootstrapDelay = TimeSpan.FromSeconds(5);
         startup = offlineShell.InitializeAsync();
-        await Task.Delay(300);
         offlineShell.UseOfflineStartupCommand.Execute(null);
         await startup.WaitAsync(TimeSpan.FromSeconds(4));
         Assert.False(offlineShell.IsAuthenticated);

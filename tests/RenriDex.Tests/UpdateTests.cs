@@ -47,8 +47,7 @@ public class UpdateTests
         var (_, page, _) = await InstalledAsync(launcher, drive);
         launcher.Server.HoldDownloadsAfter = 40;
         page.SmartActionCommand.Execute(null);
-        await Launcher.UntilAsync(() => launcher.Server.HeldDownloads == 1);
-        await Task.Delay(300);
+        await Launcher.UntilAsync(() => launcher.Server.HeldDownloads == 1 && page.ProgressText.StartsWith("40 بایت از"));
         Assert.Equal("در حال دانلود", page.SmartActionLabel);
 
         await Launcher.RunAsync(page.SmartActionCommand, () => page.SmartActionLabel == "ادامهٔ دانلود نسخهٔ 1.1.0");

@@ -5,8 +5,6 @@ namespace RenriDex.Tests;
 
 public class CheckoutTests
 {
-    private const string BrowserDidNotOpen = "پرداخت ایمن در مرورگر سیستم باز نشد.";
-
     [Fact]
     public async Task FreeProductIsClaimedWithoutACheckout()
     {
@@ -27,12 +25,13 @@ public class CheckoutTests
     public async Task CheckoutReturnStaysUnpaidUntilThePaymentGoesThroughThenOpensTheBoughtProduct()
     {
         await using var launcher = await Launcher.StartAsync();
+        using var browser = new Opener("xdg-open");
         var (shell, home) = await launcher.OpenStoreAsync();
         var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 103);
 
-        // No browser on this machine: the checkout was begun, but its payment link could not be shown.
-        await Launcher.RunAsync(page.SmartActionCommand, () => page.OperationError != "");
-        Assert.Equal(BrowserDidNotOpen, page.OperationError);
+        page.SmartActionCommand.Execute(null);
+        var opened = await browser.OpenedAsync();
+        Assert.Equal([PaymentLink(launcher)], opened);
         var returnLink = new Uri("renridex://checkout?token=" + launcher.Server.LastCheckoutState);
 
         await shell.HandleLauncherUriAsync(returnLink);
@@ -50,6 +49,7 @@ public class CheckoutTests
     public async Task LockedModIsGrantedWithoutPaymentOrBoughtThroughModCheckoutAndNotInstalledWhileLocked()
     {
         await using var launcher = await Launcher.StartAsync();
+        using var browser = new Opener("xdg-open");
         var services = launcher.Start();
         var shell = await Launcher.SignInAsync(services);
         var page = await ProductDetailsTests.OpenAsync(shell, await services.Catalog.GetLauncherProductsAsync(), 102);
@@ -61,8 +61,9 @@ public class CheckoutTests
         Assert.Null(launcher.Server.LastCheckoutState);
 
         page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 402));
-        await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.OperationError != "");
-        Assert.Equal(BrowserDidNotOpen, page.OperationError);
+        page.ConfirmModPurchaseCommand.Execute(null);
+        var opened = await browser.OpenedAsync();
+        Assert.Equal([PaymentLink(launcher)], opened);
         var stadium = page.Mods.Single(mod => mod.Model.Id == 402).Model;
         Assert.True(stadium.IsLocked);
 
@@ -76,4 +77,7 @@ public class CheckoutTests
         Assert.Same(page, shell.CurrentPage);
         Assert.False(page.Mods.Single(mod => mod.Model.Id == 402).IsLocked);
     }
+
+    /// <summary>The secure payment page of the last checkout, which the launcher hands to the browser.</summary>
+    private static string PaymentLink(Launcher launcher) => $"https://{launcher.Server.BaseAddress.Authority}/checkout/{launcher.Server.LastCheckoutState}";
 }

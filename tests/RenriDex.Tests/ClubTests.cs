@@ -9,6 +9,7 @@ public class ClubTests
         var vip = launcher.Server.Data.Clubs.Single()["vip"]!;
         vip["active"] = false;
         vip["days_left"] = 0;
+        using var browser = new Opener("xdg-open");
         var (shell, home) = await launcher.OpenStoreAsync();
         await Launcher.UntilAsync(() => shell.HasClubSummary);
 
@@ -19,11 +20,13 @@ public class ClubTests
         Assert.False(shell.IsVip);
         Assert.True(shell.CanOpenVipPage);
 
-        // With the VIP lapsed its product is locked and offers the club's VIP page, which no browser here opens.
+        // With the VIP lapsed its product is locked and offers the club's VIP page; the club's own page opens from the shell.
         var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 104);
         Assert.True(page.CanActivateWithVip);
         page.ActivateWithVipCommand.Execute(null);
-        Assert.Equal("صفحهٔ فعال‌سازی با VIP در سامانه تنظیم نشده است.", page.OperationError);
+        shell.OpenClubCommand.Execute(null);
+        // Two browsers started one after the other: either may write first.
+        Assert.Equal(["https://renridex.example/club", "https://renridex.example/vip"], (await browser.OpenedAsync(2)).Order());
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using RenriDex.ApiStandIn;
 using RenriDex.Core.Models;
-using RenriDex.Modules;
 using RenriDex.Modules.ProductDetails;
 
 namespace RenriDex.Tests;
@@ -43,12 +42,12 @@ public class HomeTests
     public async Task ProductSlideOpensItsProductAndLinkSlideGoesToTheBrowser()
     {
         await using var launcher = await Launcher.StartAsync();
+        using var browser = new Opener("xdg-open");
         var (shell, home) = await launcher.OpenStoreAsync();
         Assert.Equal([1L, 2L], home.Slides.Select(slide => slide.Model.Id));
 
-        // No browser on this machine: the https link is handed to the shell, which fails to open it.
         home.OpenSlideCommand.Execute(home.Slides[1]);
-        Assert.Equal(MwStrings.SliderOpenFailed, home.ErrorMessage);
+        Assert.Equal(["https://renridex.example/tournaments/weekend"], await browser.OpenedAsync());
 
         home.OpenSlideCommand.Execute(home.Slides[0]);
         Assert.Equal(102, Assert.IsType<ProductDetailsViewModel>(shell.CurrentPage).Product.Id);

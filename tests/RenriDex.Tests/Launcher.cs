@@ -175,6 +175,39 @@ public sealed class UiThread : SynchronizationContext
 }
 
 /// <summary>
+/// The program the launcher opens a folder or a link with (explorer.exe; xdg-open, which .NET starts for a link on
+/// Linux), standing in first on the PATH: it notes each folder or link it is given.
+/// </summary>
+public sealed class Opener : IDisposable
+{
+    private readonly ProductOperationsTests.TempFolder _folder = new();
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+
+    public Opener(string program)
+    {
+        var file = Path.Combine(_folder.Path, program);
+        File.WriteAllText(file, $"#!/bin/sh\necho \"$1\" >> '{Log}'\n");
+        File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", _folder.Path + Path.PathSeparator + _path);
+    }
+
+    private string Log => Path.Combine(_folder.Path, "opened.txt");
+
+    /// <summary>Waits until the program has been given this many folders or links, and answers them.</summary>
+    public async Task<string[]> OpenedAsync(int count = 1)
+    {
+        await Launcher.UntilAsync(() => File.Exists(Log) && File.ReadAllLines(Log).Length == count);
+        return File.ReadAllLines(Log);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", _path);
+        _folder.Dispose();
+    }
+}
+
+/// <summary>
 /// A test's scratch folder to install the stand-in launcher in (never the test's own folder), and the test's own
 /// key that signs the releases it installs, with its public half as the pinned key.
 /// </summary>

@@ -8,6 +8,7 @@ public class NotificationsTests
     public async Task NotificationsAreListedTheUnreadOnesMarkedReadAndTheirLinkOpened()
     {
         await using var launcher = await Launcher.StartAsync();
+        using var browser = new Opener("xdg-open");
         var shell = await Launcher.SignInAsync(launcher.Start());
         await Launcher.UntilAsync(() => shell.UnreadNotificationCount == 2);
 
@@ -17,11 +18,9 @@ public class NotificationsTests
         Assert.Equal(0, shell.UnreadNotificationCount);
         Assert.All(launcher.Server.Data.Notifications, notification => Assert.Contains(1L, notification["read_by"]!.AsArray().Select(reader => (long)reader!)));
 
+        // 11 has no link; 12 has one.
         page.OpenLinkCommand.Execute(page.Notifications.Single(notification => notification.Id == 11));
-        Assert.Equal("", page.ErrorMessage);
-
-        // No browser on this machine: the https link is handed to the shell, which fails to open it.
         page.OpenLinkCommand.Execute(page.Notifications.Single(notification => notification.Id == 12));
-        Assert.Equal("باز کردن لینک این اعلان ممکن نشد.", page.ErrorMessage);
+        Assert.Equal(["https://renridex.example/tournaments/weekend"], await browser.OpenedAsync());
     }
 }

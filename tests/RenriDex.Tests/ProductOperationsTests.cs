@@ -152,35 +152,20 @@ public class ProductOperationsTests
     {
         await using var launcher = await Launcher.StartAsync();
         using var drive = new TempFolder();
-        using var shell = new TempFolder();
-        var opened = Path.Combine(shell.Path, "opened.txt");
-        // The file browser the launcher starts, standing in on the PATH: it notes the folder it is asked to show.
-        var explorer = Path.Combine(shell.Path, "explorer.exe");
-        File.WriteAllText(explorer, $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
-        File.SetUnixFileMode(explorer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", shell.Path + Path.PathSeparator + path);
-        try
-        {
-            var dialogs = new Dialogs { InstallLocation = new InstallLocationChoice(drive.Path, null!) };
-            var services = launcher.Start();
-            await Launcher.SignInAsync(services);
-            var page = await OpenAsync(services, Owned, dialogs);
-            page.ChangeInstallLocationCommand.Execute(null);
+        using var explorer = new Opener("explorer.exe");
+        var dialogs = new Dialogs { InstallLocation = new InstallLocationChoice(drive.Path, null!) };
+        var services = launcher.Start();
+        await Launcher.SignInAsync(services);
+        var page = await OpenAsync(services, Owned, dialogs);
+        page.ChangeInstallLocationCommand.Execute(null);
 
-            page.OpenInstallFolderCommand.Execute(null);
-            page.OpenDownloadFolderCommand.Execute(null);
-            var installDirectory = Path.Combine(drive.Path, "RenriDex", "Football 2021");
-            await Launcher.UntilAsync(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
-            // Two browsers started one after the other: either may write first.
-            Assert.Equal(new[] { installDirectory, Path.Combine(installDirectory, "_internal") }, File.ReadAllLines(opened).Order());
-            Assert.True(Directory.Exists(Path.Combine(installDirectory, "_internal")));
-            Assert.Equal("", page.OperationError);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        page.OpenInstallFolderCommand.Execute(null);
+        page.OpenDownloadFolderCommand.Execute(null);
+        var installDirectory = Path.Combine(drive.Path, "RenriDex", "Football 2021");
+        // Two browsers started one after the other: either may write first.
+        Assert.Equal(new[] { installDirectory, Path.Combine(installDirectory, "_internal") }, (await explorer.OpenedAsync(2)).Order());
+        Assert.True(Directory.Exists(Path.Combine(installDirectory, "_internal")));
+        Assert.Equal("", page.OperationError);
     }
 
     [Fact]

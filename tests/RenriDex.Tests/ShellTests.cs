@@ -60,6 +60,7 @@ public class ShellTests
     public async Task UnknownMobileShowsRegistrationHelpAndTheRecheckSendsTheCodeOnceRegistered()
     {
         await using var launcher = await Launcher.StartAsync();
+        using var browser = new Opener("xdg-open");
         var shell = Launcher.Shell(launcher.Start());
         await shell.InitializeAsync();
         shell.UseSmsLoginCommand.Execute(null);
@@ -69,9 +70,8 @@ public class ShellTests
         Assert.True(shell.IsRegistrationHelpVisible);
         Assert.Equal("کاربری با این شماره موبایل یافت نشد.", shell.LoginError);
 
-        // No browser on this machine: the registration page cannot be shown.
         shell.OpenRegistrationCommand.Execute(null);
-        Assert.StartsWith("باز کردن صفحه ثبت‌نام با خطا روبه‌رو شد", shell.LoginError);
+        Assert.Equal(["https://launcher-portal.example/auth/"], await browser.OpenedAsync());
 
         launcher.Server.Data.Users.Add(new UserData { Id = 2, Username = "newcomer", Mobile = "09125550000" });
         await Launcher.RunAsync(shell.RecheckRegistrationCommand, () => !shell.IsBusy);

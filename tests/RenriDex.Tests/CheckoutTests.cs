@@ -1,17 +1,16 @@
+using RenriDex.Core.Models;
 using RenriDex.Modules.ProductDetails;
 
 namespace RenriDex.Tests;
 
 public class CheckoutTests
 {
-    private const string BrowserDidNotOpen = "پرداخت ایمن در مرورگر سیستم باز نشد.";
-
     [Fact]
     public async Task FreeProductIsClaimedWithoutACheckout()
     {
         await using var launcher = await Launcher.StartAsync();
         var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 101);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 101);
         Assert.True(page.IsProductLocked);
 
         await Launcher.RunAsync(page.SmartActionCommand, () => page.IsProductContentVisible);
@@ -26,12 +25,13 @@ public class CheckoutTests
     public async Task CheckoutReturnStaysUnpaidUntilThePaymentGoesThroughThenOpensTheBoughtProduct()
     {
         await using var launcher = await Launcher.StartAsync();
+        using var browser = new Opener("xdg-open");
         var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 103);
+        var page = await ProductDetailsTests.OpenAsync(shell, home.Products, 103);
 
-        // No browser on this machine: the checkout was begun, but its payment link could not be shown.
-        await Launcher.RunAsync(page.SmartActionCommand, () => page.OperationError != "");
-        Assert.Equal(BrowserDidNotOpen, page.OperationError);
+        page.SmartActionCommand.Execute(null);
+        var opened = await browser.OpenedAsync();
+        Assert.Equal([PaymentLink(launcher)], opened);
         var returnLink = new Uri("renridex://checkout?token=" + launcher.Server.LastCheckoutState);
 
         await shell.HandleLauncherUriAsync(returnLink);
@@ -46,11 +46,13 @@ public class CheckoutTests
     }
 
     [Fact]
-    public async Task LockedModIsGrantedWithoutPaymentOrBoughtThroughModCheckout()
+    public async Task LockedModIsGrantedWithoutPaymentOrBoughtThroughModCheckoutAndNotInstalledWhileLocked()
     {
         await using var launcher = await Launcher.StartAsync();
-        var (shell, home) = await launcher.OpenStoreAsync();
-        var page = await ProductDetailsTests.OpenAsync(shell, home, 102);
+        using var browser = new Opener("xdg-open");
+        var services = launcher.Start();
+        var shell = await Launcher.SignInAsync(services);
+        var page = await ProductDetailsTests.OpenAsync(shell, await services.Catalog.GetLauncherProductsAsync(), 102);
 
         page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 403));
         Assert.Equal(403, page.PendingPurchaseMod!.Model.Id);
@@ -59,13 +61,23 @@ public class CheckoutTests
         Assert.Null(launcher.Server.LastCheckoutState);
 
         page.ToggleModCommand.Execute(page.Mods.Single(mod => mod.Model.Id == 402));
-        await Launcher.RunAsync(page.ConfirmModPurchaseCommand, () => page.OperationError != "");
-        Assert.Equal(BrowserDidNotOpen, page.OperationError);
-        Assert.True(page.Mods.Single(mod => mod.Model.Id == 402).IsLocked);
+        page.ConfirmModPurchaseCommand.Execute(null);
+        var opened = await browser.OpenedAsync();
+        Assert.Equal([PaymentLink(launcher)], opened);
+        var stadium = page.Mods.Single(mod => mod.Model.Id == 402).Model;
+        Assert.True(stadium.IsLocked);
+
+        // What a page that took the mod for unlocked would ask: the catalog still says locked.
+        var unlocked = stadium with { Access = stadium.Access! with { IsLocked = false } };
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => services.ProductOperations.InstallAndEnableModAsync(page.Details!, unlocked, new Progress<ProductOperationProgress>()));
+        Assert.Equal("این ماد قفل است؛ ابتدا آن را تهیه کنید.", refused.Message);
 
         launcher.Server.MarkCheckoutPaid(launcher.Server.LastCheckoutState!);
         await shell.HandleLauncherUriAsync(new Uri("renridex://checkout?token=" + launcher.Server.LastCheckoutState));
         Assert.Same(page, shell.CurrentPage);
         Assert.False(page.Mods.Single(mod => mod.Model.Id == 402).IsLocked);
     }
+
+    /// <summary>The secure payment page of the last checkout, which the launcher hands to the browser.</summary>
+    private static string PaymentLink(Launcher launcher) => $"https://{launcher.Server.BaseAddress.Authority}/checkout/{launcher.Server.LastCheckoutState}";
 }

@@ -40,10 +40,10 @@ public sealed class Launcher : IAsyncDisposable
         };
     }
 
-    public static async Task<Launcher> StartAsync(bool keepUserData = false)
+    public static async Task<Launcher> StartAsync()
     {
         var userData = Path.Combine(UserDataRoot, "data");
-        for (var attempt = 1; !keepUserData && Directory.Exists(userData); attempt++)
+        for (var attempt = 1; Directory.Exists(userData); attempt++)
         {
             try
             {
@@ -69,8 +69,8 @@ public sealed class Launcher : IAsyncDisposable
         return services;
     }
 
-    /// <summary>The shell as the app builds it, with a cautious user at its dialogs.</summary>
-    public static MainWindowViewModel Shell(LauncherServices services) => new(
+    /// <summary>The shell as the app builds it, with a cautious user at its dialogs unless the test gives its own.</summary>
+    internal static MainWindowViewModel Shell(LauncherServices services, ProductOperationsTests.Dialogs? dialogs = null) => new(
         services.Catalog,
         services.Catalog,
         services.Catalog,
@@ -78,15 +78,15 @@ public sealed class Launcher : IAsyncDisposable
         services.Authentication,
         services.ProductOperations,
         services.ProductOperations,
-        new ProductOperationsTests.Dialogs(),
+        dialogs ?? new(),
         services.LauncherUpdates,
         services.AvatarPreferences,
         services.GuideSeen);
 
     /// <summary>The shell of a new start of the program, signed in as the stand-in's player.</summary>
-    public static async Task<MainWindowViewModel> SignInAsync(LauncherServices services)
+    internal static async Task<MainWindowViewModel> SignInAsync(LauncherServices services, ProductOperationsTests.Dialogs? dialogs = null)
     {
-        var shell = Shell(services);
+        var shell = Shell(services, dialogs);
         await shell.InitializeAsync();
         shell.Login = "player";
         shell.Password = "renri-pass-1";
@@ -174,32 +174,37 @@ public sealed class UiThread : SynchronizationContext
     }
 }
 
-/// <summary>Stands for a service that a later issue supplies: every call answers empty or not at all.</summary>
-public class Stub : DispatchProxy
+/// <summary>
+/// The program the launcher opens a folder or a link with (explorer.exe; xdg-open, which .NET starts for a link on
+/// Linux), standing in first on the PATH: it notes each folder or link it is given.
+/// </summary>
+public sealed class Opener : IDisposable
 {
-    public static T Of<T>() where T : class => Create<T, Stub>();
+    private readonly ProductOperationsTests.TempFolder _folder = new();
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
 
-    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+    public Opener(string program)
     {
-        var type = targetMethod!.ReturnType;
-        if (type == typeof(Task))
-        {
-            return Task.CompletedTask;
-        }
-
-        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-        {
-            var resultType = type.GenericTypeArguments[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(resultType).Invoke(null, [Empty(resultType)]);
-        }
-
-        return Empty(type);
+        var file = Path.Combine(_folder.Path, program);
+        File.WriteAllText(file, $"#!/bin/sh\necho \"$1\" >> '{Log}'\n");
+        File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", _folder.Path + Path.PathSeparator + _path);
     }
 
-    private static object? Empty(Type type) =>
-        type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IReadOnlyList<>)
-            ? Array.CreateInstance(type.GenericTypeArguments[0], 0)
-            : type.IsValueType ? Activator.CreateInstance(type) : null;
+    private string Log => Path.Combine(_folder.Path, "opened.txt");
+
+    /// <summary>Waits until the program has been given this many folders or links, and answers them.</summary>
+    public async Task<string[]> OpenedAsync(int count = 1)
+    {
+        await Launcher.UntilAsync(() => File.Exists(Log) && File.ReadAllLines(Log).Length == count);
+        return File.ReadAllLines(Log);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", _path);
+        _folder.Dispose();
+    }
 }
 
 /// <summary>

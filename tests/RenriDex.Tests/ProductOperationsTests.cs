@@ -152,35 +152,20 @@ public class ProductOperationsTests
     {
         await using var launcher = await Launcher.StartAsync();
         using var drive = new TempFolder();
-        using var shell = new TempFolder();
-        var opened = Path.Combine(shell.Path, "opened.txt");
-        // The file browser the launcher starts, standing in on the PATH: it notes the folder it is asked to show.
-        var explorer = Path.Combine(shell.Path, "explorer.exe");
-        File.WriteAllText(explorer, $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
-        File.SetUnixFileMode(explorer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", shell.Path + Path.PathSeparator + path);
-        try
-        {
-            var dialogs = new Dialogs { InstallLocation = new InstallLocationChoice(drive.Path, null!) };
-            var services = launcher.Start();
-            await Launcher.SignInAsync(services);
-            var page = await OpenAsync(services, Owned, dialogs);
-            page.ChangeInstallLocationCommand.Execute(null);
+        using var explorer = new Opener("explorer.exe");
+        var dialogs = new Dialogs { InstallLocation = new InstallLocationChoice(drive.Path, null!) };
+        var services = launcher.Start();
+        await Launcher.SignInAsync(services);
+        var page = await OpenAsync(services, Owned, dialogs);
+        page.ChangeInstallLocationCommand.Execute(null);
 
-            page.OpenInstallFolderCommand.Execute(null);
-            page.OpenDownloadFolderCommand.Execute(null);
-            var installDirectory = Path.Combine(drive.Path, "RenriDex", "Football 2021");
-            await Launcher.UntilAsync(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
-            // Two browsers started one after the other: either may write first.
-            Assert.Equal(new[] { installDirectory, Path.Combine(installDirectory, "_internal") }, File.ReadAllLines(opened).Order());
-            Assert.True(Directory.Exists(Path.Combine(installDirectory, "_internal")));
-            Assert.Equal("", page.OperationError);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        page.OpenInstallFolderCommand.Execute(null);
+        page.OpenDownloadFolderCommand.Execute(null);
+        var installDirectory = Path.Combine(drive.Path, "RenriDex", "Football 2021");
+        // Two browsers started one after the other: either may write first.
+        Assert.Equal(new[] { installDirectory, Path.Combine(installDirectory, "_internal") }, (await explorer.OpenedAsync(2)).Order());
+        Assert.True(Directory.Exists(Path.Combine(installDirectory, "_internal")));
+        Assert.Equal("", page.OperationError);
     }
 
     [Fact]
@@ -213,29 +198,22 @@ public class ProductOperationsTests
 
     internal static async Task<ProductDetailsViewModel> OpenAsync(LauncherServices services, long productId, Dialogs dialogs, bool signIn = false)
     {
-        if (signIn)
-        {
-            await Launcher.SignInAsync(services);
-        }
-
-        var product = (await services.Catalog.GetLauncherProductsAsync()).Single(item => item.Id == productId);
-        var page = new ProductDetailsViewModel(services.Catalog, services.Catalog, services.ProductOperations, services.ProductOperations, dialogs, product, () => { });
-        await Launcher.UntilAsync(() => !page.IsLoading);
-        return page;
+        var shell = signIn ? await Launcher.SignInAsync(services, dialogs) : Launcher.Shell(services, dialogs);
+        return await ProductDetailsTests.OpenAsync(shell, await services.Catalog.GetLauncherProductsAsync(), productId);
     }
 
     private static async Task<ProductSummary> HomeAsync(LauncherServices services)
     {
-        var home = new HomeViewModel(services.Catalog, services.ProductOperations, _ => { });
-        await Launcher.UntilAsync(() => !home.IsLoading && home.Products.Count > 0);
-        return home.Products.Single(product => product.Id == Owned);
+        var shell = Launcher.Shell(services);
+        await Launcher.RunAsync(shell.HomeCommand, () => shell.CurrentPage is HomeViewModel { IsLoading: false, Products.Count: > 0 });
+        return ((HomeViewModel)shell.CurrentPage!).Products.Single(product => product.Id == Owned);
     }
 
     private static async Task<ProductSummary> LibraryAsync(LauncherServices services)
     {
-        var library = new LibraryViewModel(services.Catalog, services.ProductOperations, _ => { });
-        await Launcher.UntilAsync(() => !library.IsLoading && library.Products.Count > 0);
-        return library.Products.Single(product => product.Id == Owned);
+        var shell = Launcher.Shell(services);
+        await Launcher.RunAsync(shell.LibraryCommand, () => shell.CurrentPage is LibraryViewModel { IsLoading: false, Products.Count: > 0 });
+        return ((LibraryViewModel)shell.CurrentPage!).Products.Single(product => product.Id == Owned);
     }
 
     /// <summary>What an install leaves: the game, its install marker and, optionally, one installed update.</summary>

@@ -1,4 +1,8 @@
 using RenriDex.Core.Models;
+using RenriDex.Modules.Guides;
+using RenriDex.Modules.Home;
+using RenriDex.Modules.Library;
+using RenriDex.Modules.Notifications;
 using RenriDex.Modules.ProductDetails;
 using RenriDex.Modules.Shell;
 
@@ -55,6 +59,29 @@ public class ProductDetailsTests
         using var neverOpened = await OpenAsync(shell, products, 104);
         Assert.True(neverOpened.IsOwnedButManifestUnavailable);
         Assert.Equal("سرور لانچر در دسترس نیست. اتصال اینترنت را بررسی کنید.", neverOpened.OperationError);
+    }
+
+    [Fact]
+    public async Task UnreachableServerShowsTheLibrarySlidesNotificationsAndGuidesLastSaved()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var shell = await Launcher.SignInAsync(launcher.Start());
+        await Launcher.UntilAsync(() => shell.CurrentPage is HomeViewModel { IsLoading: false });
+        await Launcher.RunAsync(shell.LibraryCommand, () => shell.CurrentPage is LibraryViewModel { IsLoading: false });
+        await Launcher.RunAsync(shell.NotificationsCommand, () => shell.CurrentPage is NotificationsViewModel { IsLoading: false });
+        await Launcher.RunAsync(shell.GuidesCommand, () => shell.CurrentPage is GuidesViewModel { IsLoading: false });
+
+        await launcher.Server.DisposeAsync();
+
+        await Launcher.RunAsync(shell.LibraryCommand, () => shell.CurrentPage is LibraryViewModel { IsLoading: false });
+        Assert.Equal([102L, 104L], ((LibraryViewModel)shell.CurrentPage!).Products.Select(product => product.Id));
+        await Launcher.RunAsync(shell.HomeCommand, () => shell.CurrentPage is HomeViewModel { IsLoading: false });
+        Assert.Equal([1L, 2L], ((HomeViewModel)shell.CurrentPage!).Slides.Select(slide => slide.Model.Id));
+        await Launcher.RunAsync(shell.NotificationsCommand, () => shell.CurrentPage is NotificationsViewModel { IsLoading: false });
+        // Marked read when they were shown, in the saved copy too.
+        Assert.Equal([(10L, true), (11L, true), (12L, true)], ((NotificationsViewModel)shell.CurrentPage!).Notifications.Select(item => (item.Id, item.IsRead)));
+        await Launcher.RunAsync(shell.GuidesCommand, () => shell.CurrentPage is GuidesViewModel { IsLoading: false });
+        Assert.Equal([1L, 2L], ((GuidesViewModel)shell.CurrentPage!).Guides.Select(guide => guide.Id));
     }
 
     /// <summary>Opens a product's page as the shell does, and waits until it has loaded.</summary>

@@ -59,13 +59,14 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
     /// <summary>
     /// The server's answer, saved for the signed-in account; when the server cannot be reached (or the session is
-    /// offline), what this account last saved, or the error when nothing was saved.
+    /// offline), what this account last saved, limited by <paramref name="limitSaved"/>, or the error when nothing was saved.
     /// </summary>
     private async Task<IReadOnlyList<T>> WithOfflineCopyAsync<T>(
         Func<Task<T[]>> fromServer,
         Func<long, IReadOnlyList<T>, CancellationToken, Task> save,
         Func<long, CancellationToken, Task<IReadOnlyList<T>>> saved,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        Func<IReadOnlyList<T>, IReadOnlyList<T>>? limitSaved = null)
     {
         var userId = RequireCurrentUserId();
         try
@@ -82,9 +83,12 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
                 throw;
             }
 
-            return cached;
+            return limitSaved is null ? cached : limitSaved(cached);
         }
     }
+
+    private IReadOnlyList<ProductSummary> LicensedIfOffline(IReadOnlyList<ProductSummary> products) =>
+        _authentication.CurrentSession?.IsOffline == true ? FilterLicensedProducts(products) : products;
 
     private bool CanUseOfflineSnapshot(Exception exception) =>
         exception is LauncherApiException apiException && CanUseOfflineCache(apiException);

@@ -42,33 +42,18 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
         _httpClient.DefaultRequestHeaders.Add("X-Launcher-OS", "windows");
     }
 
-    public async Task<IReadOnlyList<ProductSummary>> GetLauncherProductsAsync(CancellationToken cancellationToken = default)
-    {
-        var userId = RequireCurrentUserId();
-        try
+    // Offline or unreachable: the catalog this account last saw; an offline licence limits it to its products.
+    public Task<IReadOnlyList<ProductSummary>> GetLauncherProductsAsync(CancellationToken cancellationToken = default) =>
+        WithOfflineCopyAsync<ProductSummary>(async () =>
         {
             var result = await GetAllCatalogItemsAsync(cancellationToken);
             _catalogCache = result.ToDictionary(static item => item.Id);
-            var products = result.Select(MapCatalogItem).ToArray();
-            await _offlineCache.SaveLauncherProductsAsync(userId, products, cancellationToken);
-            return products;
-        }
-        catch (LauncherApiException exception) when (CanUseOfflineCache(exception))
-        {
-            // Offline or unreachable: the catalog this account last saw; an offline licence limits it to its products.
-            var cached = await _offlineCache.GetLauncherProductsAsync(userId, cancellationToken);
-            if (cached.Count == 0)
-            {
-                throw;
-            }
+            return result.Select(MapCatalogItem).ToArray();
+        }, _offlineCache.SaveLauncherProductsAsync, _offlineCache.GetLauncherProductsAsync, cancellationToken, LicensedIfOffline);
 
-            return _authentication.CurrentSession?.IsOffline == true ? FilterLicensedProducts(cached) : cached;
-        }
-    }
-
-    public async Task<IReadOnlyList<ProductSummary>> GetOwnedProductsAsync(CancellationToken cancellationToken = default)
-    {
-        var products = await WithOfflineCopyAsync<ProductSummary>(async () =>
+    // Offline or unreachable: the library this account last saw, limited as the catalog is.
+    public Task<IReadOnlyList<ProductSummary>> GetOwnedProductsAsync(CancellationToken cancellationToken = default) =>
+        WithOfflineCopyAsync<ProductSummary>(async () =>
         {
             if (_catalogCache.Count == 0)
             {
@@ -77,11 +62,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
             var items = await GetAllLibraryItemsAsync(cancellationToken);
             return items.Select(item => MapLibraryItem(item, _catalogCache)).ToArray();
-        }, _offlineCache.SaveOwnedProductsAsync, _offlineCache.GetOwnedProductsAsync, cancellationToken);
-
-        // An offline licence limits the library to its products.
-        return _authentication.CurrentSession?.IsOffline == true ? FilterLicensedProducts(products) : products;
-    }
+        }, _offlineCache.SaveOwnedProductsAsync, _offlineCache.GetOwnedProductsAsync, cancellationToken, LicensedIfOffline);
 
     public async Task MarkLauncherNotificationsReadAsync(
         IReadOnlyList<long> notificationIds,

@@ -56,6 +56,9 @@ public partial class App : Application
     /// <summary>Lets a new start of the program (the elevated relaunch) run as the one instance.</summary>
     public void LeaveSingleInstance() => _instance?.Dispose();
 
+    /// <summary>Holds the one instance again when the elevated relaunch did not start.</summary>
+    public void ReturnToSingleInstance() => _instance = new Mutex(true, InstanceName, out _);
+
     protected override void OnExit(ExitEventArgs e)
     {
         // The window warned of a running game (HasRunningGame): the games stop with the launcher.

@@ -394,8 +394,10 @@ internal static class Program
                     return;
                 }
                 var expectedPath = Path.GetFullPath(launcherPath);
-                if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable))
-                        .Any(candidate => IsProcessAtPath(candidate, expectedPath)))
+                var candidates = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable));
+                var running = candidates.Any(candidate => IsProcessAtPath(candidate, expectedPath));
+                Array.ForEach(candidates, candidate => candidate.Dispose());
+                if (running)
                 {
                     Log(logPath, XLf.t("wvi"));
                     return;

@@ -128,9 +128,9 @@ public sealed class OfflineProductCache
             Directory.CreateDirectory(Path.GetDirectoryName(_storagePath)!);
             var temporaryPath = _storagePath + ".tmp";
             await File.WriteAllBytesAsync(temporaryPath, protectedBytes, cancellationToken);
-            // Keep the previously committed file as a backup before it is replaced.
+            // Keep the previously committed file, when it is readable, as a backup before it is replaced.
             // The backup is account-bound on read, so keeping it cannot satisfy another account.
-            if (cache.OwnedProducts.Count > 0 && File.Exists(_storagePath))
+            if (cache.OwnedProducts.Count > 0 && await LoadFileAsync(_storagePath, cancellationToken) is not null)
             {
                 try { File.Copy(_storagePath, _storagePath + ".bak", overwrite: true); }
                 catch (IOException) { }

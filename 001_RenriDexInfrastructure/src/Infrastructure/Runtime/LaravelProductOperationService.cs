@@ -549,11 +549,11 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             if (!updateAvailable)
                 ValidateSealedInstallComponents();
 
-            product = KeepInMemoryArchivePasswords(product, refreshed);
-
             var current = product.Manifest;
             if (current is null)
                 throw new KeyNotFoundException(ra.aaw.BM() + product.Summary.Slug);
+
+            product = KeepInMemoryArchivePasswords(product, refreshed);
 
             if (!updateAvailable && fresh.ManifestId != current.ManifestId)
                 throw new ProductUpdateRequiredException();
@@ -704,7 +704,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                         await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false),
                         maximumDiagnosticBytes)),
             };
-            var document = JsonDocument.Parse(content);
+            using var document = JsonDocument.Parse(content);
             return document.RootElement.ValueKind == JsonValueKind.Object
                 ? ContractEnvelope.Unwrap<ApiErrorDetails>(document.RootElement)
                 : new ApiErrorDetails(

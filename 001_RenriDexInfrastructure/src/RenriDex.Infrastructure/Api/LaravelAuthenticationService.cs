@@ -87,7 +87,7 @@ public sealed class LaravelAuthenticationService : IAuthenticationService, IDisp
             if (Uri.TryCreate(envelope.Data.DownloadUrl, UriKind.Absolute, out var downloadUri))
             {
                 Infrastructure.Runtime.GamePrerequisites.PrerequisiteBaseUrl =
-                    new Uri(downloadUri, "api/launcher/prerequisites/").ToString();
+                    new Uri(downloadUri, "/api/launcher/prerequisites/").ToString();
             }
             return new LauncherBootstrap(
                 envelope.Data.LatestVersion ?? _options.AppVersion,

@@ -69,7 +69,7 @@ internal static class GamePrerequisites
                                    $"Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{{DE2C306F-A067-38FA-B86E-8F0FE1A7A8F9}}.{arch}")
                                ?? hklm.OpenSubKey(
                                    $"Software\\Classes\\Installer\\Dependencies\\{{DE2C306F-A067-38FA-B86E-8F0FE1A7A8F9}}.{arch}");
-            if (arpKey?.GetValue("Installed") is int installed && installed != 1)
+            if (arpKey?.GetValue("Installed") is not 1)
             {
                 return false;
             }
@@ -93,7 +93,7 @@ internal static class GamePrerequisites
                 return true;
             }
 
-            return fv.FileMajorPart > 14 || (fv.FileMajorPart == 14 && fv.FileMinorPart >= 20);
+            return fv.FileMajorPart > 9 || (fv.FileMajorPart == 9 && fv.FileBuildPart >= 30729);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -46,14 +46,16 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     // Open first, then hash the exact opened stream so the verdict cannot be swapped between check and load.
     private static (FileStream? Handle, string? Hash) OpenAndHash(string path)
     {
+        FileStream? stream = null;
         try
         {
-            FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             string hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
             return (stream, hash);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
+            stream?.Dispose();
             return (null, null);
         }
     }
@@ -217,14 +219,14 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                             }
                         }
 
-                        if (library.Value.TryGetProperty("nativeLibraries", out JsonElement nativeLibraries) &&
+                        if (library.Value.TryGetProperty("native", out JsonElement nativeLibraries) &&
                             nativeLibraries.ValueKind == JsonValueKind.Object &&
                             nativeLibraries.EnumerateObject().Any())
                         {
                             return "引用 DLL 日志映射依赖";
                         }
 
-                        if (library.Value.TryGetProperty("resourceAssembly", out JsonElement resources) &&
+                        if (library.Value.TryGetProperty("resources", out JsonElement resources) &&
                             resources.ValueKind == JsonValueKind.Object &&
                             resources.EnumerateObject().Any())
                         {

@@ -69,7 +69,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             if (gameProcess is not null)
             {
                 _ = gameProcess.WaitForExitAsync(timeout.Token)
-                    .ContinueWith(_ => gameExited = true, TaskScheduler.Default);
+                    .ContinueWith(_ => gameExited = true, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
             }
 
             await pipe.WaitForConnectionAsync(timeout.Token);

@@ -544,7 +544,7 @@ internal static class LaunchModelMembers
         {
             var path = relativePath.Replace('\\', '/').TrimStart('/');
             static string Normalize(string value) => value.Replace('\\', '/').Trim('/');
-            if (policy.ExcludedPaths.Any(excluded => path.StartsWith(Normalize(excluded), StringComparison.OrdinalIgnoreCase)))
+            if (policy.ExcludedPaths.Any(excluded => (path + "/").StartsWith(Normalize(excluded) + "/", StringComparison.OrdinalIgnoreCase)))
             {
                 return false;
             }

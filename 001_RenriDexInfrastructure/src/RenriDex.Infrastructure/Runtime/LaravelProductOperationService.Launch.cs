@@ -82,7 +82,7 @@ public sealed partial class LaravelProductOperationService
             product = await RefreshProductForOperationAsync(product, cancellationToken).ConfigureAwait(false);
             // The server may have published a mandatory update since the page was shown.
             if (product.Updates?.Where(update => update.IsMandatory && GetUpdateState(product, update) != ProductUpdateLocalState.Installed)
-                    .OrderBy(update => update.Version, StringComparer.OrdinalIgnoreCase).FirstOrDefault() is { } pendingUpdate)
+                    .OrderBy(update => Version.TryParse(update.Version, out var version) ? version : null).ThenBy(update => update.Version, StringComparer.OrdinalIgnoreCase).FirstOrDefault() is { } pendingUpdate)
             {
                 throw new InvalidOperationException($"برای اجرای بازی «{pendingUpdate.Title}» با شمارهٔ «{pendingUpdate.Version}» را نصب کنید.");
             }

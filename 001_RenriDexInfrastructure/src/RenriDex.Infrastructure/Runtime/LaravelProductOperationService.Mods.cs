@@ -142,7 +142,7 @@ public sealed partial class LaravelProductOperationService
     }
 
     private void RemoveMarker(ProductDetails product, long modId)
-        => File.WriteAllText(Path.Combine(GetInstallDirectory(product), "RenriDex.Mods.json"), JsonSerializer.Serialize(ReadModMarkers(product).Where(item => item.ModId != modId).ToArray(), _json));
+        => File.WriteAllText(Path.Combine(GetInstallDirectory(product), "RenriDex.Mods.json"), JsonSerializer.Serialize(ReadModMarkers(product, forSave: true).Where(item => item.ModId != modId).ToArray(), _json));
 
     private static string GetModDownloadRoot(string downloadRoot, long modId, string version)
         => Path.Combine(downloadRoot, "mods", modId.ToString(), GetSafePathSegment(version, "v"));

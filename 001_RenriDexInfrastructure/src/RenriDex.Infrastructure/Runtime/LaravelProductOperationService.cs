@@ -316,19 +316,20 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         return string.IsNullOrWhiteSpace(safe) ? fallback : safe;
     }
 
-    private IReadOnlyList<InstalledModMarker> ReadModMarkers(ProductDetails product)
+    // A save reads the file it rewrites, so it fails on an unreadable file instead of writing over the other mods' records.
+    private IReadOnlyList<InstalledModMarker> ReadModMarkers(ProductDetails product, bool forSave = false)
     {
         if (!HasInstallLocation(product)) return Array.Empty<InstalledModMarker>();
         var file = Path.Combine(GetInstallDirectory(product), "RenriDex.Mods.json");
         if (!File.Exists(file)) return Array.Empty<InstalledModMarker>();
         try { return JsonSerializer.Deserialize<InstalledModMarker[]>(File.ReadAllText(file), _json) ?? Array.Empty<InstalledModMarker>(); }
-        catch { return Array.Empty<InstalledModMarker>(); }
+        catch (Exception exception) when (!forSave || exception is JsonException) { return Array.Empty<InstalledModMarker>(); }
     }
 
     private void SaveModMarker(ProductDetails product, InstalledModMarker marker)
     {
         var file = Path.Combine(GetInstallDirectory(product), "RenriDex.Mods.json");
-        var markers = ReadModMarkers(product).Where(item => item.ModId != marker.ModId).Append(marker).ToArray();
+        var markers = ReadModMarkers(product, forSave: true).Where(item => item.ModId != marker.ModId).Append(marker).ToArray();
         File.WriteAllText(file, JsonSerializer.Serialize(markers, _json));
     }
 

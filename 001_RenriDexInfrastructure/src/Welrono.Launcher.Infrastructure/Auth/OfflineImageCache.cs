@@ -287,7 +287,7 @@ public sealed partial class OfflineImageCache
         {
             Directory.CreateDirectory(_cacheRoot);
             string log = Path.Combine(_cacheRoot, "image-cache-errors.log");
-            File.AppendAllText(log, $"{DateTimeOffset.Now:u}\t{uri.AbsoluteUri}\t{message}{Environment.NewLine}");
+            File.AppendAllText(log, $"{DateTimeOffset.Now:u}\t{(uri.IsAbsoluteUri ? uri.AbsoluteUri : uri.OriginalString)}\t{message}{Environment.NewLine}");
         }
         catch
         {

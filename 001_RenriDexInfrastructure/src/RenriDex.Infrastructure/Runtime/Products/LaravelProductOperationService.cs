@@ -108,7 +108,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 queueCancelled = _cancelledQueueOperations.Remove(runtime.QueueId);
             var currentRuntime = GetModRuntimeState(product, mod) ?? runtime;
             UpdateModState(product, mod, queueCancelled ? ModOperationLocalState.Absent : ModOperationLocalState.Paused, queueCancelled ? 0 : currentRuntime.DownloadedBytes, totalBytes,
-                AppText.Get("storage.installed"), 0, null);
+                "", 0, null);
             if (queueCancelled)
             {
                 try

@@ -380,9 +380,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private void UpdateModState(ProductDetails product, ModSummary mod, ModOperationLocalState state, long downloadedBytes, long totalBytes, string currentFile = "", double bytesPerSecond = 0, string? error = null, bool persist = false)
     {
-        var current = GetOrCreateModState(product, mod);
         lock (_stateLock)
         {
+            var current = GetOrCreateModState(product, mod);
             if (state == ModOperationLocalState.Running && _manuallyPausedQueueOperations.Contains(current.QueueId)) { state = ModOperationLocalState.Paused; bytesPerSecond = 0; }
             var updated = current with { State = state, DownloadedBytes = Math.Clamp(downloadedBytes, 0, Math.Max(1, totalBytes)), TotalBytes = Math.Max(1, totalBytes), CurrentFile = currentFile, BytesPerSecond = bytesPerSecond, Error = error, UpdatedAt = DateTimeOffset.UtcNow };
             _modStates[ModKey(updated.AccessId, updated.ModId, updated.Version)] = updated;
@@ -392,9 +392,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private void SetModDesiredAction(ProductDetails product, ModSummary mod, bool enableAfterInstall)
     {
-        var current = GetOrCreateModState(product, mod);
         lock (_stateLock)
         {
+            var current = GetOrCreateModState(product, mod);
             _modStates[ModKey(current.AccessId, current.ModId, current.Version)] = current with { EnableAfterInstall = enableAfterInstall, UpdatedAt = DateTimeOffset.UtcNow };
             SaveModStatesUnsafe();
         }

@@ -110,7 +110,8 @@ public sealed partial class LaravelCatalogLibraryService :
         var envelope = await response.Content.ReadFromJsonAsync<ApiEnvelope<ManifestDto>>(_jsonOptions, cancellationToken)
             .ConfigureAwait(false)
             ?? throw new LauncherApiException("LAUNCHER_EMPTY_MANIFEST", "سرور مانیفست این محصول را نفرستاد.");
-        var data = envelope.Data;
+        var data = envelope.Data
+            ?? throw new LauncherApiException("LAUNCHER_EMPTY_MANIFEST", "سرور مانیفست این محصول را نفرستاد.");
         var packageFiles = MapPackageFiles(data.Download?.Files);
         if (packageFiles.Length == 0)
         {

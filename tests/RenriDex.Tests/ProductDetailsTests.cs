@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using RenriDex.Core.Models;
 using RenriDex.Modules.Guides;
 using RenriDex.Modules.Home;
@@ -82,6 +83,36 @@ public class ProductDetailsTests
         Assert.Equal([(10L, true), (11L, true), (12L, true)], ((NotificationsViewModel)shell.CurrentPage!).Notifications.Select(item => (item.Id, item.IsRead)));
         await Launcher.RunAsync(shell.GuidesCommand, () => shell.CurrentPage is GuidesViewModel { IsLoading: false });
         Assert.Equal([1L, 2L], ((GuidesViewModel)shell.CurrentPage!).Guides.Select(guide => guide.Id));
+    }
+
+    [Fact]
+    public async Task AProductLockedWhenItsPackageIsReadAgainOffersItsVipPage()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        var (shell, home) = await launcher.OpenStoreAsync();
+        await Launcher.UntilAsync(() => shell.HasClubSummary);
+        launcher.Server.Data.Products.Single(product => product.Id == 104).Manifest["download"]!["files"] = new JsonArray();
+        var page = await OpenAsync(shell, home.Products, 104);
+        Assert.True(page.IsOwnedButManifestUnavailable);
+
+        // The VIP that unlocked it has lapsed by the time the page reads it again.
+        launcher.Server.Data.Clubs.Single()["vip"]!["active"] = false;
+        await page.RefreshOwnershipAsync();
+        Assert.Equal("این محصول رایگان نیست", page.LockedProductTitle);
+        Assert.True(page.CanActivateWithVip);
+    }
+
+    [Fact]
+    public async Task TheCpuFixCanBeToggledOnceSiderIsTurnedOn()
+    {
+        await using var launcher = await Launcher.StartAsync();
+        launcher.Server.Data.Products.Single(product => product.Id == 102).Item["capabilities"]!["supports_sider"] = true;
+        var (shell, home) = await launcher.OpenStoreAsync();
+        var page = await OpenAsync(shell, home.Products, 102);
+        Assert.False(page.CanToggleCpuFix);
+
+        Assert.PropertyChanged(page, nameof(page.CanToggleCpuFix), () => page.IsSiderEnabled = true);
+        Assert.True(page.CanToggleCpuFix);
     }
 
     /// <summary>Opens a product's page as the shell does, and waits until it has loaded.</summary>

@@ -284,6 +284,7 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
                 return;
             }
             OnPropertyChanged(nameof(CanToggleSider));
+            OnPropertyChanged(nameof(CanToggleCpuFix));
             if (!value && IsSiderVisible && _isCpuFixEnabled)
             {
                 _isCpuFixEnabled = false;
@@ -527,6 +528,7 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
                 }
 
                 Product = (current ?? Product) with { AccessId = null, State = ProductLocalState.NotInstalled };
+                ClearEntitlementRetry();
                 ResetLockedProduct();
                 return;
             }
@@ -544,6 +546,7 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
                     return;
                 }
                 Product = Product with { AccessId = null, State = ProductLocalState.NotInstalled };
+                ClearEntitlementRetry();
                 ResetLockedProduct();
                 return;
             }
@@ -703,8 +706,8 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
         var reconnected = _reconnect is null || await _reconnect();
         if (!reconnected)
         {
-            ScheduleEntitlementRetry();
             OnPropertyChanged(nameof(LockedProductDescription));
+            ScheduleEntitlementRetry();
             return;
         }
         await LoadAsync();
@@ -859,7 +862,7 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
                 var pendingUpdate = Details.Updates?
                     .Where(update => update.IsMandatory &&
                                      _updates.GetUpdateState(Details, update) != ProductUpdateLocalState.Installed)
-                    .OrderBy(update => update.Version, StringComparer.OrdinalIgnoreCase)
+                    .OrderBy(update => update, UpdateInstallOrder.Instance)
                     .FirstOrDefault();
                 if (pendingUpdate is not null)
                 {

@@ -18,6 +18,7 @@ public class ClubTests
         Assert.Equal("رتبه ۱۴ از ۳۲۰", shell.ClubRankText);
         Assert.Equal("۷۵۰ امتیاز تا طلایی", shell.ClubNextLevelText);
         Assert.False(shell.IsVip);
+        Assert.Equal("اعضای ویژه به‌جای هر ۱۰ امتیاز، ۱۵ امتیاز دریافت می‌کنند", shell.VipBonusText);
         Assert.True(shell.CanOpenVipPage);
 
         // With the VIP lapsed its product is locked and offers the club's VIP page; the club's own page opens from the shell.

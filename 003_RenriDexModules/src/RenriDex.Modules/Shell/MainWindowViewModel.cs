@@ -749,7 +749,7 @@ public sealed class MainWindowViewModel : ObservableObject, INavigationService
 
             return club.IsVip
                 ? "امتیازهای شما " + FormatMultiplier(club.VipPointsBonusPercent) + " تبدیل می‌شود"
-                : "اعضای ویژه به‌جای هر ۱۰ امتیاز، " + FormatMultiplier(club.VipPointsBonusPercent) + " امتیاز دریافت می‌کنند";
+                : "اعضای ویژه به‌جای هر ۱۰ امتیاز، " + ToPersianNumber((100 + club.VipPointsBonusPercent) / 10m, "#,0.#") + " امتیاز دریافت می‌کنند";
         }
     }
 

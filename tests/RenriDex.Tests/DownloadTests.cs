@@ -199,6 +199,29 @@ public class DownloadTests
         Assert.Equal(large.LongLength, new FileInfo(Path.Combine(DownloadFolder(drive, "Football 2021"), FootballFile)).Length);
     });
 
+    [Fact]
+    public Task TheDownloadsPageKeepsShowingWhyARowsProductDidNotOpen() => UiThread.RunAsync(async () =>
+    {
+        await using var launcher = await Launcher.StartAsync();
+        using var drive = new TempFolder();
+        var dialogs = new Dialogs { InstallLocation = new InstallLocationChoice(drive.Path, null!) };
+        var services = launcher.Start();
+        var shell = await Launcher.SignInAsync(services, dialogs);
+        await DownloadUntilHeldAsync(launcher.Server, await OpenAsync(services, Football, dialogs), bytes: 40);
+        launcher.Server.Data.Products.RemoveAll(product => product.Id == Football);
+        shell.ShowDownloads();
+        using var queue = Assert.IsType<DownloadsViewModel>(shell.CurrentPage);
+        await Launcher.UntilAsync(() => queue.Items.Count == 1);
+
+        await Launcher.RunAsync(queue.OpenProductCommand, () => queue.HasError, queue.Items[0]);
+        // Each refresh of the queue, the periodic one too, ends by telling whether the page is empty.
+        var refreshes = 0;
+        queue.PropertyChanged += (_, change) => refreshes += change.PropertyName == nameof(queue.IsEmpty) ? 1 : 0;
+        await Launcher.UntilAsync(() => refreshes > 0);
+        Assert.Equal("این بازی در فهرست فعلی لانچر موجود نیست.", queue.ErrorMessage);
+        launcher.Server.ReleaseDownloads();
+    });
+
     /// <summary>Starts the page's download with the server holding each transfer after the given bytes, and waits until the page shows the client has them.</summary>
     private static async Task DownloadUntilHeldAsync(StandInServer server, ProductDetailsViewModel page, long bytes, int transfers = 1)
     {

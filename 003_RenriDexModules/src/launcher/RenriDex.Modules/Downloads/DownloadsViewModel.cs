@@ -33,7 +33,7 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
         _uiContext = SynchronizationContext.Current;
 
         _refreshTimer = new System.Threading.Timer(
-            _ => _uiContext?.Post(_ => LoadAsync(showLoading: false), null),
+            _ => _uiContext?.Post(_ => LoadAsync(showLoading: false, clearError: false), null),
             state: null,
             dueTime: RefreshInterval,
             period: RefreshInterval);
@@ -64,7 +64,7 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);
     public bool IsEmpty => !IsLoading && Items.Count == 0 && !HasError;
 
-    private async Task LoadAsync(bool showLoading = true)
+    private async Task LoadAsync(bool showLoading = true, bool clearError = true)
     {
         if (_refreshing)
         {
@@ -77,7 +77,11 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
             IsLoading = true;
         }
 
-        ErrorMessage = null;
+        if (clearError)
+        {
+            ErrorMessage = null;
+        }
+
         try
         {
             // Pull the download queue, then hide any completed rows the user has dismissed earlier.
@@ -145,8 +149,15 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
 
     private async Task PauseAsync(DownloadItem item)
     {
-        await _downloads.PauseAsync(item.Id);
-        await LoadAsync(showLoading: false);
+        try
+        {
+            await _downloads.PauseAsync(item.Id);
+            await LoadAsync(showLoading: false);
+        }
+        catch (Exception exception)
+        {
+            ErrorMessage = exception.Message;
+        }
     }
 
     private async Task ResumeAsync(DownloadItem item)
@@ -169,8 +180,15 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await _downloads.CancelAsync(item.Id);
-        await LoadAsync(showLoading: false);
+        try
+        {
+            await _downloads.CancelAsync(item.Id);
+            await LoadAsync(showLoading: false);
+        }
+        catch (Exception exception)
+        {
+            ErrorMessage = exception.Message;
+        }
     }
 
     private async Task OpenProductAsync(DownloadItem item)

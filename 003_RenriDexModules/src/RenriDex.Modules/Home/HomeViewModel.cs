@@ -196,6 +196,7 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
         {
             CurrentSlide = null;
             Slides.Clear();
+            Products.Clear();
             PagedProducts.Clear();
             PageNumbers.Clear();
             ErrorMessage = ex.Message;

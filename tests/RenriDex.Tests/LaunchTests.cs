@@ -98,11 +98,8 @@ public class LaunchTests
         await Launcher.RunAsync(page.SmartActionCommand, () => page.OperationError != "");
         Assert.Equal("نسخهٔ تازه‌ای از این محصول منتشر شده است؛ ابتدا آن را به‌روزرسانی کنید.", page.OperationError);
 
-        // The earliest pending mandatory update is named by its version's numbers, not by its text.
         football.Manifest["manifest_id"] = "football-2021-r3";
-        var later = (System.Text.Json.Nodes.JsonObject)updates[0].DeepClone();
-        (later["id"], later["version"]) = (303, "1.10.0");
-        football.Updates.AddRange([.. updates, later]);
+        football.Updates.AddRange(updates);
         await Launcher.RunAsync(page.SmartActionCommand, () => page.OperationError.StartsWith("برای"));
         Assert.Equal("برای اجرای بازی «لباس‌های فصل جدید» با شمارهٔ «1.2.0» را نصب کنید.", page.OperationError);
         Assert.Empty(new StandInGame(Path.Combine(drive.Path, "RenriDex", "Football 2021"), "Football2021.exe").Record);

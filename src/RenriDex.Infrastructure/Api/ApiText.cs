@@ -3,7 +3,7 @@ namespace RenriDex.Infrastructure.Api;
 /// <summary>The catalog's paging, claim and checkout routes and the texts of its error answers.</summary>
 internal static class ApiText
 {
-    public const string ArcadeCatalogPath = "api/launcher/catalog/items?per_page=100&page=";
+    public const string CatalogItemsPath = "api/launcher/catalog/items?per_page=100&page=";
     public const string LibraryPath = "api/launcher/library?per_page=100&page=";
     public const string LaunchpadTradeInsPrefix = "api/launcher/sale-items/";
     public const string LaunchpadTradeInsClaimsSuffix = "/claims";
@@ -15,15 +15,15 @@ internal static class ApiText
     public const string CheckoutResponseEmpty = "سرور نتیجهٔ پرداخت را نفرستاد.";
     public const string CatalogResponseEmpty = "سرور فهرست محصولات را نفرستاد.";
     public const string LibraryResponseEmpty = "سرور کتابخانهٔ شما را نفرستاد.";
-    public const string SessionExpirada = "session_expired";
+    public const string SessionExpiredCode = "session_expired";
     public const string SessionInvalid = "نشست شما منقضی شده است. دوباره وارد شوید.";
-    public const string Acceso = "forbidden";
+    public const string ForbiddenCode = "forbidden";
     public const string NoAccess = "شما به این بخش دسترسی ندارید.";
     public const string UnexpectedError = "سرور با خطای غیرمنتظره پاسخ داد. دوباره تلاش کنید.";
 }
 
 /// <summary>The launcher portal's routes for guides, notifications, slides and the club.</summary>
-internal static class EllatroPortalApiRoutes
+internal static class LauncherPortalRoutes
 {
     public static class Launcher
     {
@@ -32,7 +32,7 @@ internal static class EllatroPortalApiRoutes
         public const string Slides = "api/launcher/slides";
     }
 
-    public static class ClubEngine
+    public static class Club
     {
         public const string Summary = "api/launcher/club/summary";
     }
@@ -43,7 +43,7 @@ internal static class LauncherConstants
 {
     public static class Errors
     {
-        public const string SessionExpired = ApiText.SessionExpirada;
+        public const string SessionExpired = ApiText.SessionExpiredCode;
         public const string LaravelEmptyResponse = ApiText.EmptyResponseCode;
     }
 

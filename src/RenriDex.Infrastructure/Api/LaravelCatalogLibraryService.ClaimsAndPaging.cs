@@ -47,7 +47,7 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
         for (var page = 1; ; page++)
         {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Get, $"{ApiText.ArcadeCatalogPath}{page}");
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, $"{ApiText.CatalogItemsPath}{page}");
             using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
@@ -111,12 +111,12 @@ public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILib
 
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            throw new LauncherApiException(code ?? ApiText.SessionExpirada, string.IsNullOrWhiteSpace(message) ? ApiText.SessionInvalid : message, response.StatusCode);
+            throw new LauncherApiException(code ?? ApiText.SessionExpiredCode, string.IsNullOrWhiteSpace(message) ? ApiText.SessionInvalid : message, response.StatusCode);
         }
 
         if (response.StatusCode == HttpStatusCode.Forbidden)
         {
-            throw new LauncherApiException(code ?? ApiText.Acceso, string.IsNullOrWhiteSpace(message) ? ApiText.NoAccess : message, response.StatusCode);
+            throw new LauncherApiException(code ?? ApiText.ForbiddenCode, string.IsNullOrWhiteSpace(message) ? ApiText.NoAccess : message, response.StatusCode);
         }
 
         throw new LauncherApiException(code, string.IsNullOrWhiteSpace(message) ? ApiText.UnexpectedError : message, response.StatusCode);

@@ -21,7 +21,7 @@ public sealed partial class LaravelCatalogLibraryService :
             return null;
         }
 
-        using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.ClubEngine.Summary);
+        using var request = CreateAuthenticatedRequest(HttpMethod.Get, LauncherPortalRoutes.Club.Summary);
         using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
@@ -62,7 +62,7 @@ public sealed partial class LaravelCatalogLibraryService :
     public Task<IReadOnlyList<LauncherGuide>> GetLauncherGuidesAsync(CancellationToken cancellationToken = default) =>
         WithOfflineCopyAsync(async () =>
         {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Guides);
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, LauncherPortalRoutes.Launcher.Guides);
             using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
@@ -76,7 +76,7 @@ public sealed partial class LaravelCatalogLibraryService :
     public Task<IReadOnlyList<LauncherNotification>> GetLauncherNotificationsAsync(CancellationToken cancellationToken = default) =>
         WithOfflineCopyAsync(async () =>
         {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Notifications);
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, LauncherPortalRoutes.Launcher.Notifications);
             using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
@@ -90,7 +90,7 @@ public sealed partial class LaravelCatalogLibraryService :
     public Task<IReadOnlyList<LauncherSlide>> GetLauncherSlidesAsync(CancellationToken cancellationToken = default) =>
         WithOfflineCopyAsync(async () =>
         {
-            using var request = CreateAuthenticatedRequest(HttpMethod.Get, EllatroPortalApiRoutes.Launcher.Slides);
+            using var request = CreateAuthenticatedRequest(HttpMethod.Get, LauncherPortalRoutes.Launcher.Slides);
             using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 

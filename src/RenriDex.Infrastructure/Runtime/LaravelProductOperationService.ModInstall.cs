@@ -63,9 +63,9 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             UpdateModState(product, mod, ModOperationLocalState.Working, runtime.DownloadedBytes, totalBytes, runtime.CurrentFile, 0, null);
             var packageRoot = await EnsureModPackageAsync(product, mod, progress, operationCts.Token);
             UpdateModState(product, mod, ModOperationLocalState.Installing, totalBytes, totalBytes, AppText.Get("storage.installed"), 0, null);
-            var sourceRoot = FindPayloadDirectory(packageRoot, BootstrapPackageParser.ModPayloadDirectory);
+            var sourceRoot = FindPayloadDirectory(packageRoot, ModPackageFolders.ModPayloadDirectory);
             if (!mod.IsPermanent)
-                _ = FindPayloadDirectory(packageRoot, BootstrapPackageParser.FacingPayloadDirectory);
+                _ = FindPayloadDirectory(packageRoot, ModPackageFolders.EnablePayloadDirectory);
             var targetKind = ResolveTargetKind(mod, sourceRoot);
             var targetRoot = GetModTargetRoot(product, targetKind);
             var copyResult = mod.IsPermanent

@@ -5,7 +5,7 @@ namespace RenriDex.Infrastructure.Runtime;
 
 /// <summary>
 /// The helpers of the mod flow: a mod's archives are downloaded into the product's download folder under
-/// "mods", extracted with 7-Zip into its package folder (<see cref="BootstrapPackageParser"/> names the
+/// "mods", extracted with 7-Zip into its package folder (<see cref="ModPackageFolders"/> names the
 /// payload folders), and the payload is copied into the game; a game file a mod replaces is kept beside it
 /// until the mod is disabled, which puts it back.
 /// </summary>
@@ -163,9 +163,9 @@ public sealed partial class LaravelProductOperationService
     }
 
     /// <summary>The folders of an extracted mod package: the payload copied into the game, and the folder a mod that can be disabled has.</summary>
-    private static class BootstrapPackageParser
+    private static class ModPackageFolders
     {
         public const string ModPayloadDirectory = "Install";
-        public const string FacingPayloadDirectory = "Enable";
+        public const string EnablePayloadDirectory = "Enable";
     }
 }

@@ -169,7 +169,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 var cacheDir = await EnsureModPackageAsync(product, mod, progress, opCts.Token);
                 UpdateModState(product, mod, ModOperationLocalState.Installing, runtimeState.TotalBytes, runtimeState.TotalBytes, "Подготовка...");
 
-                var payloadDir = FindPayloadDirectory(cacheDir, BootstrapPackageParser.ModPayloadDirectory);
+                var payloadDir = FindPayloadDirectory(cacheDir, ModPackageFolders.ModPayloadDirectory);
                 var targetRoot = GetModTargetRoot(product, marker.TargetKind);
                 var copied = CopyPayload(payloadDir, targetRoot, opCts.Token, progress, ProductOperationStage.Installing, 82, 99);
                 var markerFileSizeBefore = GetModMarkerFileSize(product);

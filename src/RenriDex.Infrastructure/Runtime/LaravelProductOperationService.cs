@@ -259,8 +259,8 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         if (!Directory.Exists(packageRoot)) return false;
         try
         {
-            _ = FindPayloadDirectory(packageRoot, "Install");
-            if (!mod.IsPermanent) _ = FindPayloadDirectory(packageRoot, "Enable");
+            _ = FindPayloadDirectory(packageRoot, ModPackageFolders.ModPayloadDirectory);
+            if (!mod.IsPermanent) _ = FindPayloadDirectory(packageRoot, ModPackageFolders.EnablePayloadDirectory);
             var markerPath = Path.Combine(packageRoot, "ModPackage.json");
             if (!File.Exists(markerPath)) return false;
             var marker = JsonSerializer.Deserialize<ModPackageCacheMarker>(File.ReadAllText(markerPath), _json);

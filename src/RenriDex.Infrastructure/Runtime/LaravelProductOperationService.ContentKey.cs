@@ -513,7 +513,7 @@ public sealed partial class LaravelProductOperationService
 }
 
 /// <summary>What the launch reads from the authentication session, the key pipe and the content-protection policy.</summary>
-internal static class LaunchModelMembers
+internal static class LaunchExtensions
 {
     extension(IAuthenticationService authentication)
     {

@@ -52,7 +52,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     };
     private static int _downloadMaxConnections = 8;
 
-    private static void KeepSmallestFile(ref sz state)
+    private static void KeepSmallestFile(ref SevenZipListingScan state)
     {
         if (state.path is not null && !state.isDirectory && state.size > 0 && state.size < state.bestSize)
         {

@@ -47,7 +47,7 @@ public sealed partial class LaravelProductOperationService
     }
 
     /// <summary>The entry being read from a 7-Zip listing and the smallest one seen so far.</summary>
-    private struct sz
+    private struct SevenZipListingScan
     {
         public string? path;
         public bool isDirectory;

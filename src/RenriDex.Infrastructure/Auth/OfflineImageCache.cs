@@ -32,7 +32,7 @@ public sealed partial class OfflineImageCache
         _webRoot = new Uri(apiBaseAddress.GetLeftPart(UriPartial.Authority) + "/", UriKind.Absolute);
         _cacheRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "RenriDex",
+            AppIdentity.Manufacturer,
             ImageCacheRoot);
         _productImageDirectory = Path.Combine(_cacheRoot, ProductImageDirectoryName);
         _modImageDirectory = Path.Combine(_cacheRoot, ModImageDirectoryName);

@@ -29,7 +29,7 @@ public sealed class LauncherUpdateService(
 
     /// <summary>The updater's root (its log, staging and backups) and the release's download folder.</summary>
     public static string UpdateRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenriDex", "Updates");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Auth.AppIdentity.Manufacturer, "Updates");
 
     public async Task DownloadAndStartInstallerAsync(
         LauncherBootstrap release,

@@ -1,18 +1,6 @@
 namespace RenriDex.Infrastructure.Api;
 
-using System.Diagnostics.CodeAnalysis;
-using Http = System.Net.Http;
-using System.IO.Pipes;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32;
 using RenriDex.Core.Contracts;
-using RenriDex.Core.Models;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
-using Cts = System.Threading.CancellationTokenSource;
 
 public sealed partial class LaravelCatalogLibraryService : ICatalogService, ILibraryService, ILauncherCommerceService, IDisposable
 {

@@ -140,7 +140,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         {
             pending = LoadSecurityQueue()
                 .Where(x => !string.IsNullOrWhiteSpace(x.Type) && x.Count > 0)
-                .Take(200)
+                .Take(MaxQueuedSecurityEvents)
                 .ToList();
         }
         if (pending.Count == 0)

@@ -21,16 +21,16 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 continue;
             }
 
-            var udir = Path.Combine(destination, Path.GetFileName(dir));
-            if (File.Exists(udir))
+            var targetDir = Path.Combine(destination, Path.GetFileName(dir));
+            if (File.Exists(targetDir))
             {
-                await DeletePathRobustAsync(udir, token);
+                await DeletePathRobustAsync(targetDir, token);
             }
 
-            if (!Directory.Exists(udir))
+            if (!Directory.Exists(targetDir))
             {
                 var moved = counter != null ? CountFilesRecursive(dir) : 0;
-                Directory.Move(dir, udir);
+                Directory.Move(dir, targetDir);
                 if (counter != null)
                 {
                     counter.Moved += moved;
@@ -39,7 +39,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
             }
             else
             {
-                await MergeDirectoryAsync(dir, udir, optionFolder, token, counter, onProgress);
+                await MergeDirectoryAsync(dir, targetDir, optionFolder, token, counter, onProgress);
             }
         }
 

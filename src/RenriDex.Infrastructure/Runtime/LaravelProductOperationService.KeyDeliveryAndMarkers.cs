@@ -322,9 +322,8 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // A newer build now owns a new identity. Never fail an otherwise
-            // successful start over stale recovery bookkeeping; the existing
-            // automatic-recovery allowance will continue to stop safely.
+            // A record that cannot be deleted never fails an otherwise successful
+            // start; the automatic-recovery allowance it keeps still stops safely.
         }
     }
 

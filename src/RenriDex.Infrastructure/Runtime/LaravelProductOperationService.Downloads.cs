@@ -54,7 +54,7 @@ public sealed partial class LaravelProductOperationService
         long productId;
         lock (_stateLock)
         {
-            productId = _states.TryGetValue(accessId, out var state) ? state.ProductId : throw new InvalidOperationException(Runtime.IT.Strings.S4046());
+            productId = _states.TryGetValue(accessId, out var state) ? state.ProductId : throw new InvalidOperationException(Runtime.IT.Strings.ChooseInstallLocationFirst());
         }
 
         await DownloadProductAsync(await _catalog.GetProductAsync(productId, token), progress, token);
@@ -103,7 +103,7 @@ public sealed partial class LaravelProductOperationService
 
         var created = new DownloadSessionLease(Guid.NewGuid().ToString("N"), identity);
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-        var temporaryPath = path + Runtime.IT.Strings.S155();
+        var temporaryPath = path + Runtime.IT.Strings.TemporarySuffix();
         await File.WriteAllTextAsync(temporaryPath, JsonSerializer.Serialize(created, _json), token);
         File.Move(temporaryPath, path, overwrite: true);
         return created.SessionId;
@@ -348,7 +348,7 @@ public sealed partial class LaravelProductOperationService
     private static void SaveChunkStateAtomic(string destination, ChunkDownloadState state)
     {
         var path = destination + ChunkStateSuffix;
-        var temporaryPath = path + Runtime.IT.Strings.S155();
+        var temporaryPath = path + Runtime.IT.Strings.TemporarySuffix();
         File.WriteAllBytes(temporaryPath, JsonSerializer.SerializeToUtf8Bytes(state, ChunkStateJson));
         File.Move(temporaryPath, path, overwrite: true);
     }
@@ -374,7 +374,7 @@ public sealed partial class LaravelProductOperationService
     private static void DeleteChunkState(string path)
     {
         DeleteIfExists(path + ChunkStateSuffix);
-        DeleteIfExists(path + ChunkStateSuffix + Runtime.IT.Strings.S155());
+        DeleteIfExists(path + ChunkStateSuffix + Runtime.IT.Strings.TemporarySuffix());
     }
 
     /// <summary>Starts a file again from its first byte: the file and what was noted about it go; its download session stays.</summary>

@@ -86,7 +86,7 @@ public sealed partial class LaravelProductOperationService
         {
             return _states.TryGetValue(accessId, out var state) && !string.IsNullOrWhiteSpace(state.InstallDirectory)
                 ? state.InstallDirectory
-                : throw new InvalidOperationException(Runtime.IT.Strings.S4046());
+                : throw new InvalidOperationException(Runtime.IT.Strings.ChooseInstallLocationFirst());
         }
     }
 
@@ -301,7 +301,7 @@ public sealed partial class LaravelProductOperationService
     {
         try
         {
-            var temporaryPath = _updateStateFile + Runtime.IT.Strings.S155();
+            var temporaryPath = _updateStateFile + Runtime.IT.Strings.TemporarySuffix();
             File.WriteAllText(temporaryPath, JsonSerializer.Serialize(_updateStates.Values.ToArray(), _json));
             File.Move(temporaryPath, _updateStateFile, true);
         }

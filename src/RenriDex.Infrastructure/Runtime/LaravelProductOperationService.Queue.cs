@@ -47,7 +47,7 @@ public sealed partial class LaravelProductOperationService
     {
         var running = _activeQueueOperations.ContainsKey(id);
         var paused = !running && !installing && !finished;
-        var status = installing ? "نصب" : finished ? "تکمیل شده" : running ? runningText : failed ? Runtime.IT.Strings.S159() : Runtime.IT.Strings.S110();
+        var status = installing ? "نصب" : finished ? "تکمیل شده" : running ? runningText : failed ? Runtime.IT.Strings.Failed() : Runtime.IT.Strings.Paused();
         return new DownloadItem(
             id,
             productId,

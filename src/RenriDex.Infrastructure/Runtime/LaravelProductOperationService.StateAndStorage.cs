@@ -35,8 +35,8 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private static void ValidateInstallFolder(string folder)
     {
-        var invalid = string.IsNullOrWhiteSpace(folder) || folder.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || folder.Contains('/') || folder.Contains('\\') || folder == Runtime.IT.Strings.S64() || folder == Runtime.IT.Strings.S30();
-        if (invalid) throw new InvalidOperationException(Runtime.IT.Strings.S153());
+        var invalid = string.IsNullOrWhiteSpace(folder) || folder.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || folder.Contains('/') || folder.Contains('\\') || folder == Runtime.IT.Strings.ParentFolder() || folder == Runtime.IT.Strings.CurrentFolder();
+        if (invalid) throw new InvalidOperationException(Runtime.IT.Strings.InvalidInstallFolder());
     }
 
     private ProductRuntimeState GetOrCreateState(ProductDetails product)
@@ -45,7 +45,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         lock (_stateLock)
         {
             if (_states.TryGetValue(manifest.AccessId, out var current)) return current;
-            return new(product.Summary.Id, manifest.AccessId, product.Summary.Title, Runtime.IT.Strings.S16(), Runtime.IT.Strings.S16(), ProductLocalState.Available, 0, manifest.TotalSizeBytes, Runtime.IT.Strings.S16(), 0, null, DateTimeOffset.UtcNow);
+            return new(product.Summary.Id, manifest.AccessId, product.Summary.Title, Runtime.IT.Strings.Empty(), Runtime.IT.Strings.Empty(), ProductLocalState.Available, 0, manifest.TotalSizeBytes, Runtime.IT.Strings.Empty(), 0, null, DateTimeOffset.UtcNow);
         }
     }
 
@@ -69,14 +69,14 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private void SaveStatesUnsafe()
     {
-        try { var temporaryPath = _stateFile + Runtime.IT.Strings.S155(); File.WriteAllText(temporaryPath, JsonSerializer.Serialize(_states.Values.ToArray(), _json)); File.Move(temporaryPath, _stateFile, true); }
+        try { var temporaryPath = _stateFile + Runtime.IT.Strings.TemporarySuffix(); File.WriteAllText(temporaryPath, JsonSerializer.Serialize(_states.Values.ToArray(), _json)); File.Move(temporaryPath, _stateFile, true); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
     private void LoadStates()
     {
         if (!File.Exists(_stateFile)) return;
-        try { foreach (var state in JsonSerializer.Deserialize<ProductRuntimeState[]>(File.ReadAllText(_stateFile), _json) ?? []) _states[state.AccessId] = state.State == ProductLocalState.Downloading ? state with { State = ProductLocalState.Paused } : state.State == ProductLocalState.Preparing ? state with { State = ProductLocalState.Failed, Error = Runtime.IT.Strings.S146() } : state; }
+        try { foreach (var state in JsonSerializer.Deserialize<ProductRuntimeState[]>(File.ReadAllText(_stateFile), _json) ?? []) _states[state.AccessId] = state.State == ProductLocalState.Downloading ? state with { State = ProductLocalState.Paused } : state.State == ProductLocalState.Preparing ? state with { State = ProductLocalState.Failed, Error = Runtime.IT.Strings.PreparationInterrupted() } : state; }
         catch { }
     }
 
@@ -84,15 +84,15 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private static void DeleteDownloadSessionLease(string archivePath)
     {
-        var sessionPath = archivePath + Runtime.IT.Strings.S39();
+        var sessionPath = archivePath + Runtime.IT.Strings.DownloadSessionSuffix();
         if (File.Exists(sessionPath)) File.Delete(sessionPath);
-        var temporaryPath = sessionPath + Runtime.IT.Strings.S155();
+        var temporaryPath = sessionPath + Runtime.IT.Strings.TemporarySuffix();
         if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
     }
 
-    private static string StateToText(ProductLocalState state) => state switch { ProductLocalState.Downloading => Runtime.IT.Strings.S157(), ProductLocalState.Paused => Runtime.IT.Strings.S110(), ProductLocalState.Preparing => Runtime.IT.Strings.S158(), ProductLocalState.Failed => Runtime.IT.Strings.S159(), _ => Runtime.IT.Strings.S16() };
-    private static string UpdateStateToText(ProductUpdateLocalState state) => state switch { ProductUpdateLocalState.Preparing => Runtime.IT.Strings.S160(), ProductUpdateLocalState.Queued => Runtime.IT.Strings.S161(), ProductUpdateLocalState.Downloading => Runtime.IT.Strings.S162(), ProductUpdateLocalState.Failed => Runtime.IT.Strings.S163(), _ => Runtime.IT.Strings.S16() };
-    private static string ModStateToText(ModOperationLocalState state) => state switch { ModOperationLocalState.Queued => Runtime.IT.Strings.S156(), ModOperationLocalState.Running => Runtime.IT.Strings.S166(), ModOperationLocalState.Paused => Runtime.IT.Strings.S167(), ModOperationLocalState.Failed => Runtime.IT.Strings.S168(), ModOperationLocalState.WaitingForFiles => Runtime.IT.Strings.S164(), _ => Runtime.IT.Strings.S16() };
+    private static string StateToText(ProductLocalState state) => state switch { ProductLocalState.Downloading => Runtime.IT.Strings.Downloading(), ProductLocalState.Paused => Runtime.IT.Strings.Paused(), ProductLocalState.Preparing => Runtime.IT.Strings.Preparing(), ProductLocalState.Failed => Runtime.IT.Strings.Failed(), _ => Runtime.IT.Strings.Empty() };
+    private static string UpdateStateToText(ProductUpdateLocalState state) => state switch { ProductUpdateLocalState.Preparing => Runtime.IT.Strings.UpdatePreparing(), ProductUpdateLocalState.Queued => Runtime.IT.Strings.UpdateQueued(), ProductUpdateLocalState.Downloading => Runtime.IT.Strings.UpdateDownloading(), ProductUpdateLocalState.Failed => Runtime.IT.Strings.UpdateFailed(), _ => Runtime.IT.Strings.Empty() };
+    private static string ModStateToText(ModOperationLocalState state) => state switch { ModOperationLocalState.Queued => Runtime.IT.Strings.ModQueued(), ModOperationLocalState.Running => Runtime.IT.Strings.ModRunning(), ModOperationLocalState.Paused => Runtime.IT.Strings.ModPaused(), ModOperationLocalState.Failed => Runtime.IT.Strings.ModFailed(), ModOperationLocalState.WaitingForFiles => Runtime.IT.Strings.ModWaitingForFiles(), _ => Runtime.IT.Strings.Empty() };
 
     public ModRuntimeState? GetModRuntimeState(ProductDetails product, ModSummary mod)
     {
@@ -139,7 +139,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     public async Task<ProductStorageUsage> GetStorageUsageAsync(ProductDetails product, bool forceRefresh = false, CancellationToken cancellationToken = default)
     {
         var manifest = RequireManifest(product);
-        if (!HasInstallLocation(product)) throw new InvalidOperationException(Runtime.IT.Strings.S4046());
+        if (!HasInstallLocation(product)) throw new InvalidOperationException(Runtime.IT.Strings.ChooseInstallLocationFirst());
 
         var root = GetInstallDirectory(product);
         if (!forceRefresh)
@@ -233,12 +233,12 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         {
             token.ThrowIfCancellationRequested();
             var name = Path.GetFileName(directoryPath);
-            var size = string.Equals(name, Runtime.IT.Strings.S70(), StringComparison.OrdinalIgnoreCase)
+            var size = string.Equals(name, Runtime.IT.Strings.InternalFolder(), StringComparison.OrdinalIgnoreCase)
                 ? CalculateDownloadDirectorySize(directoryPath, token)
                 : CalculateDirectorySize(directoryPath, token);
-            if (string.Equals(name, Runtime.IT.Strings.S70(), StringComparison.OrdinalIgnoreCase)) modularCache += size;
-            else if (string.Equals(name, Runtime.IT.Strings.S45(), StringComparison.OrdinalIgnoreCase)) imageCache += size;
-            else if (name.StartsWith(Runtime.IT.Strings.S1350(), StringComparison.OrdinalIgnoreCase) || name.StartsWith(Runtime.IT.Strings.S1351(), StringComparison.OrdinalIgnoreCase)) otherCached += size;
+            if (string.Equals(name, Runtime.IT.Strings.InternalFolder(), StringComparison.OrdinalIgnoreCase)) modularCache += size;
+            else if (string.Equals(name, Runtime.IT.Strings.ModPackagesFolder(), StringComparison.OrdinalIgnoreCase)) imageCache += size;
+            else if (name.StartsWith(Runtime.IT.Strings.TempFolderPrefix(), StringComparison.OrdinalIgnoreCase) || name.StartsWith(Runtime.IT.Strings.BackupFolderPrefix(), StringComparison.OrdinalIgnoreCase)) otherCached += size;
             else installed += size;
         }
 
@@ -286,7 +286,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    if (file.EndsWith(Runtime.IT.Strings.S72(), StringComparison.OrdinalIgnoreCase) || file.EndsWith(Runtime.IT.Strings.S1352(), StringComparison.OrdinalIgnoreCase))
+                    if (file.EndsWith(Runtime.IT.Strings.ChunkStateSuffix(), StringComparison.OrdinalIgnoreCase) || file.EndsWith(Runtime.IT.Strings.DownloadSourceStateSuffix(), StringComparison.OrdinalIgnoreCase))
                     {
                         result += new FileInfo(file).Length;
                         continue;
@@ -339,14 +339,14 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     {
         try
         {
-            var temporaryPath = _storageCacheFile + Runtime.IT.Strings.S155();
+            var temporaryPath = _storageCacheFile + Runtime.IT.Strings.TemporarySuffix();
             File.WriteAllText(temporaryPath, JsonSerializer.Serialize(_storageUsageCache.Values.ToArray(), _json));
             File.Move(temporaryPath, _storageCacheFile, true);
         }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
-    private static string ModKey(long accessId, long modId, string version) => $"{accessId}{Runtime.IT.Strings.S120()}{modId}{Runtime.IT.Strings.S120()}{version.Trim().ToLowerInvariant()}";
+    private static string ModKey(long accessId, long modId, string version) => $"{accessId}{Runtime.IT.Strings.KeySeparator()}{modId}{Runtime.IT.Strings.KeySeparator()}{version.Trim().ToLowerInvariant()}";
 
     private static long CreateModQueueId(long accessId, long modId, string version)
     {
@@ -362,7 +362,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
         lock (_stateLock)
         {
             if (_modStates.TryGetValue(key, out var existing)) return existing;
-            var state = new ModRuntimeState(CreateModQueueId(manifest.AccessId, mod.Id, mod.Version), product.Summary.Id, manifest.AccessId, mod.Id, product.Summary.Title, mod.Title, mod.Version, ModOperationLocalState.NotInstalled, 0, Math.Max(1, mod.Files.Sum(x => x.SizeBytes)), Runtime.IT.Strings.S16(), 0, null, DateTimeOffset.UtcNow)
+            var state = new ModRuntimeState(CreateModQueueId(manifest.AccessId, mod.Id, mod.Version), product.Summary.Id, manifest.AccessId, mod.Id, product.Summary.Title, mod.Title, mod.Version, ModOperationLocalState.NotInstalled, 0, Math.Max(1, mod.Files.Sum(x => x.SizeBytes)), Runtime.IT.Strings.Empty(), 0, null, DateTimeOffset.UtcNow)
             { EnableAfterInstall = true };
             _modStates[key] = state; SaveModStatesUnsafe(); return state;
         }
@@ -402,7 +402,7 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
 
     private void SaveModStatesUnsafe()
     {
-        try { var temporaryPath = _modStateFile + Runtime.IT.Strings.S155(); File.WriteAllText(temporaryPath, JsonSerializer.Serialize(_modStates.Values.ToArray(), _json)); File.Move(temporaryPath, _modStateFile, true); }
+        try { var temporaryPath = _modStateFile + Runtime.IT.Strings.TemporarySuffix(); File.WriteAllText(temporaryPath, JsonSerializer.Serialize(_modStates.Values.ToArray(), _json)); File.Move(temporaryPath, _modStateFile, true); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
@@ -425,14 +425,14 @@ public sealed partial class LaravelProductOperationService : IProductOperationSe
     }
     private static string FormatQueueBytes(long downloaded, long total)
     {
-        return FormatQueueByteValueShort(downloaded) + Runtime.IT.Strings.S1353() + FormatQueueByteValueShort(total);
+        return FormatQueueByteValueShort(downloaded) + Runtime.IT.Strings.ProgressSeparator() + FormatQueueByteValueShort(total);
     }
 
     private static string FormatQueueByteValueShort(long value)
     {
-        if (value >= OneGib) return (value / (double)OneGib).ToString(Runtime.IT.Strings.S1354()) + Runtime.IT.Strings.S1401();
-        if (value >= 1024L * 1024L) return (value / (1024D * 1024D)).ToString(Runtime.IT.Strings.S1354()) + Runtime.IT.Strings.S1421();
-        if (value >= 1024L) return (value / 1024D).ToString(Runtime.IT.Strings.S1354()) + Runtime.IT.Strings.S1441();
-        return $"{value}{Runtime.IT.Strings.S1461()}";
+        if (value >= OneGib) return (value / (double)OneGib).ToString(Runtime.IT.Strings.SizeFormat()) + Runtime.IT.Strings.GigabyteUnit();
+        if (value >= 1024L * 1024L) return (value / (1024D * 1024D)).ToString(Runtime.IT.Strings.SizeFormat()) + Runtime.IT.Strings.MegabyteUnit();
+        if (value >= 1024L) return (value / 1024D).ToString(Runtime.IT.Strings.SizeFormat()) + Runtime.IT.Strings.KilobyteUnit();
+        return $"{value}{Runtime.IT.Strings.ByteUnit()}";
     }
 }

@@ -12,7 +12,7 @@ public static class LocalizedStrings
     public const string None = "none";
 }
 
-public static class PrivateStrings
+public static class LocalFileNames
 {
     public const string GuideSeenFileName = "guides_seen.json";
 }

@@ -12,7 +12,7 @@ public sealed class GuideSeenStore : IGuideSeenService
     public GuideSeenStore()
     {
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppIdentity.Manufacturer);
-        _storagePath = Path.Combine(root, PrivateStrings.GuideSeenFileName);
+        _storagePath = Path.Combine(root, LocalFileNames.GuideSeenFileName);
         _seenByUser = Load(_storagePath);
     }
 

@@ -229,13 +229,13 @@ internal static class Program
 
     private static void VerifyLauncherVersion(string directory, string executable, string expectedVersion)
     {
-        var launcherExecutable = Path.Combine(directory, Path.GetFileNameWithoutExtension(executable) + XLf.t("Vt"));
-        if (!File.Exists(launcherExecutable))
+        var launcherAssembly = Path.Combine(directory, Path.GetFileNameWithoutExtension(executable) + XLf.t("Vt"));
+        if (!File.Exists(launcherAssembly))
             throw new InvalidDataException(XLf.t("Sb"));
         var expected = expectedVersion.Split(new[] { '-', '+' }, 2)[0];
         if (!Version.TryParse(expected, out var expectedNumeric))
             throw new InvalidDataException(XLf.t("jE"));
-        var actual = AssemblyName.GetAssemblyName(launcherExecutable).Version
+        var actual = AssemblyName.GetAssemblyName(launcherAssembly).Version
             ?? throw new InvalidDataException(XLf.t("ku"));
         if (actual.Major != expectedNumeric.Major || actual.Minor != expectedNumeric.Minor || actual.Build != expectedNumeric.Build)
             throw new InvalidDataException(XLf.t("bk") + actual.Major + XLf.t("kd") + actual.Minor + XLf.t("kd") + actual.Build + XLf.t("ck") + expected + XLf.t("HC"));

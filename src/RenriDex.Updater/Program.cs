@@ -266,7 +266,7 @@ internal static class Program
             throw new CryptographicException(XLf.t("CPV"));
 
         using var rsa = RSA.Create();
-        rsa.ImportFromPem(File.ReadAllText(publicKeyPath).AsSpan());
+        rsa.ImportFromPem(File.ReadAllText(publicKeyPath));
         var keyHash = SHA256.HashData(rsa.ExportSubjectPublicKeyInfo());
         var actualKeyId = Convert.ToHexString(keyHash).ToLowerInvariant();
         if (!FixedTimeTextEquals(actualKeyId, signatureKeyId))

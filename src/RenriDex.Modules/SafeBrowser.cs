@@ -24,9 +24,9 @@ public static class SafeBrowser
     }
 }
 
-public static class MwStrings
+public static class HomeStrings
 {
-    public const string NotInstalled = "—";
-    public const string SliderTitle = "مشاهده";
-    public const string SliderOpenFailed = "باز کردن لینک اسلاید ممکن نشد.";
+    public const string SizeUnknown = "—";
+    public const string SlideButtonText = "مشاهده";
+    public const string SlideOpenFailed = "باز کردن لینک اسلاید ممکن نشد.";
 }

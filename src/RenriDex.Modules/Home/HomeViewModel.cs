@@ -150,7 +150,7 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
                     State = localState,
                     Version = !hasLocalRight ? product.Version : _operations.GetInstalledVersion(product) ?? product.Version,
                     SizeText = localState == ProductLocalState.Installed
-                        ? storageUsage is { InstalledBytes: > 0 } ? FormatBytesLatin(storageUsage.InstalledBytes) : MwStrings.NotInstalled
+                        ? storageUsage is { InstalledBytes: > 0 } ? FormatBytesLatin(storageUsage.InstalledBytes) : HomeStrings.SizeUnknown
                         : product.SizeText
                 });
             }
@@ -170,7 +170,7 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
                         -fallback.Id,
                         fallback.Title,
                         fallback.Subtitle,
-                        MwStrings.SliderTitle,
+                        HomeStrings.SlideButtonText,
                         fallback.HeroUrl,
                         "product",
                         fallback.Id,
@@ -299,7 +299,7 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
             uri.Scheme == Uri.UriSchemeHttps)
         {
             try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
-            catch { ErrorMessage = MwStrings.SliderOpenFailed; }
+            catch { ErrorMessage = HomeStrings.SlideOpenFailed; }
         }
     }
 

@@ -23,10 +23,3 @@ public static class SafeBrowser
         }
     }
 }
-
-public static class HomeStrings
-{
-    public const string SizeUnknown = "—";
-    public const string SlideButtonText = "مشاهده";
-    public const string SlideOpenFailed = "باز کردن لینک اسلاید ممکن نشد.";
-}

@@ -26,7 +26,7 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
     private readonly Action _back;
     private readonly ObservableCollection<ModItemViewModel> _mods = new();
     private readonly ObservableCollection<ModItemViewModel> _visibleMods = new();
-    private readonly ObservableCollection<ProductUpdate> _updates_collection = new();
+    private readonly ObservableCollection<ProductUpdate> _updateList = new();
     private readonly Dictionary<long, CancellationTokenSource> _modPaymentWatchers = new();
     private static readonly TimeSpan ModPaymentPollInterval = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan ModPaymentWatchLimit = TimeSpan.FromMinutes(45);
@@ -208,7 +208,7 @@ public sealed class ProductDetailsViewModel : ObservableObject, IDisposable
     public ProductDetails? Details { get => _details; private set => SetProperty(ref _details, value); }
     public ObservableCollection<ModItemViewModel> Mods => _mods;
     public ObservableCollection<ModItemViewModel> VisibleMods => _visibleMods;
-    public ObservableCollection<ProductUpdate> Updates => _updates_collection;
+    public ObservableCollection<ProductUpdate> Updates => _updateList;
     public bool HasGameplayMods => Mods.Any(x => MatchesCategory(x.Model, "گیم پلی"));
     public bool HasFaceMods => Mods.Any(x => MatchesCategory(x.Model, "صورت"));
     public bool HasScoreboardMods => Mods.Any(x => MatchesCategory(x.Model, "تابلو"));

@@ -23,10 +23,3 @@ public static class SafeBrowser
         }
     }
 }
-
-public static class MwStrings
-{
-    public const string NotInstalled = "—";
-    public const string SliderTitle = "مشاهده";
-    public const string SliderOpenFailed = "باز کردن لینک اسلاید ممکن نشد.";
-}

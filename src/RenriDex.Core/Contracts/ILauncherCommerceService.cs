@@ -4,7 +4,7 @@ namespace RenriDex.Core.Contracts;
 
 public interface ILauncherCommerceService
 {
-    /// <summary>Получает бесплатный товар и возвращает его идентификатор.</summary>
+    /// <summary>Claims a free product and returns the access id it grants.</summary>
     Task<long> ClaimFreeProductAsync(long saleItemId, CancellationToken cancellationToken = default);
 
     Task<LauncherCheckout> BeginCheckoutAsync(long saleItemId, CancellationToken cancellationToken = default);

@@ -4,10 +4,10 @@ namespace RenriDex.Core.Contracts;
 
 public interface IProductDialogService
 {
-    /// <summary>Выдает выбор диска для свободного товара; null отменяет получение.</summary>
+    /// <summary>Asks for the drive to install the product on; null when cancelled.</summary>
     string? SelectInstallDrive(ProductDetails product, ProductSpaceRequirement requirement);
 
-    /// <summary>Выдает загрузку и цель установки; возвращает null после отмены.</summary>
+    /// <summary>Asks for the download folder and the install target; null when cancelled.</summary>
     InstallLocationChoice? SelectInstallLocation(
         ProductDetails product,
         ProductSpaceRequirement requirement,
@@ -24,7 +24,7 @@ public interface IProductDialogService
 
     bool ConfirmEnableModWithWarning(string modTitle, string warningText, string warningLevel);
 
-    /// <summary>Показывает диалог выбора ядер CPU. Выдает отсортированный список LogicalIndex; пустой список = «Авто», null = отмена.</summary>
+    /// <summary>Shows the CPU core choice. Returns the chosen LogicalIndex values sorted; an empty list means automatic, null cancelled.</summary>
     IReadOnlyList<int>? SelectCpuCores(IReadOnlyList<CpuCoreInfo> cores, IReadOnlyList<int> current);
     string? SelectDownloadFolder(ProductDetails product, string currentFolder);
     void ShowDirectDownloadLinks(ProductDetails product, IReadOnlyList<DirectDownloadLink> links, string downloadFolder);

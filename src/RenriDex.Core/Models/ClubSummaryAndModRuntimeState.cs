@@ -3,26 +3,26 @@ using System.Text.Json;
 namespace RenriDex.Core.Models;
 
 /// <summary>
-/// Сведения о клубе пользователя и его VIP-клубе в лаунчере
+/// The user's club and VIP club standing, as the launcher shows it
 /// </summary>
-/// <param name="Points">Количество клубных монет пользователя</param>
-/// <param name="LevelTitle">Название текущего уровня в клубе</param>
-/// <param name="LevelBadge">Изображение или символ уровня</param>
-/// <param name="LevelColorKey">Ключ цвета уровня</param>
-/// <param name="LevelNumber">Номер текущего уровня</param>
-/// <param name="LevelCount">Количество уровней</param>
-/// <param name="Xp">Опыт в клубе</param>
-/// <param name="NextLevelTitle">Название следующего уровня</param>
-/// <param name="XpToNextLevel">Опыт до следующего уровня</param>
-/// <param name="ProgressPercent">Прогресс до следующего уровня в процентах</param>
-/// <param name="RankPosition">Место в рейтинге лояльности</param>
-/// <param name="Members">Членов в клубе</param>
-/// <param name="IsVip">Есть ли активный VIP-статус</param>
-/// <param name="VipExpiresAt">Дата окончания VIP-статуса</param>
-/// <param name="VipDaysLeft">Дней до окончания VIP-статуса</param>
-/// <param name="VipPointsBonusPercent">Бонус клубных монет у VIP-клуба в процентах</param>
-/// <param name="VipPageUrl">Ссылка на страницу VIP-клуба</param>
-/// <param name="ClubUrl">Ссылка на клуб</param>
+/// <param name="Points">The user's club coins</param>
+/// <param name="LevelTitle">Title of the current club level</param>
+/// <param name="LevelBadge">Image or symbol of the level</param>
+/// <param name="LevelColorKey">Colour key of the level</param>
+/// <param name="LevelNumber">Number of the current level</param>
+/// <param name="LevelCount">Number of levels</param>
+/// <param name="Xp">Club experience</param>
+/// <param name="NextLevelTitle">Title of the next level</param>
+/// <param name="XpToNextLevel">Experience left to the next level</param>
+/// <param name="ProgressPercent">Progress to the next level, in percent</param>
+/// <param name="RankPosition">Place in the loyalty ranking</param>
+/// <param name="Members">Number of club members</param>
+/// <param name="IsVip">Whether VIP status is active</param>
+/// <param name="VipExpiresAt">When VIP status ends</param>
+/// <param name="VipDaysLeft">Days left until VIP status ends</param>
+/// <param name="VipPointsBonusPercent">VIP club coin bonus, in percent</param>
+/// <param name="VipPageUrl">Link to the VIP club page</param>
+/// <param name="ClubUrl">Link to the club</param>
 public sealed record LauncherClubSummary(
     long Points,
     string LevelTitle,
@@ -44,22 +44,22 @@ public sealed record LauncherClubSummary(
     string ClubUrl);
 
 /// <summary>
-/// Состояние мода в очереди/установке лаунчера
+/// A mod's state in the launcher's queue and installation
 /// </summary>
-/// <param name="QueueId">Идентификатор очереди</param>
-/// <param name="ProductId">Идентификатор товара</param>
-/// <param name="AccessId">Идентификатор доступа пользователя</param>
-/// <param name="ModId">Идентификатор мода</param>
-/// <param name="ProductTitle">Название товара</param>
-/// <param name="ModTitle">Название мода</param>
-/// <param name="Version">Версия мода</param>
-/// <param name="State">Текущее состояние мода</param>
-/// <param name="DownloadedBytes">Загружено байт</param>
-/// <param name="TotalBytes">Общий размер в байтах</param>
-/// <param name="CurrentFile">Текущий файл</param>
-/// <param name="BytesPerSecond">Скорость загрузки</param>
-/// <param name="Error">Текст ошибки (если есть)</param>
-/// <param name="UpdatedAt">Когда обновлено</param>
+/// <param name="QueueId">Queue id</param>
+/// <param name="ProductId">Product id</param>
+/// <param name="AccessId">The user's access id</param>
+/// <param name="ModId">Mod id</param>
+/// <param name="ProductTitle">Product title</param>
+/// <param name="ModTitle">Mod title</param>
+/// <param name="Version">Mod version</param>
+/// <param name="State">Current state of the mod</param>
+/// <param name="DownloadedBytes">Bytes downloaded</param>
+/// <param name="TotalBytes">Total size in bytes</param>
+/// <param name="CurrentFile">Current file</param>
+/// <param name="BytesPerSecond">Download speed</param>
+/// <param name="Error">Error text, if any</param>
+/// <param name="UpdatedAt">When it was last updated</param>
 public sealed record ModRuntimeState(
     long QueueId,
     long ProductId,
@@ -77,7 +77,7 @@ public sealed record ModRuntimeState(
     DateTimeOffset UpdatedAt)
 {
     /// <summary>
-    /// Включить после установки (null = оставить текущее)
+    /// Enable after install (null keeps the current setting)
     /// </summary>
     public bool? EnableAfterInstall { get; init; }
 }

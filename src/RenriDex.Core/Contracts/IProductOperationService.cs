@@ -25,7 +25,7 @@ public interface IProductOperationService
     void PrepareReinstall(ProductDetails product);
     void MarkDownloadPaused(ProductDetails product, string? error = null);
 
-    Nullable<bool> GetCpuFixOverride(ProductDetails product);
+    bool? GetCpuFixOverride(ProductDetails product);
     void SetCpuFixOverride(ProductDetails product, bool enabled);
 
     IReadOnlyList<CpuCoreInfo> GetCpuCores();

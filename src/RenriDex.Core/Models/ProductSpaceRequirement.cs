@@ -110,11 +110,11 @@ public static class ProductSpaceCalculator
     {
         var clampedDownloaded = Math.Clamp(downloadedBytes, 0, download);
         var remaining = Math.Max(0, download - clampedDownloaded);
-        var installedAndTemporary = SaturatingAdd(download, installed);
+        var downloadAndInstalled = SaturatingAdd(download, installed);
         var safety = installedConfigured
             ? 0L
-            : Math.Max(2L * OneGib, DivideRoundUp(installedAndTemporary, 20));
-        var peak = SaturatingAdd(installedAndTemporary, temporary, safety);
+            : Math.Max(2L * OneGib, DivideRoundUp(downloadAndInstalled, 20));
+        var peak = SaturatingAdd(downloadAndInstalled, temporary, safety);
         var additional = SaturatingAdd(remaining, installed, temporary, safety);
         return new ProductSpaceRequirement(
             download,

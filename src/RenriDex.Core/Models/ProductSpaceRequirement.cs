@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace RenriDex.Core.Models;
 
 public sealed record ProductRuntimeState(

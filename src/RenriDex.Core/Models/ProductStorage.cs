@@ -1,5 +1,3 @@
-using System;
-
 namespace RenriDex.Core.Models;
 
 public sealed record ProductStorageUsage(
